@@ -1,0 +1,398 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls.Primitives;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Resources;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+using Microsoft.Win32;
+
+namespace Evrovia.Windows;
+public partial class MainWindow : Window
+{
+private async void ScanInbox_Click(object sender, RoutedEventArgs e) => await RunInboxAsync(ReadInboxAsync);
+private async Task ReadInboxAsync(GmailInbox inbox, CancellationToken token)
+{
+    InboxStatus.Text = "Scanning Gmail for application responses…";
+    var messages = await inbox.ReadAsync(token);
+    // ClearInbox may cancel while ReadAsync is awaited. Throwing here keeps messages read for a
+    // previous connection out of the list.
+    token.ThrowIfCancellationRequested();
+    InboxMessages.ItemsSource = messages;
+    InboxEmptyCard.Visibility = messages.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    InboxTotal.Text = messages.Count.ToString();
+    InboxInterviews.Text = messages.Count(row => row.Category == "INTERVIEW").ToString();
+    InboxOffers.Text = messages.Count(row => row.Category == "OFFER").ToString();
+    InboxMetrics.Visibility = Visibility.Visible;
+    InboxStatus.Text = $"Last scanned {DateTime.Now:g}";
+}
+/// <summary>
+/// Runs one Gmail job at a time for the signed-in user, with a four-minute timeout. An error is
+/// shown only while this operation is still the current one and the same user is signed in. After
+/// ClearInbox replaces or drops the operation, its late failures are swallowed.
+/// </summary>
+private async Task RunInboxAsync(Func<GmailInbox, CancellationToken, Task> work)
+{
+    if (!cloud.SignedIn || inboxOperation is not null) return;
+    var owner = cloud.UserId;
+    var operation = new CancellationTokenSource(TimeSpan.FromMinutes(4));
+    inboxOperation = operation;
+    UpdateInboxActions();
+    try { await work(new GmailInbox(owner), operation.Token); }
+    catch (Exception error) when (ReferenceEquals(inboxOperation, operation) && owner == cloud.UserId) { InboxStatus.Text = error is OperationCanceledException ? "The Gmail request timed out. Try again." : error is Google.Apis.Auth.OAuth2.Responses.TokenResponseException ? "Google could not refresh the connection. Disconnect and connect Gmail again." : "Gmail could not complete the request. " + error.Message; }
+    catch when (!ReferenceEquals(inboxOperation, operation)) { }
+    finally { if (ReferenceEquals(inboxOperation, operation)) { inboxOperation = null; UpdateInboxActions(); } operation.Dispose(); }
+}
+private void ShowInboxConnection(string? address)
+{
+    var connected = !string.IsNullOrWhiteSpace(address);
+    InboxConnection.Text = connected ? "Gmail connected · Read only" : "Gmail not connected";
+    InboxAddress.Text = address ?? "";
+    InboxAddress.Visibility = DisconnectInboxButton.Visibility = connected ? Visibility.Visible : Visibility.Collapsed;
+    ConnectInboxButton.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
+    if (!connected)
+    {
+        InboxMessages.ItemsSource = null;
+        InboxEmptyCard.Visibility = InboxMetrics.Visibility = Visibility.Collapsed;
+        InboxStatus.Text = "Choose a Google Desktop OAuth client to connect your Gmail account.";
+    }
+    UpdateInboxActions();
+}
+private void UpdateInboxActions()
+{
+    ConnectInboxButton.IsEnabled = DisconnectInboxButton.IsEnabled = inboxOperation is null;
+    // Scanning also requires a shown Gmail address, which only a connected account provides.
+    ScanInboxButton.IsEnabled = inboxOperation is null && InboxAddress.Text.Length > 0;
+}
+/// <summary>
+/// The operation is cancelled and dropped before ShowInboxConnection, so UpdateInboxActions sees no
+/// operation and re-enables the buttons.
+/// </summary>
+private void ClearInbox() { inboxOperation?.Cancel(); inboxOperation = null; inboxOwner = ""; ShowInboxConnection(null); }
+private static bool LinkedInJob(JobRow job) => Uri.TryCreate(job.Id, UriKind.Absolute, out var uri) && IsLinkedIn(uri);
+/// <summary>
+/// Polls every 2 s but skips ticks while another command or auto-apply is running, so its script
+/// does not interleave with theirs.
+/// </summary>
+private void InitializeLinkedInWorkspace() { linkedInTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; linkedInTimer.Tick += async (_, _) => { if (!busy && autoApplyCancellation is null) await RefreshLinkedInSelectionAsync(); }; linkedInTimer.Start(); }
+private void ClearLinkedInWorkspace() { linkedInSelection = null; linkedInSignedIn = false; LinkedInPasswordInput.Clear(); LinkedInEmailInput.Clear(); LinkedInSessionPanel.Visibility = Visibility.Collapsed; LinkedInRoleInput.Text = "Backend Engineer"; LinkedInLocationInput.Text = "Remote"; }
+private async Task RefreshLinkedInSelectionAsync()
+{
+    // Off LinkedIn, the captured selection is dropped. Grid selection is cleared only when the
+    // queue holds LinkedIn rows.
+    if (activeTab?.View.Source is not { } selectedUri || !IsLinkedIn(selectedUri))
+    {
+        linkedInSelection = null;
+        LinkedInSessionPanel.Visibility = Visibility.Collapsed;
+        if (Jobs.Any(LinkedInJob))
+        {
+            // The flag marks the selection change as tab-driven, so Job_Changed does not reload a
+            // tab for it.
+            selectingTabJob = true;
+            try { JobsGrid.SelectedItem = null; }
+            finally { selectingTabJob = false; }
+        }
+        return;
+    }
+    var snapshot = JsonNode.Parse(await browser.ExecuteScriptAsync(Script("linkedin-session")))!.AsObject();
+    SetLinkedInStatus(snapshot);
+    if (linkedInSignedIn && snapshot["job"] is JsonObject capture)
+    {
+        var url = capture["url"]!.GetValue<string>();
+        // The posting URL is the row Id. An existing row is updated in place, otherwise a new row
+        // is created and added.
+        var selected = Jobs.FirstOrDefault(row => row.Id == url) ?? new JobRow { Data = new JsonObject { ["id"] = url } };
+        // Only these keys are copied. DeepClone is needed because a JsonNode can belong to one
+        // parent only.
+        foreach (var key in new[] { "title", "company", "full_description", "target_url", "application_url", "site", "location" })
+            if (capture[key] is { } value) selected.Data[key] = value.DeepClone();
+        if (!Jobs.Contains(selected)) Jobs.Add(selected);
+        linkedInSelection = selected;
+        selectingTabJob = true;
+        try { JobsGrid.SelectedItem = selected; }
+        finally { selectingTabJob = false; }
+    }
+    else linkedInSelection = null;
+}
+private async void CheckLinkedInSession_Click(object sender, RoutedEventArgs e) => await RunAsync("Checking LinkedIn session…", RefreshLinkedInSelectionAsync);
+private async void LinkedInSignIn_Click(object sender, RoutedEventArgs e)
+{
+    var email = LinkedInEmailInput.Text.Trim();
+    var secret = LinkedInPasswordInput.Password;
+    // The password box is cleared before any awaited work. The local copy is blanked once it has
+    // been serialized.
+    LinkedInPasswordInput.Clear();
+    await RunAsync("Signing into LinkedIn…", async () =>
+    {
+        if (activeTab?.View.Source is not { } currentUri || !IsLinkedIn(currentUri) || email.Length == 0 || secret.Length == 0)
+            throw new InvalidOperationException("Open the LinkedIn sign-in form and enter your email and password.");
+        // Serializing to JSON turns the email and password into an escaped literal, so quotes or
+        // backslashes in them stay inside the string value.
+        var credentials = JsonSerializer.Serialize(new { email, password = secret });
+        secret = "";
+        // The script runs only on linkedin.com hosts. It needs exactly one visible email field,
+        // one password field and one "Sign in" button, otherwise it throws and the user continues
+        // by hand. Values go through the native input setter and are followed by input and change
+        // events, so page scripts register them.
+        var script = "(() => { const value=" + credentials + "; if(!/(^|\\.)linkedin\\.com$/.test(location.hostname))throw Error('The sign-in site changed.'); const visible=e=>e.getClientRects().length>0; const passwords=[...document.querySelectorAll('input[type=password]')].filter(visible); const emails=[...document.querySelectorAll('input[type=email],input[autocomplete=username],input[name=session_key]')].filter(visible); const buttons=[...document.querySelectorAll('button[type=submit],input[type=submit]')].filter(e=>visible(e)&&/^sign in$/i.test((e.innerText||e.value||'').trim())); if(passwords.length!==1||emails.length!==1||buttons.length!==1)throw Error('Complete the LinkedIn sign-in or verification directly in the browser.'); const set=Object.getOwnPropertyDescriptor(HTMLInputElement.prototype,'value').set; for(const [element,text] of [[emails[0],value.email],[passwords[0],value.password]]){set.call(element,text);element.dispatchEvent(new Event('input',{bubbles:true}));element.dispatchEvent(new Event('change',{bubbles:true}));} buttons[0].click();return true;})()";
+        await browser.ExecuteScriptAsync(script);
+        // Polls every 400 ms for up to 30 seconds, about 75 checks, until the session snapshot
+        // reports a signed-in user.
+        var deadline = Stopwatch.StartNew();
+        while (deadline.Elapsed < TimeSpan.FromSeconds(30))
+        {
+            await Task.Delay(400);
+            await RefreshLinkedInSelectionAsync();
+            if (linkedInSignedIn) break;
+        }
+        if (!linkedInSignedIn) throw new InvalidOperationException("LinkedIn needs your attention. Check sign-in or complete verification in the browser.");
+    });
+    secret = "";
+}
+private async void SearchLinkedInAndStart_Click(object sender, RoutedEventArgs e)
+{
+    await RunAsync("Searching LinkedIn Easy Apply jobs…", async () =>
+    {
+        JsonNode[] found = [];
+        // Up to six reads with 1.5 s between them, at most 7.5 s of waiting, while LinkedIn
+        // renders results.
+        for (var attempt = 0; attempt < 6 && found.Length == 0; attempt++)
+        {
+            if (attempt > 0) await Task.Delay(1500);
+            found = JsonNode.Parse(await browser.ExecuteScriptAsync(Script("linkedin-latest")))!["jobs"]?.AsArray().OfType<JsonNode>().ToArray() ?? [];
+        }
+        if (found.Length == 0) throw new InvalidOperationException("No current Easy Apply jobs were found. Sign in, wait for LinkedIn to load, then try again.");
+        // The queue is replaced only after at least one posting was found, so Jobs[0] below always
+        // exists.
+        Jobs.Clear();
+        // Rows are deduplicated by URL. A row without a URL gets a fresh Guid key, so such rows
+        // are never merged with each other.
+        foreach (var item in found.DistinctBy(row => row["url"]?.GetValue<string>() ?? Guid.NewGuid().ToString())) Jobs.Add(new JobRow { Data = item.DeepClone().AsObject() });
+        JobsGrid.SelectedIndex = 0;
+        ApplyFilters();
+        await CaptureLinkedInPostingAsync(Jobs[0], activeTab!, cloud.UserId, CancellationToken.None);
+        await SyncLinkedInQueueAsync(cloud.UserId);
+    });
+}
+private async void UseLinkedInQueue_Click(object sender, RoutedEventArgs e)
+{
+    // Uses the same guard as the selection timer, so auto-apply never starts over a running
+    // command.
+    if (busy || autoApplyCancellation is not null) return;
+    AutoApply_Click(sender, e);
+    await Task.CompletedTask;
+}
+private async Task CaptureLinkedInPostingAsync(JobRow job, ApplicationTab tab, string owner, CancellationToken token)
+{
+    // Skips non-LinkedIn rows and rows that already hold a description of 100 or more characters.
+    if (!LinkedInJob(job) || (job.Data["full_description"]?.ToString().Length ?? 0) >= 100) return;
+    var timer = Stopwatch.StartNew();
+    while (timer.Elapsed < TimeSpan.FromSeconds(30))
+    {
+        CheckAutoApply(owner, token);
+        var node = JsonNode.Parse(await tab.View.ExecuteScriptAsync(Script("capture-job")));
+        // A capture is accepted only when the page shows this job's URL and a description of at
+        // least 100 characters. Otherwise it retries every 350 ms for up to 30 seconds.
+        if (node?["url"]?.ToString() == job.Id && (node["full_description"]?.ToString().Length ?? 0) >= 100)
+        {
+            foreach (var key in new[] { "title", "company", "full_description", "target_url", "application_url", "site", "location" })
+                if (node[key] is not null) job.Data[key] = node[key]!.DeepClone();
+            return;
+        }
+        await Task.Delay(350, token);
+    }
+    throw new InvalidOperationException("LinkedIn did not expose the selected role’s complete description. Check sign-in and this job in Review.");
+}
+internal string? PublicCompaniesUrl { get; set; }
+internal Func<string, CancellationToken, Task<bool>>? AvailabilityCheck { get; set; }
+Task<bool> IsJobClosedAsync(string url, CancellationToken token = default) => AvailabilityCheck is null ? availability.IsClosedAsync(url, token) : AvailabilityCheck(url, token);
+internal BatchObservableCollection<JobRow> Jobs { get; } = [];
+internal ObservableCollection<ProfileRow> Profile { get; } = [];
+internal ObservableCollection<AnswerRow> Answers { get; } = [];
+internal ObservableCollection<AnswerRow> Plan { get; } = [];
+internal ObservableCollection<CompanyRow> Companies { get; } = [];
+internal WebView2 TestBrowser => browser;
+/// <summary>
+/// On a LinkedIn tab with a captured posting, that posting wins over the grid selection.
+/// </summary>
+JobRow Selected => activeTab?.View.Source is { } currentUri && IsLinkedIn(currentUri) && linkedInSelection is { } selected
+    ? selected
+    : JobsGrid.SelectedItem as JobRow ?? throw new InvalidOperationException("Select an application first.");
+void RefreshAppliedToday()
+{
+    var today = DateTime.Today;
+    // applied_at is converted to local time before its date is compared, so a late-evening UTC
+    // stamp can count toward the next local day.
+    var count = allJobs.Count(job => job.State == "applied" && DateTimeOffset.TryParse(job.Data["applied_at"]?.ToString(), out var appliedAt) && appliedAt.LocalDateTime.Date == today);
+    AppliedTodayCount.Text = $"Applied today {count:N0}";
+}
+public MainWindow() : this(new CloudClient(), initialize: true) { }
+/// <summary>
+/// Only one command runs at a time. A call made while busy returns without doing anything.
+/// </summary>
+async Task RunAsync(string message, Func<Task> work, bool showWindowProgress = true, Action<string>? showError = null)
+{
+    if (busy) return;
+    busy = true; if (showWindowProgress) Progress.Visibility = Visibility.Visible;
+    AuthError.Text = ""; StatusText.Text = message; UpdateFormActions(); AuthPanel.IsEnabled = AddJobLaunch.IsEnabled = false;
+    // A 401 asks for sign-in again only when a local workspace owner is set.
+    try { await work(); }
+    catch (Exception error) { if (error is ApiException { Status: HttpStatusCode.Unauthorized } && localWorkspaceOwner.Length > 0) RequestReauthentication(); var displayed = error is TaskCanceledException ? "The request timed out. Check your connection and try again." : error is HttpRequestException ? "Could not connect to Evrovia. Check your internet connection and try again." : error.Message; StatusText.Text = displayed; if (AuthPanel.Visibility == Visibility.Visible) AuthError.Text = displayed; showError?.Invoke(displayed); }
+    finally { busy = false; Progress.Visibility = Visibility.Collapsed; AuthPanel.IsEnabled = AddJobLaunch.IsEnabled = true; UpdateFormActions(); }
+}
+
+/// <summary>
+/// Follows cursors until one is missing or empty. A cursor seen twice stops the loop instead of
+/// paging forever.
+/// </summary>
+async Task<List<JobRow>> LoadSavedJobsAsync()
+{
+    var jobs = new List<JobRow>();
+    var seenCursors = new HashSet<string>(StringComparer.Ordinal);
+    var path = "v1/bootstrap/jobs";
+    while (true)
+    {
+        var result = await cloud.CallAsync(path);
+        foreach (var job in result["jobs"]!.AsArray()) if (job is not null) jobs.Add(new JobRow { Data = job.DeepClone() });
+        var next = result["next_cursor"]?.GetValue<string>();
+        if (string.IsNullOrEmpty(next)) return jobs;
+        if (!seenCursors.Add(next)) throw new InvalidDataException("The service returned a repeated job page. Try again.");
+        path = "v1/bootstrap/jobs?after=" + Uri.EscapeDataString(next);
+    }
+}
+
+void LoadContext(JsonNode onboarding)
+{
+    // Unsaved edits win, and nothing in Context is refreshed.
+    if (ContextHasEdits()) { ContextEditStatus.Text = "Your unsaved Context edits were kept. Save or cancel them before refreshing."; return; }
+    // ToDictionary throws if two profile fields share a key.
+    var context = onboarding["context"]!; var field = context["profile_fields"]!.AsArray().Where(x => x is not null).ToDictionary(x => x!["key"]!.ToString(), x => x!["value"]?.ToString() ?? "");
+    Profile.Clear();
+    // Known fields come first in ProfileFields order. A missing page-growth value defaults to "0".
+    foreach (var (key, label) in ProfileFields)
+        Profile.Add(new ProfileRow { Key = key, Label = label, Value = field.GetValueOrDefault(key, key == "tailoring.page_growth_percent" ? "0" : ""), Kind = context["profile_fields"]!.AsArray().FirstOrDefault(row => row?["key"]?.ToString() == key)?["kind"]?.ToString() ?? "text" });
+    // Fields the server sends that are not in ProfileFields are appended after them.
+    foreach (var custom in context["profile_fields"]!.AsArray().Where(field => field?["key"] is not null)) { var key = custom!["key"]!.ToString(); if (Profile.All(row => row.Key != key)) Profile.Add(new ProfileRow { Key = key, Label = custom["label"]?.ToString() ?? key, Value = custom["value"]?.ToString() ?? "", Kind = custom["kind"]?.ToString() ?? "text" }); }
+    Answers.Clear();
+    foreach (var answer in context["answers"]!.AsArray().OfType<JsonObject>()) Answers.Add(ContextAnswerRow(answer));
+    var resume = context["resume_ready"]?.GetValue<bool>() ?? false; var overleaf = onboarding["resume_source_ready"]?.GetValue<bool>() ?? false;
+    ResumeStatus.Text = $"Base résumé: {(resume ? "uploaded" : "needed")}  ·  Overleaf format: {(overleaf ? "ready" : "upload a readable PDF")}";
+    RememberContextBaseline();
+    UpdateContextMetrics();
+}
+/// <summary>
+/// One file per user, named by the first 24 hex characters (96 bits) of the SHA-256 of the user id.
+/// The siblings below swap ".txt" for ".skills.txt" and ".filters.json".
+/// </summary>
+string TargetRolesPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Search", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(cloud.UserId))).Substring(0, 24) + ".txt");
+string SkillKeywordsPath => Path.ChangeExtension(TargetRolesPath, ".skills.txt");
+string CatalogPreferencesPath => Path.ChangeExtension(TargetRolesPath, ".filters.json");
+void LoadTargetRoles()
+{
+    // Preferences load once per user id, so later calls for the same user keep in-memory edits.
+    if (targetRolesOwner == cloud.UserId) return;
+    targetRolesOwner = cloud.UserId;
+    // If the roles file is missing or unreadable, the profile's current title is used.
+    try { SearchRolesText = File.Exists(TargetRolesPath) ? File.ReadAllText(TargetRolesPath) : Profile.FirstOrDefault(p => p.Key == "experience.current_title")?.Value ?? ""; }
+    catch (IOException) { SearchRolesText = Profile.FirstOrDefault(p => p.Key == "experience.current_title")?.Value ?? ""; }
+    try {SearchSkillsText=File.Exists(SkillKeywordsPath)?File.ReadAllText(SkillKeywordsPath):"";}catch(IOException){SearchSkillsText="";}
+    searchLocationText=searchCompaniesText=string.Empty;
+    var postedIndex=0;var workplaceIndex=0;
+    // Unreadable or malformed filter files leave the defaults: empty text and the first option.
+    try { if(File.Exists(CatalogPreferencesPath)) { var saved=JsonNode.Parse(File.ReadAllText(CatalogPreferencesPath));searchLocationText=saved?["location"]?.ToString()??"";searchCompaniesText=saved?["companies"]?.ToString()??"";postedIndex=ReadFilterIndex(saved?["posted_index"],PostedFilter.Items.Count);workplaceIndex=ReadFilterIndex(saved?["workplace_index"],WorkModeFilter.Items.Count); } } catch (Exception error) when (error is IOException or JsonException) { }
+    PostedFilter.SelectedIndex=postedIndex;WorkModeFilter.SelectedIndex=workplaceIndex;lastSearchRoles="";nextSearchOffset=0;DiscoveryMessage.Text="Set your search · see matches as they arrive";LatestJobsButton.Content="Start search";UpdateSearchSummary();
+}
+/// <summary>
+/// Returns 0 for anything that is not an integer within 0..count-1.
+/// </summary>
+static int ReadFilterIndex(JsonNode? value,int count)=>value is JsonValue number&&number.TryGetValue<int>(out var index)&&index>=0&&index<count?index:0;
+void UpdateSearchSummary()
+{
+    // Returns while these controls are still null.
+    if (SelectedRolesSummary is null || EditSearchButton is null) return;
+    var roles = CatalogTerms(SearchRolesText);
+    SelectedRolesSummary.Visibility = roles.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+    SelectedRolesSummary.Content = $"{roles.Length} selected {(roles.Length == 1 ? "role" : "roles")} · United States   ›";
+    SearchDetailsText.Text = string.Join(" · ", roles) + "\nUnited States only · U.S. remote included" + (string.IsNullOrWhiteSpace(SearchSkillsText) ? "" : "\nSkills: " + SearchSkillsText.Trim());
+    EditSearchButton.Content = roles.Length == 0 ? "Choose roles" : "Edit search";
+}
+void ShowSearchDetails_Click(object sender, RoutedEventArgs e) => SearchDetailsPopup.IsOpen = !SearchDetailsPopup.IsOpen;
+void QueueFilters_Click(object sender, RoutedEventArgs e) { QueueFiltersPopup.IsOpen = !QueueFiltersPopup.IsOpen; if (QueueFiltersPopup.IsOpen) SearchInput.Focus(); }
+void QueueFilters_KeyDown(object sender, KeyEventArgs e) { if (e.Key != Key.Escape) return; QueueFiltersPopup.IsOpen = false; QueueFilters.Focus(); e.Handled = true; }
+void SaveTargetRoles() { UpdateSearchSummary(); Directory.CreateDirectory(Path.GetDirectoryName(TargetRolesPath)!); File.WriteAllText(TargetRolesPath, SearchRolesText.Trim()); File.WriteAllText(SkillKeywordsPath, SearchSkillsText.Trim()); File.WriteAllText(CatalogPreferencesPath, JsonSerializer.Serialize(new{location=searchLocationText,companies=searchCompaniesText,posted_index=PostedFilter.SelectedIndex,workplace_index=WorkModeFilter.SelectedIndex})); }
+async void Refresh_Click(object sender, RoutedEventArgs e) => await RunAsync("Refreshing applications…", LoadWorkspaceAsync);
+async void Job_Changed(object sender, SelectionChangedEventArgs e)
+{
+    var job = JobsGrid.SelectedItem as JobRow;
+    JobActionsPanel.Visibility = job is null ? Visibility.Collapsed : Visibility.Visible;
+    UpdateResumeTailoringProgress(); UpdateFormActions();
+    if (job is null) { JobTitle.Text = "Select an application"; JobCompany.Text = JobDescription.Text = MatchSummary.Text = ""; return; }
+    JobTitle.Text = job.Title; JobCompany.Text = job.Company + "  ·  " + job.Data["location"]; MatchSummary.Text = job.MatchSummary; JobDescription.Text = job.Data["full_description"]?.ToString() ?? job.Data["description"]?.ToString() ?? "Open the job posting for details.";
+    UpdateResumeFilename(job.Id);
+    if (Workspace.Visibility == Visibility.Visible) LoadResumeCardAsync(job, false);
+    RecordTourEvent("selected", job.Id);
+    // During auto-apply or a tab-driven selection, the details are refreshed but no tab is opened.
+    if (autoApplyCancellation is not null || selectingTabJob) return;
+    if (displayedJobId != job.Id)
+    {
+        displayedJobId = job.Id;
+        if (Workspace.Visibility == Visibility.Visible)
+        {
+            try
+            {
+                // The user is captured before the awaits. Results are applied only if the same
+                // user is still signed in and the job is still selected.
+                var owner = cloud.UserId;
+                if (job.Data["strategy"]?.ToString() == "backend_catalog" && job.Data["full_description"] is null)
+                {
+                    try
+                    {
+                        var response = await cloud.CallAsync("v1/jobs/catalog-detail?url=" + Uri.EscapeDataString(job.Url));
+                        job.Data["full_description"] = response["job"]?["full_description"]?.ToString();
+                        if (owner == cloud.UserId && (JobsGrid.SelectedItem as JobRow)?.Id == job.Id) JobDescription.Text = job.Data["full_description"]?.ToString() ?? JobDescription.Text;
+                    } catch (ApiException exception) when (exception.Status == HttpStatusCode.NotFound) { }
+                }
+                else if (job.State != "applied" && await IsJobClosedAsync(job.Url))
+                {
+                    if (owner == cloud.UserId) { job.Data["detail_error_category"] = "expired"; ApplyFilters(); StatusText.Text = "This posting has closed and was removed from the active queue."; }
+                    return;
+                }
+                if (owner == cloud.UserId && (JobsGrid.SelectedItem as JobRow)?.Id == job.Id) await ShowJobTabAsync(job);
+            }
+            catch (Exception error) { StatusText.Text = error.Message; }
+        }
+    }
+}
+internal async Task AddJobAsync(string url)
+{
+    var normalized = WebUri(url);
+    await cloud.CallAsync("v1/jobs/add", new { url = normalized.AbsoluteUri });
+    await LoadWorkspaceAsync();
+    // If the added URL is not in the reloaded queue, the previous selection stays.
+    JobsGrid.SelectedItem = Jobs.FirstOrDefault(j => j.Id == normalized.AbsoluteUri) ?? JobsGrid.SelectedItem;
+}
+async void MarkApplied_Click(object sender, RoutedEventArgs e) => await RunAsync("Updating application…", () => MarkJobAppliedAsync(Selected));
+async void DeleteJob_Click(object sender, RoutedEventArgs e)
+{
+    // The job is captured before the dialog, so a selection change while it is open does not
+    // change what gets removed.
+    var job = Selected; if (MessageBox.Show(TryFindResource("WordingDeleteJobConfirm") as string ?? "Remove this application and its draft from your job queue?", "Evrovia", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+    // The server delete happens first. The local caches and browser state are cleared only after
+    // it succeeds, and a failed cache-file delete is ignored.
+    await RunAsync("Removing application…", async () => { await cloud.CallAsync("v1/jobs/delete", new { urls = new[] { job.Id } }); catalogHouseMatches.Remove(job.Id); saveStatusCache.Remove(job.Id); try { File.Delete(SaveStatusCachePath); } catch { } await RemoveJobsAndBrowserStateAsync(new[] { job }); await LoadWorkspaceAsync(); });
+}
+}

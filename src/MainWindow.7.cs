@@ -1,0 +1,360 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Concurrent;
+using System.Buffers;
+using System.Globalization;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Timers;
+using System.Threading.Channels;
+using System.Windows.Input;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using Google.Apis.Auth.OAuth2;
+using Google.Apis.Gmail.v1;
+using Google.Apis.Gmail.v1.Data;
+using Google.Apis.Services;
+using Google.Apis.Util.Store;
+using Microsoft.Win32;
+using Microsoft.Web.WebView2.Core;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.DocumentLayoutAnalysis;
+using UglyToad.PdfPig.Logging;
+
+namespace Evrovia.Windows;
+
+public partial class MainWindow : Window
+{
+    bool creatingAccount, busy;
+    string verificationEmail = "";
+    readonly HttpClient updateHttp = new() { Timeout = TimeSpan.FromMinutes(2) };
+    WindowsAppRelease? availableRelease;
+    DispatcherTimer? updateTimer;
+    bool checkingUpdates;
+    int? presentedUpdateBuild;
+    WorkspaceState localWorkspace = new();
+    string localWorkspaceOwner = "";
+    WorkspaceStateStore? workspaceStore;
+    readonly ObservableCollection<JobRow> queuedAutoApply = [];
+    CancellationTokenSource? autoApplyCancellation;
+    bool autoApplyStarting, nativeDecisionSupportsNoScreenshot;
+    TaskCompletionSource<bool>? autoApplyCompletion;
+    readonly Dictionary<string, Dictionary<string, string>> popupAnswers = new(StringComparer.Ordinal);
+    readonly HashSet<string> answeredQuestionKeys = new(StringComparer.Ordinal);
+    readonly List<PendingQuestions> pendingQuestions = [];
+    CoreWebView2Environment? browserEnvironment;
+    ApplicationTab? activeTab, automationTab;
+    bool selectingTabJob;
+    readonly SemaphoreSlim answerSaveGate = new(1, 1), answerFlushGate = new(1, 1);
+    /// <summary>
+    /// Keyed by reference, so two rows with equal values are tracked separately.
+    /// </summary>
+    readonly Dictionary<AnswerRow, AnswerRow> pendingAnswerEdits = new(ReferenceEqualityComparer.Instance);
+    DispatcherTimer? answerSaveTimer;
+    string answerEditOwner = "";
+    string workdaySettingsOwner = "";
+    int contextImportRevision;
+    ProfileRow[] savedProfile = [];
+    readonly Dictionary<string, AnswerRow> savedAnswers = new(StringComparer.OrdinalIgnoreCase);
+    bool contextBaselineReady;
+    string inboxOwner = "";
+    CancellationTokenSource? inboxOperation;
+    DispatcherTimer? linkedInTimer;
+    bool checkingLinkedIn;
+    bool linkedInSignedIn;
+    JobRow? linkedInSelection;
+    readonly CloudClient cloud;
+    Microsoft.Web.WebView2.Wpf.WebView2? browser;
+    Task? browserInitialization;
+    bool windowClosed;
+    string? scannedUrl;
+    long navigationRevision;
+    bool browserLoading;
+    string? displayedJobId;
+    string? resumeSource;
+    string? targetRolesOwner;
+    string? lastSearchRoles;
+    string? companyScope;
+    long companyLoadRevision;
+    CompanyRow? companySearchTarget;
+    int nextSearchOffset;
+    CancellationTokenSource? searchCancellation;
+    int searchEpoch;
+    int queueLimit;
+    bool cachedQueueHasMore;
+    List<JobRow>? preparedBatch;
+    bool searchHasMore;
+    bool waitingAtQueueEnd;
+    string? queueFilterKey;
+    readonly List<JobRow> allJobs = [];
+    List<JobRow> filteredQueue = [];
+    readonly HashSet<string> latestSearchJobIds = [];
+    readonly JobAvailability availability;
+    readonly List<CompanyRow> allCompanies = [];
+    readonly HttpClient publicJobs;
+    readonly DispatcherTimer appliedTodayTimer;
+    readonly Dictionary<string, JsonNode> resumeDocuments = new();
+    readonly Dictionary<string, Task<JsonNode>> resumeDocumentRequests = new();
+    readonly Dictionary<string, long> resumeDocumentGenerations = new();
+    readonly HashSet<string> resumePreviewFiles = [];
+    long resumeCardRevision;
+    long resumeSessionRevision;
+    string? tailoringJobId;
+    bool resumeCardTailored;
+    string? resumeConditionsJobId;
+    string? resumeFilenameJob;
+    bool updatingResumeFilename;
+    readonly HashSet<string> unavailableWorkdaySites = [];
+    int tourStep;
+    string? tourJob;
+
+    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Key == key);
+
+    internal static void ValidateProfileDates(IEnumerable<ProfileRow> rows)
+    {
+        var value = rows.FirstOrDefault(row => row.Key == "personal.date_of_birth")?.Value.Trim();
+        // An empty value passes. Otherwise it must be exact yyyy-MM-dd, not in the future, and not
+        // more than 120 calendar years back. Only the year is compared, so any day in that
+        // earliest year passes.
+        if (!string.IsNullOrEmpty(value) && (!DateOnly.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) || date > DateOnly.FromDateTime(DateTime.Today) || date.Year < DateTime.Today.Year - 120))
+            throw new InvalidOperationException("Date of birth must be a valid past date in YYYY-MM-DD format.");
+    }
+
+    void SignInMode_Click(object sender, RoutedEventArgs e) => SetAccountMode(false, true);
+
+    void CreateMode_Click(object sender, RoutedEventArgs e) => SetAccountMode(true, true);
+
+    void SwitchAuthMode_Click(object sender, RoutedEventArgs e) => SetAccountMode(!creatingAccount, true);
+
+    void BackToCredentials_Click(object sender, RoutedEventArgs e) => SetAccountMode(creatingAccount, true);
+
+    void SetAccountMode(bool create, bool focus = true)
+    {
+        creatingAccount = create;
+        verificationEmail = "";
+        PasswordInput.Clear();
+        PasswordConfirmationInput.Clear();
+        CodeInput.Clear();
+        AuthError.Text = AuthConfirmationStatus.Text = "";
+        AuthTitle.Text = create ? "Create your Evrovia account" : "Welcome back";
+        AuthSubtitle.Text = create ? "Set up your Context and résumé in about three minutes." : "Open your private application workspace.";
+        AuthSubmitButton.Content = create ? "Create account" : "Sign in to Evrovia";
+        AutomationProperties.SetAutomationId(AuthSubmitButton, create ? "auth.create" : "auth.signin");
+        AutomationProperties.SetHelpText(SignInModeButton, create ? "" : "Selected");
+        AutomationProperties.SetHelpText(CreateModeButton, create ? "Selected" : "");
+        var signal = (Style)FindResource("SignalButton");
+        var secondary = (Style)FindResource(typeof(Button));
+        SignInModeButton.Style = create ? secondary : signal;
+        CreateModeButton.Style = create ? signal : secondary;
+        AuthSwitchButton.Content = create ? "Already have an account? Sign in" : "New to Evrovia? Create account";
+        PasswordConfirmationPanel.Visibility = create ? Visibility.Visible : Visibility.Collapsed;
+        ShowConfirmationStep(false);
+        // With focus off, the status line and keyboard focus are left as they are.
+        if (!focus) return;
+        StatusText.Text = create ? "Create your Evrovia account." : "Sign in to your Evrovia account.";
+        if (string.IsNullOrWhiteSpace(EmailInput.Text)) EmailInput.Focus(); else PasswordInput.Focus();
+    }
+
+    void ShowConfirmationStep(bool show)
+    {
+        CredentialsPanel.Visibility = AuthSubmitButton.Visibility =
+            AuthSwitchButton.Visibility = AuthPrivacyText.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
+        VerificationPanel.Visibility = ConfirmAccountButton.Visibility =
+            ResendCodeButton.Visibility = AuthConfirmationStatus.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        // Only the visible step's button responds to Enter.
+        ConfirmAccountButton.IsDefault = show;
+        AuthSubmitButton.IsDefault = !show;
+    }
+
+    async void SubmitCredentials_Click(object sender, RoutedEventArgs e)
+    {
+        // Enter can reach this handler, so it is ignored while busy or while the code step is
+        // shown.
+        if (busy || VerificationPanel.Visibility == Visibility.Visible) return;
+        var email = EmailInput.Text.Trim();
+        var password = PasswordInput.Password;
+        if (email.Length == 0) { ShowCredentialError("Enter your email address.", EmailInput); return; }
+        if (!System.Net.Mail.MailAddress.TryCreate(email, out var address) || address.Address != email || !address.Host.Contains('.'))
+        { ShowCredentialError("Enter a valid email address.", EmailInput); return; }
+        if (password.Length == 0) { ShowCredentialError("Enter your password.", PasswordInput); return; }
+        // Counts runes, so a character outside the BMP counts once. This minimum applies to
+        // sign-in as well as sign-up.
+        if (password.EnumerateRunes().Count() < 12) { ShowCredentialError("Password must contain at least 12 characters.", PasswordInput); return; }
+        if (creatingAccount)
+        {
+            if (PasswordConfirmationInput.Password.Length == 0) { ShowCredentialError("Confirm your password.", PasswordConfirmationInput); return; }
+            if (password != PasswordConfirmationInput.Password) { ShowCredentialError("Passwords do not match.", PasswordConfirmationInput); return; }
+            var runes = password.EnumerateRunes().ToArray();
+            var hasUppercase = runes.Any(System.Text.Rune.IsUpper);
+            var hasLowercase = runes.Any(System.Text.Rune.IsLower);
+            var hasDigit = runes.Any(System.Text.Rune.IsDigit);
+            // Any non-letter, non-digit rune counts as a symbol, including spaces and punctuation.
+            var hasSymbol = runes.Any(rune => !System.Text.Rune.IsLetterOrDigit(rune));
+            // The 256-rune cap and the character-class rules apply only when creating an account.
+            if (runes.Length > 256 || !hasUppercase || !hasLowercase || !hasDigit || !hasSymbol)
+            {
+                ShowCredentialError("Use at least 12 characters with uppercase, lowercase, a number, and a symbol.", PasswordInput);
+                return;
+            }
+        }
+        // The password is already held in a local, so the boxes are emptied before the request
+        // starts.
+        PasswordInput.Clear();
+        PasswordConfirmationInput.Clear();
+        var action = creatingAccount ? "sign-up" : "sign-in";
+        await RunAsync(creatingAccount ? "Creating your account…" : "Signing in…", () => AuthenticateAccountAsync(action, email, password));
+    }
+
+    void ShowCredentialError(string message, Control field)
+    { AuthError.Text = message; field.Focus(); }
+
+    async Task AuthenticateAccountAsync(string action, string email, string secret)
+    {
+        // Pending answer edits are saved and any auto-apply run is stopped and awaited before the
+        // account can change.
+        PersistAnswerEdits();
+        StopAutoApply();
+        if (autoApplyCompletion?.Task is { } activeRun) _ = await activeRun;
+        var response = await cloud.AuthenticateAsync(action, email, secret);
+        // The window may have closed while the request was in flight.
+        if (windowClosed) return;
+        // The verification branch leaves the current workspace untouched and loads nothing until
+        // the code is confirmed.
+        if (response["verification_required"]?.GetValue<bool>() == true)
+        {
+            verificationEmail = email;
+            var destination = response["destination"]?.GetValue<string>();
+            VerificationDestination.Text = string.IsNullOrWhiteSpace(destination)
+                ? "Enter the six-digit confirmation code sent to your email."
+                : $"Enter the six-digit code sent to {destination}.";
+            AuthConfirmationStatus.Text = "Check your inbox for the confirmation code.";
+            ShowConfirmationStep(true);
+            // Focus is deferred until the newly visible verification panel has been laid out.
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => CodeInput.Focus()));
+            StatusText.Text = "Email confirmation required.";
+            return;
+        }
+        // A different user's local workspace is cleared before the new one loads.
+        if (localWorkspaceOwner.Length > 0 && localWorkspaceOwner != cloud.UserId) ClearWorkspaceForSignOut();
+        CodeInput.Clear();
+        resumeDocumentRequests.Clear();
+        // Cached résumé requests are dropped and the session revision is bumped, so work begun
+        // under the previous session can be told apart.
+        resumeSessionRevision++;
+        await LoadWorkspaceAsync();
+    }
+
+    /// <summary>
+    /// ASCII digits only, so full-width or other Unicode digits are rejected.
+    /// </summary>
+    static bool IsConfirmationCode(string code) => code.Length == 6 && code.All(char.IsAsciiDigit);
+
+    void ConfirmationCode_Changed(object sender, TextChangedEventArgs e)
+    {
+        // TextChanged can fire while the XAML is still loading, before the button field is
+        // assigned.
+        if (ConfirmAccountButton is not null) ConfirmAccountButton.IsEnabled = IsConfirmationCode(CodeInput.Text.Trim());
+    }
+
+    async void Verify_Click(object sender, RoutedEventArgs e)
+    {
+        var code = CodeInput.Text.Trim();
+        // An empty verificationEmail means no confirmation is pending.
+        if (busy || !IsConfirmationCode(code) || verificationEmail.Length == 0) return;
+        var email = verificationEmail;
+        await RunAsync("Confirming your email…", () => AuthenticateAccountAsync("verify-email", email, code));
+    }
+
+    async void ResendCode_Click(object sender, RoutedEventArgs e)
+    {
+        if (busy || verificationEmail.Length == 0) return;
+        var email = verificationEmail;
+        await RunAsync("Sending a new code…", async () =>
+        {
+            _ = await cloud.AuthenticateAsync("resend-verification", email);
+            AuthConfirmationStatus.Text = "A new code has been sent. Check your inbox.";
+        });
+    }
+
+    async void AccountSettings_Click(object sender, RoutedEventArgs e) =>
+        await RunAsync("Account settings…", async () =>
+        {
+            StopAutoApply();
+            if (autoApplyCompletion?.Task is { } run) _ = await run;
+            var settings = new AccountSettingsWindow(cloud) { Owner = this };
+            settings.ShowDialog();
+            // Sign-out happens only after the dialog has closed.
+            if (settings.LogoutRequested) await SignOutWorkspaceAsync();
+        });
+
+    void SaveAutomaticCheckboxPreference(bool enabled)
+    {
+        // Saving is allowed only when the loaded workspace belongs to the signed-in user.
+        if (localWorkspaceOwner != cloud.UserId || !cloud.SignedIn)
+            throw new InvalidOperationException("Sign in to save this preference.");
+        var previous = localWorkspace.AutoAcceptCheckboxes;
+        localWorkspace.AutoAcceptCheckboxes = enabled;
+        // On a failed save, the in-memory flag is restored so it matches what is stored. With no
+        // store, the change stays in memory only.
+        try { workspaceStore?.Save(localWorkspace); }
+        catch { localWorkspace.AutoAcceptCheckboxes = previous; throw; }
+    }
+
+    void ConfigureApplicationCheckboxSettings()
+    {
+        ApplicationCheckboxSettingsHost.Children.Clear();
+        ApplicationCheckboxSettingsHost.Children.Add(new ApplicationCheckboxSettings(
+            () => localWorkspace.AutoAcceptCheckboxes, SaveAutomaticCheckboxPreference));
+    }
+
+    /// <summary>
+    /// An update is required only when the release is newer than this install and this install is
+    /// below the release's minimum supported build. Otherwise the update is optional.
+    /// </summary>
+    bool RequiredUpdate => availableRelease is { } release && release.Build > InstalledWindowsBuild && InstalledWindowsBuild < release.MinimumSupportedBuild;
+    /// <summary>
+    /// Falls back to 1.0.0 when the assembly carries no version.
+    /// </summary>
+    static Version InstalledWindowsVersion => Assembly.GetExecutingAssembly().GetName().Version ?? new(1, 0, 0);
+    /// <summary>
+    /// Packs major, minor and build into one comparable int, e.g. 2.5.13 becomes 2_005_013.
+    /// Ordering holds only while minor and build stay below 1000. An unset build (-1) counts as 0.
+    /// </summary>
+    static int InstalledWindowsBuild => InstalledWindowsVersion.Major * 1_000_000 + InstalledWindowsVersion.Minor * 1_000 + Math.Max(0, InstalledWindowsVersion.Build);
+
+    void InitializeAppUpdates()
+    {
+        updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+        // Repeats every six hours after an immediate first check.
+        updateTimer.Tick += async (_, _) => await CheckForUpdatesAsync();
+        updateTimer.Start();
+        _ = CheckForUpdatesAsync();
+    }
+
+    void ShowUpdatePanel()
+    {
+        // A required update halts auto-apply before the workspace is hidden.
+        if (RequiredUpdate) StopAutoApply();
+        // Hidden rather than Collapsed keeps the workspace's layout while the update panel covers
+        // it.
+        Workspace.Visibility = Visibility.Hidden;
+        UpdatePanel.Visibility = Visibility.Visible;
+        RenderUpdatePanel(null);
+    }
+}

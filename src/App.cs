@@ -87,17 +87,3 @@ internal sealed class CustomResumeWindow : Window
     private void Error(string message){feedback.Text=message;feedback.Foreground=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(184,26,36));}
     private void Field(string label,TextBox input,string id){form.Children.Add(new TextBlock{Text=label,FontWeight=FontWeights.SemiBold,Margin=new(0,10,0,6)});form.Children.Add(input);AutomationProperties.SetAutomationId(input,"customResume."+id);AutomationProperties.SetName(input,label);}
 }
-internal static class EmbeddedBrowserPolicy
-{
-    /// <summary>
-    /// Only absolute http, https or about URIs pass. Relative paths and other schemes return false.
-    /// </summary>
-    internal static bool CanNavigate(string value) => Uri.TryCreate(value, UriKind.Absolute, out var u) && u.Scheme is "https" or "http" or "about";
-}
-internal sealed record InboxMessage(string Subject, string Sender, DateTimeOffset Received, string Preview, string Body, string Category)
-{
-    /// <summary>
-    /// MinValue means no date and yields an empty label.
-    /// </summary>
-    public string ReceivedLabel => Received == DateTimeOffset.MinValue ? "" : Received.ToLocalTime().ToString("MMM d, yyyy");
-}

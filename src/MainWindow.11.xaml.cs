@@ -1,4 +1,3 @@
-using Evrovia.DocumentFiller;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;

@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Windows;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Gmail.v1;
-using Google.Apis.Gmail.v1.Data;
 
 namespace Evrovia.Windows;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using Evrovia.Windows.Services;
 using Microsoft.Web.WebView2.Core;
 
 namespace Evrovia.Windows;

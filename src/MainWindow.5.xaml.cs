@@ -7,7 +7,6 @@ using System.Windows.Interop;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
-using Google.Apis.Gmail.v1;
 using Color = System.Drawing.Color;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Clipboard = System.Windows.Clipboard;

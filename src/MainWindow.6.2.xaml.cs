@@ -1,4 +1,3 @@
-using Evrovia.Windows.Services;
 using System;
 using System.Linq;
 using System.Text.Json;

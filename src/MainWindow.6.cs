@@ -14,7 +14,7 @@ namespace Evrovia.Windows {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : global::System.Windows.Window, global::System.Windows.Markup.IComponentConnector, global::System.Windows.Markup.IStyleConnector {
+    public partial class MainWindow : global::System.Windows.Window {
         
         private async void DeleteJob_Click(object sender, global::System.Windows.RoutedEventArgs e) {
             if (busy || IsAutoApplying || autoApplyStarting) return;

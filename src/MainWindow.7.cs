@@ -26,8 +26,6 @@ using System.Windows.Threading;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Gmail.v1;
-using Google.Apis.Gmail.v1.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using Microsoft.Win32;

@@ -13,7 +13,7 @@ using WinRT.Interop;
 
 namespace Evrovia.Windows;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     private async Task<JsonNode> AutomationChoiceAsync(AutoPage page, ApplicationTab owner, CancellationToken token, string id, string operation)
     {

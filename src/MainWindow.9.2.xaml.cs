@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Gmail.v1;
 using Google.Apis.Services;
 using Microsoft.Web.WebView2.Core;
 using UglyToad.PdfPig;

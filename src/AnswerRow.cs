@@ -23,6 +23,9 @@ public sealed class AnswerRow : INotifyPropertyChanged {
         get => value;
         set { this.value = value ?? ""; Changed(); }
     }
+    internal bool Required { get; set; }
+    internal bool HistoryField { get; set; }
+    internal bool RequiresEmployerReview { get; set; }
     internal bool ReviewExistingAnswer { get; set; }
     public AnswerOption[] Options {
         get => options;

@@ -163,60 +163,31 @@ public partial class MainWindow : Window
         UpdateContextMetrics();
         UpdateResumeFilename(resumeFilenameJob);
     }
-
-    private async Task SaveAnswersAsync(IEnumerable<AnswerRow> rows)
-    {
-        var snapshots = rows
-            .Where(x => x.Include && !string.IsNullOrWhiteSpace(x.Label) && !string.IsNullOrWhiteSpace(x.Value))
-            .Select(CloneAnswer)
-            .ToArray();
-        var answers = snapshots.Select(x =>
-        {
-            // An option's value is sent as its label, e.g. a value "1" with option Label "Yes",
-            // Value "1" is sent as "Yes"; with no matching option the raw value is sent.
-            var selected = x.Options.FirstOrDefault(o => o.Value == x.Value);
-            var label = selected?.Label ?? x.Value;
-            return new
-            {
-                x.Label,
-                answer = label,
-                x.Type,
-                options = x.Options.Select(o => new { o.Label, o.Value }).ToArray()
-            };
-        }).ToArray();
-        // Rows that are excluded or lack a label or value are skipped, and an all-empty save is
-        // rejected.
-        if (answers.Length == 0) throw new InvalidOperationException("Enter at least one answer before saving.");
-        // Capture the account before waiting on the gate; if a different user is signed in by the
-        // time the gate opens, the save is abandoned.
-        var owner = cloud.UserId;
-        await answerSaveGate.WaitAsync();
-        JsonNode? result;
-        try
-        {
-            if (!cloud.SignedIn || owner != cloud.UserId) throw new OperationCanceledException();
-            result = await cloud.CallAsync("v1/context/answers/save", new { answers = answers, header = System.Array.Empty<object>() });
-            // The server has already persisted the authenticated reusable answers, so merge only into
-            // the account that created them and let the normal workspace switch reconcile the local view.
-            if (owner != cloud.UserId) return;
-            var refused = result?["saved"];
-            // A saved count of exactly zero means the server refused every answer.
-            if (refused is not null && int.TryParse(refused.ToString(), out var saved) && saved == 0)
-                throw new InvalidOperationException("This answer cannot be stored in reusable Context. Keep passwords in sign-in settings and complete verification or attestations on the employer page.");
-            var stored = result?["context"]?["answers"] as JsonArray;
-            // Merge only the rows the server echoed back by question and sent answer; without an
-            // echoed context every submitted row is treated as saved.
-            var savedRows = stored is not null
-                ? snapshots.Where(row => stored.Any(node =>
-                    node?["question"]?.GetValue<string>() == row.Label
-                    && node?["answer"]?.GetValue<string>() == (row.Options.FirstOrDefault(o => o.Value == row.Value)?.Label ?? row.Value)))
-                : snapshots;
-            MergeSavedAnswers(savedRows);
-        }
-        finally { answerSaveGate.Release(); }
-        // The count is of submitted answers, not of rows the server kept.
-        StatusText.Text = $"Saved {answers.Length} reviewed answers.";
-    }
+private async Task SaveAnswersAsync(IEnumerable<AnswerRow> rows){
+ var answers=rows.Where(x=>x.Include&&!string.IsNullOrWhiteSpace(x.Value)).ToArray();if(answers.Length==0)throw new InvalidOperationException("Enter at least one answer before saving.");
+ var snapshots=answers.Where(CanSaveReviewedAnswer).Select(CloneAnswer).ToArray();
+ // When nothing qualifies for Context, the answers are still used locally and no request is sent.
+ if(snapshots.Length==0){StatusText.Text="Answers are ready for this application.";return;}
+ string owner=cloud.UserId;string? jobId=(JobsGrid.SelectedItem as JobRow)?.Id;
+ await answerSaveGate.WaitAsync();try{
+  // The owner is captured before waiting on the gate. If the user signed out or switched accounts
+  // meanwhile, the save is dropped rather than written to another workspace.
+  if(!cloud.SignedIn || owner != cloud.UserId)throw new OperationCanceledException();
+  // Batches hold at most 100 answers, so 250 answers go out as 100, 100, 50.
+  foreach(var batch in snapshots.Chunk(100)){
+   var saved=await cloud.CallAsync(ContextSaveRoute(batch),new{answers=batch.Select(StoredAnswer).ToArray(),fields=Array.Empty<object>(),job_id=jobId});
+   // This rechecks the account after each network round trip, since it can change while a batch is
+   // in flight.
+   if(owner != cloud.UserId)throw new OperationCanceledException();
+   if(saved["context"]?["answers"] is JsonArray savedAnswers)MergeSavedAnswers(savedAnswers.OfType<JsonObject>().Select(ContextAnswerRow));
+   else MergeSavedAnswers(batch);
+   // The count is checked after merging, so rows the server did accept still reach the grid.
+   // Batches before a failing one stay saved.
+   if(saved["saved"]?.GetValue<int>()!=batch.Length)throw new InvalidOperationException("Some answers could not be saved to Context. Review the questions and retry.");
+  }
+ }finally{answerSaveGate.Release();}
+ StatusText.Text=$"Saved {snapshots.Length} reviewed answers.";
+}
 
     private async void SavePlan_Click(object sender, RoutedEventArgs e) =>
         await RunAsync("Saving reviewed answers…", () => SaveAnswersAsync(Plan));
@@ -238,43 +209,21 @@ public partial class MainWindow : Window
     internal static bool ManualOnly(Uri uri) => new[] { "indeed.com", "dice.com" }
         .Any(host => uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase)
             || uri.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase));
-
-    /// <summary>
-    /// All callers share one initialization task; it is reset on failure so the next call retries.
-    /// </summary>
-    internal Task EnsureBrowserAsync() => activeTab is null || browser is null
-        ? browserInitialization ??= InitializeBrowserAsync() : Task.CompletedTask;
-
-    private async Task InitializeBrowserAsync()
-    {
-        try { await CreateBrowserTabAsync(null, null, true, switchTo: true); }
-        catch (WebView2RuntimeNotFoundException)
-        {
-            browserInitialization = null;
-            throw new InvalidOperationException("Install Microsoft Edge WebView2 Runtime, then restart Evrovia. The Evrovia installer includes this setup step.");
-        }
-        catch
-        {
-            browserInitialization = null;
-            throw;
-        }
-    }
-
-    private async Task NavigateAsync(string url)
-    {
-        // Navigating while Auto Apply runs stops it and throws instead of navigating.
-        if (autoApplyCancellation is not null)
-        {
-            StopAutoApply();
-            throw new InvalidOperationException("Auto Apply stopped. The saved applications remain in Review.");
-        }
-        // Validate the URL before the browser is shown or created.
-        var uri = WebUri(url);
-        ShowBrowser();
-        await EnsureBrowserAsync();
-        browser!.CoreWebView2.Navigate(uri.AbsoluteUri);
-        BrowserAddress.Text = uri.AbsoluteUri;
-    }
+/// <summary>
+/// Concurrent callers share one initialization task. A failure clears it so the next call can
+/// retry.
+/// </summary>
+internal Task EnsureBrowserAsync() => activeTab is not null && browser is not null ? Task.CompletedTask : browserInitialization ??= InitializeBrowserAsync();
+private async Task InitializeBrowserAsync() {
+  try { await CreateBrowserTabAsync(null,null,true,true); }
+  catch(WebView2RuntimeNotFoundException){browserInitialization=null;throw new InvalidOperationException("Install Microsoft Edge WebView2 Runtime, then restart Evrovia. The Evrovia installer includes this setup step.");}
+  catch{browserInitialization=null;throw;}
+}
+/// <summary>
+/// Navigating would take over the tab Auto Apply is driving, so it stops Auto Apply and refuses
+/// instead.
+/// </summary>
+private async Task NavigateAsync(string url) { if (autoApplyCancellation is not null) { StopAutoApply(); throw new InvalidOperationException("Auto Apply stopped. The saved applications remain in Review."); } var uri=WebUri(url); ShowBrowser();await EnsureBrowserAsync(); browser!.CoreWebView2.Navigate(uri.AbsoluteUri); BrowserAddress.Text=uri.AbsoluteUri; }
 
     private async void FindJobs_Click(object sender, RoutedEventArgs e) => await RunAsync("Opening job search…",
         () => NavigateAsync("https://www.linkedin.com/jobs/"));
@@ -389,12 +338,31 @@ public partial class MainWindow : Window
         SiteMenu.SelectedIndex = 0;
         if (target.Length > 0) await RunAsync("Opening job site…", () => NavigateAsync(target));
     }
-
-    private void ScoreJobs(IEnumerable<JobRow> rows)
-    {
-        var matcher = KeywordMatcher.CreateResumeMatcher(resumeSource);
-        // Prefer the full description, then the short one, then an empty text.
-        foreach (var row in rows) (row.MatchScore, row.MatchedSkills) = matcher(
-            row.Title, row.Data["full_description"]?.ToString() ?? row.Data["description"]?.ToString() ?? "");
-    }
+/// <summary>
+/// Rows scored by the backend catalog keep their score. The description falls back from
+/// full_description to description to empty.
+/// </summary>
+private void ScoreJobs(IEnumerable<JobRow> rows) { var match=KeywordMatcher.CreateResumeMatcher(resumeSource); foreach(var row in rows) { if(row.Data["strategy"]?.ToString()=="backend_catalog")continue; string description=row.Data["full_description"]?.ToString()??row.Data["description"]?.ToString()??""; (row.MatchScore,row.MatchedSkills)=match(row.Title,description); } }
+/// <summary>
+/// New rows save if answerable. Existing rows save only if reusable, or if they are textareas not
+/// asking about this company or role (such as "why", "cover letter").
+/// </summary>
+private static bool CanSaveReviewedAnswer(AnswerRow row)=>!row.HistoryField && !row.RequiresEmployerReview && !string.IsNullOrWhiteSpace(row.Label) && AutoApplyPolicy.Answerable(row.Label,row.Type) && (
+ row.Id.Length==0 || AutoApplyPolicy.Reusable(row.Label,row.Type) || (row.Type=="textarea" && !Regex.IsMatch(row.Label,@"\b(why|this (company|role|position|job)|our (company|team)|cover letter)\b",RegexOptions.IgnoreCase)));
+/// <summary>
+/// Existing answers under review with 2 to 250 options are stored as catalog types. For example, a
+/// "select" with 3 options becomes "catalog-select", and "radio" becomes "catalog-radio-group".
+/// </summary>
+private static string StoredAnswerType(AnswerRow row) => row.Type.StartsWith("catalog-",StringComparison.Ordinal) ? row.Type :
+  row is{ReviewExistingAnswer:true,Options.Length:>=2 and <=250} && row.Type is "radio" ? "catalog-radio-group" :
+  row is{ReviewExistingAnswer:true,Options.Length:>=2 and <=250} && row.Type is "select" or "select-one" or "radio-group" or "combobox" ? "catalog-"+row.Type : row.Type;
+/// <summary>
+/// The option label is stored instead of its value when one matches. With {label "Yes", value "1"}
+/// and Value "1", the answer is "Yes".
+/// </summary>
+private static object StoredAnswer(AnswerRow row)=>new{question=row.Label,answer=row.Options.FirstOrDefault(o=>o.Value==row.Value)?.Label ?? row.Value,field_type=StoredAnswerType(row),options=row.Options.Select(o=>new{label=o.Label,value=o.Value}).ToArray()};
+/// <summary>
+/// A single catalog row sends the whole batch to the reviewed-choices route.
+/// </summary>
+private static string ContextSaveRoute(IEnumerable<AnswerRow> answers)=>answers.Any(row=>StoredAnswerType(row).StartsWith("catalog-",StringComparison.Ordinal))?"v1/context/reviewed-choices/save":"v1/context/answers/save";
 }

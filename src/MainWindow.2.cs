@@ -73,33 +73,31 @@ public partial class MainWindow
             planned.Add(field);
         }
     }
-
-    private async Task<AnswerOption[]> ReadActualChoiceOptionsAsync(AutoPage page, string id, string? owner, CancellationToken token)
-    {
-        var state = await RunActionAsync(page, id, "action", "inspect-options", owner, token);
-        if (state?["state"]?.ToString() != "native-ready") return Array.Empty<AnswerOption>();
-        try
-        {
+    private async Task<AnswerOption[]> ReadActualChoiceOptionsAsync(AutoPage page, string id, string owner, CancellationToken token) {
+        // Each call sends the action and the field id to the same page script, through the promise
+        // runner.
+        async Task<JsonNode?> call(string action) => await RunPagePromiseAsync(page, $"({Script("automation-options")})({JsonSerializer.Serialize(action)}, {JsonSerializer.Serialize(id)})", token);
+        // Only a native list can be read this way. Any other state returns no options without
+        // pressing a key.
+        var inspection = await call("inspect-options"); if (inspection?["state"]?.ToString() != "native-ready") return [];
+        try {
+            // Open the native list briefly so its live options can be read; it is closed again afterwards.
             await PressChoiceKeyAsync(page, "ArrowDown", 40, owner, token);
-            for (var attempt = 0; attempt < 8; attempt++)
-            {
-                if (await RunActionAsync(page, id, "action", "read-options", owner, token) is JsonArray read && read.Count > 0)
-                    return AutoQuestionOptions(new JsonObject { ["options"] = (JsonNode)read.DeepClone() });
-                // Polls at most 8 times: 3 waits of 40 ms, then 90 ms, about 570 ms in all before
-                // giving up with no options.
+            // Up to 8 reads, with a delay after each empty one: 3×40 + 5×90 = 570 ms at most
+            // before giving up.
+            for (var attempt = 0; attempt < 8; attempt++) {
+                if (await call("read-options") is JsonArray read && read.Count > 0)
+                    return AutoQuestionOptions(new JsonObject { ["options"] = read.DeepClone() });
+                // Short early delay catches fast native dropdowns; longer later delay allows slow lists.
                 await Task.Delay(attempt < 3 ? 40 : 90, token);
             }
-            return Array.Empty<AnswerOption>();
-        }
-        finally
-        {
-            // Escape and end-options go out only while the page is still current;
-            // PressChoiceKeyAsync would otherwise throw from inside finally and hide the original
-            // result.
-            if (!token.IsCancellationRequested && page.Tab.Revision == page.Revision && ReferenceEquals(activeTab, page.Tab))
-            {
+            return [];
+        } finally {
+            // The list is closed only if the same tab and revision are still active. Otherwise
+            // Escape and "end-options" would go to a different page.
+            if (!token.IsCancellationRequested && page.Tab.Revision == page.Revision && ReferenceEquals(activeTab, page.Tab)) {
                 await PressChoiceKeyAsync(page, "Escape", 27, owner, token);
-                await RunActionAsync(page, id, "action", "end-options", owner, token);
+                await call("end-options");
             }
         }
     }
@@ -162,53 +160,6 @@ public partial class MainWindow
             try { await ExecutePageAsync(page, $"if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult=null; if(window.__evroviaScanRun==={quoted}) window.__evroviaScanRun=null;"); }
             catch (Exception error) when (error is not OperationCanceledException) { SaveDiagnostic(error, "fill field-action cleanup"); }
         }
-    }
-
-    private async Task CheckHistoryCoverageAsync(AutoPage page, JsonObject plan, ApplicationReview review, string? owner, CancellationToken token)
-    {
-        var context = await RequestAsync(HttpMethod.Get, "/v1/me/application-context", null, true);
-        var last = context["last_application"] as JsonObject ?? new JsonObject();
-        var toolAction = new JsonObject();
-        var lastTool = review.ToolHistory.LastOrDefault();
-        // Only the last tool action counts, and only if its timestamp is within the learning
-        // window; an unparsable time leaves the action empty.
-        if (lastTool?["action"] is JsonObject action && DateTime.TryParse(lastTool["appliedAt"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var toolTime) && (DateTime.UtcNow - toolTime.ToUniversalTime()).TotalMinutes <= localWorkspace.LearningFieldWindowMinutes) toolAction = action;
-        await CoordinateAutomationHistoryAsync(page.Tab.Automation, plan, review, last, toolAction, page.Tab.Revision);
-        var coverage = MissingAutomationFields(plan);
-        var missing = coverage["missing"]?.AsArray() ?? new JsonArray();
-        if (missing.Count == 0 || autoApplyCancellation is null) return;
-        // Only a learning-detected gap prompts the user; otherwise the run stops below.
-        if (coverage["learningDetected"]?.GetValue<bool>() == true && !popupAnswers.ContainsKey(review.Job.Id))
-        {
-            CheckAutoPage(page, owner, token);
-            // Registering an empty answer set marks the job so the learning prompt is shown at
-            // most once per job.
-            popupAnswers[review.Job.Id] = new(StringComparer.Ordinal);
-            ShowAutomationPrompt("Evrovia needs your help", "Please complete this application question. Evrovia will practice and verify each step before trying future applications automatically.", null, true);
-            await Dispatcher.InvokeAsync(() => ClientLearningDetected?.Invoke(this, EventArgs.Empty));
-            await page.Tab.Automation?.DisablePopupAsync()!;
-            var learningUpdate = page.Tab.Automation is null ? null : CoordinateAutomationScanAsync(page, null, token);
-            // Waits in 100 ms steps until the user answers or Auto Apply stops; CheckAutoPage
-            // throws if the page changes meanwhile.
-            while (autoApplyCancellation is not null && OutstandingPopupQuestion(review.Job.Id) is not null)
-            {
-                CheckAutoPage(page, owner, token);
-                await Task.Delay(100, token);
-            }
-            if (learningUpdate is not null) await learningUpdate;
-            _ = ShowAutomationPrompt("Status", "Applying…", null, false);
-            if (autoApplyCancellation is not null)
-            {
-                // History is posted only if Auto Apply wasn't stopped while waiting.
-                await RequestAsync(HttpMethod.Post, "/v1/me/answers/history", new { job_id = review.Job.Id, status = review.State, fields = CompletedFillFields(review.History, MissingProfileUpdates(plan)) }, true);
-                await Dispatcher.InvokeAsync(() => ClientLearningDetected = null);
-            }
-        }
-        // When fields were missing, this method still throws after the learning pass while Auto
-        // Apply runs, so such a job never continues in this call.
-        if (autoApplyCancellation is null) return;
-        CheckAutoPage(page, owner, token);
-        throw new InvalidOperationException("Evrovia stopped the application because a required field was outside a learned path.");
     }
 
     private async Task<JsonNode?> RunPagePromiseAsync(AutoPage page, string expression, CancellationToken token, bool fill = false)

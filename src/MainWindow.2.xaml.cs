@@ -24,65 +24,6 @@ using Microsoft.Win32;
 namespace Evrovia.Windows;
 public partial class MainWindow : Window
 {
-private async void ScanInbox_Click(object sender, RoutedEventArgs e) => await RunInboxAsync(ReadInboxAsync);
-private async Task ReadInboxAsync(GmailInbox inbox, CancellationToken token)
-{
-    InboxStatus.Text = "Scanning Gmail for application responses…";
-    var messages = await inbox.ReadAsync(token);
-    // ClearInbox may cancel while ReadAsync is awaited. Throwing here keeps messages read for a
-    // previous connection out of the list.
-    token.ThrowIfCancellationRequested();
-    InboxMessages.ItemsSource = messages;
-    InboxEmptyCard.Visibility = messages.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-    InboxTotal.Text = messages.Count.ToString();
-    InboxInterviews.Text = messages.Count(row => row.Category == "INTERVIEW").ToString();
-    InboxOffers.Text = messages.Count(row => row.Category == "OFFER").ToString();
-    InboxMetrics.Visibility = Visibility.Visible;
-    InboxStatus.Text = $"Last scanned {DateTime.Now:g}";
-}
-/// <summary>
-/// Runs one Gmail job at a time for the signed-in user, with a four-minute timeout. An error is
-/// shown only while this operation is still the current one and the same user is signed in. After
-/// ClearInbox replaces or drops the operation, its late failures are swallowed.
-/// </summary>
-private async Task RunInboxAsync(Func<GmailInbox, CancellationToken, Task> work)
-{
-    if (!cloud.SignedIn || inboxOperation is not null) return;
-    var owner = cloud.UserId;
-    var operation = new CancellationTokenSource(TimeSpan.FromMinutes(4));
-    inboxOperation = operation;
-    UpdateInboxActions();
-    try { await work(new GmailInbox(owner), operation.Token); }
-    catch (Exception error) when (ReferenceEquals(inboxOperation, operation) && owner == cloud.UserId) { InboxStatus.Text = error is OperationCanceledException ? "The Gmail request timed out. Try again." : error is Google.Apis.Auth.OAuth2.Responses.TokenResponseException ? "Google could not refresh the connection. Disconnect and connect Gmail again." : "Gmail could not complete the request. " + error.Message; }
-    catch when (!ReferenceEquals(inboxOperation, operation)) { }
-    finally { if (ReferenceEquals(inboxOperation, operation)) { inboxOperation = null; UpdateInboxActions(); } operation.Dispose(); }
-}
-private void ShowInboxConnection(string? address)
-{
-    var connected = !string.IsNullOrWhiteSpace(address);
-    InboxConnection.Text = connected ? "Gmail connected · Read only" : "Gmail not connected";
-    InboxAddress.Text = address ?? "";
-    InboxAddress.Visibility = DisconnectInboxButton.Visibility = connected ? Visibility.Visible : Visibility.Collapsed;
-    ConnectInboxButton.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
-    if (!connected)
-    {
-        InboxMessages.ItemsSource = null;
-        InboxEmptyCard.Visibility = InboxMetrics.Visibility = Visibility.Collapsed;
-        InboxStatus.Text = "Choose a Google Desktop OAuth client to connect your Gmail account.";
-    }
-    UpdateInboxActions();
-}
-private void UpdateInboxActions()
-{
-    ConnectInboxButton.IsEnabled = DisconnectInboxButton.IsEnabled = inboxOperation is null;
-    // Scanning also requires a shown Gmail address, which only a connected account provides.
-    ScanInboxButton.IsEnabled = inboxOperation is null && InboxAddress.Text.Length > 0;
-}
-/// <summary>
-/// The operation is cancelled and dropped before ShowInboxConnection, so UpdateInboxActions sees no
-/// operation and re-enables the buttons.
-/// </summary>
-private void ClearInbox() { inboxOperation?.Cancel(); inboxOperation = null; inboxOwner = ""; ShowInboxConnection(null); }
 private static bool LinkedInJob(JobRow job) => Uri.TryCreate(job.Id, UriKind.Absolute, out var uri) && IsLinkedIn(uri);
 /// <summary>
 /// Polls every 2 s but skips ticks while another command or auto-apply is running, so its script
@@ -386,13 +327,17 @@ internal async Task AddJobAsync(string url)
     JobsGrid.SelectedItem = Jobs.FirstOrDefault(j => j.Id == normalized.AbsoluteUri) ?? JobsGrid.SelectedItem;
 }
 async void MarkApplied_Click(object sender, RoutedEventArgs e) => await RunAsync("Updating application…", () => MarkJobAppliedAsync(Selected));
-async void DeleteJob_Click(object sender, RoutedEventArgs e)
-{
-    // The job is captured before the dialog, so a selection change while it is open does not
-    // change what gets removed.
-    var job = Selected; if (MessageBox.Show(TryFindResource("WordingDeleteJobConfirm") as string ?? "Remove this application and its draft from your job queue?", "Evrovia", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-    // The server delete happens first. The local caches and browser state are cleared only after
-    // it succeeds, and a failed cache-file delete is ignored.
-    await RunAsync("Removing application…", async () => { await cloud.CallAsync("v1/jobs/delete", new { urls = new[] { job.Id } }); catalogHouseMatches.Remove(job.Id); saveStatusCache.Remove(job.Id); try { File.Delete(SaveStatusCachePath); } catch { } await RemoveJobsAndBrowserStateAsync(new[] { job }); await LoadWorkspaceAsync(); });
-}
+    internal string PublicJobsSearchUrl { get; set; } = publicJobs.SearchPageUrl;
+    internal string PublicJobsDetailUrl { get; set; } = publicJobs.DetailPageUrl;
+
+    private async void DeleteAll_Click(object sender, RoutedEventArgs e)
+    {
+        // Applied jobs are excluded from the count because they are kept.
+        var count = allJobs.Count(job => job.State != "applied");
+        if (MessageBox.Show(this, $"Clear {count} jobs from your queue? Applied history will be kept.",
+            "Clear jobs", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        // Auto-apply is stopped before the queue is cleared.
+        StopAutoApply();
+        await RunAsync("Clearing jobs…", ClearActiveQueueAsync);
+    }
 }

@@ -17,8 +17,6 @@ namespace Evrovia.Windows;
 public partial class MainWindow : Window
 {
     internal string PublicCompaniesUrl { get; set; } = UiWorkflowService.CompaniesUrl;
-    internal string PublicJobsSearchUrl { get; set; } = publicJobs.SearchPageUrl;
-    internal string PublicJobsDetailUrl { get; set; } = publicJobs.DetailPageUrl;
     internal Func<string, CancellationToken, Task<bool>>? AvailabilityCheck { get; set; }
 
     /// <summary>
@@ -373,16 +371,5 @@ public partial class MainWindow : Window
         {
             StatusText.Text = error.Message;
         }
-    }
-
-    private async void DeleteAll_Click(object sender, RoutedEventArgs e)
-    {
-        // Applied jobs are excluded from the count because they are kept.
-        var count = allJobs.Count(job => job.State != "applied");
-        if (MessageBox.Show(this, $"Clear {count} jobs from your queue? Applied history will be kept.",
-            "Clear jobs", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        // Auto-apply is stopped before the queue is cleared.
-        StopAutoApply();
-        await RunAsync("Clearing jobs…", ClearActiveQueueAsync);
     }
 }

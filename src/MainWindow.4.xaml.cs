@@ -385,4 +385,75 @@ public partial class MainWindow : System.Windows.Window {
         }
     }
     string DocumentFilename(string jobId, JsonNode document) => JobResumeFilename(jobId);
+    /// <summary>
+    /// Interleaves four rankings round-robin: for rank 0 it takes the first job of each ranking in
+    /// turn, then rank 1, and so on. A job already emitted is skipped, with ids compared
+    /// case-insensitively. With skill-count order A,B and match order B,A, the output is A, B.
+    /// </summary>
+    private static IEnumerable<JobRow> MixedJobOrder(JobRow[] jobs)
+    {
+        JobRow[][] ranks =
+        [
+            jobs.OrderByDescending(j => j.MatchedSkills.Length)
+                .ThenByDescending(j => j.MatchScore)
+                .ToArray(),
+            RankJobs(jobs).ToArray(),
+            jobs.OrderByDescending(j => j.Data["posted_at"]?.ToString() ?? j.Data["discovered_at"]?.ToString()).ToArray(),
+            RankJobs(jobs.Where(j => j.IsDiscovered)).ToArray()
+        ];
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // No ranking is longer than jobs, so jobs.Length bounds the loop. The discovered-only
+        // ranking can be shorter, which is why each index is checked against its own length.
+        for (int index = 0; index < jobs.Length; index++)
+            foreach (JobRow[] candidates in ranks)
+                if (index < candidates.Length && seen.Add(candidates[index].Id)) yield return candidates[index];
+    }
+
+    private void UpdateQueuePresentation(string status)
+    {
+        // Index 0 in each filter is taken as "no filter", so only later choices count as active.
+        int activeFilters = (MatchFilter.SelectedIndex > 0 ? 1 : 0)
+            + (PostedFilter.SelectedIndex > 0 ? 1 : 0)
+            + (WorkModeFilter.SelectedIndex > 0 ? 1 : 0)
+            + (ResumeFilter.SelectedIndex > 0 ? 1 : 0);
+        QueueFilters.Content = activeFilters == 0 ? "Filters  ▾" : $"Filters {activeFilters}  ▾";
+        AutomationProperties.SetName(QueueFilters, activeFilters == 0
+            ? "More job filters"
+            : $"More job filters, {activeFilters} active");
+        // The empty-queue panel stays hidden while the review panel is showing.
+        EmptyQueuePanel.Visibility = Jobs.Count == 0 && ReviewPanel.Visibility != Visibility.Visible
+            ? Visibility.Visible : Visibility.Collapsed;
+        // The text tells "no jobs at all" apart from "jobs exist but the filters exclude them".
+        EmptyQueueTitle.Text = status == "Applied" ? "Your applied history"
+            : allJobs.Count == 0 ? "Your next role starts here" : "No matching jobs";
+        EmptyQueueDetail.Text = status == "Applied"
+            ? "Applications you mark as applied appear here."
+            : allJobs.Count == 0
+                ? "Choose roles and skills, then start searching. You can also add a job URL."
+                : "Try another search or adjust the status, match, posting date, workplace, or résumé filters.";
+    }
+
+    private string TailorActionLabel => resumeCardTailored ? "Tailor again" : "✦  Tailor résumé";
+
+    private bool IsDisplayedResume(string jobId)
+        => (JobsGrid.SelectedItem as JobRow)?.Id == jobId;
+
+    /// <summary>
+    /// Null is the loading state: a plain heading with no badge. False shows the NOT TAILORED
+    /// badge.
+    /// </summary>
+    private void SetResumeHeading(bool? hasTailoredDocument)
+    {
+        bool tailored = hasTailoredDocument == true;
+        ResumeCardHeading.Text = hasTailoredDocument == null
+            ? "RÉSUMÉ" : tailored ? "TAILORED RÉSUMÉ" : "RÉSUMÉ";
+        ResumeCardHeading.Foreground = (Brush)FindResource(tailored ? "SuccessInk" : "Ink");
+        ResumeHeadingLabel.Background = tailored ? (Brush)FindResource("SuccessSurface") : null;
+        ResumeHeadingLabel.Padding = tailored ? new Thickness(6, 3, 6, 3) : new Thickness(0);
+        ResumeReadyBadge.Visibility = hasTailoredDocument == null ? Visibility.Collapsed : Visibility.Visible;
+        ResumeReadyBadge.Background = (Brush)FindResource(tailored ? "SuccessInk" : "ResumeUntailoredSurface");
+        ResumeTailoringBadgeText.Text = tailored ? "READY" : "NOT TAILORED";
+        ResumeTailoringBadgeText.Foreground = tailored ? Brushes.White : (Brush)FindResource("Ink");
+        AutomationProperties.SetName(ResumeReadyBadge, tailored ? "Tailored résumé ready" : "Résumé not tailored");
+    }
 }

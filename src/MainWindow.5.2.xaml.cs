@@ -18,36 +18,6 @@ using Microsoft.Web.WebView2.Core;
 namespace Evrovia.Windows;
 public partial class MainWindow : Window
 {
-    static readonly Uri WindowsUpdateFeed = new("https://updates.example/downloads/windows/latest.json");
-
-    static readonly (string Path, string Label)[] ProfileFields = { ("personal.full_name","Full name"),("personal.legal_name","Legal name (optional)"),("personal.date_of_birth","Date of birth (YYYY-MM-DD; optional)"),("personal.email","Email"),("personal.phone","Phone"),("personal.address","Street address"),("personal.city","City"),("personal.province_state","State / province"),("personal.postal_code","Postal code"),("personal.country","Country"),("experience.current_title","Current title"),("experience.years_of_experience_total","Years of experience"),("experience.education_level","Highest degree"),("resume_facts.preserved_school","School"),("tailoring.page_growth_percent","Résumé length (0 = one page; 1–200 = growth %)"),("work_authorization.legally_authorized_to_work","Authorized to work?"),("work_authorization.require_sponsorship","Require sponsorship?"),("work_authorization.work_permit_type","Work permit type"),("availability.earliest_start_date","Available start date"),("employment_preferences.family_members_employed_any_company","Family employed by prospective employers?"),("employment_preferences.outside_employment_on_start","Outside employment or commitments after joining?"),("personal.linkedin_url","LinkedIn URL"),("personal.github_url","GitHub URL"),("personal.portfolio_url","Portfolio URL") };
-
-    /// <summary>
-    /// The last step has no Event.
-    /// </summary>
-    static readonly (string Title, string Text, string Event)[] TourSteps = {
-        ("Start searching for U.S. jobs", "Choose your roles and skills, then start searching. Matches appear in batches of ten. This guide follows your actions.", "searched"),
-        ("Filter your results", "Choose a status or sort order, or open Filters to choose a match score, posting date, workplace, or résumé option.", "filtered"),
-        ("Choose one job", "Select a job in the queue. Read its requirements; we’ll follow this same job through tailoring, Context, and the application form.", "selected"),
-        ("Prepare your application", "Tailor the selected job’s résumé using your saved Context. You can set tailoring conditions and the shared upload filename. Preview the PDF when it is ready.", "tailored"),
-        ("Save a question in Context", "Open Context. Enter a real application question and your truthful answer in the quick-add card, then choose Add to Context. Wait for the save to succeed.", "contextSaved"),
-        ("Open the application form", "Open Apply in a new tab, then follow the employer’s Apply link and sign in if needed. Confirm below when the actual application form is visible.", "formOpened"),
-        ("Scan the application fields", "Choose Scan application fields. Evrovia reads the form and prepares answers from Context. If it finds no fields, open the actual application form and try again.", "scanned"),
-        ("Review answers, then fill", "Review the proposed answers, correct anything missing or inaccurate, and choose Fill fields + attach résumé. The guide waits for a successful fill.", "filled"),
-        ("Review and submit", "Review every field and the attached résumé. Resolve remaining questions and submit when ready. Then choose Mark applied to record the application.", "applied"),
-        ("Your application is recorded", "This job is now in Applied. Your saved Context answer is reusable for future applications. Repeat this workflow for your next role.", "") };
-
-    async Task MarkSelectedReviewAppliedAsync()
-    {
-        // Does nothing while an auto-apply run is active or when the selection is not a review.
-        if (autoApplyCancellation != null || ReviewList.SelectedItem is not ApplicationReview review)
-            return;
-        // If the job is not in allJobs, a minimal row is built from the review's own fields.
-        // Marking applied then still works when the job list does not contain it.
-        var job = allJobs.FirstOrDefault(j => j.Id == review.JobId)
-            ?? new JobRow { Data = new JsonObject { ["id"] = review.JobId, ["url"] = review.JobUrl, ["title"] = review.Title, ["company"] = review.Company } };
-        await MarkJobAppliedAsync(job);
-    }
 
     /// <summary>
     /// The same value fills both virtual key codes, and code repeats key.
@@ -118,7 +88,4 @@ public partial class MainWindow : Window
             if (setup.DialogResult == true || setup.ResumeChanged) { contextBaselineReady = false; await LoadWorkspaceAsync(); }
         }
     }
-
-    sealed record AutoPage(ApplicationTab Tab, CoreWebView2Frame Frame, long Revision, JsonObject Snapshot);
-    sealed record PendingQuestions(JobRow Job, ApplicationReview Review, ApplicationTab Tab, long Revision, CoreWebView2Frame Frame, string PageUrl, List<AnswerRow> Questions);
 }

@@ -71,31 +71,6 @@ public partial class MainWindow : Window
         };
         await MarkJobAppliedAsync(row);
     }
-    private static string AutoEvent(string type, ref DesktopKeyboardAction a)
-    {
-        // The code field repeats key, and both virtual-key fields carry the same value.
-        return JsonSerializer.Serialize(new
-        {
-            type,
-            key = a.key,
-            code = a.key,
-            windowsVirtualKeyCode = a.virtualKey,
-            nativeVirtualKeyCode = a.virtualKey
-        });
-    }
-    private static JsonArray AutoRows(string kind, string first, string second, ref DesktopResumeState a)
-    {
-        // A missing or non-array entry yields an empty array. Each row is copied into five string
-        // fields, with absent or null values, including whole null rows, becoming "".
-        return new JsonArray((a.source[kind] as JsonArray ?? new JsonArray()).Select(row => (JsonNode)new JsonObject
-        {
-            [first] = row?[first]?.ToString() ?? "",
-            [second] = row?[second]?.ToString() ?? "",
-            ["dates"] = row?["dates"]?.ToString() ?? "",
-            ["description"] = row?["description"]?.ToString() ?? "",
-            ["location"] = row?["location"]?.ToString() ?? ""
-        }).ToArray());
-    }
     private bool AutoAcceptOn()
     {
         return localWorkspace.AutoAcceptCheckboxes;
@@ -110,13 +85,6 @@ public partial class MainWindow : Window
         // through NormalizeQuestion first. The key is the first 24 uppercase hex digits of the
         // SHA-256 digest, which is 96 bits.
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).Substring(0, 24);
-    }
-    private static void AddDiffRows(string heading, string before, string after, ref ArtifactLogRow a)
-    {
-        a.body.Children.Add(new TextBlock { Text = heading, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 8) });
-        // The heading is always added; each box appears only when its side is non-empty.
-        if (before.Length > 0) a.body.Children.Add(new TextBox { Text = "BEFORE\n" + before, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
-        if (after.Length > 0) a.body.Children.Add(new TextBox { Text = "AFTER\n" + after, IsReadOnly = true, TextWrapping = TextWrapping.Wrap });
     }
 
     private sealed record AutoPage(ApplicationTab Tab, CoreWebView2Frame Frame, long Revision, JsonObject Snapshot);

@@ -42,31 +42,33 @@ public partial class MainWindow {
             if (manual.Contains(field)) { manual.Remove(field); planned.Add(field); }
         }
     }
-    private async Task<AnswerOption[]> ReadActualChoiceOptionsAsync(AutoPage page, string id, string owner, CancellationToken token) {
-        // Each call sends the action and the field id to the same page script, through the promise
-        // runner.
-        async Task<JsonNode?> call(string action) => await RunPagePromiseAsync(page, $"({Script("automation-options")})({JsonSerializer.Serialize(action)}, {JsonSerializer.Serialize(id)})", token);
-        // Only a native list can be read this way. Any other state returns no options without
-        // pressing a key.
-        var inspection = await call("inspect-options"); if (inspection?["state"]?.ToString() != "native-ready") return [];
-        try {
-            // Open the native list briefly so its live options can be read; it is closed again afterwards.
+
+    private async Task<AnswerOption[]> ReadActualChoiceOptionsAsync(AutoPage page, string id, string? owner, CancellationToken token)
+    {
+        var state = await RunActionAsync(page, id, "action", "inspect-options", owner, token);
+        if (state?["state"]?.ToString() != "native-ready") return Array.Empty<AnswerOption>();
+        try
+        {
             await PressChoiceKeyAsync(page, "ArrowDown", 40, owner, token);
-            // Up to 8 reads, with a delay after each empty one: 3×40 + 5×90 = 570 ms at most
-            // before giving up.
-            for (var attempt = 0; attempt < 8; attempt++) {
-                if (await call("read-options") is JsonArray read && read.Count > 0)
-                    return AutoQuestionOptions(new JsonObject { ["options"] = read.DeepClone() });
-                // Short early delay catches fast native dropdowns; longer later delay allows slow lists.
+            for (var attempt = 0; attempt < 8; attempt++)
+            {
+                if (await RunActionAsync(page, id, "action", "read-options", owner, token) is JsonArray read && read.Count > 0)
+                    return AutoQuestionOptions(new JsonObject { ["options"] = (JsonNode)read.DeepClone() });
+                // Polls at most 8 times: 3 waits of 40 ms, then 90 ms, about 570 ms in all before
+                // giving up with no options.
                 await Task.Delay(attempt < 3 ? 40 : 90, token);
             }
-            return [];
-        } finally {
-            // The list is closed only if the same tab and revision are still active. Otherwise
-            // Escape and "end-options" would go to a different page.
-            if (!token.IsCancellationRequested && page.Tab.Revision == page.Revision && ReferenceEquals(activeTab, page.Tab)) {
+            return Array.Empty<AnswerOption>();
+        }
+        finally
+        {
+            // Escape and end-options go out only while the page is still current;
+            // PressChoiceKeyAsync would otherwise throw from inside finally and hide the original
+            // result.
+            if (!token.IsCancellationRequested && page.Tab.Revision == page.Revision && ReferenceEquals(activeTab, page.Tab))
+            {
                 await PressChoiceKeyAsync(page, "Escape", 27, owner, token);
-                await call("end-options");
+                await RunActionAsync(page, id, "action", "end-options", owner, token);
             }
         }
     }

@@ -1,0 +1,517 @@
+// Copies of MainWindow members from other versions of the program. Each member here has a kept
+// copy in the build, or belongs to a version whose code the program does not call; this file stays
+// out of the build (see README).
+namespace Evrovia.Windows;
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+private async void ScanInbox_Click(object sender, RoutedEventArgs e) => await RunInboxAsync(ReadInboxAsync);
+}
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+private async Task ReadInboxAsync(GmailInbox inbox, CancellationToken token)
+{
+    InboxStatus.Text = "Scanning Gmail for application responses…";
+    var messages = await inbox.ReadAsync(token);
+    // ClearInbox may cancel while ReadAsync is awaited. Throwing here keeps messages read for a
+    // previous connection out of the list.
+    token.ThrowIfCancellationRequested();
+    InboxMessages.ItemsSource = messages;
+    InboxEmptyCard.Visibility = messages.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    InboxTotal.Text = messages.Count.ToString();
+    InboxInterviews.Text = messages.Count(row => row.Category == "INTERVIEW").ToString();
+    InboxOffers.Text = messages.Count(row => row.Category == "OFFER").ToString();
+    InboxMetrics.Visibility = Visibility.Visible;
+    InboxStatus.Text = $"Last scanned {DateTime.Now:g}";
+}
+}
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+/// <summary>
+/// Runs one Gmail job at a time for the signed-in user, with a four-minute timeout. An error is
+/// shown only while this operation is still the current one and the same user is signed in. After
+/// ClearInbox replaces or drops the operation, its late failures are swallowed.
+/// </summary>
+private async Task RunInboxAsync(Func<GmailInbox, CancellationToken, Task> work)
+{
+    if (!cloud.SignedIn || inboxOperation is not null) return;
+    var owner = cloud.UserId;
+    var operation = new CancellationTokenSource(TimeSpan.FromMinutes(4));
+    inboxOperation = operation;
+    UpdateInboxActions();
+    try { await work(new GmailInbox(owner), operation.Token); }
+    catch (Exception error) when (ReferenceEquals(inboxOperation, operation) && owner == cloud.UserId) { InboxStatus.Text = error is OperationCanceledException ? "The Gmail request timed out. Try again." : error is Google.Apis.Auth.OAuth2.Responses.TokenResponseException ? "Google could not refresh the connection. Disconnect and connect Gmail again." : "Gmail could not complete the request. " + error.Message; }
+    catch when (!ReferenceEquals(inboxOperation, operation)) { }
+    finally { if (ReferenceEquals(inboxOperation, operation)) { inboxOperation = null; UpdateInboxActions(); } operation.Dispose(); }
+}
+}
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+private void ShowInboxConnection(string? address)
+{
+    var connected = !string.IsNullOrWhiteSpace(address);
+    InboxConnection.Text = connected ? "Gmail connected · Read only" : "Gmail not connected";
+    InboxAddress.Text = address ?? "";
+    InboxAddress.Visibility = DisconnectInboxButton.Visibility = connected ? Visibility.Visible : Visibility.Collapsed;
+    ConnectInboxButton.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
+    if (!connected)
+    {
+        InboxMessages.ItemsSource = null;
+        InboxEmptyCard.Visibility = InboxMetrics.Visibility = Visibility.Collapsed;
+        InboxStatus.Text = "Choose a Google Desktop OAuth client to connect your Gmail account.";
+    }
+    UpdateInboxActions();
+}
+}
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+private void UpdateInboxActions()
+{
+    ConnectInboxButton.IsEnabled = DisconnectInboxButton.IsEnabled = inboxOperation is null;
+    // Scanning also requires a shown Gmail address, which only a connected account provides.
+    ScanInboxButton.IsEnabled = inboxOperation is null && InboxAddress.Text.Length > 0;
+}
+}
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+/// <summary>
+/// The operation is cancelled and dropped before ShowInboxConnection, so UpdateInboxActions sees no
+/// operation and re-enables the buttons.
+/// </summary>
+private void ClearInbox() { inboxOperation?.Cancel(); inboxOperation = null; inboxOwner = ""; ShowInboxConnection(null); }
+}
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+async void DeleteJob_Click(object sender, RoutedEventArgs e)
+{
+    // The job is captured before the dialog, so a selection change while it is open does not
+    // change what gets removed.
+    var job = Selected; if (MessageBox.Show(TryFindResource("WordingDeleteJobConfirm") as string ?? "Remove this application and its draft from your job queue?", "Evrovia", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+    // The server delete happens first. The local caches and browser state are cleared only after
+    // it succeeds, and a failed cache-file delete is ignored.
+    await RunAsync("Removing application…", async () => { await cloud.CallAsync("v1/jobs/delete", new { urls = new[] { job.Id } }); catalogHouseMatches.Remove(job.Id); saveStatusCache.Remove(job.Id); try { File.Delete(SaveStatusCachePath); } catch { } await RemoveJobsAndBrowserStateAsync(new[] { job }); await LoadWorkspaceAsync(); });
+}
+}
+
+// from MainWindow.6.cs
+public partial class MainWindow
+{
+        
+        private async void DeleteJob_Click(object sender, global::System.Windows.RoutedEventArgs e) {
+            if (busy || IsAutoApplying || autoApplyStarting) return;
+            JobRow? job = (sender as global::System.Windows.Controls.Button)?.Tag as JobRow ?? JobsGrid.SelectedItem as JobRow;
+            if (job is null) return;
+            if (global::System.Windows.MessageBox.Show(this, $"Remove {job.Company} — {job.Title} from your queue?", "Delete job", global::System.Windows.MessageBoxButton.YesNo, global::System.Windows.MessageBoxImage.Warning) != global::System.Windows.MessageBoxResult.Yes) return;
+            StopAutoApply();
+            // Discovered jobs exist only in the local workspace, so no cloud call is made.
+            if (job.IsDiscovered) {
+                allJobs.Remove(job);
+                RemoveQueuedApplication(job);
+                SaveLocalWorkspace();
+                ApplyFilters();
+                return;
+            }
+            await RunAsync("Deleting job…", async () => await cloud.CallAsync("v1/discovered-jobs/delete", new { jobId = job.Id }));
+            // The queued copy is found by Id, not by reference.
+            var queued = allJobs.FirstOrDefault(row => row.IsQueued && row.Id == job.Id);
+            if (queued is not null) allJobs.Remove(queued);
+            RemoveQueuedApplication(job);
+            ApplyFilters();
+            await RefreshCloudAsync();
+        }
+}
+
+// from MainWindow.6.cs
+public partial class MainWindow
+{
+        
+        private async global::System.Threading.Tasks.Task<int> FillAsync() {
+            await FlushAnswerEditsAsync();
+            if (string.IsNullOrEmpty(scannedUrl) || browser?.Source?.AbsoluteUri != scannedUrl) throw new InvalidOperationException("Review this page's form before filling it.");
+            // Only answerable rows are saved for reuse, but every included row with a value is
+            // filled.
+            var saved = Plan.Where(row => row.Include && !string.IsNullOrWhiteSpace(row.Value) && AutoApplyPolicy.Answerable(row.Label, row.Type)).ToArray();
+            if (saved.Length > 0) await SaveAnswersAsync(saved);
+            if (browser?.Source?.AbsoluteUri != scannedUrl) throw new InvalidOperationException("The page changed while saving. Scan the current form again.");
+            var answers = JsonSerializer.Serialize(Plan.Where(x => x.Include && !string.IsNullOrWhiteSpace(x.Value)).Select(x => new { id = x.Id, value = x.Value, type = x.Type }));
+            long targetRevision = navigationRevision;
+            // Serializing the GUID turns it into a quoted JavaScript string literal, ready to
+            // splice into the scripts.
+            string runKey = JsonSerializer.Serialize(Guid.NewGuid().ToString("N"));
+            string script = Script("fill").Replace("__RUN_KEY__", runKey).Replace("__ANSWERS__", answers);
+            // ExecuteScriptAsync does not wait for the fill promise, so its outcome is parked on
+            // window under this run's key and polled below. A result from an earlier or abandoned
+            // run carries a different key and is never read.
+            await browser.ExecuteScriptAsync("window.__evroviaFillResult = {key:" + runKey + "}; Promise.resolve(" + script + ").then(result => { if(window.__evroviaFillResult?.key === " + runKey + ") window.__evroviaFillResult.result = result; }, error => { if(window.__evroviaFillResult?.key === " + runKey + ") window.__evroviaFillResult.error = String(error); });");
+            JsonNode? result = null;
+            // Two minutes of 50 ms polls is roughly 2,400 checks before giving up.
+            var deadline = DateTime.UtcNow.AddSeconds(120);
+            while (result is null) {
+                // A navigation or URL change ends the wait at once, because the result would
+                // belong to a form that is gone.
+                if (targetRevision != navigationRevision || browser.Source?.AbsoluteUri != scannedUrl) throw new InvalidOperationException("The page changed. Scan the new form again.");
+                var body = await browser.ExecuteScriptAsync("window.__evroviaFillResult?.key === " + runKey + " ? window.__evroviaFillResult : null");
+                var pending = JsonNode.Parse(body);
+                if (pending?["error"] is not null) throw new InvalidOperationException("Form filling failed. Scan again and retry.");
+                result = pending?["result"];
+                if (result is null) {
+                    if (DateTime.UtcNow > deadline) {
+                        // Clearing the slot makes a late completion of this run fail the key
+                        // check, so it stores nothing.
+                        await browser.ExecuteScriptAsync("if(window.__evroviaFillResult?.key === " + runKey + ") window.__evroviaFillResult = null;");
+                        throw new InvalidOperationException("Form filling timed out. Review the page and scan again.");
+                    }
+                    await Task.Delay(50);
+                }
+            }
+            // A result without "filled" throws here.
+            int filled = result["filled"].GetValue<int>();
+            var skippedArray = result["skipped"];
+            var skipped = skippedArray is null ? null : skippedArray.AsArray().Select(x => x?.ToString()).ToHashSet();
+            var skippedIds = skipped ?? new HashSet<string?>();
+            int newlySkipped = skippedIds.Count;
+            // Skipped rows are cleared and excluded so a later fill does not try them again.
+            foreach (var row in Plan.Where(row => skippedIds.Contains(row.Id))) {
+                row.Value = "";
+                row.Include = false;
+            }
+            string missed = newlySkipped > 0 ? $" {newlySkipped} answers could not be selected; review those fields." : " Review the form before continuing.";
+            FormStatus.Text = $"Filled {filled} answers." + missed;
+            StatusText.Text = FormStatus.Text;
+            if (filled > 0) RecordTourEvent("filled", (JobsGrid.SelectedItem as JobRow)?.Id);
+            return filled;
+        }
+}
+
+// from MainWindow.2.cs
+public partial class MainWindow
+{
+
+    private async Task CheckHistoryCoverageAsync(AutoPage page, JsonObject plan, ApplicationReview review, string? owner, CancellationToken token)
+    {
+        var context = await RequestAsync(HttpMethod.Get, "/v1/me/application-context", null, true);
+        var last = context["last_application"] as JsonObject ?? new JsonObject();
+        var toolAction = new JsonObject();
+        var lastTool = review.ToolHistory.LastOrDefault();
+        // Only the last tool action counts, and only if its timestamp is within the learning
+        // window; an unparsable time leaves the action empty.
+        if (lastTool?["action"] is JsonObject action && DateTime.TryParse(lastTool["appliedAt"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var toolTime) && (DateTime.UtcNow - toolTime.ToUniversalTime()).TotalMinutes <= localWorkspace.LearningFieldWindowMinutes) toolAction = action;
+        await CoordinateAutomationHistoryAsync(page.Tab.Automation, plan, review, last, toolAction, page.Tab.Revision);
+        var coverage = MissingAutomationFields(plan);
+        var missing = coverage["missing"]?.AsArray() ?? new JsonArray();
+        if (missing.Count == 0 || autoApplyCancellation is null) return;
+        // Only a learning-detected gap prompts the user; otherwise the run stops below.
+        if (coverage["learningDetected"]?.GetValue<bool>() == true && !popupAnswers.ContainsKey(review.Job.Id))
+        {
+            CheckAutoPage(page, owner, token);
+            // Registering an empty answer set marks the job so the learning prompt is shown at
+            // most once per job.
+            popupAnswers[review.Job.Id] = new(StringComparer.Ordinal);
+            ShowAutomationPrompt("Evrovia needs your help", "Please complete this application question. Evrovia will practice and verify each step before trying future applications automatically.", null, true);
+            await Dispatcher.InvokeAsync(() => ClientLearningDetected?.Invoke(this, EventArgs.Empty));
+            await page.Tab.Automation?.DisablePopupAsync()!;
+            var learningUpdate = page.Tab.Automation is null ? null : CoordinateAutomationScanAsync(page, null, token);
+            // Waits in 100 ms steps until the user answers or Auto Apply stops; CheckAutoPage
+            // throws if the page changes meanwhile.
+            while (autoApplyCancellation is not null && OutstandingPopupQuestion(review.Job.Id) is not null)
+            {
+                CheckAutoPage(page, owner, token);
+                await Task.Delay(100, token);
+            }
+            if (learningUpdate is not null) await learningUpdate;
+            _ = ShowAutomationPrompt("Status", "Applying…", null, false);
+            if (autoApplyCancellation is not null)
+            {
+                // History is posted only if Auto Apply wasn't stopped while waiting.
+                await RequestAsync(HttpMethod.Post, "/v1/me/answers/history", new { job_id = review.Job.Id, status = review.State, fields = CompletedFillFields(review.History, MissingProfileUpdates(plan)) }, true);
+                await Dispatcher.InvokeAsync(() => ClientLearningDetected = null);
+            }
+        }
+        // When fields were missing, this method still throws after the learning pass while Auto
+        // Apply runs, so such a job never continues in this call.
+        if (autoApplyCancellation is null) return;
+        CheckAutoPage(page, owner, token);
+        throw new InvalidOperationException("Evrovia stopped the application because a required field was outside a learned path.");
+    }
+}
+
+// from MainWindow.5.2.xaml.cs
+public partial class MainWindow
+{
+    static readonly Uri WindowsUpdateFeed = new("https://updates.example/downloads/windows/latest.json");
+}
+
+// from MainWindow.5.2.xaml.cs
+public partial class MainWindow
+{
+
+    static readonly (string Path, string Label)[] ProfileFields = { ("personal.full_name","Full name"),("personal.legal_name","Legal name (optional)"),("personal.date_of_birth","Date of birth (YYYY-MM-DD; optional)"),("personal.email","Email"),("personal.phone","Phone"),("personal.address","Street address"),("personal.city","City"),("personal.province_state","State / province"),("personal.postal_code","Postal code"),("personal.country","Country"),("experience.current_title","Current title"),("experience.years_of_experience_total","Years of experience"),("experience.education_level","Highest degree"),("resume_facts.preserved_school","School"),("tailoring.page_growth_percent","Résumé length (0 = one page; 1–200 = growth %)"),("work_authorization.legally_authorized_to_work","Authorized to work?"),("work_authorization.require_sponsorship","Require sponsorship?"),("work_authorization.work_permit_type","Work permit type"),("availability.earliest_start_date","Available start date"),("employment_preferences.family_members_employed_any_company","Family employed by prospective employers?"),("employment_preferences.outside_employment_on_start","Outside employment or commitments after joining?"),("personal.linkedin_url","LinkedIn URL"),("personal.github_url","GitHub URL"),("personal.portfolio_url","Portfolio URL") };
+}
+
+// from MainWindow.5.2.xaml.cs
+public partial class MainWindow
+{
+
+    /// <summary>
+    /// The last step has no Event.
+    /// </summary>
+    static readonly (string Title, string Text, string Event)[] TourSteps = {
+        ("Start searching for U.S. jobs", "Choose your roles and skills, then start searching. Matches appear in batches of ten. This guide follows your actions.", "searched"),
+        ("Filter your results", "Choose a status or sort order, or open Filters to choose a match score, posting date, workplace, or résumé option.", "filtered"),
+        ("Choose one job", "Select a job in the queue. Read its requirements; we’ll follow this same job through tailoring, Context, and the application form.", "selected"),
+        ("Prepare your application", "Tailor the selected job’s résumé using your saved Context. You can set tailoring conditions and the shared upload filename. Preview the PDF when it is ready.", "tailored"),
+        ("Save a question in Context", "Open Context. Enter a real application question and your truthful answer in the quick-add card, then choose Add to Context. Wait for the save to succeed.", "contextSaved"),
+        ("Open the application form", "Open Apply in a new tab, then follow the employer’s Apply link and sign in if needed. Confirm below when the actual application form is visible.", "formOpened"),
+        ("Scan the application fields", "Choose Scan application fields. Evrovia reads the form and prepares answers from Context. If it finds no fields, open the actual application form and try again.", "scanned"),
+        ("Review answers, then fill", "Review the proposed answers, correct anything missing or inaccurate, and choose Fill fields + attach résumé. The guide waits for a successful fill.", "filled"),
+        ("Review and submit", "Review every field and the attached résumé. Resolve remaining questions and submit when ready. Then choose Mark applied to record the application.", "applied"),
+        ("Your application is recorded", "This job is now in Applied. Your saved Context answer is reusable for future applications. Repeat this workflow for your next role.", "") };
+}
+
+// from MainWindow.5.2.xaml.cs
+public partial class MainWindow
+{
+
+    async Task MarkSelectedReviewAppliedAsync()
+    {
+        // Does nothing while an auto-apply run is active or when the selection is not a review.
+        if (autoApplyCancellation != null || ReviewList.SelectedItem is not ApplicationReview review)
+            return;
+        // If the job is not in allJobs, a minimal row is built from the review's own fields.
+        // Marking applied then still works when the job list does not contain it.
+        var job = allJobs.FirstOrDefault(j => j.Id == review.JobId)
+            ?? new JobRow { Data = new JsonObject { ["id"] = review.JobId, ["url"] = review.JobUrl, ["title"] = review.Title, ["company"] = review.Company } };
+        await MarkJobAppliedAsync(job);
+    }
+}
+
+// from MainWindow.5.2.xaml.cs
+public partial class MainWindow
+{
+
+    sealed record AutoPage(ApplicationTab Tab, CoreWebView2Frame Frame, long Revision, JsonObject Snapshot);
+}
+
+// from MainWindow.5.2.xaml.cs
+public partial class MainWindow
+{
+    sealed record PendingQuestions(JobRow Job, ApplicationReview Review, ApplicationTab Tab, long Revision, CoreWebView2Frame Frame, string PageUrl, List<AnswerRow> Questions);
+}
+
+// from MainWindow.6.xaml.cs
+public partial class MainWindow
+{
+    private static string AutoEvent(string type, ref DesktopKeyboardAction a)
+    {
+        // The code field repeats key, and both virtual-key fields carry the same value.
+        return JsonSerializer.Serialize(new
+        {
+            type,
+            key = a.key,
+            code = a.key,
+            windowsVirtualKeyCode = a.virtualKey,
+            nativeVirtualKeyCode = a.virtualKey
+        });
+    }
+}
+
+// from MainWindow.6.xaml.cs
+public partial class MainWindow
+{
+    private static JsonArray AutoRows(string kind, string first, string second, ref DesktopResumeState a)
+    {
+        // A missing or non-array entry yields an empty array. Each row is copied into five string
+        // fields, with absent or null values, including whole null rows, becoming "".
+        return new JsonArray((a.source[kind] as JsonArray ?? new JsonArray()).Select(row => (JsonNode)new JsonObject
+        {
+            [first] = row?[first]?.ToString() ?? "",
+            [second] = row?[second]?.ToString() ?? "",
+            ["dates"] = row?["dates"]?.ToString() ?? "",
+            ["description"] = row?["description"]?.ToString() ?? "",
+            ["location"] = row?["location"]?.ToString() ?? ""
+        }).ToArray());
+    }
+}
+
+// from MainWindow.6.xaml.cs
+public partial class MainWindow
+{
+    private static void AddDiffRows(string heading, string before, string after, ref ArtifactLogRow a)
+    {
+        a.body.Children.Add(new TextBlock { Text = heading, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 8) });
+        // The heading is always added; each box appears only when its side is non-empty.
+        if (before.Length > 0) a.body.Children.Add(new TextBox { Text = "BEFORE\n" + before, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
+        if (after.Length > 0) a.body.Children.Add(new TextBox { Text = "AFTER\n" + after, IsReadOnly = true, TextWrapping = TextWrapping.Wrap });
+    }
+}
+
+// from MainWindow.7.2.xaml.cs
+public partial class MainWindow
+{
+
+    ApplicationTab CreateBrowserTab(Uri? source = null)
+    {
+        var inApp = activeTab.WatchesSource;
+        var incognito = inApp && Profiles.IsIncognito(activeTab.Profile);
+        if ((incognito || (!OpenLinksInOwnWindow && ApplicationListening)) && activeTab.View.Source is Uri current)
+        {
+            var sibling = ApplicationNavigation.SiblingTarget(activeTab.View.Source.AbsoluteUri, source?.AbsoluteUri);
+            if (sibling != null)
+            {
+                RecordEmbeddedNavigationPolicy(sibling.AbsoluteUri);
+                var first = Tabs.FirstOrDefault(tab => ApplicationInheritance(tab) == sibling.AbsoluteUri);
+                if (first == null)
+                {
+                    MenuService.CreateBrowserTab(sibling, incognito: incognito);
+                    StatusText.Text = "Opened a new application tab.";
+                    return Tabs[^1];
+                }
+                source = sibling;
+            }
+        }
+        var follow = inApp && OpenLinksInOwnWindow;
+        var tab = new ApplicationTab
+        {
+            Title = "New Tab",
+            Profile = incognito ? Profiles.EffectiveProfile : null,
+            IsEmbeddedBrowser = !follow,
+            List = follow ? BrowserTrackingList : null
+        };
+        tab.UploadedHash = ThreadTab?.UploadedHash; tab.UploadedFilename = ThreadTab?.UploadedFilename;
+        var core = tab.View.CoreWebView2;
+        core.DocumentTitleChanged += (_, _) => tab.Title = core.DocumentTitle is { Length: > 0 } title ? title : tab.Job?.Title ?? "Application";
+        core.SourceChanged += (_, _) =>
+        {
+            if (activeTab == tab) UpdateBrowserToolbar();
+        };
+        core.FrameCreated += (_, args) => AddFrame(args.Frame);
+        void AddFrame(CoreWebView2Frame frame)
+        {
+            tab.Frames.Add(frame);
+            frame.Destroyed += (_, _) => tab.Frames.Remove(frame);
+            frame.NavigationStarting += (_, args) =>
+            {
+                // Refused frame navigations are cancelled and do not bump Revision.
+                if (!EmbeddedBrowserPolicy.CanNavigate(args.Uri)) { args.Cancel = true; return; }
+                tab.Revision++;
+            };
+        }
+        core.NewWindowRequested += async (_, args) =>
+        {
+            // The deferral keeps the popup request open across the await. Handled suppresses the
+            // default new window.
+            using var deferral = args.GetDeferral();
+            args.Handled = true;
+            try
+            {
+                if (!EmbeddedBrowserPolicy.CanNavigate(args.Uri))
+                    return;
+                var newTab = await CreateBrowserTabAsync(null, tab.Job, false, true);
+                newTab.UploadedHash = tab.UploadedHash;
+                newTab.UploadedFilename = tab.UploadedFilename;
+                args.NewWindow = newTab.View.CoreWebView2;
+                // Automation follows into the popup so it keeps driving the flow.
+                if (automationTab == tab) automationTab = newTab;
+            }
+            catch (Exception fault) { StatusText.Text = "Could not open application tab: " + fault.Message; }
+        };
+        // ControlsPanel is removed and re-added so it stays the last child after the new host.
+        GrowMain.Children.Remove(ControlsPanel);
+        GrowMain.Children.Add(tab.Host);
+        GrowMain.Children.Add(ControlsPanel);
+        Tabs.Add(tab);
+        // Frames that existed before FrameCreated was subscribed are registered here.
+        foreach (CoreWebView2Frame frame in core.FrameManager.Frames) AddFrame(frame);
+        // Every request is filtered so HandleAssetUploadRequest sees all of them.
+        _ = core.AddWebResourceRequestedFilterAsync("*", CoreWebView2WebResourceContext.All);
+        core.WebResourceRequested += HandleAssetUploadRequest;
+        tab.UploadWaiter = () => uploadFiles.Task;
+        ShowApplicationTab(tab);
+        if (source != null) NavigateTab(tab, source.AbsoluteUri, source);
+        if (ApplicationListening)
+        {
+            StatusText.Text = "Evrovia is watching this tab and will apply when it reaches the employer.";
+            if (!applyRunning) _ = ApplyLoopAsync();
+        }
+        ShowTab(tab);
+        return tab;
+    }
+}
+
+// from MainWindow.7.2.xaml.cs
+public partial class MainWindow
+{
+
+    async Task SearchLinkedInAsync()
+    {
+        JobRow[] found = [];
+        await RefreshLinkedInSelectionAsync();
+        if (!linkedInSignedIn) throw new InvalidOperationException("Sign in to LinkedIn before searching.");
+        var role = LinkedInRoleInput.Text.Trim();
+        var location = LinkedInLocationInput.Text.Trim();
+        if (role.Length == 0 || location.Length == 0) throw new InvalidOperationException("Enter a role and location.");
+        var search = "https://www.linkedin.com/jobs/search/?f_AL=true&f_TPR=r259200"
+            + "&keywords=" + Uri.EscapeDataString(role)
+            + "&location=" + Uri.EscapeDataString(location);
+        await NavigateAsync(search);
+        // The tab is captured so the loop can detect the user switching tabs.
+        var tab = activeTab;
+        await WaitForTabAsync(tab);
+        var started = Stopwatch.StartNew();
+        // Results render asynchronously, so the page is polled every 500 ms for up to 15 s. On
+        // timeout, found stays empty.
+        while (started.Elapsed < TimeSpan.FromSeconds(15))
+        {
+            // The search stops if the user switches tabs or the page leaves LinkedIn.
+            if (activeTab != tab || tab.View.Source is not { } open || !IsLinkedIn(open))
+                throw new InvalidOperationException("The LinkedIn search page changed.");
+            // The script returns a JSON array of up to 25 distinct job ids, each rewritten to a
+            // canonical view URL.
+            var raw = await tab.View.ExecuteScriptAsync(
+                "[...new Set([...document.querySelectorAll('a[href*=\"/jobs/view/\"]')]"
+                + ".map(link=>link.href.match(/\\/jobs\\/view\\/(\\d+)/)?.[1]).filter(Boolean))]"
+                + ".slice(0,25).map(id=>'https://www.linkedin.com/jobs/view/'+id+'/')");
+            if (JsonNode.Parse(raw) is JsonArray links && links.Count > 0)
+            {
+                // Links already applied are skipped, and known jobs keep their existing row.
+                found = links.Select(link => link.ToString())
+                    .Where(link => !allJobs.Any(job => job.Id == link && job.State == "applied")
+                        && !Reviews.Any(review => review.JobId == link && review.State == "applied"))
+                    .Select(link => allJobs.FirstOrDefault(job => job.Id == link) ?? new JobRow
+                    {
+                        IsDiscovered = true,
+                        Data = new JsonObject
+                        {
+                            ["id"] = link,
+                            ["url"] = link,
+                            ["title"] = "LinkedIn role",
+                            ["company"] = "LinkedIn",
+                            ["state"] = "new"
+                        }
+                    }).ToArray();
+                break;
+            }
+            await Task.Delay(500);
+        }
+        // Only ids not yet listed are added, so repeated searches do not duplicate rows.
+        foreach (var job in found)
+            if (!allJobs.Any(existing => existing.Id == job.Id)) allJobs.Add(job);
+        ApplyFilters();
+        LinkedInSessionStatus.Text = found.Length == 0
+            ? "No recent Easy Apply results matched this search."
+            : $"Found {found.Length} LinkedIn jobs. Add the jobs you want to Auto Apply first.";
+    }
+}

@@ -193,6 +193,7 @@ internal sealed class GmailInbox
         {
             ("REJECTION", false, @"not (?:be )?(?:moving|proceeding|selected)|other candidates|unable to offer|(?:position|role) has been filled"),
             ("FOLLOW UP", false, @"verify (?:your|the) (?:candidate|account|email)|verification code|complete (?:your|the) (?:profile|assessment)"),
+            ("INTERVIEW", false, @"offer you an interview"),
             ("OFFER", false, @"offer letter|offer of employment|pleased to offer"),
             ("INTERVIEW", true, @"interview (?:invitation|request|confirmation|for)|(?:schedule|confirm) (?:your|an?) interview"),
             ("INTERVIEW", false, @"schedule (?:an?|your) interview|invite you (?:to|for) an interview"),

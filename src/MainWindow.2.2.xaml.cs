@@ -244,7 +244,7 @@ private async Task NavigateAsync(string url) { if (autoApplyCancellation is not 
         var existing = BrowserTabItems.FirstOrDefault(tab => { var u = tab.View.Source; return u is not null && IsLinkedIn(u); });
         if (existing is not null) SelectBrowserTab(existing);
         else await CreateBrowserTabAsync(new Uri("https://www.linkedin.com/jobs/"), null, true, switchTo: true);
-        await RefreshLinkedInSelectionAsync();
+        await RefreshLinkedInSessionAsync();
         ApplicationsNav.Style = FindResource("NavigationButton") as Style;
         LinkedInNav.Style = FindResource("SelectedNavigationButton") as Style;
     });

@@ -29,47 +29,9 @@ private static bool LinkedInJob(JobRow job) => Uri.TryCreate(job.Id, UriKind.Abs
 /// Polls every 2 s but skips ticks while another command or auto-apply is running, so its script
 /// does not interleave with theirs.
 /// </summary>
-private void InitializeLinkedInWorkspace() { linkedInTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; linkedInTimer.Tick += async (_, _) => { if (!busy && autoApplyCancellation is null) await RefreshLinkedInSelectionAsync(); }; linkedInTimer.Start(); }
+private void InitializeLinkedInWorkspace() { linkedInTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; linkedInTimer.Tick += async (_, _) => { if (!busy && autoApplyCancellation is null) await RefreshLinkedInSessionAsync(); }; linkedInTimer.Start(); }
 private void ClearLinkedInWorkspace() { linkedInSelection = null; linkedInSignedIn = false; LinkedInPasswordInput.Clear(); LinkedInEmailInput.Clear(); LinkedInSessionPanel.Visibility = Visibility.Collapsed; LinkedInRoleInput.Text = "Backend Engineer"; LinkedInLocationInput.Text = "Remote"; }
-private async Task RefreshLinkedInSelectionAsync()
-{
-    // Off LinkedIn, the captured selection is dropped. Grid selection is cleared only when the
-    // queue holds LinkedIn rows.
-    if (activeTab?.View.Source is not { } selectedUri || !IsLinkedIn(selectedUri))
-    {
-        linkedInSelection = null;
-        LinkedInSessionPanel.Visibility = Visibility.Collapsed;
-        if (Jobs.Any(LinkedInJob))
-        {
-            // The flag marks the selection change as tab-driven, so Job_Changed does not reload a
-            // tab for it.
-            selectingTabJob = true;
-            try { JobsGrid.SelectedItem = null; }
-            finally { selectingTabJob = false; }
-        }
-        return;
-    }
-    var snapshot = JsonNode.Parse(await browser.ExecuteScriptAsync(Script("linkedin-session")))!.AsObject();
-    SetLinkedInStatus(snapshot);
-    if (linkedInSignedIn && snapshot["job"] is JsonObject capture)
-    {
-        var url = capture["url"]!.GetValue<string>();
-        // The posting URL is the row Id. An existing row is updated in place, otherwise a new row
-        // is created and added.
-        var selected = Jobs.FirstOrDefault(row => row.Id == url) ?? new JobRow { Data = new JsonObject { ["id"] = url } };
-        // Only these keys are copied. DeepClone is needed because a JsonNode can belong to one
-        // parent only.
-        foreach (var key in new[] { "title", "company", "full_description", "target_url", "application_url", "site", "location" })
-            if (capture[key] is { } value) selected.Data[key] = value.DeepClone();
-        if (!Jobs.Contains(selected)) Jobs.Add(selected);
-        linkedInSelection = selected;
-        selectingTabJob = true;
-        try { JobsGrid.SelectedItem = selected; }
-        finally { selectingTabJob = false; }
-    }
-    else linkedInSelection = null;
-}
-private async void CheckLinkedInSession_Click(object sender, RoutedEventArgs e) => await RunAsync("Checking LinkedIn session…", RefreshLinkedInSelectionAsync);
+private async void CheckLinkedInSession_Click(object sender, RoutedEventArgs e) => await RunAsync("Checking LinkedIn session…", RefreshLinkedInSessionAsync);
 private async void LinkedInSignIn_Click(object sender, RoutedEventArgs e)
 {
     var email = LinkedInEmailInput.Text.Trim();
@@ -97,7 +59,7 @@ private async void LinkedInSignIn_Click(object sender, RoutedEventArgs e)
         while (deadline.Elapsed < TimeSpan.FromSeconds(30))
         {
             await Task.Delay(400);
-            await RefreshLinkedInSelectionAsync();
+            await RefreshLinkedInSessionAsync();
             if (linkedInSignedIn) break;
         }
         if (!linkedInSignedIn) throw new InvalidOperationException("LinkedIn needs your attention. Check sign-in or complete verification in the browser.");
@@ -327,8 +289,8 @@ internal async Task AddJobAsync(string url)
     JobsGrid.SelectedItem = Jobs.FirstOrDefault(j => j.Id == normalized.AbsoluteUri) ?? JobsGrid.SelectedItem;
 }
 async void MarkApplied_Click(object sender, RoutedEventArgs e) => await RunAsync("Updating application…", () => MarkJobAppliedAsync(Selected));
-    internal string PublicJobsSearchUrl { get; set; } = publicJobs.SearchPageUrl;
-    internal string PublicJobsDetailUrl { get; set; } = publicJobs.DetailPageUrl;
+    internal string PublicJobsSearchUrl { get; set; } = new Uri(CloudClient.Production, "v1/public/jobs").ToString();
+    internal string PublicJobsDetailUrl { get; set; } = new Uri(CloudClient.Production, "v1/public/jobs/").ToString();
 
     private async void DeleteAll_Click(object sender, RoutedEventArgs e)
     {

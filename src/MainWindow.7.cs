@@ -122,7 +122,33 @@ public partial class MainWindow : Window
     int tourStep;
     string? tourJob;
 
-    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Key == key);
+    internal MainWindow(CloudClient cloud, bool initialize)
+    {
+        this.cloud = cloud;
+        availability = new JobAvailability();
+        publicJobs = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        appliedTodayTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        appliedTodayTimer.Tick += RefreshAppliedTodayOnTick;
+        PublicCompaniesUrl = new Uri(CloudClient.Production, "v1/public/companies").ToString();
+        InitializeComponent();
+        Loaded += StartAppliedTodayTimer;
+        Closed += ReleaseWindowResources;
+        JobsGrid.ItemsSource = Jobs;
+        AutoApplyQueueList.ItemsSource = queuedAutoApply;
+        BrowserTabs.ItemsSource = BrowserTabItems;
+        ProfileGrid.ItemsSource = Profile;
+        AnswersGrid.ItemsSource = Answers;
+        PlanList.ItemsSource = Plan;
+        CompaniesGrid.ItemsSource = Companies;
+        ReviewList.SelectionChanged += Review_SelectionChanged;
+        InitializeLinkedInWorkspace();
+        InitializeContextWorkspace();
+        ConfigureApplicationCheckboxSettings();
+        SetAccountMode(false, false);
+        _ = RestoreSessionAsync(initialize);
+    }
+
+    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Path == key);
 
     internal static void ValidateProfileDates(IEnumerable<ProfileRow> rows)
     {

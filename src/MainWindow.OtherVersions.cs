@@ -515,3 +515,46 @@ public partial class MainWindow
             : $"Found {found.Length} LinkedIn jobs. Add the jobs you want to Auto Apply first.";
     }
 }
+
+// from MainWindow.2.xaml.cs
+public partial class MainWindow
+{
+private async Task RefreshLinkedInSelectionAsync()
+{
+    // Off LinkedIn, the captured selection is dropped. Grid selection is cleared only when the
+    // queue holds LinkedIn rows.
+    if (activeTab?.View.Source is not { } selectedUri || !IsLinkedIn(selectedUri))
+    {
+        linkedInSelection = null;
+        LinkedInSessionPanel.Visibility = Visibility.Collapsed;
+        if (Jobs.Any(LinkedInJob))
+        {
+            // The flag marks the selection change as tab-driven, so Job_Changed does not reload a
+            // tab for it.
+            selectingTabJob = true;
+            try { JobsGrid.SelectedItem = null; }
+            finally { selectingTabJob = false; }
+        }
+        return;
+    }
+    var snapshot = JsonNode.Parse(await browser.ExecuteScriptAsync(Script("linkedin-session")))!.AsObject();
+    SetLinkedInStatus(snapshot);
+    if (linkedInSignedIn && snapshot["job"] is JsonObject capture)
+    {
+        var url = capture["url"]!.GetValue<string>();
+        // The posting URL is the row Id. An existing row is updated in place, otherwise a new row
+        // is created and added.
+        var selected = Jobs.FirstOrDefault(row => row.Id == url) ?? new JobRow { Data = new JsonObject { ["id"] = url } };
+        // Only these keys are copied. DeepClone is needed because a JsonNode can belong to one
+        // parent only.
+        foreach (var key in new[] { "title", "company", "full_description", "target_url", "application_url", "site", "location" })
+            if (capture[key] is { } value) selected.Data[key] = value.DeepClone();
+        if (!Jobs.Contains(selected)) Jobs.Add(selected);
+        linkedInSelection = selected;
+        selectingTabJob = true;
+        try { JobsGrid.SelectedItem = selected; }
+        finally { selectingTabJob = false; }
+    }
+    else linkedInSelection = null;
+}
+}

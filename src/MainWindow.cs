@@ -277,7 +277,7 @@ public partial class MainWindow
         }
     }
 
-    internal ObservableCollection<ApplicationReview> Reviews { get; }
+    internal ObservableCollection<ApplicationReview> Reviews { get; } = [];
     internal string? LocalWorkspaceDirectory { get; set; }
     internal Func<IReadOnlyList<AutoApplyQuestion>, CancellationToken, Task<bool>>? AutoApplyQuestionsHandler { get; set; }
     internal IReadOnlyList<ApplicationReview> ApplicationReviews => Reviews.ToArray();

@@ -279,7 +279,7 @@ sealed class ProfileSetupWindow : Window {
             }
             var section = drafts
                 .Where(p => step != 2 && (step == 0 ? p.Key.StartsWith("personal.") && !p.Key.EndsWith("_url") : !p.Key.StartsWith("personal.") || p.Key.EndsWith("_url")))
-                .Select(p => new { p.Key, p.Value, p.Kind }).ToArray();
+                .Select(p => new { key = p.Key, value = p.Value, kind = p.Kind }).ToArray();
             // Each step is saved before advancing. A failed call leaves the user on the same step.
             await cloud.CallAsync("v1/onboarding", new { complete = step == 2, profile = section });
             // Clear working before setting DialogResult, because the Closing handler cancels any

@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
 using Google.Apis.Auth.OAuth2;
 
 namespace Evrovia.Windows;
@@ -24,6 +26,45 @@ public partial class MainWindow
 
     private async void ScanInbox_Click(object sender, RoutedEventArgs e)
         => await RunInboxAsync(ReadInboxAsync);
+
+    /// <summary>
+    /// Asks for the Google OAuth client file of a Desktop app, as GmailInbox.ConnectAsync expects,
+    /// and connects through the browser consent page.
+    /// </summary>
+    private async void ConnectInbox_Click(object sender, RoutedEventArgs e)
+    {
+        var file = new OpenFileDialog { Filter = "Google OAuth client (JSON)|*.json" };
+        if (file.ShowDialog(this) != true) return;
+        await RunInboxAsync(async (inbox, token) =>
+        {
+            InboxStatus.Text = "Connecting Gmail in your browser…";
+            var address = await inbox.ConnectAsync(file.FileName, token);
+            token.ThrowIfCancellationRequested();
+            ShowInboxConnection(address);
+            InboxStatus.Text = "Gmail connected. Scan the inbox for application responses.";
+        });
+    }
+
+    /// <summary>
+    /// The Inbox tab shows the connection this PC keeps for the signed-in account, read once per
+    /// account.
+    /// </summary>
+    private async Task LoadInboxIfSelectedAsync()
+    {
+        if (InspectorTabs.SelectedIndex != 2 || !cloud.SignedIn || inboxOwner == cloud.UserId) return;
+        var owner = cloud.UserId;
+        var address = await new GmailInbox(owner).ConnectedAddressAsync();
+        if (owner != cloud.UserId) return;
+        inboxOwner = owner;
+        ShowInboxConnection(address);
+    }
+
+    private async void Inspector_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Selection changes of lists inside the tabs bubble up here too; only the tab control's
+        // own change counts.
+        if (e.OriginalSource == InspectorTabs) await LoadInboxIfSelectedAsync();
+    }
 
     private async Task ReadInboxAsync(GmailInbox inbox, CancellationToken token)
     {

@@ -309,11 +309,7 @@ public partial class MainWindow : Window
     {
         if (busy || verificationEmail.Length == 0) return;
         var email = verificationEmail;
-        await RunAsync("Sending a new code…", async () =>
-        {
-            _ = await cloud.AuthenticateAsync("resend-verification", email);
-            AuthConfirmationStatus.Text = "A new code has been sent. Check your inbox.";
-        });
+        await RunAsync("Sending a new code…", () => ResendConfirmationAsync(email));
     }
 
     async void AccountSettings_Click(object sender, RoutedEventArgs e) =>
@@ -325,7 +321,72 @@ public partial class MainWindow : Window
             settings.ShowDialog();
             // Sign-out happens only after the dialog has closed.
             if (settings.LogoutRequested) await SignOutWorkspaceAsync();
+            if (settings.AccountDeleted) StatusText.Text = "Your Evrovia account was deleted.";
         });
+
+    /// <summary>
+    /// Ends the cloud session, stops running work and clears this account's workspace, then shows
+    /// the sign-in panel. The local session is gone even when the server call fails.
+    /// </summary>
+    async Task SignOutWorkspaceAsync()
+    {
+        PersistAnswerEdits();
+        StopAutoApply();
+        if (autoApplyCompletion?.Task is { } run) _ = await run;
+        try { await cloud.SignOutAsync(); }
+        catch (Exception error) when (error is ApiException or HttpRequestException or OperationCanceledException) { }
+        ClearWorkspaceForSignOut();
+        if (windowClosed) return;
+        Workspace.Visibility = WorkspaceActions.Visibility = Visibility.Collapsed;
+        AuthPanel.Visibility = SignInUpdateButton.Visibility = Visibility.Visible;
+        SetAccountMode(false, false);
+        StatusText.Text = "Signed out.";
+    }
+
+    /// <summary>
+    /// The server refused the session, so the person signs in again.
+    /// </summary>
+    async void RequestReauthentication()
+    {
+        await SignOutWorkspaceAsync();
+        AuthError.Text = StatusText.Text = "Your session ended. Sign in again.";
+    }
+
+    /// <summary>
+    /// Forgets everything loaded for the previous account, so the next account starts from its own
+    /// workspace.
+    /// </summary>
+    void ClearWorkspaceForSignOut()
+    {
+        searchCancellation?.Cancel();
+        searchEpoch++;
+        ClearInbox();
+        ClearLinkedInWorkspace();
+        ClearResumeDocuments();
+        ClearContextSession();
+        DisposeBrowserTabs();
+        allJobs.Clear();
+        Jobs.Clear();
+        queuedAutoApply.Clear();
+        Reviews.Clear();
+        Profile.Clear();
+        Answers.Clear();
+        Plan.Clear();
+        Companies.Clear();
+        allCompanies.Clear();
+        localWorkspace = new();
+        localWorkspaceOwner = "";
+        workspaceStore = null;
+        targetRolesOwner = null;
+        lastSearchRoles = null;
+        nextSearchOffset = 0;
+        preparedBatch = null;
+        searchHasMore = waitingAtQueueEnd = false;
+        resumeSessionRevision++;
+        SetResumeSource("");
+        TourPanel.Visibility = Visibility.Collapsed;
+        AccountText.Text = "";
+    }
 
     void SaveAutomaticCheckboxPreference(bool enabled)
     {
@@ -380,5 +441,67 @@ public partial class MainWindow : Window
         Workspace.Visibility = Visibility.Hidden;
         UpdatePanel.Visibility = Visibility.Visible;
         RenderUpdatePanel(null);
+    }
+
+    void StartTour_Click(object sender, RoutedEventArgs e) => StartTour();
+
+    /// <summary>
+    /// The tour follows one job from search to a recorded application; each step advances when its
+    /// event is recorded or Next is pressed.
+    /// </summary>
+    void StartTour()
+    {
+        tourStep = 0;
+        tourJob = null;
+        TourPanel.Visibility = Visibility.Visible;
+        ShowTourStep();
+    }
+
+    void ShowTourStep()
+    {
+        var step = TourSteps[tourStep];
+        TourProgress.Text = $"Step {tourStep + 1} of {TourSteps.Length}";
+        TourTitle.Text = step.Title;
+        TourDetail.Text = step.Body;
+        TourNextButton.Content = tourStep == TourSteps.Length - 1 ? "Finish" : "Next";
+        TourOpenButton.Visibility = step.Expected is "contextSaved" or "formOpened" ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Events for another job than the one the tour follows are ignored once a job is selected.
+    /// </summary>
+    void RecordTourEvent(string name, string? jobId = null)
+    {
+        if (TourPanel.Visibility != Visibility.Visible || TourSteps[tourStep].Expected != name) return;
+        if (name == "selected") tourJob = jobId;
+        else if (jobId is not null && tourJob is not null && jobId != tourJob) return;
+        TourNext_Click(this, new RoutedEventArgs());
+    }
+
+    void TourNext_Click(object sender, RoutedEventArgs e)
+    {
+        if (tourStep < TourSteps.Length - 1) { tourStep++; ShowTourStep(); }
+        else CloseTour_Click(sender, e);
+    }
+
+    /// <summary>
+    /// Opens where the current step happens: the Context tab, or the followed job's application.
+    /// </summary>
+    async void TourOpen_Click(object sender, RoutedEventArgs e)
+    {
+        if (TourSteps[tourStep].Expected == "contextSaved") { InspectorTabs.SelectedItem = ProfileTab; return; }
+        var job = allJobs.FirstOrDefault(row => row.Id == tourJob) ?? JobsGrid.SelectedItem as JobRow;
+        if (job is not null) await RunAsync("Opening the application…", () => ShowJobTabAsync(job));
+    }
+
+    /// <summary>
+    /// Ending the tour is remembered in the local workspace, so it does not start again at the
+    /// next load.
+    /// </summary>
+    void CloseTour_Click(object sender, RoutedEventArgs e)
+    {
+        TourPanel.Visibility = Visibility.Collapsed;
+        localWorkspace.TourPresented = true;
+        SaveLocalWorkspace();
     }
 }

@@ -558,3 +558,279 @@ private async Task RefreshLinkedInSelectionAsync()
     else linkedInSelection = null;
 }
 }
+
+// from MainWindow.12.xaml.cs
+public partial class MainWindow
+{
+    private async Task RefreshAsync()
+    {
+        // Edits are flushed before saved jobs are reloaded so unsaved answers are not replaced by
+        // the stored copy.
+        await FlushAnswerEditsAsync();
+        Task<List<JobRow>> localSnapshotTask = LoadSavedJobsAsync();
+        Task<JsonNode> contextTask = cloud.CallAsync("v1/onboarding");
+        await Task.WhenAll(localSnapshotTask, contextTask);
+        // The selection is read before allJobs is cleared so ApplyFilters can restore it.
+        string? selectedId = (JobsGrid.SelectedItem as JobRow)?.Id;
+        // Discovered jobs survive a refresh only when the target roles belong to the signed-in
+        // user; otherwise they are dropped.
+        List<JobRow> discovered = targetRolesOwner == cloud.UserId
+            ? allJobs.Where(j => j.IsDiscovered).ToList()
+            : [];
+        allJobs.Clear();
+        allJobs.AddRange(await localSnapshotTask);
+        // A discovered job is skipped when its Id or Url matches any saved job's Id or Url,
+        // ignoring case, so saved rows win.
+        HashSet<string> savedUrls = allJobs
+            .SelectMany(j => new[] { j.Id, j.Url })
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        allJobs.AddRange(discovered.Where(j => !savedUrls.Contains(j.Id) && !savedUrls.Contains(j.Url)));
+        RefreshAppliedToday();
+        JsonNode context = await contextTask;
+        bool ready = context["resume_source_ready"]?.GetValue<bool>() == true;
+        if (ready)
+        {
+            try
+            {
+                byte[] resumeSource = await cloud.DownloadAsync("v1/context/resume/source");
+                SetResumeSource(Encoding.UTF8.GetString(resumeSource));
+            }
+            catch (ApiException error) when (error.Status == System.Net.HttpStatusCode.NotFound)
+            {
+                SetResumeSource("");
+            }
+        }
+        else SetResumeSource("");
+        ScoreJobs(allJobs);
+        ApplyFilters(selectedId);
+        // Not awaited; refresh continues while the queue is validated.
+        _ = ValidateQueueAsync(cloud.UserId);
+        context = await contextTask;
+        LoadContext(context);
+        LoadTargetRoles();
+        LoadLocalWorkspace();
+        AccountText.Text = Profile.FirstOrDefault(r => r.Key == "personal.full_name")?.Value is { Length: > 0 } name
+            ? name : cloud.Email;
+        WorkspaceActions.Visibility = Visibility.Visible; Workspace.Visibility = Visibility.Visible;
+        // Hidden rather than Collapsed keeps the workspace laid out behind the update panel.
+        SignInUpdateButton.Visibility = Visibility.Collapsed; if (UpdatePanel.Visibility == Visibility.Visible) Workspace.Visibility = Visibility.Hidden;
+        AuthPanel.Visibility = Visibility.Collapsed;
+        _ = LoadInboxIfSelectedAsync();
+        StatusText.Text = "";
+        bool onboardingComplete = (await contextTask)["completed"]?.GetValue<bool>() == true;
+        if (!onboardingComplete)
+        {
+            InspectorTabs.SelectedIndex = 1;
+            ProfileSetupWindow setup = new(
+                cloud, Profile, (await contextTask)["context"]?["resume_ready"]?.GetValue<bool>() == true, WorkdayVault,
+                RefreshWorkdaySites, () => !ignoreAutomaticSettingsChange, SaveAutomaticCheckboxPreference)
+            { Owner = this };
+            setup.ShowDialog();
+            if (setup.LogoutRequested)
+            {
+                await SignOutWorkspaceAsync();
+                return;
+            }
+            if (setup.ResumeChanged) InvalidateResumeDocumentCache();
+            if (setup.DialogResult == true || setup.ResumeChanged)
+            {
+                context = await cloud.CallAsync("v1/onboarding");
+                LoadContext(context);
+                byte[] resumeSource = await cloud.DownloadAsync("v1/context/resume/source");
+                SetResumeSource(Encoding.UTF8.GetString(resumeSource));
+                ScoreJobs(allJobs);
+                ApplyFilters(selectedId);
+            }
+        }
+        // Navigates only when no browser exists yet.
+        if (JobsGrid.SelectedItem is JobRow selectedJob && browser is null)
+            await NavigateAsync(selectedJob.Url);
+        ConfigureWorkdaySettings();
+        UpdateContextMetrics();
+        if (JobsGrid.SelectedItem is JobRow selectedResumeJob) await LoadResumeCardAsync(selectedResumeJob, false);
+        // The tour runs at most once, and only after onboarding is complete.
+        if (!localWorkspace.TourPresented && (await contextTask)["completed"]?.GetValue<bool>() == true)
+            StartTour();
+    }
+}
+
+// from MainWindow.7.xaml.cs
+public partial class MainWindow
+{
+    private async Task RunSetupAsync()
+    {
+        var context = await cloud.CallAsync("v1/onboarding");
+        var setup = new ProfileSetupWindow(cloud, Profile,
+            context["context"]?["resume_ready"]?.GetValue<bool>() ?? false,
+            WorkdayVault, RefreshWorkdaySites,
+            () => localWorkspace.AutoAcceptCheckboxes,
+            SaveAutomaticCheckboxPreference) { Owner = this };
+        setup.ShowDialog();
+        // Signing out skips cache invalidation and the reload.
+        if (setup.LogoutRequested)
+        {
+            await SignOutWorkspaceAsync();
+            return;
+        }
+        if (setup.ResumeChanged) InvalidateResumeDocumentCache();
+        // A resume change reloads the workspace even after a cancelled dialog; otherwise only a
+        // confirmed dialog reloads.
+        if (!setup.DialogResult.GetValueOrDefault() && !setup.ResumeChanged) return;
+        contextBaselineReady = false;
+        await LoadWorkspaceAsync();
+    }
+}
+
+// from MainWindow.5.cs
+public partial class MainWindow
+{
+    private void HandleExternalLaunch(object? _, CoreWebView2LaunchingExternalUriSchemeEventArgs args) {
+        args.Cancel = true;
+        StatusText.Text = "Keep this application in Evrovia. Open the employer's web application link here.";
+    }
+}
+
+// from MainWindow.5.cs
+public partial class MainWindow
+{
+
+    private void PageNavigationStarting(ApplicationTab tab, object? _, CoreWebView2NavigationStartingEventArgs args) {
+        // Refused navigations return before the revision bump, so the tab's state and reviews are
+        // left unchanged.
+        if (!EmbeddedBrowserPolicy.CanNavigate(args.Uri)) {
+            args.Cancel = true;
+            return;
+        }
+        // Revision changes on every allowed navigation, so any earlier captured value stops
+        // matching.
+        tab.Revision++;
+        tab.Loading = true;
+        // Frames belong to the previous page.
+        tab.Frames.Clear();
+        // Reviews are only downgraded when no auto-apply run is active. Reviews already marked
+        // applied keep their state.
+        if (autoApplyCancellation is null) {
+            foreach (var review in Reviews.Where(r => r.TabId == tab.Id && r.State != "applied")) {
+                review.Ready = false;
+                review.State = "needs_attention";
+                review.Message = "The application page changed. Review it or retry preparation.";
+            }
+            SaveLocalWorkspace();
+            RefreshReviews();
+        }
+        // Window-level browser state follows only the active tab.
+        if (ReferenceEquals(activeTab, tab)) {
+            navigationRevision++;
+            browserLoading = true;
+            UpdateBrowserEmptyState();
+            ResetPlan();
+        }
+    }
+}
+
+// from MainWindow.5.cs
+public partial class MainWindow
+{
+
+    private void PageNavigationCompleted(ApplicationTab tab, object? _, CoreWebView2NavigationCompletedEventArgs args) {
+        tab.Loading = false;
+        if (ReferenceEquals(activeTab, tab)) {
+            browserLoading = false;
+            BrowserAddress.Text = tab.View.Source?.AbsoluteUri ?? "";
+            UpdateBrowserEmptyState();
+            UpdateFormActions();
+        }
+        // A cancelled navigation, such as one refused above, ends with OperationCanceled and is
+        // not reported as a load failure.
+        if (!args.IsSuccess
+            && args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled
+            && ReferenceEquals(activeTab, tab))
+            StatusText.Text = "The page could not load. Check the URL and try again.";
+    }
+}
+
+// from MainWindow.9.xaml.cs
+public partial class MainWindow
+{
+	private async Task LinkedInSearchAsync()
+    {
+        await RefreshLinkedInSelectionAsync();
+        if (!linkedInSignedIn) throw new InvalidOperationException("Sign in to LinkedIn before searching.");
+        var role = LinkedInRoleInput.Text.Trim();
+        var location = LinkedInLocationInput.Text.Trim();
+        if (role.Length == 0 || location.Length == 0) throw new InvalidOperationException("Enter a role and location.");
+        await NavigateAsync("https://www.linkedin.com/jobs/search/?f_AL=true&f_TPR=r259200" +
+            "&keywords=" + Uri.EscapeDataString(role) +
+            "&location=" + Uri.EscapeDataString(location));
+        var tab = activeTab; await WaitForTabAsync(tab);
+        var found = new JobRow[0]; var timer = Stopwatch.StartNew();
+        // Polls every 500 ms, so about 30 tries before giving up with no results.
+        while (timer.Elapsed < TimeSpan.FromSeconds(15))
+        {
+            // Captured tab lets the poll fail fast if the user switches tabs or leaves the site
+            // mid-search.
+            if (activeTab != tab || tab.View.Source == null || !IsLinkedIn(tab.View.Source)) throw new InvalidOperationException("The LinkedIn search page changed.");
+            // Returns at most 25 distinct job ids, rebuilt as canonical view URLs.
+            var links = JsonNode.Parse(await tab.View.ExecuteScriptAsync(
+                "[...new Set([...document.querySelectorAll('a[href*=\"/jobs/view/\"]')].map(link=>link.href.match(/\\/jobs\\/view\\/(\\d+)/)?.[1]).filter(Boolean))].slice(0,25).map(id=>'https://www.linkedin.com/jobs/view/'+id+'/')")) as JsonArray;
+            // Links already in allJobs are dropped, so found holds only new rows and the status
+            // count excludes known jobs. The loop stops at the first non-empty poll, even if more
+            // results load later.
+            if (links?.Count > 0) { found = links.Select(link => link.ToString()).Where(link => allJobs.All(job => job.Id != link)).Select(link => allJobs.FirstOrDefault(job => job.Id == link) ?? new JobRow { IsDiscovered = true, Data = new JsonObject { ["id"]=link, ["url"]=link, ["title"]="LinkedIn role", ["company"]="LinkedIn", ["state"]="new" } }).ToArray(); break; }
+            await Task.Delay(500);
+        }
+        foreach (var job in found) if (!allJobs.Any(existing => existing.Id == job.Id)) allJobs.Add(job);
+        ApplyFilters(null);
+        LinkedInSessionStatus.Text = found.Length == 0 ? "No recent Easy Apply results matched this search." : $"Found {found.Length} LinkedIn jobs. Add the jobs you want to Auto Apply first.";
+    }
+}
+
+// from MainWindow.Actions.cs
+public partial class MainWindow
+{
+    // Selects the current LinkedIn posting shown in the active tab.
+    async Task LinkedInSelectAsync() {
+        if (checkingLinkedIn || !cloud.SignedIn) return;
+        var tab = activeTab; var user = cloud.UserId;
+        var current = tab?.View.Source;
+        // Leaving LinkedIn clears the selection and the typed password.
+        if (current is null || !IsLinkedIn(current)) { LinkedInSessionPanel.Visibility = Visibility.Collapsed; linkedInSelection = null; LinkedInPasswordInput.Clear(); return; }
+        LinkedInSessionPanel.Visibility = Visibility.Visible;
+        ApplicationsNav.Style = CompaniesNav.Style = (System.Windows.Style)FindResource("NavigationButton");
+        LinkedInNav.Style = (System.Windows.Style)FindResource("SelectedNavigationButton");
+        if (tab!.Loading) return;
+        // The checkingLinkedIn flag stops overlapping checks and is always cleared in finally,
+        // even when the script result fails to parse.
+        var revision = tab.Revision; checkingLinkedIn = true;
+        try {
+            var state = JsonNode.Parse(await tab.View.ExecuteScriptAsync("(() => { const visible=e=>e.getClientRects().length>0; const password=[...document.querySelectorAll('input[type=password]')].some(visible); const challenge=/checkpoint|challenge/.test(location.pathname)||[...document.querySelectorAll('input,iframe')].some(e=>visible(e)&&/captcha|one-time-code|verification.?code/i.test([e.name,e.title,e.autocomplete,e.getAttribute('src')].join(' '))); const signedIn=!!document.querySelector('.global-nav__me,a[href*=\"/mynetwork/\"],button[data-control-name=nav.settings]'); return {password,challenge,signedIn}; })()"));
+            // Each await can outlast a tab switch, an account change or a navigation, so a stale
+            // result is dropped here rather than applied to the new state.
+            if (activeTab != tab || user != cloud.UserId || revision != tab.Revision) return;
+            linkedInSignedIn = state?["signedIn"]?.GetValue<bool>() == true;
+            LinkedInLoginFields.Visibility = state?["password"]?.GetValue<bool>() == true ? Visibility.Visible : Visibility.Collapsed;
+            // A verification challenge is reported before the signed-in state, even when both are
+            // true.
+            LinkedInSessionStatus.Text = state?["challenge"]?.GetValue<bool>() == true ? "Complete LinkedIn verification in this browser, then check the session." : linkedInSignedIn ? "LinkedIn signed in · persistent browser ready":  state?["password"]?.GetValue<bool>() == true ? "Sign in once. LinkedIn’s session stays in this account’s browser." : "Open LinkedIn sign-in in the browser, or select a job to continue.";
+            var result = JsonNode.Parse(await tab.View.ExecuteScriptAsync(Script("capture-job")));
+            // The same check runs again after the second script, which can also outlast a
+            // navigation.
+            if (activeTab != tab || user != cloud.UserId || revision != tab.Revision) return;
+            // Only "/jobs/view/" URLs with a description of at least 100 characters are taken, so
+            // other pages and short descriptions are skipped.
+            if (!Uri.TryCreate(result?["url"]?.ToString(), UriKind.Absolute, out var posting) || !posting.AbsolutePath.StartsWith("/jobs/view/", StringComparison.OrdinalIgnoreCase) || (result?["full_description"]?.ToString().Length ?? 0) < 100) return;
+            // Returning when the posting is already selected avoids rescoring and reloading the
+            // résumé card on repeated checks.
+            if (linkedInSelection?.Id == posting.AbsoluteUri) return;
+            result!["id"] = posting.AbsoluteUri;
+            // An existing row is reused by URL id so scores stay shared; otherwise a new
+            // discovered row wraps the captured data.
+            linkedInSelection = allJobs.FirstOrDefault(j => j.Id == posting.AbsoluteUri) ?? new JobRow { Data = result, IsDiscovered = true };
+            tab.Job = linkedInSelection; JobTitle.Text = linkedInSelection.Title; JobCompany.Text = linkedInSelection.Company;
+            JobDescription.Text = linkedInSelection.Data["full_description"]?.ToString() ?? "";
+            ScoreJobs(new(linkedInSelection)); MatchSummary.Text = linkedInSelection.MatchSummary; UpdateResumeFilename(linkedInSelection.Id);
+            await LoadResumeCardAsync(linkedInSelection, false);
+        } catch (Exception) {
+        } finally { checkingLinkedIn = false; }
+    }
+}

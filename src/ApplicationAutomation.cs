@@ -354,6 +354,31 @@ static class ResumeFilename
     }
 }
 
+/// <summary>
+/// The upload name the résumé card proposes when none is saved: "Jane Doe Resume - Backend
+/// Engineer.pdf", or "Resume.pdf" with neither a name nor a title.
+/// </summary>
+static class ResumeRoleFilename
+{
+    internal static string Create(string? fullName, string? jobTitle)
+    {
+        var name = Clean(fullName);
+        var title = Clean(jobTitle);
+        var stem = (name.Length > 0 ? name + " Resume" : "Resume") + (title.Length > 0 ? " - " + title : "");
+        // Room is left for ".pdf" within the 160 characters ResumeFilename allows; a cut never
+        // splits a surrogate pair.
+        if (stem.Length > 156) stem = stem[..(char.IsHighSurrogate(stem[155]) ? 155 : 156)].TrimEnd(' ', '-');
+        return ResumeFilename.Validate(stem + ".pdf", ".pdf");
+    }
+
+    /// <summary>
+    /// Characters a filename can't hold, and dots, become spaces, and runs of spaces become one.
+    /// Without dots the stem has no extension of its own and never starts with a reserved name.
+    /// </summary>
+    static string Clean(string? text) =>
+        Regex.Replace(new string((text ?? "").Select(c => c < ' ' || "<>:\"/\\|?*.".Contains(c) ? ' ' : c).ToArray()), @"\s+", " ").Trim();
+}
+
 sealed class AutoApplyQuestion
 {
     internal required string Key { get; init; }

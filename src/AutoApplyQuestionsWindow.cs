@@ -366,6 +366,12 @@ internal sealed class AutoApplyQuestionsWindow : Window
 
         void UpdateButton(object? sender = null, PropertyChangedEventArgs? e = null)
         {
+            // A suggestion the person edits is their own answer, so its draft label goes.
+            if (!saving && questions.FirstOrDefault(question => ReferenceEquals(question.Answer, sender)) is { IsDraft: true } edited)
+            {
+                edited.IsDraft = false;
+                draftLabels[edited].Visibility = Visibility.Collapsed;
+            }
             int missing = questions.Count(question => question.Accepted() is null);
             use.IsEnabled = !saving && missing == 0;
             // Drafting is offered only while a draftable question's value is empty or whitespace.

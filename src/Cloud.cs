@@ -26,9 +26,10 @@ public sealed class CompanyRow : System.ComponentModel.INotifyPropertyChanged {
     public string CareersUrl { get; init; } = "";
     public int JobCount { get; init; }
     /// <summary>
-    /// N0 follows the current culture, e.g. 12345 gives "12,345 jobs" in en-US.
+    /// N0 follows the current culture, e.g. 12345 gives "12,345 jobs" in en-US. A career page with
+    /// no live count (JobCount -1) shows none.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore] public string JobCountLabel => $"{JobCount:N0} jobs";
+    [System.Text.Json.Serialization.JsonIgnore] public string JobCountLabel => JobCount < 0 ? "" : $"{JobCount:N0} jobs";
     [System.Text.Json.Serialization.JsonIgnore] public bool IsSaved { get; private set; }
     internal void SetSaved(bool value) {
         // Returns early on no change so bindings are not notified without a change.

@@ -20,4 +20,19 @@ static class JobQueuePolicy
             if (DateTimeOffset.TryParse(job[field]?.ToString(), out var expires) && expires <= now) return true;
         return false;
     }
+    /// <summary>
+    /// Applied by state, or by an applied_at time whatever the state says.
+    /// </summary>
+    internal static bool IsApplied(JsonNode job) => job["state"]?.ToString() == "applied" || !string.IsNullOrWhiteSpace(job["applied_at"]?.ToString());
+    /// <summary>
+    /// The match on the 0–100 scale the match filter compares with 60, 75 and 90. Keyword scores
+    /// (4–10) count tenfold; a backend catalog row keeps its fit_score, already on that scale.
+    /// </summary>
+    internal static int? MatchScore(JobRow job)
+    {
+        if (job.Data["strategy"]?.ToString() != "backend_catalog") return job.MatchScore * 10;
+        // ScoreJobs skips catalog rows, so a reloaded one holds its score in Data only.
+        return job.MatchScore ?? (double.TryParse(job.Data["fit_score"]?.ToString(), System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var fit) ? (int)Math.Round(fit) : null);
+    }
 }

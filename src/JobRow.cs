@@ -34,7 +34,10 @@ public sealed class JobRow : INotifyPropertyChanged {
         get => matchedSkills;
         set { matchedSkills = value ?? []; Changed(); Changed(nameof(MatchSummary)); }
     }
-    public string MatchSummary => MatchScore is null ? "" : $"Match {MatchScore}" + (MatchedSkills.Length == 0 ? "" : " · " + string.Join(", ", MatchedSkills));
+    /// <summary>
+    /// On the 0–100 scale the match filter uses.
+    /// </summary>
+    public string MatchSummary => JobQueuePolicy.MatchScore(this) is not { } score ? "" : $"Match {score}" + (MatchedSkills.Length == 0 ? "" : " · " + string.Join(", ", MatchedSkills));
     public JobQueueGroup? QueueGroup { get; set; }
     public bool IsQueued { get; private set; }
     public bool QueueActionEnabled { get; private set; }

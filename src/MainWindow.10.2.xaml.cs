@@ -36,6 +36,8 @@ public partial class MainWindow : Window
             // SingleOrDefault throws if two answers share this id.
             var answer = answers.SingleOrDefault(candidate => candidate?["id"]?.ToString() == request!["id"]?.ToString());
             if (answer is null) continue;
+            // Each native-choice step sends the whole answer, since select and verify need its value.
+            Task<JsonNode> InspectNativeChoiceStateAsync(AutoPage p, string mode) => DispatchStepAsync(p, answer, mode);
 
             // Inside a frame only keyboard opening is used. Coordinate clicks are never attempted
             // there.

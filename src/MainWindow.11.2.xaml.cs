@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             var setupCloud = cloud;
             var setupProfile = Profile;
             var resumeReady = (await onboardingTask)["context"]?["resume_ready"]?.GetValue<bool>() ?? false;
-            var setup = new ProfileSetupWindow(setupCloud, setupProfile, resumeReady, WorkdayVault, RefreshWorkdaySites, () => AutomaticCheckbox.IsChecked == true, SaveAutomaticCheckboxPreference) { Owner = this };
+            var setup = new ProfileSetupWindow(setupCloud, setupProfile, resumeReady, WorkdayVault, RefreshWorkdaySites, () => localWorkspace.AutoAcceptCheckboxes, SaveAutomaticCheckboxPreference) { Owner = this };
             setup.ShowDialog();
             if (setup.LogoutRequested)
             {
@@ -83,8 +83,11 @@ public partial class MainWindow : Window
                 ApplyFilters(selectedId);
             }
         }
-        if (JobsGrid.SelectedItem is JobRow job && browser is null) await NavigateAsync(job.Url);
+        // The selected job opens in its own tab, which later selections of it reuse.
+        if (JobsGrid.SelectedItem is JobRow job && browser is null) await ShowJobTabAsync(job);
         ConfigureWorkdaySettings();
+        // Rebuilt now that this account's workspace is loaded, so the checkbox shows its preference.
+        ConfigureApplicationCheckboxSettings();
         UpdateContextMetrics();
         if (JobsGrid.SelectedItem is JobRow selected) await LoadResumeCardAsync(selected, false);
         // This reads the onboarding result from before setup, so a setup finished in this pass

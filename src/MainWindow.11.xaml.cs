@@ -6,9 +6,10 @@ namespace Evrovia.Windows;
 
 public partial class MainWindow : Window
 {
+	private async void Fill_Click(object sender, RoutedEventArgs e) => await RunAsync("Filling approved fields…", FillResumeUploadAsync);
+
 	private async Task FillResumeUploadAsync()
 	{
-		var jobId = (JobsGrid.SelectedItem as JobRow)?.Id;
 		// The frame, URL, user and navigation revision are captured before any await, so every
 		// later check compares against the page that was reviewed.
 		var frame = scannedPage ?? throw new InvalidOperationException("Scan the application before filling it.");
@@ -16,13 +17,15 @@ public partial class MainWindow : Window
 		var owner = cloud.UserId;
 		var pageUrl = frame.Snapshot["url"]!.ToString();
 		var revision = navigationRevision;
+		// The résumé is the one the résumé buttons act on.
+		var jobId = (await SelectedOrLinkedInJobAsync()).Id;
 		// Runs before the try block, so a fill failure is not reported as "Fields were filled".
 		await FillAsync();
 		const int attempts = 16;
 		try
 		{
 			await CheckReviewedPageAsync(frame, owner, revision, topUrl);
-			var storedDocument = await cloud.CallAsync("v1/application-documents", new { jobId, preview = false });
+			var storedDocument = await cloud.CallAsync("v1/application-documents", new { job_id = jobId, preview = false });
 			var document = Documents.VerifiedBytes(storedDocument);
 			var filename = DocumentFilename(jobId ?? "", storedDocument);
 			// Checked again after the cloud call because the user may have navigated while it was
@@ -85,7 +88,15 @@ public partial class MainWindow : Window
 		var owner = cloud.UserId;
 		var revision = navigationRevision;
 		await CheckReviewedPageAsync(page, owner, revision, topUrl);
-		var answers = JsonSerializer.SerializeToNode(Plan.Where(row => row.Include).Select(row => new { id = row.Id, value = row.Value, type = row.Type, options = row.Options.Select(option => new { label = option.Label, value = option.Value }) }))!.AsArray();
+		// Only approved rows with a value are filled; the answerable ones are saved to Context first.
+		var approved = Plan.Where(row => row.Include && !string.IsNullOrWhiteSpace(row.Value)).ToArray();
+		var saved = approved.Where(row => AutoApplyPolicy.Answerable(row.Label, row.Type)).ToArray();
+		if (saved.Length > 0)
+		{
+			await SaveAnswersAsync(saved);
+			await CheckReviewedPageAsync(page, owner, revision, topUrl);
+		}
+		var answers = JsonSerializer.SerializeToNode(approved.Select(row => new { id = row.Id, value = row.Value, type = row.Type, options = row.Options.Select(option => new { label = option.Label, value = option.Value }) }))!.AsArray();
 		var result = await FillAutoPageAsync(page, answers, owner, CancellationToken.None);
 		await CheckReviewedPageAsync(page, owner, revision, topUrl);
 		var filled = result["filled"]!.GetValue<int>();

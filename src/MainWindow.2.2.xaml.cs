@@ -13,10 +13,12 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Google.Apis.Auth;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
@@ -62,18 +64,8 @@ public partial class MainWindow : Window
     private async void Tailor_Click(object sender, RoutedEventArgs e)
     {
         if (busy || autoApplyStarting || IsAutoApplying) return;
-        GmailRow? job = null;
-        await RunAsync("Tailoring your résumé. This can take a few minutes…", async () =>
-        {
-            var result = await cloud.CallAsync("v1/company-applications/tailor", new { job_id = job!.Id }) ?? throw new InvalidDataException();
-            SaveDocument(result["document"] ?? throw new InvalidDataException(), AutoApplyJob(job));
-            resumeSource = $"{result["source"]}\n{result["job_data"]}";
-            savedProfile = [];
-            UpdateResumeMetrics("Résumé tailored. Download when ready.", null);
-            UpdateContextMetrics();
-        }, false, message => StatusText.Text = job is null && message is not null
-            && (message.StartsWith("Stopped after ") || message.StartsWith("Stopped:"))
-            ? StatusText.Text : message);
+        var (tailor, showError) = ResumeTailoring();
+        await RunAsync("Tailoring your résumé. This can take a few minutes…", tailor, false, showError);
     }
 
     private async void DownloadResume_Click(object sender, RoutedEventArgs e) => await RunAsync("Downloading résumé…", async () =>
@@ -152,10 +144,12 @@ public partial class MainWindow : Window
         // Send clones so edits made while the call is pending change neither the request nor
         // savedProfile.
         var snapshot = Profile.Select(CloneProfile).ToArray();
+        // The body ProfileSetupWindow sends, with the row keys LoadContext reads back; saving from
+        // Context never completes setup.
         await cloud.CallAsync("v1/onboarding", new
         {
-            @override = true,
-            answers = snapshot.Select(p => new { p.Key, p.Value, p.Kind }).ToArray()
+            complete = false,
+            profile = snapshot.Select(p => new { key = p.Key, value = p.Value, kind = p.Kind }).ToArray()
         });
         StatusText.Text = "Profile saved.";
         // savedProfile is replaced only after the server accepted the save.
@@ -243,7 +237,7 @@ private async Task NavigateAsync(string url) { if (autoApplyCancellation is not 
         ShowBrowser();
         var existing = BrowserTabItems.FirstOrDefault(tab => { var u = tab.View.Source; return u is not null && IsLinkedIn(u); });
         if (existing is not null) SelectBrowserTab(existing);
-        else await CreateBrowserTabAsync(new Uri("https://www.linkedin.com/jobs/"), null, true, switchTo: true);
+        else await CreateBrowserTabAsync(new Uri("https://www.linkedin.com/jobs/"), null, true, activate: true);
         await RefreshLinkedInSessionAsync();
         ApplicationsNav.Style = FindResource("NavigationButton") as Style;
         LinkedInNav.Style = FindResource("SelectedNavigationButton") as Style;
@@ -255,7 +249,7 @@ private async Task NavigateAsync(string url) { if (autoApplyCancellation is not 
         CompaniesPanel.Visibility = Visibility.Visible;
         ApplicationsNav.Style = LinkedInNav.Style = FindResource("NavigationButton") as Style;
         CompaniesNav.Style = FindResource("SelectedNavigationButton") as Style;
-        if (allCompanies.Count == 0) await RunAsync("Loading company atlas…", LoadCompaniesAsync);
+        if (allCompanies.Count == 0) await RunAsync("Loading company atlas…", LoadCompanies);
     }
 
     private void QueueSidebar_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -273,19 +267,21 @@ private async Task NavigateAsync(string url) { if (autoApplyCancellation is not 
     private async void Profile_Click(object sender, RoutedEventArgs e) =>
         await RunAsync("Editing your profile…", async () =>
         {
-            // Free-form results are saved as answers and the dialog reopens; only a structured
-            // result ends the loop, and cancelling throws out of it.
-            while (true)
-            {
-                var result = await ProfileDialog.ShowAsync(this, Profile.Select(CloneProfile))
-                    ?? throw new OperationCanceledException();
-                if (result.Structured) break;
-                await SaveAnswersAsync(AnswerRow.FromProfile(result.Free));
-            }
+            // The profile is edited in the Context tab's profile section, shown before the grid is
+            // saved so a value the save refuses is in view.
+            InspectorTabs.SelectedItem = ProfileTab;
+            ContextProfileSection.IsExpanded = true;
+            await SaveProfileAsync();
         });
 
     private async void OpenGmail_Click(object sender, RoutedEventArgs e) =>
         await RunAsync("Opening Gmail…", () => NavigateAsync("https://mail.google.com/mail/u/0/#inbox"));
+
+    private void Back_Click(object sender, RoutedEventArgs e)
+    {
+        StopAutoApply();
+        if (browser?.CanGoBack == true) browser.GoBack();
+    }
 
     private void Forward_Click(object sender, RoutedEventArgs e)
     {
@@ -305,6 +301,15 @@ private async Task NavigateAsync(string url) { if (autoApplyCancellation is not 
     {
         if (BrowserAddressIcon is not null)
             BrowserAddressIcon.Text = BrowserAddress.Text.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "\uE72E" : "\uE774";
+    }
+
+    private async void Address_KeyDown(object sender, KeyEventArgs e)
+    {
+        // Enter opens the typed address in the active tab; NavigateAsync refuses anything but a
+        // full http(s) URL.
+        if (e.Key != Key.Enter) return;
+        e.Handled = true;
+        await RunAsync("Opening page…", () => NavigateAsync(BrowserAddress.Text));
     }
 
     private void UpdateBrowserToolbar()

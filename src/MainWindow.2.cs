@@ -130,6 +130,16 @@ public partial class MainWindow
             throw new InvalidOperationException("The application page changed. Retry this job from Review.");
     }
 
+    /// <summary>
+    /// The page script src/Scripts/name.js, shipped in the assembly.
+    /// </summary>
+    private static string Script(string name)
+    {
+        using var stream = typeof(MainWindow).Assembly.GetManifestResourceStream("Evrovia.Windows.Scripts." + name + ".js")
+            ?? throw new InvalidOperationException("The page script " + name + " is missing.");
+        using var reader = new StreamReader(stream);
+        return reader.ReadToEnd();
+    }
     private static Task<string> ExecutePageAsync(AutoPage page, string script) => page.Frame is null ? page.Tab.View.ExecuteScriptAsync(script) : page.Frame.ExecuteScriptAsync(script);
 
     private async Task<JsonNode?> FillAutoPageAsync(AutoPage page, JsonArray answers, string? owner, CancellationToken token)
@@ -138,7 +148,7 @@ public partial class MainWindow
         var quoted = JsonSerializer.Serialize(id);
         // The result is written only while the window slot still carries this run's key, so a
         // later run never receives an earlier run's late result or error.
-        await ExecutePageAsync(page, $"window.__evroviaFillResult={{key:{quoted}}}; window.__evroviaScanRun={quoted}; Promise.resolve({WebActionScript("execute-automation-fill", answers.ToJsonString())}).then(result=>{{if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult.result=result;}},error=>{{if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult.error=String(error);}});");
+        await ExecutePageAsync(page, $"window.__evroviaFillResult={{key:{quoted}}}; window.__evroviaScanRun={quoted}; Promise.resolve({Script("automation-fill").Replace("__ANSWERS__", answers.ToJsonString())}).then(result=>{{if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult.result=result;}},error=>{{if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult.error=String(error);}});");
         var timer = Stopwatch.StartNew();
         try
         {
@@ -156,9 +166,9 @@ public partial class MainWindow
         finally
         {
             // Cleanup clears the slots only if they still hold this run's key, leaving a newer run
-            // intact; cancellation is not logged and propagates.
+            // intact; a failed cleanup is ignored and cancellation propagates.
             try { await ExecutePageAsync(page, $"if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult=null; if(window.__evroviaScanRun==={quoted}) window.__evroviaScanRun=null;"); }
-            catch (Exception error) when (error is not OperationCanceledException) { SaveDiagnostic(error, "fill field-action cleanup"); }
+            catch (Exception error) when (error is not OperationCanceledException) { }
         }
     }
 
@@ -268,16 +278,11 @@ public partial class MainWindow
             await tab.View.EnsureCoreWebView2Async(browserEnvironment);
             if (account != cloud.UserId) throw new OperationCanceledException();
             var core = tab.View.CoreWebView2;
-            // Dev tools and external protocol launches are blocked; popups open as tabs below
-            // instead.
+            // Dev tools and external protocol launches are blocked; popups open as tabs instead
+            // (AttachBrowserTabEvents).
             core.Settings.AreDevToolsEnabled = false;
-            core.LaunchingExternalUriScheme += (_, args) => args.Cancel = true;
-            core.NavigationStarting += BrowserTab_NavigationStarting;
-            core.NavigationCompleted += BrowserTab_NavigationCompleted;
-            core.HistoryChanged += BrowserTab_HistoryChanged;
             core.DocumentTitleChanged += (_, _) => { tab.Title = tab.View.CoreWebView2.DocumentTitle; if (ReferenceEquals(activeTab, tab)) { BrowserTabs.Items.Refresh(); BrowserTabs.ScrollIntoView(tab); } };
-            core.FrameCreated += BrowserTab_FrameCreated;
-            core.NewWindowRequested += (_, args) => { args.Handled = true; if (args.Uri is { Length: > 0 } child) BrowserTab_NewWindowRequested(tab, child); };
+            AttachBrowserTabEvents(tab, core);
             BrowserTabItems.Add(tab);
             if (activate) SelectBrowserTab(tab);
             else tab.View.Visibility = Visibility.Collapsed;
@@ -397,8 +402,9 @@ public partial class MainWindow
         BrowserTabItems.Clear();
         BrowserHost.Children.Clear();
         // Dropping the environment makes the next tab build one for whichever account is then
-        // signed in.
+        // signed in; EnsureBrowserAsync then opens a new first tab.
         browserEnvironment = null;
+        browserInitialization = null;
         UpdateBrowserEmptyState();
     }
 
@@ -440,6 +446,8 @@ public partial class MainWindow
         // Failures are already shown with a retry button, so the timer swallows them.
         answerSaveTimer.Tick += async (_, _) => { answerSaveTimer.Stop(); try { await FlushAnswerEditsAsync(); } catch (Exception) { } };
         CollectionViewSource.GetDefaultView(Answers).Filter = value => value is AnswerRow row && (string.IsNullOrWhiteSpace(ContextSearchInput.Text) || (row.Label + " " + row.Value).Contains(ContextSearchInput.Text.Trim(), StringComparison.OrdinalIgnoreCase));
+        // Context opens read-only; Edit unlocks the grids.
+        SetContextEditing(false);
     }
     private static AnswerRow CloneAnswer(AnswerRow row) => new() { Id = row.Id, Label = row.Label, Value = row.Value, Type = row.Type, Options = row.Options.ToArray(), Include = row.Include, Required = row.Required, HistoryField = row.HistoryField, RequiresEmployerReview = row.RequiresEmployerReview, ReviewExistingAnswer = row.ReviewExistingAnswer };
 
@@ -496,6 +504,45 @@ public partial class MainWindow
 
     private async void RetryAnswerSave_Click(object sender, RoutedEventArgs e) => await RunAsync("Saving your answers…", FlushAnswerEditsAsync);
 
+    /// <summary>
+    /// A plan answer the user changes is queued for the 650 ms auto-save to Context.
+    /// </summary>
+    private void PlanAnswerChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is AnswerRow row && e.PropertyName == nameof(AnswerRow.Value)) QueueAnswerEdit(row);
+    }
+
+    /// <summary>
+    /// Keeps unsaved answer edits in the owner's local workspace, so they are sent after the next
+    /// sign-in or start.
+    /// </summary>
+    private void PersistAnswerEdits()
+    {
+        if (answerEditOwner.Length == 0 || answerEditOwner != localWorkspaceOwner) return;
+        if (pendingAnswerEdits.Count == 0 && localWorkspace.PendingAnswerEdits.Count == 0) return;
+        localWorkspace.PendingAnswerEdits = pendingAnswerEdits.Values.Select(row =>
+        {
+            // Internal flags are not stored, so a reviewed choice keeps its catalog type in Type.
+            var saved = CloneAnswer(row);
+            saved.Type = StoredAnswerType(row);
+            return saved;
+        }).ToList();
+        SaveLocalWorkspace();
+    }
+
+    /// <summary>
+    /// Queues the edits kept by PersistAnswerEdits for the account whose workspace just loaded.
+    /// </summary>
+    private void RestoreAnswerEdits()
+    {
+        pendingAnswerEdits.Clear();
+        answerEditOwner = cloud.UserId;
+        foreach (var row in localWorkspace.PendingAnswerEdits) pendingAnswerEdits[row] = CloneAnswer(row);
+        if (pendingAnswerEdits.Count == 0) return;
+        AnswerSaveStatus.Text = "Saving answers to Context…";
+        answerSaveTimer?.Start();
+    }
+
     private static AnswerRow ContextAnswerRow(JsonObject record)
     {
         var options = FieldOptions(record);
@@ -504,6 +551,26 @@ public partial class MainWindow
         // raw text is kept.
         var matched = ChoiceValue(raw, options);
         return new() { Label = record["question"]?.ToString() ?? "", Value = matched.Length == 0 ? raw : matched, Type = record["field_type"]?.ToString() ?? "text", Options = options };
+    }
+
+    /// <summary>
+    /// The field's options [{label, value}]; entries with an empty label or value are dropped.
+    /// </summary>
+    private static AnswerOption[] FieldOptions(JsonNode? field) =>
+        (field?["options"] as JsonArray ?? []).OfType<JsonObject>()
+            .Select(option => new AnswerOption { Label = option["label"]?.ToString() ?? "", Value = option["value"]?.ToString() ?? "" })
+            .Where(option => option.Label.Length > 0 && option.Value.Length > 0).ToArray();
+
+    /// <summary>
+    /// The value of the option whose value or label (ignoring case) is the answer, or "" when none
+    /// is. Without options the answer is free text and is returned as given.
+    /// </summary>
+    private static string ChoiceValue(string raw, AnswerOption[] options)
+    {
+        if (options.Length == 0) return raw;
+        var answer = raw.Trim();
+        return (options.FirstOrDefault(option => option.Value == answer)
+            ?? options.FirstOrDefault(option => option.Label.Equals(answer, StringComparison.OrdinalIgnoreCase)))?.Value ?? "";
     }
 
     private static string ContextAnswerKey(AnswerRow row)

@@ -83,11 +83,18 @@ private async void SearchLinkedInAndStart_Click(object sender, RoutedEventArgs e
         // exists.
         Jobs.Clear();
         // Rows are deduplicated by URL. A row without a URL gets a fresh Guid key, so such rows
-        // are never merged with each other.
-        foreach (var item in found.DistinctBy(row => row["url"]?.GetValue<string>() ?? Guid.NewGuid().ToString())) Jobs.Add(new JobRow { Data = item.DeepClone().AsObject() });
+        // are never merged with each other. ApplyFilters rebuilds Jobs from allJobs, so a new id
+        // joins allJobs and a known id reuses its row.
+        foreach (var item in found.DistinctBy(row => row["url"]?.GetValue<string>() ?? Guid.NewGuid().ToString()))
+        {
+            var row = new JobRow { Data = item.DeepClone().AsObject() };
+            if (allJobs.FirstOrDefault(job => job.Id == row.Id) is { } known) row = known; else allJobs.Add(row);
+            Jobs.Add(row);
+        }
+        var first = Jobs[0];
         JobsGrid.SelectedIndex = 0;
         ApplyFilters();
-        await CaptureLinkedInPostingAsync(Jobs[0], activeTab!, cloud.UserId, CancellationToken.None);
+        await CaptureLinkedInPostingAsync(first, activeTab!, cloud.UserId, CancellationToken.None);
         await SyncLinkedInQueueAsync(cloud.UserId);
     });
 }
@@ -119,6 +126,23 @@ private async Task CaptureLinkedInPostingAsync(JobRow job, ApplicationTab tab, s
         await Task.Delay(350, token);
     }
     throw new InvalidOperationException("LinkedIn did not expose the selected role’s complete description. Check sign-in and this job in Review.");
+}
+private Task SyncLinkedInQueueAsync(string owner)
+{
+    // A search that outlived its account queues nothing for the next one.
+    if (owner != cloud.UserId) return Task.CompletedTask;
+    // The LinkedIn rows the search left in allJobs join the Auto Apply queue, except those already
+    // queued, applied or in Review, the same rows the queue toggle would refuse.
+    var reviewed = Reviews.Select(review => AutoApplyPolicy.Destination(review.JobUrl)).ToHashSet();
+    var added = 0;
+    foreach (var job in allJobs.Where(LinkedInJob).ToArray())
+    {
+        if (AlreadyApplied(job) || !CanQueueForAutoApply(job) || reviewed.Contains(AutoApplyPolicy.Destination(job.Url)) || queuedAutoApply.Any(queued => SameApplication(queued, job))) continue;
+        AddJobToAutoApply(job);
+        added++;
+    }
+    LinkedInSessionStatus.Text = added == 0 ? "No new LinkedIn jobs to queue." : $"Queued {added} LinkedIn jobs. Choose Use LinkedIn queue to start Auto Apply.";
+    return Task.CompletedTask;
 }
 internal string? PublicCompaniesUrl { get; set; }
 internal Func<string, CancellationToken, Task<bool>>? AvailabilityCheck { get; set; }
@@ -197,6 +221,133 @@ void LoadContext(JsonNode onboarding)
     RememberContextBaseline();
     UpdateContextMetrics();
 }
+async void RefreshContext_Click(object sender, RoutedEventArgs e) => await RunAsync("Refreshing Context…", async () => LoadContext(await cloud.CallAsync("v1/onboarding")));
+/// <summary>
+/// The Context header counts the filled profile facts, the saved answers and the jobs with a
+/// tailored résumé (the flag the queue's résumé filter reads).
+/// </summary>
+void UpdateContextMetrics()
+{
+    static string Count(int count, string one, string many) => $"{count:N0} {(count == 1 ? one : many)}";
+    ContextProfileCount.Text = Count(Profile.Count(row => !string.IsNullOrWhiteSpace(row.Value)), "profile fact", "profile facts");
+    ContextAnswerCount.Text = Count(Answers.Count(row => !string.IsNullOrWhiteSpace(row.Label)), "saved answer", "saved answers");
+    ContextResumeCount.Text = Count(allJobs.Count(job => job.Data["resume_is_tailored"]?.ToString() == "true"), "tailored résumé", "tailored résumés");
+}
+/// <summary>
+/// The profile and answer grids are editable only between Edit and Save or Cancel.
+/// </summary>
+void SetContextEditing(bool editing)
+{
+    ProfileGrid.IsReadOnly = AnswersGrid.IsReadOnly = !editing;
+    ContextEditActions.Visibility = editing ? Visibility.Visible : Visibility.Collapsed;
+    ContextEditButton.Visibility = editing ? Visibility.Collapsed : Visibility.Visible;
+}
+void EditContext_Click(object sender, RoutedEventArgs e) { SetContextEditing(true); ContextProfileSection.IsExpanded = true; ContextEditStatus.Text = "Edit your profile and saved answers, then choose Save."; }
+async void SaveContextChanges_Click(object sender, RoutedEventArgs e) => await RunAsync("Saving Context…", async () =>
+{
+    // ContextHasEdits commits the grids' pending edits first, so the rows below hold what was typed.
+    if (!ContextHasEdits()) { SetContextEditing(false); ContextEditStatus.Text = "No Context changes to save."; return; }
+    if (Profile.Any(row => savedProfile.FirstOrDefault(saved => saved.Key == row.Key)?.Value != row.Value)) await SaveProfileAsync();
+    var answers = Answers.Where(row => !string.IsNullOrWhiteSpace(row.Label) && !string.IsNullOrWhiteSpace(row.Value) && (!savedAnswers.TryGetValue(ContextAnswerKey(row), out var saved) || saved.Value != row.Value)).ToArray();
+    if (answers.Length > 0) await SaveAnswersAsync(answers);
+    // The saves move the baseline, so what still differs was not saved: a blank answer or one
+    // Context can't reuse. Editing stays open for it.
+    if (ContextHasEdits()) { ContextEditStatus.Text = "Blank answers and answers Context can't reuse were not saved. Change them or choose Cancel."; return; }
+    SetContextEditing(false);
+    ContextEditStatus.Text = "Context saved.";
+    RecordTourEvent("contextSaved");
+}, true, message => ContextEditStatus.Text = message);
+void CancelContextChanges_Click(object sender, RoutedEventArgs e)
+{
+    if (busy) return;
+    // A row still being edited is dropped first; the collections can't be rebuilt under it.
+    ProfileGrid.CancelEdit(DataGridEditingUnit.Row); AnswersGrid.CancelEdit(DataGridEditingUnit.Row);
+    Profile.Clear(); foreach (var row in savedProfile) Profile.Add(CloneProfile(row));
+    Answers.Clear(); foreach (var row in savedAnswers.Values) Answers.Add(CloneAnswer(row));
+    SetContextEditing(false);
+    ContextEditStatus.Text = "Your Context edits were discarded.";
+    UpdateContextMetrics();
+}
+/// <summary>
+/// Answers the server saved become the Context baseline and show in the Answers grid: the row with
+/// the same key takes the saved value, and a new question is added.
+/// </summary>
+void MergeSavedAnswers(IEnumerable<AnswerRow> rows)
+{
+    foreach (var row in rows)
+    {
+        var key = ContextAnswerKey(row);
+        savedAnswers[key] = CloneAnswer(row);
+        if (Answers.FirstOrDefault(answer => ContextAnswerKey(answer).Equals(key, StringComparison.OrdinalIgnoreCase)) is { } shown) shown.Value = row.Value;
+        else Answers.Add(CloneAnswer(row));
+    }
+    UpdateContextMetrics();
+}
+async void AddContextAnswer_Click(object sender, RoutedEventArgs e)
+{
+    var row = new AnswerRow { Label = ContextQuestionInput.Text.Trim(), Value = ContextAnswerInput.Text.Trim() };
+    if (row.Label.Length == 0 || row.Value.Length == 0) { ContextQuickAddStatus.Text = "Enter a question and your answer."; return; }
+    // SaveAnswersAsync skips such a question without a word, so it is refused here.
+    if (!CanSaveReviewedAnswer(row)) { ContextQuickAddStatus.Text = "This question can't be stored in reusable Context. Keep passwords in sign-in settings and complete verification or attestations on the employer page."; return; }
+    await RunAsync("Saving to Context…", async () =>
+    {
+        await SaveAnswersAsync([row]);
+        ContextQuestionInput.Clear(); ContextAnswerInput.Clear();
+        ContextQuickAddStatus.Text = "Saved to Context.";
+        RecordTourEvent("contextSaved");
+    }, true, message => ContextQuickAddStatus.Text = message);
+}
+void PasteContext_Click(object sender, RoutedEventArgs e)
+{
+    string text;
+    // Another app can hold the clipboard open for a moment.
+    try { text = Clipboard.ContainsText() ? Clipboard.GetText() : ""; }
+    catch (System.Runtime.InteropServices.ExternalException) { ContextQuickAddStatus.Text = "The clipboard is in use. Try Paste again."; return; }
+    if (string.IsNullOrWhiteSpace(text)) { ContextQuickAddStatus.Text = "Copy a question and its answer, then choose Paste."; return; }
+    ImportContextText(text, "Clipboard text");
+}
+/// <summary>
+/// Fills the quick-add boxes for review: the lines up to the first one ending in "?" are the
+/// question (the first line when none does), and the lines after it are the answer.
+/// </summary>
+void ImportContextText(string text, string source)
+{
+    var lines = text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+    if (lines.Length == 0) { ContextQuickAddStatus.Text = source + " has no question to import."; return; }
+    var end = Math.Max(0, Array.FindIndex(lines, line => line.EndsWith('?')));
+    ContextQuestionInput.Text = string.Join(" ", lines[..(end + 1)]);
+    ContextAnswerInput.Text = string.Join("\n", lines[(end + 1)..]);
+    ContextQuickAddStatus.Text = source + " imported. Check the question and answer, then choose Add answer.";
+}
+void ContextSearch_Changed(object sender, TextChangedEventArgs e)
+{
+    // A view can't refresh while a row is being edited, so the edit is committed first.
+    AnswersGrid.CommitEdit(); AnswersGrid.CommitEdit();
+    System.Windows.Data.CollectionViewSource.GetDefaultView(Answers).Refresh();
+}
+/// <summary>
+/// Forgets this account's Context session: the baseline, quick-add text, queued answer edits (kept
+/// on disk by PersistAnswerEdits first) and the Workday settings.
+/// </summary>
+void ClearContextSession()
+{
+    answerSaveTimer?.Stop();
+    pendingAnswerEdits.Clear();
+    answerEditOwner = "";
+    // A screenshot still being read is dropped.
+    contextImportRevision++;
+    savedProfile = [];
+    savedAnswers.Clear();
+    contextBaselineReady = false;
+    SetContextEditing(false);
+    ContextQuestionInput.Clear(); ContextAnswerInput.Clear(); ContextSearchInput.Clear();
+    ContextQuickAddStatus.Text = ContextEditStatus.Text = AnswerSaveStatus.Text = ResumeStatus.Text = "";
+    RetryAnswerSaveButton.Visibility = Visibility.Collapsed;
+    ReadContextImageButton.IsEnabled = AddContextAnswerButton.IsEnabled = true;
+    workdaySettingsOwner = "";
+    WorkdayPasswordSettings.ClearSecret();
+    WorkdaySites.ItemsSource = null;
+}
 /// <summary>
 /// One file per user, named by the first 24 hex characters (96 bits) of the SHA-256 of the user id.
 /// The siblings below swap ".txt" for ".skills.txt" and ".filters.json".
@@ -237,6 +388,27 @@ void ShowSearchDetails_Click(object sender, RoutedEventArgs e) => SearchDetailsP
 void QueueFilters_Click(object sender, RoutedEventArgs e) { QueueFiltersPopup.IsOpen = !QueueFiltersPopup.IsOpen; if (QueueFiltersPopup.IsOpen) SearchInput.Focus(); }
 void QueueFilters_KeyDown(object sender, KeyEventArgs e) { if (e.Key != Key.Escape) return; QueueFiltersPopup.IsOpen = false; QueueFilters.Focus(); e.Handled = true; }
 void SaveTargetRoles() { UpdateSearchSummary(); Directory.CreateDirectory(Path.GetDirectoryName(TargetRolesPath)!); File.WriteAllText(TargetRolesPath, SearchRolesText.Trim()); File.WriteAllText(SkillKeywordsPath, SearchSkillsText.Trim()); File.WriteAllText(CatalogPreferencesPath, JsonSerializer.Serialize(new{location=searchLocationText,companies=searchCompaniesText,posted_index=PostedFilter.SelectedIndex,workplace_index=WorkModeFilter.SelectedIndex})); }
+/// <summary>
+/// The entries of a search field as KeywordMatcher.ParseRoles reads them, without its fallback:
+/// split on line breaks, commas and semicolons, 2–100 characters, no repeats ignoring case, at
+/// most 20. So the summary counts the roles a search sends.
+/// </summary>
+static string[] CatalogTerms(string text) => [.. System.Text.RegularExpressions.Regex.Split(text, @"[\r\n,;]+").Select(term => term.Trim()).Where(term => term.Length is >= 2 and <= 100).Distinct(StringComparer.OrdinalIgnoreCase).Take(20)];
+void EditSearch_Click(object sender, RoutedEventArgs e)
+{
+    var dialog = new WorkspaceDialog(this, "Edit search", "Roles and skills guide every search. Put each on its own line or separate them with commas.");
+    var roles = dialog.AddField("Roles", "search.roles", SearchRolesText, 96, 2100);
+    var skills = dialog.AddField("Skills", "search.skills", SearchSkillsText, 72, 3000);
+    dialog.AddPrimaryAction("Save search", "search.save", () =>
+    {
+        SearchRolesText = roles.Text.Trim();
+        SearchSkillsText = skills.Text.Trim();
+        SaveTargetRoles();
+        dialog.Complete();
+        return Task.CompletedTask;
+    });
+    dialog.ShowDialog();
+}
 async void Refresh_Click(object sender, RoutedEventArgs e) => await RunAsync("Refreshing applications…", LoadWorkspaceAsync);
 async void Job_Changed(object sender, SelectionChangedEventArgs e)
 {
@@ -252,9 +424,10 @@ async void Job_Changed(object sender, SelectionChangedEventArgs e)
     if (autoApplyCancellation is not null || selectingTabJob) return;
     if (displayedJobId != job.Id)
     {
-        displayedJobId = job.Id;
         if (Workspace.Visibility == Visibility.Visible)
         {
+            // Set only once shown, so a job selected while the workspace was hidden opens later.
+            displayedJobId = job.Id;
             try
             {
                 // The user is captured before the awaits. Results are applied only if the same
@@ -287,6 +460,20 @@ internal async Task AddJobAsync(string url)
     await LoadWorkspaceAsync();
     // If the added URL is not in the reloaded queue, the previous selection stays.
     JobsGrid.SelectedItem = Jobs.FirstOrDefault(j => j.Id == normalized.AbsoluteUri) ?? JobsGrid.SelectedItem;
+}
+void AddJob_Click(object sender, RoutedEventArgs e)
+{
+    if (busy) return;
+    var dialog = new WorkspaceDialog(this, "Add job", "Paste the link to a job posting or its application page.");
+    var url = dialog.AddField("Job URL", "addJob.url", "", 56, 2048);
+    dialog.AddPrimaryAction("Add job", "addJob.add", async () =>
+    {
+        // The dialog stays open with the error when the job could not be added.
+        var added = false;
+        await RunAsync("Adding job…", async () => { await AddJobAsync(url.Text); added = true; }, true, dialog.Report);
+        if (added) dialog.Complete();
+    });
+    dialog.ShowDialog();
 }
 async void MarkApplied_Click(object sender, RoutedEventArgs e) => await RunAsync("Updating application…", () => MarkJobAppliedAsync(Selected));
     internal string PublicJobsSearchUrl { get; set; } = new Uri(CloudClient.Production, "v1/public/jobs").ToString();

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Wpf;
@@ -169,7 +170,7 @@ public partial class MainWindow : System.Windows.Window {
         var job = await SelectedOrLinkedInJobAsync();
         var owner = cloud.UserId;
         var path = await ResumeFileAsync(job);
-        new ResumeEditorWindow(cloud, job, path, result => SaveEditedResumeAsync(job, result)) { Owner = this }.ShowDialog();
+        new ResumeEditorWindow(cloud, job, path, result => ApplyGeneratedResumeAsync(owner, job, result)) { Owner = this }.ShowDialog();
     });
     async void RefreshResume_Click(object sender, RoutedEventArgs e) => await RunAsync("Refreshing résumé…", async () => {
         var job = await SelectedOrLinkedInJobAsync();
@@ -186,6 +187,22 @@ public partial class MainWindow : System.Windows.Window {
         await File.WriteAllBytesAsync(path, bytes);
         resumePreviewFiles.Add(path);
         return path;
+    }
+    /// <summary>
+    /// One folder name per id: ids are URLs and can't name a folder as they are, so the first 24 hex
+    /// characters of their SHA-256 stand in for them.
+    /// </summary>
+    static string Cache(string id) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(id)))[..24];
+    /// <summary>
+    /// The job the résumé buttons act on. On a LinkedIn tab the posting on screen is captured
+    /// first, so it wins over the grid selection as in Selected; with neither, Selected throws
+    /// "Select an application first." for RunAsync to show.
+    /// </summary>
+    async Task<JobRow> SelectedOrLinkedInJobAsync() {
+        if (activeTab?.View.Source is { } currentUri && IsLinkedIn(currentUri)) {
+            await RefreshLinkedInSessionAsync();
+        }
+        return Selected;
     }
     async void PreviewResume_Click(object sender, RoutedEventArgs e) => await RunAsync("Opening résumé preview…", async () => {
         var job = await SelectedOrLinkedInJobAsync();
@@ -227,13 +244,13 @@ public partial class MainWindow : System.Windows.Window {
             if (change is null) {
                 continue;
             }
-            Add($"{string.Join(" · ", new[] { change["role"]?.ToString(), change["company"]?.ToString(), change["change_type"]?.ToString() }.Where(s => !string.IsNullOrEmpty(s)))}", change["original"]?.ToString() ?? "", change["tailored"]?.ToString() ?? "");
+            AddBeforeAfter(body, $"{string.Join(" · ", new[] { change["role"]?.ToString(), change["company"]?.ToString(), change["change_type"]?.ToString() }.Where(s => !string.IsNullOrEmpty(s)))}", change["original"]?.ToString() ?? "", change["tailored"]?.ToString() ?? "");
         }
         foreach (var skillChange in changes?["technical_skill_changes"] as JsonArray ?? []) {
             if (skillChange is null) {
                 continue;
             }
-            Add((skillChange["category"]?.ToString() ?? "Technical") + " skills", string.Join(" · ", (skillChange["original_order"] as JsonArray ?? []).Select(s => s?.ToString())), string.Join(" · ", (skillChange["tailored_order"] as JsonArray ?? []).Select(s => s?.ToString())));
+            AddBeforeAfter(body, (skillChange["category"]?.ToString() ?? "Technical") + " skills", string.Join(" · ", (skillChange["original_order"] as JsonArray ?? []).Select(s => s?.ToString())), string.Join(" · ", (skillChange["tailored_order"] as JsonArray ?? []).Select(s => s?.ToString())));
         }
         // A count of one means only the heading was added, so neither list produced an entry.
         if (body.Children.Count == 1) {
@@ -272,8 +289,13 @@ public partial class MainWindow : System.Windows.Window {
         }
         var job = await SelectedOrLinkedInJobAsync();
         var owner = cloud.UserId;
-        new ResumeSizeWindow(cloud, job, result => SaveEditedResumeAsync(job, result)) { Owner = this }.ShowDialog();
+        new ResumeSizeWindow(cloud, job, result => ApplyGeneratedResumeAsync(owner, job, result)) { Owner = this }.ShowDialog();
     });
+    void CustomResume_Click(object sender, RoutedEventArgs e) {
+        // The result is installed for the account that opened the window, never for another.
+        var owner = cloud.UserId;
+        new CustomResumeWindow(cloud, (job, result) => ApplyGeneratedResumeAsync(owner, job, result)) { Owner = this }.ShowDialog();
+    }
     /// <summary>
     /// Matches the bare domain or any subdomain. The leading dot rejects hosts like
     /// "notlinkedin.com".
@@ -340,9 +362,9 @@ public partial class MainWindow : System.Windows.Window {
         }
     }
     void ResumeFilename_Changed(object sender, RoutedEventArgs e) {
-        // Edits are ignored while text is set in code, when signed out, or when the local
-        // workspace belongs to another user.
-        if (updatingResumeFilename || !cloud.SignedIn || localWorkspaceOwner != cloud.UserId) {
+        // Edits are ignored while text is set in code, when signed out, when the local workspace
+        // belongs to another user, or before the card shows any job.
+        if (updatingResumeFilename || !cloud.SignedIn || localWorkspaceOwner != cloud.UserId || string.IsNullOrEmpty(resumeFilenameJob)) {
             return;
         }
 

@@ -16,8 +16,9 @@ public partial class MainWindow : Window {
         if (questions.Any(q => q.Accepted() is null)) throw new InvalidOperationException("Answer every question using the available options.");
         // Reusable answers are sent in batches of 100, so 250 answers make three calls (100, 100,
         // 50). If a later batch fails, the earlier batches stay saved.
-        foreach (var chunk in questions.Where(q => q.Reusable).Select(q => new { label = q.Answer.Label, value = q.Accepted(), type = q.Answer.Type, options = q.Answer.Options.Select(o => new { label = o.Label, value = o.Value }).ToArray() }).Chunk(100)) {
-            var saved = await cloud.CallAsync("v1/context/answers/save", new { answers = chunk, removed = Array.Empty<object>() }, cancellationToken: token);
+        // The body SaveAnswersAsync sends, with the answer keys Context reads back.
+        foreach (var chunk in questions.Where(q => q.Reusable).Select(q => new { question = q.Answer.Label, answer = q.Accepted(), field_type = q.Answer.Type, options = q.Answer.Options.Select(o => new { label = o.Label, value = o.Value }).ToArray() }).Chunk(100)) {
+            var saved = await cloud.CallAsync("v1/context/answers/save", new { answers = chunk, fields = Array.Empty<object>(), job_id = (string?)null }, cancellationToken: token);
             // The owner and token are checked again after each await, in case the run was
             // cancelled or taken over during the call.
             CheckAutoApply(owner, token);

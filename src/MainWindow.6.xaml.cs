@@ -91,5 +91,19 @@ public partial class MainWindow : Window
 
     private sealed record PendingQuestions(JobRow Job, ApplicationReview Review, ApplicationTab Tab, long Revision, CoreWebView2Frame Frame, string PageUrl, List<AnswerRow> Questions);
 
-    private sealed record CareerPage(string Name, string Slug, string Url, string[] Roles, string[] Collections);
+    /// <summary>
+    /// A known career page. IsWork and Us choose the company scopes it joins in LoadCompanies.
+    /// </summary>
+    private sealed record CareerPage(string Name, string Slug, string Url, string[] Roles, string[] Collections, bool IsWork, bool Us);
+
+    /// <summary>
+    /// Reads the career pages embedded as Evrovia.Windows.career-pages.json, keyed by slug ignoring
+    /// case. Without that resource the directory lists the public company index alone.
+    /// </summary>
+    private static Dictionary<string, CareerPage> LoadCareerPages()
+    {
+        using var stream = typeof(MainWindow).Assembly.GetManifestResourceStream("Evrovia.Windows.career-pages.json");
+        var pages = stream is null ? [] : JsonSerializer.Deserialize<CareerPage[]>(stream, JsonSerializerOptions.Web) ?? [];
+        return pages.DistinctBy(page => page.Slug, StringComparer.OrdinalIgnoreCase).ToDictionary(page => page.Slug, StringComparer.OrdinalIgnoreCase);
+    }
 }

@@ -82,13 +82,24 @@ public partial class MainWindow : Window
     Task? browserInitialization;
     bool windowClosed;
     string? scannedUrl;
+    /// <summary>
+    /// The document (main page or frame) the plan was scanned from; fill and attach run in it.
+    /// </summary>
+    AutoPage? scannedPage;
     long navigationRevision;
     bool browserLoading;
     string? displayedJobId;
     string? resumeSource;
     string? targetRolesOwner;
     string? lastSearchRoles;
-    string? companyScope;
+    /// <summary>
+    /// The saved search as typed: roles and skills, and the location and companies stored beside
+    /// them (LoadTargetRoles, SaveTargetRoles).
+    /// </summary>
+    internal string SearchRolesText { get; set; } = "";
+    internal string SearchSkillsText { get; set; } = "";
+    string searchLocationText = "", searchCompaniesText = "";
+    string companyScope = "";
     long companyLoadRevision;
     CompanyRow? companySearchTarget;
     int nextSearchOffset;
@@ -96,7 +107,7 @@ public partial class MainWindow : Window
     int searchEpoch;
     int queueLimit;
     bool cachedQueueHasMore;
-    List<JobRow>? preparedBatch;
+    List<JobRow> preparedBatch = [];
     bool searchHasMore;
     bool waitingAtQueueEnd;
     string? queueFilterKey;
@@ -116,7 +127,7 @@ public partial class MainWindow : Window
     string? tailoringJobId;
     bool resumeCardTailored;
     string? resumeConditionsJobId;
-    string? resumeFilenameJob;
+    string resumeFilenameJob = "";
     bool updatingResumeFilename;
     readonly HashSet<string> unavailableWorkdaySites = [];
     int tourStep;
@@ -135,6 +146,8 @@ public partial class MainWindow : Window
         Closed += ReleaseWindowResources;
         JobsGrid.ItemsSource = Jobs;
         AutoApplyQueueList.ItemsSource = queuedAutoApply;
+        // The "Queued N" heading and the Auto Apply button follow every change to the queue.
+        queuedAutoApply.CollectionChanged += (_, _) => RefreshAutoApplyQueue();
         BrowserTabs.ItemsSource = BrowserTabItems;
         ProfileGrid.ItemsSource = Profile;
         AnswersGrid.ItemsSource = Answers;
@@ -371,7 +384,7 @@ public partial class MainWindow : Window
         Reviews.Clear();
         Profile.Clear();
         Answers.Clear();
-        Plan.Clear();
+        ResetPlan();
         Companies.Clear();
         allCompanies.Clear();
         localWorkspace = new();
@@ -406,6 +419,46 @@ public partial class MainWindow : Window
         ApplicationCheckboxSettingsHost.Children.Clear();
         ApplicationCheckboxSettingsHost.Children.Add(new ApplicationCheckboxSettings(
             () => localWorkspace.AutoAcceptCheckboxes, SaveAutomaticCheckboxPreference));
+    }
+
+    /// <summary>
+    /// The signed-in account's Workday sign-ins, encrypted on this PC.
+    /// </summary>
+    WorkdayCredentialVault WorkdayVault => new(cloud.UserId);
+
+    /// <summary>
+    /// Points the Context tab's Workday editor at this account's vault, once per account, so a
+    /// workspace reload doesn't clear a password being typed.
+    /// </summary>
+    void ConfigureWorkdaySettings()
+    {
+        if (workdaySettingsOwner == cloud.UserId) return;
+        workdaySettingsOwner = cloud.UserId;
+        // As in setup, the email follows the profile and falls back to the account email.
+        WorkdayPasswordSettings.Configure(WorkdayVault, () => Profile.FirstOrDefault(row => row.Key == "personal.email")?.Value ?? cloud.Email, RefreshWorkdaySites);
+        RefreshWorkdaySites();
+    }
+
+    /// <summary>
+    /// Lists the employer sites with a saved sign-in. An unreadable vault lists none, as the editor
+    /// shows its own message for it.
+    /// </summary>
+    void RefreshWorkdaySites()
+    {
+        try { WorkdaySites.ItemsSource = WorkdayVault.Sites(); }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException or CryptographicException or JsonException) { WorkdaySites.ItemsSource = null; }
+    }
+
+    async void ForgetWorkday_Click(object sender, RoutedEventArgs e)
+    {
+        if (WorkdaySites.SelectedItem is not string site) { StatusText.Text = "Select a Workday site to forget its sign-in."; return; }
+        await RunAsync("Forgetting the Workday sign-in…", () =>
+        {
+            WorkdayVault.Remove(site);
+            RefreshWorkdaySites();
+            StatusText.Text = "Sign-in for " + site + " forgotten. The shared Workday password is kept.";
+            return Task.CompletedTask;
+        });
     }
 
     /// <summary>

@@ -154,6 +154,43 @@ public partial class MainWindow : Window
         JobsGrid.SelectedItem = Jobs.FirstOrDefault(j => j.Id == selected.Id);
     }
 
+    async void SaveDiscovered_Click(object sender, RoutedEventArgs e)
+    {
+        await RunAsync("Saving job…", () => SaveJobRecordAsync(Selected));
+    }
+
+    async void CaptureJob_Click(object sender, RoutedEventArgs e)
+    {
+        await RunAsync("Capturing the job on this page…", async () =>
+        {
+            var tab = activeTab ?? throw new InvalidOperationException("Open a job posting in the browser first.");
+            var owner = cloud.UserId;
+            var page = JsonNode.Parse(await tab.View.ExecuteScriptAsync(Script("capture-job"))) as JsonObject;
+            if (owner != cloud.UserId) return;
+            // A LinkedIn posting still loading, or a page that is not a posting, has no text.
+            if (!Uri.TryCreate(page?["url"]?.ToString(), UriKind.Absolute, out var posting) || posting.Scheme is not ("http" or "https")
+                || string.IsNullOrWhiteSpace(page!["full_description"]?.ToString()))
+                throw new InvalidOperationException("No job posting was found on this page. Open the posting itself, then capture it again.");
+            // The address is the id, as for other discovered jobs. A job already listed there takes
+            // the page's details instead of a second row.
+            page["id"] = posting.AbsoluteUri;
+            page["url"] = posting.AbsoluteUri;
+            var job = allJobs.FirstOrDefault(j => j.Id == posting.AbsoluteUri || j.Url == posting.AbsoluteUri);
+            if (job is null)
+            {
+                page["state"] = "discovered";
+                job = new JobRow { Data = page, IsDiscovered = true };
+                allJobs.Add(job);
+            }
+            else foreach (var (key, value) in page.ToArray())
+                if (key is not ("id" or "url") && !string.IsNullOrWhiteSpace(value?.ToString())) job.Data[key] = value!.DeepClone();
+            tab.Job = job;
+            ScoreJobs([job]);
+            ApplyFilters(job.Id);
+            StatusText.Text = $"Captured {job.Title} at {job.Company}.";
+        });
+    }
+
     static bool HasFieldId(JsonNode? field, string id)
     {
         return field?["id"]?.ToString() == id;
@@ -173,7 +210,11 @@ public partial class MainWindow : Window
             tab.UploadedHash = "";
             tab.UploadedFilename = "";
         }
-        await LoadResumeCardAsync(job, false);
+        // Only the card already showing this job reloads; a custom résumé's job never takes it over.
+        if (resumeFilenameJob == job.Id)
+        {
+            await LoadResumeCardAsync(job, false);
+        }
         return await ResumeFileAsync(job);
     }
 }

@@ -15,27 +15,6 @@ namespace Evrovia.Windows;
 
 public partial class MainWindow : Window
 {
-    private async Task<JsonNode> AutomationChoiceAsync(AutoPage page, ApplicationTab owner, CancellationToken token, string id, string operation)
-    {
-        CheckAutoPage(page, owner, token);
-        // The payload goes through JSON serialization before it is substituted into the script, so
-        // quotes in the id or operation stay escaped inside the script text.
-        var payload = JsonSerializer.Serialize(new { kind = operation, value = new { id } });
-        return JsonNode.Parse(await ExecutePageAsync(page, Script("automation-choice").Replace("__PAYLOAD__", payload)))!;
-    }
-
-    private static bool ChoiceAnswerMatches(JsonNode request, JsonNode answer)
-    {
-        // Both id and value must match, compared as strings.
-        return answer?["id"]?.ToString() == request["id"]?.ToString() && answer?["value"]?.ToString() == request["value"]?.ToString();
-    }
-
-    private static async Task<JsonNode> SendChoiceAnswerAsync(AutoPage page, JsonNode answer, string kind)
-    {
-        var input = await ExecutePageAsync(page, Script("automation-choice").Replace("__PAYLOAD__", JsonSerializer.Serialize(new { kind, value = answer })));
-        return JsonNode.Parse(input)!;
-    }
-
     private void AttachBrowserTabEvents(ApplicationTab tab, CoreWebView2 core)
     {
         core.LaunchingExternalUriScheme += (_, args) =>
@@ -169,59 +148,6 @@ public partial class MainWindow : Window
             // Focus is queued at Input priority instead of being set directly.
             Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => CodeInput.Focus()));
         };
-    }
-
-    private async void SearchGptLinks(object sender, RoutedEventArgs e)
-    {
-        var button = (sender as Button)!;
-        button.IsEnabled = false;
-        try
-        {
-            var currentTitle = Profile.FirstOrDefault(p => p.Key == "experience.current_title")?.Value ?? "";
-            // At most 8 roles of up to 100 characters each. Skills below are capped at 20.
-            var roles = KeywordMatcher.ParseRoles(SearchRolesText, currentTitle).Where(value => value.Length <= 100).Take(8).ToArray();
-            if (roles.Length == 0) throw new InvalidOperationException("Choose at least one target role before searching.");
-            SaveTargetRoles();
-            var skills = SearchSkillsText.Split([',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(value => value.Length <= 100).Take(20).ToArray();
-            // The user id is captured before the call. Results are dropped if the window closed or
-            // the user signed out or changed meanwhile.
-            var signedInUserId = cloud.UserId;
-            var response = await cloud.CallAsync("v1/jobs/gpt-search", new { roles, skills });
-            if (windowClosed || !cloud.SignedIn || cloud.UserId != signedInUserId) return;
-            var jobs = new List<JobRow>();
-            foreach (var current in ((response["jobs"] as JsonArray) ?? []).OfType<JsonObject>())
-            {
-                var job = new JobRow { Data = current.DeepClone() };
-                if (AlreadyApplied(job)) continue;
-                // A posting matching a saved one replaces it in place. Otherwise it is appended.
-                // Already-applied postings are skipped entirely.
-                var existing = allJobs.FindIndex(saved => SameApplication(saved, job));
-                if (existing >= 0) allJobs[existing] = job;
-                else allJobs.Add(job);
-                jobs.Add(job);
-            }
-            if (jobs.Count > 0)
-            {
-                ScoreJobs(allJobs);
-                ApplyFilters(null);
-                RecordTourEvent("searched", null);
-            }
-            var sources = ((response["sources"] as JsonArray) ?? []).OfType<JsonObject>().ToArray();
-            // Postings whose destination already has a ready review are not offered again.
-            var selected = ReviewGptMatches(jobs.Where(job => !Reviews.Any(review => review.Ready && AutoApplyPolicy.Destination(review.JobUrl) == AutoApplyPolicy.Destination(job.Url))).ToArray(), sources);
-            DiscoveryMessage.Text = jobs.Count == 0
-                ? "GPT found no verified matches."
-                : $"GPT found {jobs.Count} verified matches.";
-            StatusText.Text = DiscoveryMessage.Text;
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            StatusText.Text = ex.Message;
-        }
-        finally
-        {
-            button.IsEnabled = true;
-        }
     }
 
     private static void WirePrepareChoices(Window dialog, Button prepare, List<(CheckBox box, JobRow row)> choices)

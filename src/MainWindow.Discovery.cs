@@ -37,7 +37,9 @@ public partial class MainWindow
             3 => 168,
             _ => 480
         };
-        IEnumerable<JobRow> filtered = allJobs.Where(j => JobQueuePolicy.IsRecent(j.Data, now, maximumAgeHours));
+        // Applied history is never aged out; elsewhere old and expired postings leave the queue.
+        IEnumerable<JobRow> filtered = allJobs.Where(j => status == "Applied" ||
+            (JobQueuePolicy.IsRecent(j.Data, now, maximumAgeHours) && !JobQueuePolicy.IsExpired(j.Data, now)));
         filtered = filtered.Where(j =>
         {
             // Applied postings appear only under Applied, whatever their State.
@@ -399,5 +401,107 @@ public partial class MainWindow
             }));
         }
         catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>
+    /// An empty query matches every row; otherwise the text is looked for ignoring case.
+    /// </summary>
+    private static bool Matches(string query, string value) => query.Length == 0 || value.Contains(query, StringComparison.OrdinalIgnoreCase);
+
+    private static int? MatchScore(JobRow job) => JobQueuePolicy.MatchScore(job);
+
+    /// <summary>
+    /// The share (0–100) of the skills the posting names that the row matched, read from the text
+    /// ScoreJobs scores. A posting that names no known skill gives 0.
+    /// </summary>
+    private static int RequiredScore(JobRow job)
+    {
+        var required = KeywordMatcher.Extract(job.Title + "\n" + (job.Data["full_description"]?.ToString() ?? job.Data["description"]?.ToString() ?? ""));
+        return required.Length == 0 ? 0 : required.Count(skill => job.MatchedSkills.Contains(skill, StringComparer.OrdinalIgnoreCase)) * 100 / required.Length;
+    }
+
+    /// <summary>
+    /// The number of skills the row matched.
+    /// </summary>
+    private static int SkillPriority(JobRow job) => job.MatchedSkills.Length;
+
+    /// <summary>
+    /// Best match first, then the most matched skills, then the newest posting.
+    /// </summary>
+    private static IEnumerable<JobRow> RankJobs(IEnumerable<JobRow> jobs) => jobs
+        .OrderByDescending(job => MatchScore(job) ?? -1)
+        .ThenByDescending(job => job.MatchedSkills.Length)
+        .ThenByDescending(job => job.Data["posted_at"]?.ToString());
+
+    /// <summary>
+    /// 0 when the row passes the résumé option chosen (1 tailored résumé, 2 résumé not tailored,
+    /// any other index any résumé), otherwise a rank past every option, so the filter drops it.
+    /// </summary>
+    private int MatchesResumePriority(JobRow job)
+    {
+        var tailored = job.Data["resume_is_tailored"]?.ToString() == "true";
+        return ResumeFilter.SelectedIndex switch { 1 when !tailored => int.MaxValue, 2 when tailored => int.MaxValue, _ => 0 };
+    }
+
+    /// <summary>
+    /// "Heading · Detail" for a row: applied rows by the local day they were applied, others by
+    /// the state the status filter names, with their match band.
+    /// </summary>
+    private static string QueueGroupFor(JobRow job, string status)
+    {
+        if (status == "Applied")
+            return DateTimeOffset.TryParse(job.Data["applied_at"]?.ToString(), out var applied) ? "APPLIED · " + applied.LocalDateTime.ToString("d MMM yyyy") : "APPLIED";
+        var heading = job.State switch
+        {
+            "aspirational" => "HELPFUL SKILLS GAP",
+            "gated" => "SENIOR ROLE",
+            "future" => "UPCOMING ROLE",
+            "phd-gated" => "HIGHER DEGREE",
+            _ => job.IsDiscovered ? "NEW MATCHES" : "OPEN"
+        };
+        return MatchScore(job) switch
+        {
+            >= 90 => heading + " · Match 90+",
+            >= 75 => heading + " · Match 75+",
+            >= 60 => heading + " · Match 60+",
+            _ => heading
+        };
+    }
+
+    /// <summary>
+    /// Queues the batch a prepare-only search held back and shows 10 more rows.
+    /// </summary>
+    private void AppendPreparedJobs()
+    {
+        waitingAtQueueEnd = false;
+        var existing = allJobs.SelectMany(j => new[] { j.Id, j.Url }).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        allJobs.AddRange(preparedBatch.Where(j => !existing.Contains(j.Url)));
+        preparedBatch.Clear();
+        queueLimit += 10;
+        ApplyFilters();
+    }
+
+    private async void LoadMoreJobs_Click(object sender, RoutedEventArgs e)
+    {
+        // Filtered rows past the page come first, then a prepared batch, then the next search
+        // page, prepared and appended as it arrives. A running search adds its own matches.
+        if (filteredQueue.Count > Jobs.Count) { queueLimit += 10; ApplyFilters(); }
+        else if (preparedBatch.Count > 0) AppendPreparedJobs();
+        else if (searchHasMore && searchCancellation is null)
+        {
+            waitingAtQueueEnd = true;
+            await SearchJobsAsync(null, prepareOnly: true);
+        }
+    }
+
+    private void Jobs_ScrollChanged(object sender, ScrollChangedEventArgs e)
+    {
+        // Scrolling to the end shows the next 10 filtered rows; searching further stays with the
+        // Load more button.
+        if (e.VerticalChange > 0 && e.VerticalOffset + e.ViewportHeight >= e.ExtentHeight - 1 && filteredQueue.Count > Jobs.Count)
+        {
+            queueLimit += 10;
+            ApplyFilters();
+        }
     }
 }

@@ -18,6 +18,8 @@ public partial class MainWindow
         await EnsureBrowserAsync();
         ShowBrowser();
         ResetPlan();
+        // The plan is built for the job the résumé buttons act on.
+        var job = await SelectedOrLinkedInJobAsync();
         if (browserLoading) throw new InvalidOperationException("Wait for the application page to finish loading, then scan again.");
         var currentUrl = browser.Source?.AbsoluteUri ?? throw new InvalidOperationException("Open an application form first.");
         var userId = cloud.UserId;
@@ -25,7 +27,7 @@ public partial class MainWindow
         // started from.
         var revision = navigationRevision;
         if (ManualOnly(WebUri(currentUrl))) throw new InvalidOperationException("This site requires you to complete the application manually.");
-        var page = await ObserveApplicationAsync(activeTab!);
+        var page = await ObserveApplicationAsync(activeTab!, CancellationToken.None);
         // The snapshot's own URL can differ from the browser source, so the scheme and manual-only
         // checks are repeated on it.
         if (!Uri.TryCreate(page.Snapshot["url"]?.ToString() ?? currentUrl, UriKind.Absolute, out var pageUri)
@@ -33,7 +35,7 @@ public partial class MainWindow
         {
             throw new InvalidOperationException("Open the employer’s application in its own tab to scan it.");
         }
-        var fields = await ScanAutoPageAsync(page);
+        var fields = await ScanAutoPageAsync(page, CancellationToken.None);
         await CheckReviewedPageAsync(page, userId, revision, currentUrl);
         var unlabeledRequired = page.Snapshot["unlabeledRequired"]?.GetValue<bool>() == true;
         if (fields.Count == 0) throw new InvalidOperationException(unlabeledRequired
@@ -41,7 +43,7 @@ public partial class MainWindow
             : "No supported application fields are visible. Open the application form and try again.");
         var response = await cloud.CallAsync("v1/application-plan", new
         {
-            jobId = (JobsGrid.SelectedItem as JobRow)?.Id,
+            jobId = job.Id,
             fields,
             requireFillColumn = true,
             captureAnswers = true,
@@ -109,7 +111,7 @@ public partial class MainWindow
                 var manualField = manual.FirstOrDefault(candidate => candidate?["id"]?.ToString() == row.Id);
                 // Fields in a history section, and manual fields whose reason mentions
                 // verification or a captcha, are never auto-accepted.
-                if (field?["history_section"] is not null) continue;
+                if (field?["historySection"] is not null) continue;
                 if (Regex.IsMatch(manualField?["reason"]?.ToString() ?? "", "verification|captcha|security challenge",
                     RegexOptions.IgnoreCase)) continue;
                 row.Value = "Yes";
@@ -128,149 +130,54 @@ public partial class MainWindow
         StatusText.Text = unlabeledRequired
             ? "Complete the unlabeled required field directly on the employer’s form."
             : "Review the answers, then choose Fill approved fields.";
-        RecordTourEvent("scanned", (JobsGrid.SelectedItem as JobRow)?.Id);
+        RecordTourEvent("scanned", job.Id);
     }
-    private async Task ContinueDiscoveryAsync(bool prepareOnly = false, string? queryOverride = null)
+
+    private async void Scan_Click(object sender, RoutedEventArgs e) => await RunAsync("Scanning the application form…", StartApplicationAsync);
+
+    /// <summary>
+    /// Throws unless the scanned page is still the owner's active tab at the same navigation and
+    /// address, and its document (the main page or a frame) still shows the scanned URL.
+    /// </summary>
+    private async Task CheckReviewedPageAsync(AutoPage page, string owner, long revision, string? url)
     {
-        // Only one search runs at a time: a second normal call stops the running one, while a
-        // prepare-only call leaves it running and returns.
-        if (searchCancellation is not null)
+        void Check()
         {
-            if (!prepareOnly) searchCancellation.Cancel();
-            return;
+            if (owner != cloud.UserId || revision != navigationRevision || browser?.Source?.AbsoluteUri != url
+                || !ReferenceEquals(activeTab, page.Tab) || page.Tab.Revision != page.Revision || !BrowserTabItems.Contains(page.Tab))
+                throw new InvalidOperationException("The page changed. Scan the new form again.");
         }
-        using var cancellation = new CancellationTokenSource();
-        searchCancellation = cancellation;
-        var token = cancellation.Token;
-        var userId = cloud.UserId;
-        var epoch = searchEpoch;
-        var searched = 0;
-        var batch = new List<JobRow>();
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        LatestJobsButton.Content = "Stop search";
-        DiscoveryMessage.Visibility = Visibility.Visible;
-        try
-        {
-            if (!string.IsNullOrWhiteSpace(queryOverride)) SearchRolesText = queryOverride.Trim();
-            var roles = CatalogTerms(SearchRolesText);
-            ValidateCatalogRoles(roles);
-            SaveTargetRoles();
-            var skills = CatalogTerms(SearchSkillsText);
-            var companies = CatalogTerms(searchCompaniesText);
-            var company = companySearchTarget;
-            var collection = company is null && companyScope != "saved" ? companyScope : "";
-            // Index 1 means one day, 2 means three and 3 means seven. Anything else sends no age
-            // limit.
-            var days = PostedFilter.SelectedIndex switch { 1 => 1, 2 => 3, 3 => 7, _ => (int?)null };
-            var workMode = WorkModeFilter.SelectedIndex switch { 1 => "remote", 2 => "hybrid", 3 => "onsite", _ => "" };
-            // Any change to roles, scope, company, skills, age, work mode, location or company
-            // list restarts paging at offset 0 and drops the prepared batch.
-            var signature = string.Join("\n", roles) + "|" + collection + "|" + company?.Slug + "|"
-                + string.Join("\n", skills) + "|" + days + "|" + workMode + "|"
-                + searchLocationText + "|" + string.Join("\n", companies);
-            // When the previous feed was exhausted, a normal search starts again from the first
-            // posting.
-            var resetFeed = !searchHasMore && !prepareOnly;
-            if (resetFeed) nextSearchOffset = 0;
-            if (signature != lastSearchRoles)
-            {
-                nextSearchOffset = 0;
-                preparedBatch.Clear();
-                lastSearchRoles = signature;
-                resetFeed = true;
-            }
-            var query = new Dictionary<string, object?> { ["roles"] = roles, ["skills"] = skills, ["company_slug"] = company?.Slug ?? "", ["collection"] = collection, ["work_mode"] = workMode, ["location"] = searchLocationText, ["companies"] = companies, ["offset"] = nextSearchOffset };
-            // The age is capped, so seven days with catalogMaxDays of 3 sends 3.
-            if (days is not null) query["days"] = Math.Min(days.Value, catalogMaxDays);
-            // The catalog generation is sent only when continuing past the first page.
-            if (nextSearchOffset > 0 && latestCatalogGeneration is not null) query["catalog_generation"] = latestCatalogGeneration.Value;
-            var response = await cloud.SearchCatalogAsync(query, token);
-            // The user may stop the visible search, or a previous one may finish late; neither may
-            // add stale jobs to the table they are already reviewing.
-            if (userId != cloud.UserId || epoch != searchEpoch) throw new OperationCanceledException();
-            if (resetFeed || (response["reset"]?.GetValue<bool>() ?? false)) latestSearchJobOrder.Clear();
-            latestCatalogGeneration = response["refreshed_at"]?.GetValue<long>();
-            var jobs = response["jobs"]?.AsArray() ?? [];
-            searched = response["searched"]?.GetValue<int>() ?? jobs.Count;
-            // Grouping first means duplicate ids already in allJobs do not make ToDictionary
-            // throw.
-            var known = allJobs.GroupBy(job => job.Id, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
-            foreach (JsonNode? node in jobs)
-            {
-                if (node is not JsonObject data || string.IsNullOrWhiteSpace(data["id"]?.ToString())) continue;
-                var id = data["id"]!.ToString();
-                // Applied jobs are skipped entirely. Their score is not refreshed and they get no
-                // position in the search order.
-                if (known.TryGetValue(id, out var job) && job.State == "applied") continue;
-                var score = data["fit_score"]?.GetValue<int>();
-                var matchedSkills = data["matched_skills"]?.AsArray()
-                    .Select(skill => skill?.ToString() ?? "").ToArray() ?? [];
-                // Jobs already listed are updated in place. The seen set keeps repeated ids within
-                // one response from adding duplicate rows.
-                if (job is not null)
-                {
-                    job.MatchScore = score;
-                    job.MatchedSkills = matchedSkills;
-                }
-                else if (seen.Add(id)) batch.Add(new()
-                {
-                    Data = (JsonObject)data.DeepClone(),
-                    IsDiscovered = true,
-                    MatchScore = score,
-                    MatchedSkills = matchedSkills,
-                });
-                // TryAdd keeps a job's first position. The value is the insertion count, so the
-                // third new id gets 2.
-                latestSearchJobOrder.TryAdd(id, latestSearchJobOrder.Count);
-            }
-            searchHasMore = response["has_more"]?.GetValue<bool>() ?? false;
-            nextSearchOffset = response["next_offset"]?.GetValue<int>() ?? 0;
-            RecordTourEvent("searched");
-            var matches = response["total"]?.GetValue<int>() ?? latestSearchJobOrder.Count;
-            if (response["policy"] is JsonObject policy) ApplyCatalogPolicy(policy);
-            DiscoveryMessage.Text = $"{catalogTitle} · {matches:N0} matches";
-            if (response["notice"]?.ToString() is { Length: > 0 } notice) DiscoveryMessage.Text += $" · {notice}";
-            StatusText.Text = DiscoveryMessage.Text;
-        }
-        catch (OperationCanceledException)
-        {
-            // A user stop keeps searchHasMore true, so the button offers to continue from
-            // nextSearchOffset. A stale run changes nothing on screen.
-            if (userId == cloud.UserId && epoch == searchEpoch)
-            {
-                searchHasMore = true;
-                DiscoveryMessage.Text = $"Paused · {latestSearchJobOrder.Count} matches · {searched:N0} postings searched. Continue from posting {nextSearchOffset:N0}.";
-                StatusText.Text = DiscoveryMessage.Text;
-            }
-        }
-        catch (Exception ex) { StatusText.Text = ex.Message; }
-        finally
-        {
-            // This runs even after a stop or an error, so postings gathered before the
-            // interruption are still ranked and kept, unless the account or search epoch changed
-            // meanwhile.
-            if (userId == cloud.UserId && epoch == searchEpoch)
-            {
-                // Batch rows already exclude known ids. This set also drops postings whose URL
-                // matches an id or URL already listed.
-                var existing = allJobs.SelectMany(j => new[] { j.Id, j.Url })
-                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var newJobs = RankJobs(batch).Where(j => !existing.Contains(j.Url)).ToList();
-                if (prepareOnly) preparedBatch = newJobs; else allJobs.AddRange(newJobs);
-                if (waitingAtQueueEnd && prepareOnly) AppendPreparedJobs();
-                if (!prepareOnly)
-                {
-                    SearchInput.Clear();
-                    StatusFilter.SelectedIndex = 5;
-                    SortFilter.SelectedIndex = 4;
-                }
-                ApplyFilters();
-                LatestJobsButton.Content = searchHasMore ? "Continue search" : "Start search";
-            }
-            // Cleared on every path, including stale runs, so the next call can start a new
-            // search.
-            searchCancellation = null;
-        }
+        Check();
+        // A frame can change its address without a new revision, so the document is asked.
+        var address = JsonNode.Parse(await ExecutePageAsync(page, "location.href"))?.ToString();
+        Check();
+        if (address != page.Snapshot["url"]?.ToString()) throw new InvalidOperationException("The page changed. Scan the new form again.");
+    }
+
+    /// <summary>
+    /// Drops the plan of the page that was scanned, so nothing is filled into a page that changed.
+    /// </summary>
+    private void ResetPlan()
+    {
+        foreach (var row in Plan) row.PropertyChanged -= PlanAnswerChanged;
+        Plan.Clear();
+        scannedUrl = null;
+        scannedPage = null;
+        PlanPanel.Visibility = Visibility.Collapsed;
+        PlanInfo.Text = FormStatus.Text = "";
+        ScanButtonLabel.Text = "Scan";
+        UpdateFormActions();
+    }
+
+    /// <summary>
+    /// Scan needs a loaded web page, Fill a scanned plan and Save plan rows. None of them runs
+    /// during another command or Auto Apply.
+    /// </summary>
+    private void UpdateFormActions()
+    {
+        var idle = !busy && autoApplyCancellation is null && !autoApplyStarting;
+        ScanButton.IsEnabled = idle && !browserLoading && activeTab?.View.Source?.Scheme is "http" or "https";
+        FillButton.IsEnabled = idle && !browserLoading && scannedPage is not null;
+        SaveReviewedAnswersButton.IsEnabled = idle && Plan.Count > 0;
     }
 }

@@ -834,3 +834,557 @@ public partial class MainWindow
         } finally { checkingLinkedIn = false; }
     }
 }
+
+// from MainWindow.AutomaticApply.cs
+public partial class MainWindow
+{
+    private async Task ScanFormAsync()
+    {
+        // Pending answer edits are flushed before the plan is reset, so edits in progress are
+        // handled before their rows are cleared.
+        await FlushAnswerEditsAsync();
+        await EnsureBrowserAsync();
+        ShowBrowser();
+        ResetPlan();
+        if(browserLoading)throw new InvalidOperationException("Wait for the application page to finish loading, then scan again.");
+        string? page=browser.Source?.AbsoluteUri;
+        if(page is null)throw new InvalidOperationException("Open an application form first.");
+        long revision=navigationRevision;
+        if(ManualOnly(WebUri(page)))throw new InvalidOperationException("This site requires you to complete the application manually.");
+        string scanId=JsonSerializer.Serialize(Guid.NewGuid().ToString("N"));
+        // Each scan gets a fresh id, serialized as a quoted JS string. A result from an earlier
+        // scan that resolves late fails the id check and is never stored.
+        await browser.ExecuteScriptAsync($"window.__evroviaScanRun={scanId}; window.__evroviaScanResult=null; Promise.resolve({Script("scan")}).then(fields => {{if(window.__evroviaScanRun==={scanId}) window.__evroviaScanResult={{fields,unlabeledRequired:window.__evroviaUnlabeledRequired}};}}, error => {{if(window.__evroviaScanRun==={scanId}) window.__evroviaScanResult={{error:String(error)}};}});");
+        JsonArray? fields=null;
+        bool hasUnlabeledRequired=false;
+        // Polls every 50 ms for up to 45 seconds.
+        for(DateTime deadline=DateTime.UtcNow.AddSeconds(45);DateTime.UtcNow<=deadline;await Task.Delay(50)){
+            // Abandon the scan if the page navigated or its URL changed, because field ids would
+            // no longer match the page.
+            if(revision!=navigationRevision||browser.Source?.AbsoluteUri!=page)throw new InvalidOperationException("The page changed. Scan the new form again.");
+            JsonNode? message=JsonNode.Parse(await browser.ExecuteScriptAsync($"window.__evroviaScanRun==={scanId} ? window.__evroviaScanResult : null"));
+            if(message?["error"]!=null)throw new InvalidOperationException("Could not read this form. Open the application and scan again.");
+            fields=message?["fields"]?.AsArray();
+            if(fields!=null){hasUnlabeledRequired=message?["unlabeledRequired"]?.GetValue<bool>()==true;break;}
+        }
+        // Clearing the run id stops a scan that finishes after the timeout from storing a result.
+        if(fields==null){await browser.ExecuteScriptAsync($"if(window.__evroviaScanRun==={scanId}) window.__evroviaScanRun=null;");throw new InvalidOperationException("Scanning timed out. Open the form and try again.");}
+        if(fields.Count==0)throw new InvalidOperationException(hasUnlabeledRequired?"Complete the unlabeled required field directly on the employer’s form.":"No supported application fields are visible. Open the application form and try again.");
+        JsonNode result=await cloud.CallAsync("v1/application-plan",new{job_id=(JobsGrid.SelectedItem as JobRow)?.Id,fields});
+        // The cloud call awaits, so the page may have changed meanwhile. Check again before
+        // building rows for it.
+        if(revision!=navigationRevision||browser.Source?.AbsoluteUri!=page)throw new InvalidOperationException("The page changed. Scan the new form again.");
+        // Fields without an id are skipped. A duplicate id makes ToDictionary throw.
+        var fieldsById=fields.Where(field=>field?["id"]!=null).ToDictionary(field=>field!["id"]!.ToString(),FieldOptions,StringComparer.Ordinal);
+        foreach(JsonNode? answer in result["plan"]?["planned"]?.AsArray()??[])if(answer!=null){
+            string id=answer["id"]!.ToString();
+            AnswerOption[] options=fieldsById.GetValueOrDefault(id)??[];
+            Plan.Add(new AnswerRow{Id=id,Label=answer["label"]!.ToString(),Value=ChoiceValue(answer["value"]?.ToString()??"",options),Type=answer["type"]?.ToString()??"text",Options=options});
+        }
+        JsonArray manual=result["plan"]?["manual"]?.AsArray()??[];
+        // Password, file and hidden fields are never listed. Other manual fields are added
+        // unticked.
+        foreach(JsonNode? manualField in manual.Where(x=>x!=null&&x["type"]?.ToString()is not("password"or"file"or"hidden"))){
+            string id=manualField!["id"]!.ToString();
+            AnswerOption[] options=fieldsById.GetValueOrDefault(id)??[];
+            Plan.Add(new AnswerRow{Id=id,Label=manualField["label"]!.ToString(),Type=manualField["type"]?.ToString()??"text",Options=options,Include=false});
+        }
+        scannedUrl=page;PlanPanel.Visibility=Visibility.Visible;InspectorTabs.SelectedIndex=0;
+        if(localWorkspace.AutoAcceptCheckboxes)foreach(AnswerRow row in Plan.Where(ApplicationCheckboxPolicy.Eligible)){
+            JsonNode? source=fields.FirstOrDefault(field=>field?["id"]?.ToString()==row.Id);
+            JsonNode? issue=manual.FirstOrDefault(field=>field?["id"]?.ToString()==row.Id);
+            // Auto-accept only when the field is outside a history section and the manual reason
+            // does not mention verification, captcha or a security challenge.
+            if(source?["history_section"]==null&&!System.Text.RegularExpressions.Regex.IsMatch(issue?["reason"]?.ToString()??"","verification|captcha|security challenge",System.Text.RegularExpressions.RegexOptions.IgnoreCase)){row.Value="Yes";row.Include=true;}
+        }
+        // Handlers are attached after auto-accept, so setting "Yes" above does not raise
+        // PlanAnswerChanged.
+        foreach(AnswerRow row in Plan)row.PropertyChanged+=PlanAnswerChanged;
+        ScanButtonLabel.Text="Scan again";FormStatus.Text="Review the answers below, then fill approved fields.";ApplicationScroll.ScrollToTop();UpdateFormActions();
+        // The manual count also includes the password, file and hidden fields that were left out
+        // of the list.
+        PlanInfo.Text=$"{Plan.Count} questions to review. {manual.Count} fields need your attention. Uncheck any answer you do not want to fill.";
+        if(hasUnlabeledRequired)FormStatus.Text+=" Complete the unlabeled required field directly on the employer’s form.";
+        StatusText.Text=hasUnlabeledRequired?"Complete the unlabeled required field directly on the employer’s form.":"Review the answers, then choose Fill approved fields.";
+        RecordTourEvent("scanned",(JobsGrid.SelectedItem as JobRow)?.Id);
+    }
+}
+
+// from MainWindow.6.cs
+public partial class MainWindow
+{
+        
+        private async global::System.Threading.Tasks.Task AttachResume() {
+            var jobId = (JobsGrid.SelectedItem as JobRow)?.Id;
+            var pageUrl = scannedUrl;
+            var revision = navigationRevision;
+            // Revision and URL are captured before filling and rechecked after every await, so a
+            // résumé is never attached to a page other than the one scanned.
+            void RequirePage() {
+                if (navigationRevision != revision || browser?.Source?.AbsoluteUri != pageUrl) throw new InvalidOperationException("The page changed. Scan the new form again.");
+            }
+            await FillAsync();
+            try {
+                RequirePage();
+                var document = await cloud.CallAsync("v1/application-documents", new { jobId });
+                var bytes = Documents.VerifiedBytes(document);
+                var filename = DocumentFilename(jobId ?? "", document);
+                RequirePage();
+                var result = JsonSerializer.Serialize(new { pageUrl, filename, hash = Convert.ToHexString(SHA256.HashData(bytes)), usedResumeNames = localWorkspace.PreviousResumeNames.ToArray(), bytes = Convert.ToBase64String(bytes) });
+                var raw = await browser.ExecuteScriptAsync(Script("attach-resume").Replace("__DOCUMENT__", result));
+                var action = JsonNode.Parse(raw);
+                RequirePage();
+                // Up to 16 retries at 250 ms, about four extra seconds, while the page reports a
+                // pending replacement or upload acknowledgement.
+                for (var attempt = 0; attempt < 16 && action?["reason"]?.ToString() is "replacement_pending" or "upload_acknowledgement_pending"; attempt++) {
+                    await Task.Delay(250);
+                    RequirePage();
+                    raw = await browser.ExecuteScriptAsync(Script("attach-resume").Replace("__DOCUMENT__", result));
+                    action = JsonNode.Parse(raw);
+                }
+                if (action?["reason"]?.ToString() == "existing_resume_needs_review") throw new InvalidOperationException("Check the existing résumé in the employer form. Evrovia did not upload a duplicate.");
+                if (action?["attached"]?.GetValue<bool>() != true) {
+                    FormStatus.Text = "Using local CLM to identify the résumé upload field…";
+                    // With uploadCandidates set, the script returns the candidate fields instead
+                    // of attaching anything.
+                    var fieldReport = JsonSerializer.Serialize(new { pageUrl, uploadCandidates = true });
+                    var fields = JsonNode.Parse(await browser.ExecuteScriptAsync(Script("attach-resume").Replace("__DOCUMENT__", fieldReport)))?["fields"] as JsonArray;
+                    var chosenId = await ResumeUploadModel.ChooseAsync(fields);
+                    RequirePage();
+                    var chosen = fields?.FirstOrDefault(field => field?["fieldId"]?.ToString() == chosenId);
+                    // If the model names an id that is not in the list, nothing is attached and
+                    // the error below is raised.
+                    if (chosenId is not null && chosen is not null) {
+                        result = JsonSerializer.Serialize(new { pageUrl, filename, bytes = Convert.ToBase64String(bytes), fieldId = chosenId, label = chosen["label"]?.ToString() });
+                        action = JsonNode.Parse(await browser.ExecuteScriptAsync(Script("attach-resume").Replace("__DOCUMENT__", result)));
+                        RequirePage();
+                    }
+                }
+                if (action?["attached"]?.GetValue<bool>() != true) {
+                    throw new InvalidOperationException("Could not identify a unique résumé upload field. Select the résumé attachment on the page, or use Download PDF and attach it manually.");
+                }
+                FormStatus.Text += " Résumé attached. Review before applying.";
+                StatusText.Text = FormStatus.Text;
+            } catch (Exception ex) {
+                FormStatus.Text += " Résumé was not attached.";
+                throw new InvalidOperationException("Fields were filled, but résumé attachment needs attention. " + ex.Message, ex);
+            }
+        }
+}
+
+// from MainWindow.8.xaml.cs
+public partial class MainWindow
+{
+
+    private async void SearchGptLinks(object sender, RoutedEventArgs e)
+    {
+        var button = (sender as Button)!;
+        button.IsEnabled = false;
+        try
+        {
+            var currentTitle = Profile.FirstOrDefault(p => p.Key == "experience.current_title")?.Value ?? "";
+            // At most 8 roles of up to 100 characters each. Skills below are capped at 20.
+            var roles = KeywordMatcher.ParseRoles(SearchRolesText, currentTitle).Where(value => value.Length <= 100).Take(8).ToArray();
+            if (roles.Length == 0) throw new InvalidOperationException("Choose at least one target role before searching.");
+            SaveTargetRoles();
+            var skills = SearchSkillsText.Split([',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(value => value.Length <= 100).Take(20).ToArray();
+            // The user id is captured before the call. Results are dropped if the window closed or
+            // the user signed out or changed meanwhile.
+            var signedInUserId = cloud.UserId;
+            var response = await cloud.CallAsync("v1/jobs/gpt-search", new { roles, skills });
+            if (windowClosed || !cloud.SignedIn || cloud.UserId != signedInUserId) return;
+            var jobs = new List<JobRow>();
+            foreach (var current in ((response["jobs"] as JsonArray) ?? []).OfType<JsonObject>())
+            {
+                var job = new JobRow { Data = current.DeepClone() };
+                if (AlreadyApplied(job)) continue;
+                // A posting matching a saved one replaces it in place. Otherwise it is appended.
+                // Already-applied postings are skipped entirely.
+                var existing = allJobs.FindIndex(saved => SameApplication(saved, job));
+                if (existing >= 0) allJobs[existing] = job;
+                else allJobs.Add(job);
+                jobs.Add(job);
+            }
+            if (jobs.Count > 0)
+            {
+                ScoreJobs(allJobs);
+                ApplyFilters(null);
+                RecordTourEvent("searched", null);
+            }
+            var sources = ((response["sources"] as JsonArray) ?? []).OfType<JsonObject>().ToArray();
+            // Postings whose destination already has a ready review are not offered again.
+            var selected = ReviewGptMatches(jobs.Where(job => !Reviews.Any(review => review.Ready && AutoApplyPolicy.Destination(review.JobUrl) == AutoApplyPolicy.Destination(job.Url))).ToArray(), sources);
+            DiscoveryMessage.Text = jobs.Count == 0
+                ? "GPT found no verified matches."
+                : $"GPT found {jobs.Count} verified matches.";
+            StatusText.Text = DiscoveryMessage.Text;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            StatusText.Text = ex.Message;
+        }
+        finally
+        {
+            button.IsEnabled = true;
+        }
+    }
+}
+
+// from MainWindow.Navigation.cs
+public partial class MainWindow
+{
+
+    private async Task ContinueDiscoveryAsync(bool prepareOnly = false, string? queryOverride = null)
+    {
+        // Only one search runs at a time: a second normal call stops the running one, while a
+        // prepare-only call leaves it running and returns.
+        if (searchCancellation is not null)
+        {
+            if (!prepareOnly) searchCancellation.Cancel();
+            return;
+        }
+        using var cancellation = new CancellationTokenSource();
+        searchCancellation = cancellation;
+        var token = cancellation.Token;
+        var userId = cloud.UserId;
+        var epoch = searchEpoch;
+        var searched = 0;
+        var batch = new List<JobRow>();
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        LatestJobsButton.Content = "Stop search";
+        DiscoveryMessage.Visibility = Visibility.Visible;
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(queryOverride)) SearchRolesText = queryOverride.Trim();
+            var roles = CatalogTerms(SearchRolesText);
+            ValidateCatalogRoles(roles);
+            SaveTargetRoles();
+            var skills = CatalogTerms(SearchSkillsText);
+            var companies = CatalogTerms(searchCompaniesText);
+            var company = companySearchTarget;
+            var collection = company is null && companyScope != "saved" ? companyScope : "";
+            // Index 1 means one day, 2 means three and 3 means seven. Anything else sends no age
+            // limit.
+            var days = PostedFilter.SelectedIndex switch { 1 => 1, 2 => 3, 3 => 7, _ => (int?)null };
+            var workMode = WorkModeFilter.SelectedIndex switch { 1 => "remote", 2 => "hybrid", 3 => "onsite", _ => "" };
+            // Any change to roles, scope, company, skills, age, work mode, location or company
+            // list restarts paging at offset 0 and drops the prepared batch.
+            var signature = string.Join("\n", roles) + "|" + collection + "|" + company?.Slug + "|"
+                + string.Join("\n", skills) + "|" + days + "|" + workMode + "|"
+                + searchLocationText + "|" + string.Join("\n", companies);
+            // When the previous feed was exhausted, a normal search starts again from the first
+            // posting.
+            var resetFeed = !searchHasMore && !prepareOnly;
+            if (resetFeed) nextSearchOffset = 0;
+            if (signature != lastSearchRoles)
+            {
+                nextSearchOffset = 0;
+                preparedBatch.Clear();
+                lastSearchRoles = signature;
+                resetFeed = true;
+            }
+            var query = new Dictionary<string, object?> { ["roles"] = roles, ["skills"] = skills, ["company_slug"] = company?.Slug ?? "", ["collection"] = collection, ["work_mode"] = workMode, ["location"] = searchLocationText, ["companies"] = companies, ["offset"] = nextSearchOffset };
+            // The age is capped, so seven days with catalogMaxDays of 3 sends 3.
+            if (days is not null) query["days"] = Math.Min(days.Value, catalogMaxDays);
+            // The catalog generation is sent only when continuing past the first page.
+            if (nextSearchOffset > 0 && latestCatalogGeneration is not null) query["catalog_generation"] = latestCatalogGeneration.Value;
+            var response = await cloud.SearchCatalogAsync(query, token);
+            // The user may stop the visible search, or a previous one may finish late; neither may
+            // add stale jobs to the table they are already reviewing.
+            if (userId != cloud.UserId || epoch != searchEpoch) throw new OperationCanceledException();
+            if (resetFeed || (response["reset"]?.GetValue<bool>() ?? false)) latestSearchJobOrder.Clear();
+            latestCatalogGeneration = response["refreshed_at"]?.GetValue<long>();
+            var jobs = response["jobs"]?.AsArray() ?? [];
+            searched = response["searched"]?.GetValue<int>() ?? jobs.Count;
+            // Grouping first means duplicate ids already in allJobs do not make ToDictionary
+            // throw.
+            var known = allJobs.GroupBy(job => job.Id, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
+            foreach (JsonNode? node in jobs)
+            {
+                if (node is not JsonObject data || string.IsNullOrWhiteSpace(data["id"]?.ToString())) continue;
+                var id = data["id"]!.ToString();
+                // Applied jobs are skipped entirely. Their score is not refreshed and they get no
+                // position in the search order.
+                if (known.TryGetValue(id, out var job) && job.State == "applied") continue;
+                var score = data["fit_score"]?.GetValue<int>();
+                var matchedSkills = data["matched_skills"]?.AsArray()
+                    .Select(skill => skill?.ToString() ?? "").ToArray() ?? [];
+                // Jobs already listed are updated in place. The seen set keeps repeated ids within
+                // one response from adding duplicate rows.
+                if (job is not null)
+                {
+                    job.MatchScore = score;
+                    job.MatchedSkills = matchedSkills;
+                }
+                else if (seen.Add(id)) batch.Add(new()
+                {
+                    Data = (JsonObject)data.DeepClone(),
+                    IsDiscovered = true,
+                    MatchScore = score,
+                    MatchedSkills = matchedSkills,
+                });
+                // TryAdd keeps a job's first position. The value is the insertion count, so the
+                // third new id gets 2.
+                latestSearchJobOrder.TryAdd(id, latestSearchJobOrder.Count);
+            }
+            searchHasMore = response["has_more"]?.GetValue<bool>() ?? false;
+            nextSearchOffset = response["next_offset"]?.GetValue<int>() ?? 0;
+            RecordTourEvent("searched");
+            var matches = response["total"]?.GetValue<int>() ?? latestSearchJobOrder.Count;
+            if (response["policy"] is JsonObject policy) ApplyCatalogPolicy(policy);
+            DiscoveryMessage.Text = $"{catalogTitle} · {matches:N0} matches";
+            if (response["notice"]?.ToString() is { Length: > 0 } notice) DiscoveryMessage.Text += $" · {notice}";
+            StatusText.Text = DiscoveryMessage.Text;
+        }
+        catch (OperationCanceledException)
+        {
+            // A user stop keeps searchHasMore true, so the button offers to continue from
+            // nextSearchOffset. A stale run changes nothing on screen.
+            if (userId == cloud.UserId && epoch == searchEpoch)
+            {
+                searchHasMore = true;
+                DiscoveryMessage.Text = $"Paused · {latestSearchJobOrder.Count} matches · {searched:N0} postings searched. Continue from posting {nextSearchOffset:N0}.";
+                StatusText.Text = DiscoveryMessage.Text;
+            }
+        }
+        catch (Exception ex) { StatusText.Text = ex.Message; }
+        finally
+        {
+            // This runs even after a stop or an error, so postings gathered before the
+            // interruption are still ranked and kept, unless the account or search epoch changed
+            // meanwhile.
+            if (userId == cloud.UserId && epoch == searchEpoch)
+            {
+                // Batch rows already exclude known ids. This set also drops postings whose URL
+                // matches an id or URL already listed.
+                var existing = allJobs.SelectMany(j => new[] { j.Id, j.Url })
+                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var newJobs = RankJobs(batch).Where(j => !existing.Contains(j.Url)).ToList();
+                if (prepareOnly) preparedBatch = newJobs; else allJobs.AddRange(newJobs);
+                if (waitingAtQueueEnd && prepareOnly) AppendPreparedJobs();
+                if (!prepareOnly)
+                {
+                    SearchInput.Clear();
+                    StatusFilter.SelectedIndex = 5;
+                    SortFilter.SelectedIndex = 4;
+                }
+                ApplyFilters();
+                LatestJobsButton.Content = searchHasMore ? "Continue search" : "Start search";
+            }
+            // Cleared on every path, including stale runs, so the next call can start a new
+            // search.
+            searchCancellation = null;
+        }
+    }
+}
+
+// from MainWindow.WorkflowRunner.cs
+public partial class MainWindow
+{
+    private async Task<JsonNode> RunAutomationFillAsync(AutoPage page, JsonArray answers, string owner, CancellationToken token)
+    {
+        var result = await RunPagePromiseAsync(page, Script("automation-fill").Replace("__ANSWERS__", answers.ToJsonString()), token, true);
+        CheckAutoPage(page, owner, token);
+        if (result["nativeChoices"] is not JsonArray nativeChoices)
+            return result;
+        var skipped = result["skipped"] as JsonArray ?? new JsonArray();
+        var skippedIds = skipped.Select(value => value.ToString()).ToHashSet();
+        var filled = result["filled"]?.GetValue<int>() ?? 0;
+        // Duplicate ids are handled once, using the first request.
+        var requests = nativeChoices.Where(request => request is not null)
+            .GroupBy(request => request["id"].ToString())
+            .Select(group => group.First());
+        foreach (var request in requests)
+        {
+            var answer = answers.SingleOrDefault(value => value is not null && KeywordMatches(
+                value["keywords"]?.AsArray() ?? new JsonArray(), request["pairHay"]?.ToString() ?? "",
+                value["field"]?.ToString() is "operator" or "operatorEmployee" || (request["hay"]?.ToString()?.Contains("currently employee") ?? false)));
+            if (answer is null)
+                continue;
+            Task<JsonNode> nativeCall(string mode) => RunAutomationNativeCallAsync(page, request, answer, mode);
+            // Inside a frame the click path is never used, so only "open" is tried there.
+            var operation = page.Frame is null && request["operation"]?.ToString() == "select" ? "select" : "open";
+            var tried = new HashSet<string>();
+            // Each operation is tried at most once, so one answer gets at most an "open" pass and
+            // a "select" pass before the loop gives up.
+            while (tried.Add(operation))
+            {
+                CheckAutoPage(page, owner, token);
+                if (page.Frame is not null && operation == "select")
+                    break;
+                var native = await nativeCall(operation == "open" ? "inspect-options" : operation);
+                CheckAutoPage(page, owner, token);
+                // When the control is not ready, fall back to "open"; if "open" was already tried,
+                // the loop ends.
+                if (native?["state"]?.ToString() != "native-ready")
+                {
+                    operation = "open";
+                    continue;
+                }
+                var tab = page.Tab.View.CoreWebView2;
+                if (operation == "open")
+                {
+                    await PressChoiceKeyAsync(page, "ArrowDown", 40, owner, token);
+                }
+                else
+                {
+                    var x = native["x"].GetValue<double>();
+                    var y = native["y"].GetValue<double>();
+                    await tab.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",
+                        JsonSerializer.Serialize(new { type = "mousePressed", x, y, button = "left", clickCount = 1 }));
+                    // The release sits in a finally block so the mouse is never left pressed when
+                    // the page check throws after the press.
+                    try
+                    {
+                        CheckAutoPage(page, owner, token);
+                    }
+                    finally
+                    {
+                        await tab.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",
+                            JsonSerializer.Serialize(new { type = "mouseReleased", x, y, button = "left", clickCount = 1 }));
+                    }
+                    // Blur, then wait 180 ms, so the page can commit the chosen value before
+                    // "verify" reads it back.
+                    await nativeCall("blur");
+                    await Task.Delay(180, token);
+                    CheckAutoPage(page, owner, token);
+                    var committed = await nativeCall("verify");
+                    CheckAutoPage(page, owner, token);
+                    if (committed?["state"]?.ToString() == "committed")
+                    {
+                        // Remove is true only while the id is still listed as skipped, so one
+                        // answer never raises the count twice.
+                        if (skippedIds.Remove(answer["id"].ToString()))
+                            filled += 1;
+                        break;
+                    }
+                }
+                await Task.Delay(100, token);
+                CheckAutoPage(page, owner, token);
+                // Fill again with only this answer, after the key press has opened the options.
+                var answered = await RunPagePromiseAsync(page, Script("automation-fill").Replace("__ANSWERS__", new JsonArray(answer.DeepClone()).ToJsonString()), token, true);
+                CheckAutoPage(page, owner, token);
+                // Close the options that "inspect-options" opened, whether or not the fill took.
+                if (operation == "open")
+                    await nativeCall("end-options");
+                if (answered["filled"]?.GetValue<int>() == 1)
+                {
+                    if (skippedIds.Remove(answer["id"].ToString()))
+                        filled += 1;
+                    break;
+                }
+                // The retry decides the next operation; an operation already tried ends the loop.
+                operation = (answered["nativeChoices"] as JsonArray)?.FirstOrDefault()?["operation"]?.ToString() == "select" ? "select" : "open";
+            }
+        }
+        // Only the count and the still-skipped ids are returned.
+        return new JsonObject
+        {
+            ["filled"] = filled,
+            ["skipped"] = new JsonArray(skippedIds.Select(id => (JsonNode)JsonValue.Create(id)).ToArray())
+        };
+    }
+}
+
+// from MainWindow.8.xaml.cs
+public partial class MainWindow
+{
+    private async Task<JsonNode> AutomationChoiceAsync(AutoPage page, ApplicationTab owner, CancellationToken token, string id, string operation)
+    {
+        CheckAutoPage(page, owner, token);
+        // The payload goes through JSON serialization before it is substituted into the script, so
+        // quotes in the id or operation stay escaped inside the script text.
+        var payload = JsonSerializer.Serialize(new { kind = operation, value = new { id } });
+        return JsonNode.Parse(await ExecutePageAsync(page, Script("automation-choice").Replace("__PAYLOAD__", payload)))!;
+    }
+}
+
+// from MainWindow.8.xaml.cs
+public partial class MainWindow
+{
+
+    private static async Task<JsonNode> SendChoiceAnswerAsync(AutoPage page, JsonNode answer, string kind)
+    {
+        var input = await ExecutePageAsync(page, Script("automation-choice").Replace("__PAYLOAD__", JsonSerializer.Serialize(new { kind, value = answer })));
+        return JsonNode.Parse(input)!;
+    }
+}
+
+// from MainWindow.8.xaml.cs
+public partial class MainWindow
+{
+
+    private static bool ChoiceAnswerMatches(JsonNode request, JsonNode answer)
+    {
+        // Both id and value must match, compared as strings.
+        return answer?["id"]?.ToString() == request["id"]?.ToString() && answer?["value"]?.ToString() == request["value"]?.ToString();
+    }
+}
+
+// from MainWindow.9.2.xaml.cs
+public partial class MainWindow
+{
+    async Task RecordHistoryCoverageAsync(AutoPage page, ApplicationReview review, JsonObject plan, string owner, CancellationToken token)
+    {
+        // Without a resume history, the review is left untouched.
+        if (plan["summary"] is not JsonObject summary || summary["resume_history"] is not JsonObject source) return;
+        var history = new JsonObject
+        {
+            ["work"] = HistoryEntries(source, "work", "title", "company"),
+            ["education"] = HistoryEntries(source, "education", "school", "degree")
+        };
+        var counts = new JsonObject
+        {
+            ["work"] = summary["work_history_count"]?.GetValue<int>() ?? 0,
+            ["education"] = summary["education_history_count"]?.GetValue<int>() ?? 0
+        };
+        var payload = JsonSerializer.Serialize(new { history, counts });
+        // Hashes the entries and counts together, so a change to either one resets progress.
+        var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(payload)));
+        // A changed fingerprint, including the first run when none is stored, clears saved counts
+        // and verified flags so progress from older history is not carried over.
+        if (review.HistoryFingerprint != fingerprint)
+        {
+            review.HistoryFingerprint = fingerprint;
+            review.SavedWork = 0;
+            review.SavedEducation = 0;
+            review.WorkHistoryVerified = false;
+            review.EducationHistoryVerified = false;
+        }
+        review.ExpectedWork = counts["work"]!.GetValue<int>();
+        review.ExpectedEducation = counts["education"]!.GetValue<int>();
+        // The same serialized text that was hashed replaces __PAYLOAD__ in the page script.
+        var coverage = JsonNode.Parse(await ExecutePageAsync(page, Script("automation-history-coverage").Replace("__PAYLOAD__", payload)));
+        // Rechecked after the await, before any page result is written to the review.
+        CheckAutoPage(page, owner, token);
+        // Anything but an explicit true leaves only the expected counts updated. Required flags
+        // are set here but never cleared.
+        if (coverage?["required"]?.GetValue<bool>() != true) return;
+        review.HistoryRequired = true;
+        // Sections the page did not observe keep their earlier values.
+        if (coverage["workObserved"]?.GetValue<bool>() ?? false)
+        {
+            review.WorkHistoryRequired = true;
+            review.SavedWork = coverage["work"]?["saved"]?.GetValue<int>() ?? 0;
+            review.WorkHistoryVerified = coverage["work"]?["verified"]?.GetValue<bool>() ?? false;
+        }
+        if (coverage["educationObserved"]?.GetValue<bool>() ?? false)
+        {
+            review.EducationHistoryRequired = true;
+            review.SavedEducation = coverage["education"]?["saved"]?.GetValue<int>() ?? 0;
+            review.EducationHistoryVerified = coverage["education"]?["verified"]?.GetValue<bool>() ?? false;
+        }
+    }
+}
+
+// from MainWindow.Actions.cs
+public partial class MainWindow
+{
+    async void ReviewApplication(object? sender, RoutedEventArgs? e) {
+        // Applied reviews are skipped, and a minimal row is built from the review when the job is
+        // no longer listed.
+        if (ReviewList.SelectedItem is not ApplicationReview review || review.State == "applied" || autoApplyCancellation is not null || busy) return; var job = allJobs.FirstOrDefault(j => j.Id == review.JobId) ?? new JobRow { Data = new JsonObject { ["id"] = review.JobId, ["url"] = review.JobUrl, ["title"] = review.Title, ["company"] = review.Company } };
+        await StartAutoApplyAsync(new(job), true, false);
+    }
+}

@@ -1,115 +1,14 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace Evrovia.Windows;
 
 public partial class MainWindow
 {
-    private async Task<JsonNode> RunAutomationFillAsync(AutoPage page, JsonArray answers, string owner, CancellationToken token)
-    {
-        var result = await RunPagePromiseAsync(page, Script("automation-fill").Replace("__ANSWERS__", answers.ToJsonString()), token, true);
-        CheckAutoPage(page, owner, token);
-        if (result["nativeChoices"] is not JsonArray nativeChoices)
-            return result;
-        var skipped = result["skipped"] as JsonArray ?? new JsonArray();
-        var skippedIds = skipped.Select(value => value.ToString()).ToHashSet();
-        var filled = result["filled"]?.GetValue<int>() ?? 0;
-        // Duplicate ids are handled once, using the first request.
-        var requests = nativeChoices.Where(request => request is not null)
-            .GroupBy(request => request["id"].ToString())
-            .Select(group => group.First());
-        foreach (var request in requests)
-        {
-            var answer = answers.SingleOrDefault(value => value is not null && KeywordMatches(
-                value["keywords"]?.AsArray() ?? new JsonArray(), request["pairHay"]?.ToString() ?? "",
-                value["field"]?.ToString() is "operator" or "operatorEmployee" || (request["hay"]?.ToString()?.Contains("currently employee") ?? false)));
-            if (answer is null)
-                continue;
-            Task<JsonNode> nativeCall(string mode) => RunAutomationNativeCallAsync(page, request, answer, mode);
-            // Inside a frame the click path is never used, so only "open" is tried there.
-            var operation = page.Frame is null && request["operation"]?.ToString() == "select" ? "select" : "open";
-            var tried = new HashSet<string>();
-            // Each operation is tried at most once, so one answer gets at most an "open" pass and
-            // a "select" pass before the loop gives up.
-            while (tried.Add(operation))
-            {
-                CheckAutoPage(page, owner, token);
-                if (page.Frame is not null && operation == "select")
-                    break;
-                var native = await nativeCall(operation == "open" ? "inspect-options" : operation);
-                CheckAutoPage(page, owner, token);
-                // When the control is not ready, fall back to "open"; if "open" was already tried,
-                // the loop ends.
-                if (native?["state"]?.ToString() != "native-ready")
-                {
-                    operation = "open";
-                    continue;
-                }
-                var tab = page.Tab.View.CoreWebView2;
-                if (operation == "open")
-                {
-                    await PressChoiceKeyAsync(page, "ArrowDown", 40, owner, token);
-                }
-                else
-                {
-                    var x = native["x"].GetValue<double>();
-                    var y = native["y"].GetValue<double>();
-                    await tab.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",
-                        JsonSerializer.Serialize(new { type = "mousePressed", x, y, button = "left", clickCount = 1 }));
-                    // The release sits in a finally block so the mouse is never left pressed when
-                    // the page check throws after the press.
-                    try
-                    {
-                        CheckAutoPage(page, owner, token);
-                    }
-                    finally
-                    {
-                        await tab.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",
-                            JsonSerializer.Serialize(new { type = "mouseReleased", x, y, button = "left", clickCount = 1 }));
-                    }
-                    // Blur, then wait 180 ms, so the page can commit the chosen value before
-                    // "verify" reads it back.
-                    await nativeCall("blur");
-                    await Task.Delay(180, token);
-                    CheckAutoPage(page, owner, token);
-                    var committed = await nativeCall("verify");
-                    CheckAutoPage(page, owner, token);
-                    if (committed?["state"]?.ToString() == "committed")
-                    {
-                        // Remove is true only while the id is still listed as skipped, so one
-                        // answer never raises the count twice.
-                        if (skippedIds.Remove(answer["id"].ToString()))
-                            filled += 1;
-                        break;
-                    }
-                }
-                await Task.Delay(100, token);
-                CheckAutoPage(page, owner, token);
-                // Fill again with only this answer, after the key press has opened the options.
-                var answered = await RunPagePromiseAsync(page, Script("automation-fill").Replace("__ANSWERS__", new JsonArray(answer.DeepClone()).ToJsonString()), token, true);
-                CheckAutoPage(page, owner, token);
-                // Close the options that "inspect-options" opened, whether or not the fill took.
-                if (operation == "open")
-                    await nativeCall("end-options");
-                if (answered["filled"]?.GetValue<int>() == 1)
-                {
-                    if (skippedIds.Remove(answer["id"].ToString()))
-                        filled += 1;
-                    break;
-                }
-                // The retry decides the next operation; an operation already tried ends the loop.
-                operation = (answered["nativeChoices"] as JsonArray)?.FirstOrDefault()?["operation"]?.ToString() == "select" ? "select" : "open";
-            }
-        }
-        // Only the count and the still-skipped ids are returned.
-        return new JsonObject
-        {
-            ["filled"] = filled,
-            ["skipped"] = new JsonArray(skippedIds.Select(id => (JsonNode)JsonValue.Create(id)).ToArray())
-        };
-    }
-
     private async Task LoadCompanies()
     {
         var query = CompanySearch.Text.Trim();
@@ -181,5 +80,51 @@ public partial class MainWindow
         StatusText.Text = indexUnavailable
             ? "Showing available career pages. Live company counts are unavailable."
             : "";
+    }
+
+    /// <summary>
+    /// Shows the loaded companies whose name, slug or tagline holds the search text; under the
+    /// saved scope, only those saved in this workspace.
+    /// </summary>
+    private void FilterCompanies()
+    {
+        var query = CompanySearch.Text.Trim();
+        var saved = localWorkspace.SavedCompanies.Select(company => company.Slug).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        Companies.Clear();
+        foreach (var company in allCompanies)
+        {
+            company.SetSaved(saved.Contains(company.Slug));
+            if ((companyScope != "saved" || company.IsSaved) && (Matches(query, company.Name) || Matches(query, company.Slug) || Matches(query, company.Tagline)))
+                Companies.Add(company);
+        }
+        CompanyShownCount.Text = $"{Companies.Count:N0} companies";
+        NoMatchingCompanies.Visibility = Companies.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private async void RefreshCompanies_Click(object sender, RoutedEventArgs e) => await RunAsync("Loading company atlas…", LoadCompanies);
+
+    private void CompanySearch_Changed(object sender, TextChangedEventArgs e) => FilterCompanies();
+
+    private async void CompanySearch_KeyDown(object sender, KeyEventArgs e)
+    {
+        // Typing filters what is loaded; Enter asks the index for the text.
+        if (e.Key == Key.Enter) await RunAsync("Searching companies…", LoadCompanies);
+    }
+
+    private async void CompanyScope_Changed(object sender, RoutedEventArgs e)
+    {
+        // The scope is the chosen button's Tag, sent as the index's collection.
+        companyScope = (sender as FrameworkElement)?.Tag as string ?? "";
+        await RunAsync("Loading company atlas…", LoadCompanies);
+    }
+
+    private async void Company_Open(object sender, MouseButtonEventArgs e)
+    {
+        if (CompaniesGrid.SelectedItem is not CompanyRow company) return;
+        // A second search call would stop the running one instead of starting this company's.
+        if (searchCancellation is not null) { StatusText.Text = "Stop the current search, then open the company again."; return; }
+        // The target holds while the company's search runs or can be continued (LatestJobs_Click).
+        companySearchTarget = company;
+        await SearchJobsAsync(null);
     }
 }

@@ -246,6 +246,150 @@ public partial class MainWindow
             "Workday authentication could not be verified. No résumé tailoring was requested.");
     }
 
+    private static string? WorkdayOrigin(Uri? url) => WorkdaySite.Origin(url);
+
+    /// <summary>
+    /// Reads the Workday account step an observed page shows: "sign-in" has one password box,
+    /// "create-account" a password and its confirmation, "verification" asks to activate a new
+    /// account from its email, and "none" is anything else. applicationReady is true on the
+    /// application's /apply steps. Only a document on the given origin counts.
+    /// </summary>
+    private static Task<JsonNode> InspectWorkdayAsync(AutoPage page, string origin, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        Uri.TryCreate(page.Snapshot["url"]?.ToString(), UriKind.Absolute, out var url);
+        var own = WorkdayOrigin(url) == origin;
+        var passwords = (page.Snapshot["controls"] as JsonArray ?? []).Count(control => control?["type"]?.ToString() == "password");
+        var state = !own ? "none" : passwords > 1 ? "create-account" : passwords == 1 ? "sign-in" :
+            Regex.IsMatch(page.Snapshot["text"]?.ToString() ?? "", @"verify your (?:email|account)|verification email", RegexOptions.IgnoreCase)
+                ? "verification" : "none";
+        return Task.FromResult<JsonNode>(new JsonObject
+        {
+            ["state"] = state,
+            ["applicationReady"] = own && Regex.IsMatch(url!.AbsolutePath, @"/apply(?:/|$)", RegexOptions.IgnoreCase)
+        });
+    }
+
+    /// <summary>
+    /// Signs in to, or creates, the Workday account a page asks for, with the saved sign-in or the
+    /// one given in WorkdayAccountWindow. Returns null when no account step shows or the step went
+    /// through, and otherwise why it could not.
+    /// </summary>
+    private async Task<string?> AuthenticateWorkdayAsync(AutoPage page, HashSet<string> attempted, string owner, CancellationToken token)
+    {
+        Uri.TryCreate(page.Snapshot["url"]?.ToString(), UriKind.Absolute, out var url);
+        if (WorkdayOrigin(url) is not { } origin) return null;
+        var state = (await InspectWorkdayAsync(page, origin, token))["state"]?.ToString();
+        if (state == "verification")
+            return "Activate the new Workday account from the email Workday sent, then retry this application from Review.";
+        if (state is not ("sign-in" or "create-account")) return null;
+        // Sign-ins are saved per employer site; a skipped site is not asked again this session.
+        var site = WorkdaySite.CredentialSite(url);
+        if (site is null || unavailableWorkdaySites.Contains(site))
+            return "Sign in to this employer’s Workday site on its page, then retry this application from Review.";
+        // Each site and step is tried once per application, so a step that shows again after its
+        // attempt was refused by Workday.
+        var key = site + "\n" + state;
+        if (!attempted.Add(key))
+            return "Workday did not accept the sign-in. Check this employer’s account on its page, then retry from Review.";
+        var creating = state == "create-account";
+        var controls = (page.Snapshot["controls"] as JsonArray ?? []).OfType<JsonObject>().ToArray();
+        // The last match is taken because the form's own button follows any header link.
+        JsonObject? Control(string pattern, params string[] types) => controls.LastOrDefault(control =>
+            types.Contains(control["type"]?.ToString()) && Regex.IsMatch(control["label"]?.ToString() ?? "", pattern, RegexOptions.IgnoreCase));
+        Task<string> OnControl(JsonObject control, string action) => ExecutePageAsync(page,
+            $"(() => {{ const box = document.querySelector('[data-evrovia-control=\"' + CSS.escape({JsonSerializer.Serialize(control["id"]?.ToString())}) + '\"]'); {action} }})()");
+        var switchMode = Control(creating ? "^sign in$" : "^create account$", "button", "link");
+        // The terms a new account accepts are the checkboxes on its page, shown by their labels.
+        var checkboxes = creating ? controls.Where(control => control["type"]?.ToString() == "checkbox").ToArray() : [];
+        var agreements = checkboxes.Select(control => control["label"]?.ToString() ?? "").ToArray();
+        var context = string.Join("\n", agreements);
+        var vault = WorkdayVault;
+        var terms = new WorkdayTermsVault(cloud.UserId, null);
+        var credential = vault.Read(site) ?? vault.ReadShared();
+        var switching = false;
+        if (credential is null || agreements.Length > 0 && !terms.Approved(site, credential.Username, context))
+        {
+            var email = Profile.FirstOrDefault(row => row.Key == "personal.email")?.Value is { Length: > 0 } saved ? saved : cloud.Email;
+            var window = new WorkdayAccountWindow(site, email, creating, switchMode is not null, credential, agreements,
+                string.Join("\n", WorkdayPasswordRequirements.Checks("").Select(check => check.Label)), token) { Owner = this };
+            var answer = window.ShowDialog() == true ? window.Answer : null;
+            CheckAutoPage(page, owner, token);
+            if (answer is null)
+            {
+                unavailableWorkdaySites.Add(site);
+                return "You skipped signing in to this employer’s Workday site. Sign in on its page, then retry from Review.";
+            }
+            if (answer.SwitchMode)
+            {
+                // The other step is asked for once the page shows it.
+                attempted.Remove(key);
+                switching = true;
+                await OnControl(switchMode!, "box?.click();");
+            }
+            else
+            {
+                credential = answer.Credential;
+                if (answer.Remember) vault.Write(site, credential);
+                if (answer.Reuse) vault.WriteShared(credential);
+                if (answer.ApprovedTerms && agreements.Length > 0) terms.Approve(site, credential.Username, context);
+                RefreshWorkdaySites();
+            }
+        }
+        if (!switching)
+        {
+            var submit = Control(creating ? "^create account$" : "^sign in$", "button");
+            if (Control("e-?mail", "email", "text") is not { } emailBox || submit is null)
+                return "Workday’s sign-in form could not be read. Sign in on the employer’s page, then retry from Review.";
+            // Text goes in through the browser's own typing, after the box is focused and its text
+            // selected so that the typing replaces it.
+            var typing = new List<(JsonObject Box, string Text)> { (emailBox, credential!.Username) };
+            typing.AddRange(controls.Where(control => control["type"]?.ToString() == "password")
+                .Take(creating ? 2 : 1).Select(box => (box, credential.Password)));
+            foreach (var (box, text) in typing)
+            {
+                await OnControl(box, "box?.focus(); box?.select?.();");
+                CheckAutoPage(page, owner, token);
+                await page.Tab.View.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.insertText", JsonSerializer.Serialize(new { text }));
+            }
+            foreach (var checkbox in checkboxes) await OnControl(checkbox, "if (box && !box.checked) box.click();");
+            CheckAutoPage(page, owner, token);
+            await OnControl(submit, "box?.click();");
+        }
+        // The page gets 30 seconds to leave this step; the step it shows next is handled the same
+        // way, so a new account's verification or the other step is reported or completed here.
+        var timer = Stopwatch.StartNew();
+        while (timer.Elapsed < TimeSpan.FromSeconds(30))
+        {
+            await Task.Delay(500, token);
+            var tab = automationTab ?? throw new OperationCanceledException();
+            await WaitForTabAsync(tab, token);
+            var next = await ObserveApplicationAsync(tab, token);
+            CheckAutoPage(next, owner, token);
+            if ((await InspectWorkdayAsync(next, origin, token))["state"]?.ToString() != state)
+                return await AuthenticateWorkdayAsync(next, attempted, owner, token);
+        }
+        return "Workday did not accept the sign-in. Check this employer’s account on its page, then retry from Review.";
+    }
+
+    /// <summary>
+    /// Adds a step of the preparation to the review's workflow log, which is saved with Review.
+    /// </summary>
+    private Task RecordAutomationEventAsync(JobRow job, ApplicationReview review, string name, object details, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (review.Workflow["events"] is not JsonArray events) review.Workflow["events"] = events = [];
+        events.Add(new JsonObject
+        {
+            ["event"] = name,
+            ["job_id"] = job.Id,
+            ["at"] = DateTimeOffset.UtcNow.ToString("O"),
+            ["details"] = JsonSerializer.SerializeToNode(details)
+        });
+        SaveLocalWorkspace();
+        return Task.CompletedTask;
+    }
+
     private void ApplyAutomaticCheckboxes(JsonObject plan)
     {
         if (!localWorkspace.AutoAcceptCheckboxes) return;
@@ -261,7 +405,7 @@ public partial class MainWindow
                 Type = field["type"]?.ToString() ?? ""
             })) continue;
             // Fields inside a history section are never auto-checked.
-            if (field["history_section"] != null) continue;
+            if (field["historySection"] != null) continue;
             // Verification and captcha checkboxes are left for the person to answer.
             if (Regex.IsMatch(field["reason"]?.ToString() ?? "", "verification|captcha|security challenge", RegexOptions.IgnoreCase))
                 continue;
@@ -295,9 +439,11 @@ public partial class MainWindow
             if (restoredApplied.Length > 0) SaveLocalWorkspace();
             return;
         }
-        localWorkspaceOwner = cloud.UserId;
         workspaceStore = new(cloud.UserId, LocalWorkspaceDirectory);
         localWorkspace = workspaceStore.Load();
+        // The owner changes only after a good load: after a read error saves stay off and the next
+        // load tries again.
+        localWorkspaceOwner = cloud.UserId;
         RestoreAnswerEdits();
         queuedAutoApply.Clear();
         Reviews.Clear();
@@ -344,14 +490,16 @@ public partial class MainWindow
         RefreshWorkdaySites();
     }
 
+    // An empty id or URL names no application, so two jobs without one are not the same.
     private static bool SameApplication(JobRow first, JobRow second) =>
-        first.Id == second.Id ||
-        AutoApplyPolicy.Destination(first.Url) == AutoApplyPolicy.Destination(second.Url);
+        first.Id.Length > 0 && first.Id == second.Id ||
+        first.Url.Length > 0 && AutoApplyPolicy.Destination(first.Url) == AutoApplyPolicy.Destination(second.Url);
 
     private bool AlreadyApplied(JobRow job) => job.State == "applied" ||
         allJobs.Any(saved => saved.State == "applied" && SameApplication(saved, job)) ||
         Reviews.Any(review => review.State == "applied" &&
-            (review.JobId == job.Id || AutoApplyPolicy.Destination(review.JobUrl) == AutoApplyPolicy.Destination(job.Url)));
+            (review.JobId.Length > 0 && review.JobId == job.Id ||
+             review.JobUrl.Length > 0 && AutoApplyPolicy.Destination(review.JobUrl) == AutoApplyPolicy.Destination(job.Url)));
 
     private void RefreshAutoApplyQueue()
     {
@@ -408,6 +556,19 @@ public partial class MainWindow
         foreach (var queued in queuedAutoApply.Where(queued => SameApplication(queued, job)).ToArray())
             queuedAutoApply.Remove(queued);
     }
+
+    private void AddJobToAutoApply(JobRow job)
+    {
+        queuedAutoApply.Add(job);
+        SaveLocalWorkspace();
+        AutoApplyMessage.Text = $"Added {job.Title} to Auto Apply.";
+    }
+
+    // Auto Apply opens the job's own web page, so a job needs an id and an http or https address
+    // on a site that allows it; an applied job is never prepared again.
+    private bool CanQueueForAutoApply(JobRow job) =>
+        job.Id.Length > 0 && !AlreadyApplied(job) &&
+        Uri.TryCreate(job.Url, UriKind.Absolute, out var url) && url.Scheme is "http" or "https" && !ManualOnly(url);
 
     private void SaveLocalWorkspace()
     {
@@ -479,16 +640,32 @@ public partial class MainWindow
                 throw new InvalidOperationException("Stop Auto Apply before retrying a prepared application.");
             if (ReviewList.SelectedItem is not ApplicationReview review)
                 throw new InvalidOperationException("Select an application in Review.");
-            // The match is by ReviewId rather than by reference. The review is removed before
+            // The match is by Id rather than by reference. The review is removed before
             // requeueing so the job is no longer blocked as reviewed.
-            var index = Reviews.ToList().FindIndex(r => r.ReviewId == review.ReviewId);
+            var index = Reviews.ToList().FindIndex(r => r.Id == review.Id);
             if (index < 0) throw new InvalidOperationException("Select an application in Review.");
             Reviews.RemoveAt(index);
-            if (allJobs.FirstOrDefault(item => item.Id == review.JobId) is { } job)
-                job.Hidden = false;
-            await QueueJobAsync();
+            // A job no longer listed is rebuilt from the review's own fields.
+            var job = allJobs.FirstOrDefault(item => item.Id == review.JobId) ?? new JobRow { Data = new JsonObject { ["id"] = review.JobId, ["url"] = review.JobUrl, ["title"] = review.Title, ["company"] = review.Company } };
+            job.Hidden = false;
+            await QueueJobAsync(job);
         });
     }
+
+    /// <summary>
+    /// Puts a job back in the Auto Apply queue, once, and saves it with Review for the next run.
+    /// </summary>
+    private Task QueueJobAsync(JobRow job)
+    {
+        RemoveQueuedApplication(job);
+        AddJobToAutoApply(job);
+        RefreshReviews();
+        AutoApplyMessage.Text = $"{job.Title} is queued again. Choose Auto Apply to prepare it.";
+        return Task.CompletedTask;
+    }
+
+    private bool Confirm(string message) =>
+        MessageBox.Show(this, message, "Evrovia", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
     private async void MarkReviewApplied_Click(object sender, RoutedEventArgs e)
     {
@@ -497,20 +674,24 @@ public partial class MainWindow
             if (ReviewList.SelectedItem is not ApplicationReview review)
                 throw new InvalidOperationException("Select an application in Review.");
             if (!cloud.SignedIn) throw new InvalidOperationException("Sign in before marking applications.");
-            // The match is a browser tab, and its page data is marked through the normal path.
-            if (BrowserTabItems.FirstOrDefault(tab => tab.Id == review.TabId) is { } job)
-                await MarkJobAppliedAsync(new JobRow { Data = job.Data });
+            // The match is a browser tab, and its job is marked through the normal path.
+            if (BrowserTabItems.FirstOrDefault(tab => tab.Id == review.TabId)?.Job is { } job)
+                await MarkJobAppliedAsync(job);
             else
             {
                 var confirmed = Confirm("No browser form is open for this review. Mark it applied only if it was submitted outside Evrovia.");
                 if (!confirmed) return;
+                // The same shape as MarkJobAppliedAsync: the id, and the posting under "job".
                 var body = new JsonObject
                 {
                     ["id"] = review.JobId,
-                    ["title"] = review.Title,
-                    ["company"] = review.Company,
-                    ["url"] = review.JobUrl,
-                    ["match_score"] = review.MatchScore
+                    ["job"] = new JsonObject
+                    {
+                        ["title"] = review.Title,
+                        ["company"] = review.Company,
+                        ["url"] = review.JobUrl,
+                        ["match_score"] = allJobs.FirstOrDefault(item => item.Id == review.JobId)?.MatchScore
+                    }
                 };
                 // Local state changes only after the server call returns. If the call throws,
                 // nothing here is marked.

@@ -153,6 +153,12 @@ sealed class WorkdayAccountWindow : Window
                 status.Text = "The two passwords must match.";
                 return;
             }
+            // A new account's password meets the requirements shown, as the credential vault needs.
+            if (creating && shared is null && !WorkdayPasswordRequirements.Valid(credential.Password))
+            {
+                status.Text = "Use a password that meets every requirement above.";
+                return;
+            }
             if (agreements.Length > 0 && agreed.IsChecked != true)
             {
                 status.Text = "Review and accept the account terms to continue, or skip this employer.";

@@ -169,4 +169,35 @@ public class ApplicationAutomationTests
         Assert.Null(Question("text", new string('a', 20_001)).Accepted());
         Assert.Equal("Paris", Question("text", " Paris ").Accepted());
     }
+
+    [Fact]
+    public void QuestionsNeedLiveChoicesBeforeDraftingAndSaving()
+    {
+        AutoApplyQuestion Question(string label, string type, bool review = false, params AnswerOption[] options)
+            => new() { Key = "k", Answer = new AnswerRow { Label = label, Type = type, Options = options, ReviewExistingAnswer = review } };
+        var combobox = Question("Country", "combobox");
+        Assert.True(combobox.NeedsChoiceOptions);
+        Assert.False(combobox.CanDraft);
+        var listed = Question("Country", "combobox", false, new AnswerOption { Label = "France", Value = "FR" });
+        Assert.False(listed.NeedsChoiceOptions);
+        Assert.True(listed.CanDraft);
+        Assert.True(listed.Reusable);
+        var reviewed = Question("Country", "select", true, new AnswerOption { Label = "France", Value = "FR" });
+        Assert.False(reviewed.CanDraft);
+        Assert.False(reviewed.Reusable);
+        Assert.False(Question("Skills", "checkbox-group", false, new AnswerOption { Label = "C#", Value = "cs" }).CanDraft);
+        Assert.False(Question("Why this company?", "text").Reusable);
+    }
+
+    [Fact]
+    public void ApplicationIsReadyOnlyOnACompleteFinalPage()
+    {
+        const string ready = """{"kind":"done","review_status":"ready"}""";
+        const string submit = """{"label":"Submit application","final":true}""";
+        Assert.Throws<InvalidOperationException>(() => AutoApplyPolicy.ParseAction(ready, Json($$"""{"final":true,"missing":["City"],"controls":[{{submit}}]}""")));
+        Assert.Throws<InvalidOperationException>(() => AutoApplyPolicy.ParseAction(ready, Json($$"""{"final":true,"validationError":true,"controls":[{{submit}}]}""")));
+        Assert.Throws<InvalidOperationException>(() => AutoApplyPolicy.ParseAction(ready, Json($$"""{"final":true,"controls":[{{submit}},{"label":"Save and continue"}]}""")));
+        Assert.Throws<InvalidOperationException>(() => AutoApplyPolicy.ParseAction(ready, Json($$"""{"final":true,"blocked":"Sign in","controls":[{{submit}}]}""")));
+        Assert.Equal("done", AutoApplyPolicy.ParseAction(ready, Json($$"""{"final":true,"missing":[],"controls":[{{submit}},{"label":"Continue","forbidden":true}]}"""))["kind"]!.ToString());
+    }
 }

@@ -1,9 +1,0 @@
-using System.Text;
-using System.Text.Json.Nodes;
-using System.Windows;
-
-namespace Evrovia.Windows;
-
-public partial class MainWindow
-{
-}

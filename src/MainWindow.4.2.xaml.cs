@@ -1,8 +1,0 @@
-using System.Windows;
-using System.Windows.Controls;
-
-namespace Evrovia.Windows;
-
-public partial class MainWindow
-{
-}

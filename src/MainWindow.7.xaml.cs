@@ -1,7 +1,0 @@
-using System.Threading.Tasks;
-
-namespace Evrovia.Windows;
-
-public partial class MainWindow
-{
-}

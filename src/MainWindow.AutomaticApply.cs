@@ -66,6 +66,7 @@ public partial class MainWindow
         autoApplyCompletion = completion;
         autoApplyStarting = true;
         RefreshAutoApplyQueue();
+        UpdateFormActions();
         var ready = 0;
         try
         {
@@ -97,6 +98,7 @@ public partial class MainWindow
             cancellation.Dispose();
             RefreshAutoApplyQueue();
             RefreshReviews();
+            UpdateFormActions();
         }
     }
 

@@ -77,8 +77,10 @@ public partial class MainWindow : Window
             if (setup.DialogResult == true || setup.ResumeChanged)
             {
                 // Fetched again because the earlier onboarding result predates the setup dialog.
-                LoadContext(await cloud.CallAsync("v1/onboarding"));
-                SetResumeSource(Encoding.UTF8.GetString(await cloud.DownloadAsync("v1/context/resume/source")));
+                var onboarding = await cloud.CallAsync("v1/onboarding");
+                LoadContext(onboarding);
+                SetResumeSource(onboarding["resume_source_ready"]?.GetValue<bool>() == true
+                    ? Encoding.UTF8.GetString(await cloud.DownloadAsync("v1/context/resume/source")) : "");
                 ScoreJobs(allJobs);
                 ApplyFilters(selectedId);
             }
@@ -92,7 +94,7 @@ public partial class MainWindow : Window
         if (JobsGrid.SelectedItem is JobRow selected) await LoadResumeCardAsync(selected, false);
         // This reads the onboarding result from before setup, so a setup finished in this pass
         // does not start the tour.
-        if (!localWorkspace.TourPresented && ((await onboardingTask)["completed"]?.GetValue<bool>() ?? false))
+        if (!localWorkspace.TourPresented && TourPanel.Visibility != Visibility.Visible && ((await onboardingTask)["completed"]?.GetValue<bool>() ?? false))
             StartTour();
     }
 }

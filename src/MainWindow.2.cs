@@ -317,7 +317,8 @@ public partial class MainWindow
         if (tab.Job is not null && autoApplyCancellation is null)
         {
             selectingTabJob = true;
-            try { JobsGrid.SelectedItem = Jobs.FirstOrDefault(job => job.Id == tab.Job.Id); }
+            // A job the queue does not list (a tracked LinkedIn posting) leaves the selection alone.
+            try { if (Jobs.FirstOrDefault(job => job.Id == tab.Job.Id) is { } row) JobsGrid.SelectedItem = row; }
             finally { selectingTabJob = false; }
         }
         UpdateFormActions();

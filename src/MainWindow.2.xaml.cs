@@ -52,7 +52,8 @@ private async void LinkedInSignIn_Click(object sender, RoutedEventArgs e)
         // by hand. Values go through the native input setter and are followed by input and change
         // events, so page scripts register them.
         var script = "(() => { const value=" + credentials + "; if(!/(^|\\.)linkedin\\.com$/.test(location.hostname))throw Error('The sign-in site changed.'); const visible=e=>e.getClientRects().length>0; const passwords=[...document.querySelectorAll('input[type=password]')].filter(visible); const emails=[...document.querySelectorAll('input[type=email],input[autocomplete=username],input[name=session_key]')].filter(visible); const buttons=[...document.querySelectorAll('button[type=submit],input[type=submit]')].filter(e=>visible(e)&&/^sign in$/i.test((e.innerText||e.value||'').trim())); if(passwords.length!==1||emails.length!==1||buttons.length!==1)throw Error('Complete the LinkedIn sign-in or verification directly in the browser.'); const set=Object.getOwnPropertyDescriptor(HTMLInputElement.prototype,'value').set; for(const [element,text] of [[emails[0],value.email],[passwords[0],value.password]]){set.call(element,text);element.dispatchEvent(new Event('input',{bubbles:true}));element.dispatchEvent(new Event('change',{bubbles:true}));} buttons[0].click();return true;})()";
-        await browser.ExecuteScriptAsync(script);
+        // A script that throws comes back as "null": the page could not be filled.
+        if (await browser.ExecuteScriptAsync(script) != "true") throw new InvalidOperationException("Complete the LinkedIn sign-in or verification directly in the browser.");
         // Polls every 400 ms for up to 30 seconds, about 75 checks, until the session snapshot
         // reports a signed-in user.
         var deadline = Stopwatch.StartNew();
@@ -70,6 +71,11 @@ private async void SearchLinkedInAndStart_Click(object sender, RoutedEventArgs e
 {
     await RunAsync("Searching LinkedIn Easy Apply jobs…", async () =>
     {
+        var role = LinkedInRoleInput.Text.Trim();
+        var location = LinkedInLocationInput.Text.Trim();
+        if (role.Length == 0 || location.Length == 0) throw new InvalidOperationException("Enter a role and location.");
+        // Easy Apply postings of the last three days for the role and location.
+        await NavigateAsync("https://www.linkedin.com/jobs/search/?f_AL=true&f_TPR=r259200&keywords=" + Uri.EscapeDataString(role) + "&location=" + Uri.EscapeDataString(location));
         JsonNode[] found = [];
         // Up to six reads with 1.5 s between them, at most 7.5 s of waiting, while LinkedIn
         // renders results.
@@ -92,6 +98,7 @@ private async void SearchLinkedInAndStart_Click(object sender, RoutedEventArgs e
             Jobs.Add(row);
         }
         var first = Jobs[0];
+        ScoreJobs(Jobs.ToArray());
         JobsGrid.SelectedIndex = 0;
         ApplyFilters();
         await CaptureLinkedInPostingAsync(first, activeTab!, cloud.UserId, CancellationToken.None);
@@ -141,7 +148,7 @@ private Task SyncLinkedInQueueAsync(string owner)
         AddJobToAutoApply(job);
         added++;
     }
-    LinkedInSessionStatus.Text = added == 0 ? "No new LinkedIn jobs to queue." : $"Queued {added} LinkedIn jobs. Choose Use LinkedIn queue to start Auto Apply.";
+    AutoApplyMessage.Text = added == 0 ? "No new LinkedIn jobs to queue." : $"Queued {added} LinkedIn jobs. Choose Use LinkedIn queue to start Auto Apply.";
     return Task.CompletedTask;
 }
 internal string? PublicCompaniesUrl { get; set; }

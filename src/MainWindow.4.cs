@@ -53,7 +53,10 @@ public partial class MainWindow
     {
         if (InspectorTabs.SelectedIndex != 2 || !cloud.SignedIn || inboxOwner == cloud.UserId) return;
         var owner = cloud.UserId;
-        var address = await new GmailInbox(owner).ConnectedAddressAsync();
+        string? address;
+        // A stored connection this Windows user cannot read counts as not connected.
+        try { address = await new GmailInbox(owner).ConnectedAddressAsync(); }
+        catch (Exception error) when (error is System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or IOException) { address = null; }
         if (owner != cloud.UserId) return;
         inboxOwner = owner;
         ShowInboxConnection(address);

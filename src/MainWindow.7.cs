@@ -153,7 +153,6 @@ public partial class MainWindow : Window
         AnswersGrid.ItemsSource = Answers;
         PlanList.ItemsSource = Plan;
         CompaniesGrid.ItemsSource = Companies;
-        ReviewList.SelectionChanged += Review_SelectionChanged;
         InitializeLinkedInWorkspace();
         InitializeContextWorkspace();
         ConfigureApplicationCheckboxSettings();
@@ -393,7 +392,9 @@ public partial class MainWindow : Window
         targetRolesOwner = null;
         lastSearchRoles = null;
         nextSearchOffset = 0;
-        preparedBatch = null;
+        preparedBatch = [];
+        companySearchTarget = null;
+        unavailableWorkdaySites.Clear();
         searchHasMore = waitingAtQueueEnd = false;
         resumeSessionRevision++;
         SetResumeSource("");

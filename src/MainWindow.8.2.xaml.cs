@@ -179,6 +179,8 @@ public partial class MainWindow : Window
             if (job is null)
             {
                 page["state"] = "discovered";
+                // The queue shows recent postings; a page that gives no date counts from its capture.
+                page["posted_at"] ??= DateTimeOffset.UtcNow.ToString("O");
                 job = new JobRow { Data = page, IsDiscovered = true };
                 allJobs.Add(job);
             }

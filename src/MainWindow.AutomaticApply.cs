@@ -115,6 +115,7 @@ public partial class MainWindow
         if (review is null) Reviews.Add(review = new ApplicationReview { JobId = job.Id, JobUrl = job.Url, Title = job.Title, Company = job.Company });
         review.Ready = false;
         review.State = "needs_attention";
+        review.Turns = 0;
         review.Missing = [];
         review.Message = "Preparing…";
         RemoveQueuedApplication(job);
@@ -252,7 +253,8 @@ public partial class MainWindow
                 review.Url = last.View.Source?.AbsoluteUri ?? "";
             }
             automationTab = null;
-            review.State = review.Ready ? "ready" : "needs_attention";
+            // A review marked applied meanwhile stays applied.
+            if (review.State != "applied") review.State = review.Ready ? "ready" : "needs_attention";
             await RecordAutomationEventAsync(job, review, "stop", new { reason = AutoApplyPolicy.StopReason(review) }, CancellationToken.None);
             RefreshReviews();
         }

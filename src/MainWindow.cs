@@ -331,7 +331,8 @@ public partial class MainWindow
             {
                 credential = answer.Credential;
                 if (answer.Remember) vault.Write(site, credential);
-                if (answer.Reuse) vault.WriteShared(credential);
+                // Only a password that meets the requirements is shared with every employer.
+                if (answer.Reuse && WorkdayPasswordRequirements.Valid(credential.Password)) vault.WriteShared(credential);
                 if (answer.ApprovedTerms && agreements.Length > 0) terms.Approve(site, credential.Username, context);
                 RefreshWorkdaySites();
             }

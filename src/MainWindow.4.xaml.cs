@@ -458,7 +458,7 @@ public partial class MainWindow : System.Windows.Window {
     private string TailorActionLabel => resumeCardTailored ? "Tailor again" : "✦  Tailor résumé";
 
     private bool IsDisplayedResume(string jobId)
-        => (JobsGrid.SelectedItem as JobRow)?.Id == jobId;
+        => (activeTab?.View.Source is { } currentUri && IsLinkedIn(currentUri) && linkedInSelection is { } selected ? selected : JobsGrid.SelectedItem as JobRow)?.Id == jobId;
 
     /// <summary>
     /// Null is the loading state: a plain heading with no badge. False shows the NOT TAILORED

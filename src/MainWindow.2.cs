@@ -307,6 +307,8 @@ public partial class MainWindow
             ResetPlan();
         }
         activeTab = tab;
+        // Names the shown tab's job, so selecting any other job opens that job's tab.
+        displayedJobId = tab.Job?.Id;
         browser = tab.View;
         browserLoading = tab.Loading;
         foreach (var item in BrowserTabItems) if (!ReferenceEquals(item, tab)) item.View.Visibility = Visibility.Collapsed;

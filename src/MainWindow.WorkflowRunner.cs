@@ -105,6 +105,16 @@ public partial class MainWindow
 
     private void CompanySearch_Changed(object sender, TextChangedEventArgs e) => FilterCompanies();
 
+    private void SaveCompany_Click(object sender, RoutedEventArgs e)
+    {
+        // The row's button adds the company to this workspace's saved companies, or removes it.
+        if ((sender as FrameworkElement)?.DataContext is not CompanyRow company) return;
+        if (localWorkspace.SavedCompanies.RemoveAll(saved => string.Equals(saved.Slug, company.Slug, StringComparison.OrdinalIgnoreCase)) == 0)
+            localWorkspace.SavedCompanies.Add(company);
+        SaveLocalWorkspace();
+        FilterCompanies();
+    }
+
     private async void CompanySearch_KeyDown(object sender, KeyEventArgs e)
     {
         // Typing filters what is loaded; Enter asks the index for the text.

@@ -479,6 +479,9 @@ public partial class MainWindow
         reviewView.Filter = value => value is ApplicationReview review && review.State != "applied";
         reviewView.GroupDescriptions.Clear();
         reviewView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ApplicationReview.ReviewGroup)));
+        var queueView = CollectionViewSource.GetDefaultView(Jobs);
+        queueView.GroupDescriptions.Clear();
+        queueView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(JobRow.QueueGroup)));
         ReviewList.ItemsSource = reviewView;
         BrowserTabs.ItemsSource = BrowserTabItems;
         if (JobsGrid.SelectedItem is JobRow selected) UpdateResumeFilename(selected.Id);

@@ -31,7 +31,7 @@
             company: name(posting.hiringOrganization),
             location: places.filter(Boolean).join('; ') || (posting.jobLocationType === 'TELECOMMUTE' ? 'Remote' : ''),
             full_description: new DOMParser().parseFromString(html, 'text/html').body.textContent.trim(),
-            posted_at: posting.datePosted || '',
+            posted_at: posting.datePosted || undefined,
             valid_through: posting.validThrough || '',
         };
     }

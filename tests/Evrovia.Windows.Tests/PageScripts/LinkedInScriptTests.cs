@@ -63,6 +63,13 @@ public class LinkedInScriptTests(Chromium chromium)
             (job["url"]!.ToString(), job["title"]!.ToString(), job["company"]!.ToString(), job["location"]!.ToString(), job["posted_at"]!.ToString(), job["valid_through"]!.ToString()));
         Assert.Equal("Own our deployment platform.\nKubernetes\nTerraform", job["full_description"]!.ToString());
 
+        // A posting that gives no date leaves the date out, so the capture's own time stands in.
+        await using var undated = await At("https://careers.example.com/jobs/43", $$"""
+            <script type="application/ld+json">{"@type":"JobPosting","title":"Data Engineer","description":"{{Description}}"}</script>
+            """);
+        job = await Run(undated, "capture-job");
+        Assert.Equal(("Data Engineer", false), (job["title"]!.ToString(), job.AsObject().ContainsKey("posted_at")));
+
         await using var plain = await At("https://jobs.example.org/backend", $"""<header>Example Org</header><main><h1>Backend Engineer</h1><p>{Description}</p></main>""");
         job = await Run(plain, "capture-job");
         Assert.Equal(("Backend Engineer", "jobs.example.org"), (job["title"]!.ToString(), job["company"]!.ToString()));

@@ -11,6 +11,9 @@
     const clean = text => (text || '').replace(/\s+/g, ' ').trim();
     const same = (a, b) => clean(a).toLowerCase() === clean(b).toLowerCase();
     const visible = el => el.getClientRects().length > 0 && getComputedStyle(el).visibility !== 'hidden';
+    // What a field shows: an input, select or textarea its value, any other control its text, and a
+    // custom control still showing a "Select…"/"Choose…" placeholder nothing.
+    const valueOf = el => el.matches('input,select,textarea') ? clean(el.value) : clean(el.textContent).replace(/^(select|choose)\b.*/i, '');
     const textOf = el => {
         const copy = el.cloneNode(true);
         copy.querySelectorAll('input,select,textarea,button,script,style').forEach(node => node.remove());
@@ -65,7 +68,7 @@
                 option.el.click();
                 await wait(100);
                 live();
-                done = option.el.getAttribute('aria-selected') === 'true' || clean(el.value ?? el.textContent).toLowerCase().includes(clean(option.label).toLowerCase());
+                done = option.el.getAttribute('aria-selected') === 'true' || valueOf(el).toLowerCase().includes(clean(option.label).toLowerCase());
             } else {
                 nativeChoices.push({ id: answer.id, operation: 'open', value });
             }

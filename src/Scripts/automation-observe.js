@@ -7,6 +7,9 @@
     const clean = text => (text || '').replace(/\s+/g, ' ').trim();
     const visible = el => el.getClientRects().length > 0 && getComputedStyle(el).visibility !== 'hidden';
     const shown = el => visible(el) || [...(el.labels || [])].some(visible);
+    // What a field shows: an input, select or textarea its value, any other control its text, and a
+    // custom control still showing a "Select…"/"Choose…" placeholder nothing.
+    const valueOf = el => el.matches('input,select,textarea') ? clean(el.value) : clean(el.textContent).replace(/^(select|choose)\b.*/i, '');
     const textOf = el => {
         const copy = el.cloneNode(true);
         copy.querySelectorAll('input,select,textarea,button,script,style').forEach(node => node.remove());
@@ -42,7 +45,7 @@
     const fields = [...groups.values()].filter(els => els.some(shown)).map(els => {
         const el = els[0];
         const raw = (els.length === 1 && el.type !== 'radio' && labelOf(el)) || nearby(els);
-        const empty = /^(radio|checkbox)$/.test(el.type) ? !els.some(input => input.checked) : !clean(el.value ?? el.textContent);
+        const empty = /^(radio|checkbox)$/.test(el.type) ? !els.some(input => input.checked) : !valueOf(el);
         return {
             label: raw.replace(/\s*\*$/, ''),
             required: els.some(input => input.required || input.getAttribute('aria-required') === 'true') || /\*$/.test(raw),

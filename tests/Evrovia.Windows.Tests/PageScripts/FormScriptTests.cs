@@ -78,6 +78,13 @@ public class FormScriptTests(Chromium chromium)
         Assert.Equal(fields.ToJsonString(), (await ScanAsync(page.MainFrame)).ToJsonString());
         // The observed controls now name the scanned field they are.
         Assert.Contains((await ObserveAsync(page.MainFrame))["controls"]!.AsArray(), c => c!["field_id"]?.ToString() == Id(fields, "Company"));
+
+        // A list button reads by its text; a custom control still showing its placeholder is unanswered.
+        var custom = await chromium.PageAsync("""
+            <label id=hear>How Did You Hear About Us? *</label><button type=button aria-haspopup=listbox aria-labelledby=hear>LinkedIn</button>
+            <label id=pay>Pay frequency</label><div role=combobox aria-required=true aria-labelledby=pay>Select One</div>
+            """);
+        Assert.Equal(new[] { "Pay frequency" }, Strings((await ObserveAsync(custom.MainFrame))["missing"]));
     }
 
     [Fact]
@@ -145,6 +152,14 @@ public class FormScriptTests(Chromium chromium)
         result = await FillAsync(page.MainFrame, new[] { new { id = city, value = "Paris", type = "combobox" } });
         Assert.Equal(1, result["filled"]!.GetValue<int>());
         Assert.Equal("Paris", await page.EvaluateExpressionAsync<string>("city.value"));
+
+        // A list button confirms the chosen option by its text when the option keeps no aria-selected.
+        var custom = await chromium.PageAsync("""
+            <label id=hear>How Did You Hear About Us?</label><button type=button id=source aria-haspopup=listbox aria-labelledby=hear aria-controls=sources>Select…</button>
+            <ul id=sources role=listbox onclick="source.textContent=event.target.textContent"><li role=option>Referral</li><li role=option>LinkedIn</li></ul>
+            """);
+        var hear = Assert.Single(await ScanAsync(custom.MainFrame))!["id"]!.ToString();
+        Assert.Equal(1, (await FillAsync(custom.MainFrame, new[] { new { id = hear, value = "LinkedIn", type = "combobox" } }))["filled"]!.GetValue<int>());
     }
 
     [Fact]

@@ -279,7 +279,7 @@ sealed class ProfileSetupWindow : Window {
                     throw new InvalidOperationException("Upload a résumé PDF and wait for conversion before finishing.");
             }
             var section = drafts
-                .Where(p => step != 2 && (step == 0 ? p.Key.StartsWith("personal.") && !p.Key.EndsWith("_url") : !p.Key.StartsWith("personal.") || p.Key.EndsWith("_url")))
+                .Where(p => step != 2 && MainWindow.IsSetupProfileField(p.Key) && (step == 0 ? p.Key.StartsWith("personal.") && !p.Key.EndsWith("_url") : !p.Key.StartsWith("personal.") || p.Key.EndsWith("_url")))
                 .Select(p => new { key = p.Key, value = p.Value, kind = p.Kind }).ToArray();
             // Each step is saved before advancing. A failed call leaves the user on the same step.
             await cloud.CallAsync("v1/onboarding", new { complete = step == 2, profile = section });

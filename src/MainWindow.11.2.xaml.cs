@@ -79,8 +79,15 @@ public partial class MainWindow : Window
                 // Fetched again because the earlier onboarding result predates the setup dialog.
                 var onboarding = await cloud.CallAsync("v1/onboarding");
                 LoadContext(onboarding);
-                SetResumeSource(onboarding["resume_source_ready"]?.GetValue<bool>() == true
-                    ? Encoding.UTF8.GetString(await cloud.DownloadAsync("v1/context/resume/source")) : "");
+                try
+                {
+                    SetResumeSource(onboarding["resume_source_ready"]?.GetValue<bool>() == true
+                        ? Encoding.UTF8.GetString(await cloud.DownloadAsync("v1/context/resume/source")) : "");
+                }
+                catch (ApiException error) when (error.Status == HttpStatusCode.NotFound)
+                {
+                    SetResumeSource("");
+                }
                 ScoreJobs(allJobs);
                 ApplyFilters(selectedId);
             }

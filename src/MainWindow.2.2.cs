@@ -55,7 +55,7 @@ public partial class MainWindow
             var status = await browser.ExecuteScriptAsync(Script("linkedin-status"));
             // Pulls the href of the element marked aria-current="true" out of the status text. The
             // result is empty when nothing is marked.
-            var url = Regex.IsMatch(status, @"href=""([^""#]+)"", aria-current=""true""") ? Regex.Replace(status, @".*href=""([^""#]+)"", aria-current=""true"".*", "$1") : "";
+            var url = Regex.IsMatch(status, @"href=\\?""([^""#\\]+)\\?"", aria-current=\\?""true\\?""") ? Regex.Replace(status, @".*href=\\?""([^""#\\]+)\\?"", aria-current=\\?""true\\?"".*", "$1") : "";
             var selected = Jobs.FirstOrDefault(job => job.Id == url);
             if (selected is null && Uri.TryCreate(url, UriKind.Absolute, out var actual) && IsLinkedIn(actual))
                 selected = new JobRow { Id = url, Data = new JsonObject { ["url"] = url, ["target_url"] = url, ["title"] = "LinkedIn role", ["company"] = "LinkedIn", ["site"] = "LinkedIn", ["application_url"] = "" } };
@@ -139,6 +139,7 @@ public partial class MainWindow
                 throw new InvalidOperationException("LinkedIn did not show an Easy Apply job for that search.");
             StatusText.Text = $"{found.Length} LinkedIn Easy Apply job{(found.Length == 1 ? "" : "s")} queued. Evrovia will open each posting before its application.";
         });
+        if (found.Length > 0) UseLinkedInQueue_Click(sender, e);
     }
 
     private async void UseLinkedInQueue_Click(object sender, RoutedEventArgs e)

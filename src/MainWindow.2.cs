@@ -250,7 +250,7 @@ public partial class MainWindow
 
     private void AddToolHistory(ApplicationReview review, JsonObject action, bool succeeded)
     {
-        review.ToolHistory.Add(new JsonObject { ["succeeded"] = succeeded, ["action"] = new JsonObject { ["kind"] = action["kind"]?.ToString(), ["target"] = action["target"]?.ToString() } });
+        review.ToolHistory.Add(new JsonObject { ["succeeded"] = succeeded, ["action"] = new JsonObject { ["kind"] = action["kind"]?.ToString(), ["target"] = action["target"]?.ToString() }, ["appliedAt"] = DateTime.UtcNow.ToString("O") });
         // Only the last 6 tool actions are kept.
         if (review.ToolHistory.Count > 6) review.ToolHistory.RemoveAt(0);
         SaveLocalWorkspace();
@@ -267,7 +267,8 @@ public partial class MainWindow
             // Browser data lives in a per-account folder named by the first 24 hex characters (12
             // bytes) of the SHA-256 of the user id.
             var profile = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account))).Substring(0, 24);
-            browserEnvironment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Browser", profile));
+            var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Browser", profile));
+            if (account == cloud.UserId) browserEnvironment = environment;
         }
         // The account can change while awaiting; the tab is abandoned rather than opened under
         // another account's session.

@@ -43,7 +43,7 @@ private async void DeleteAll_Click(object sender, RoutedEventArgs e){
  allJobs.RemoveAll(job=>job.State != "applied");latestSearchJobOrder.Clear();queuedAutoApply.Clear();SaveLocalWorkspace();preparedBatch.Clear();searchHasMore=false;waitingAtQueueEnd=false;lastSearchRoles="";nextSearchOffset=0;
  await LoadWorkspaceAsync();LatestJobsButton.Content="Start search";
 }
-private async void Tailor_Click(object sender,RoutedEventArgs e){ if(busy || autoApplyStarting || IsAutoApplying)return; JobRow? job=null; await RunAsync("Tailoring your résumé. This can take a few minutes…",async()=>{StatusText.Text=(await cloud.QueueTailorSelectedAsync(job)).Item2;},false,message=>StatusText.Text=message);}
+private async void Tailor_Click(object sender,RoutedEventArgs e){ if(busy || autoApplyStarting || IsAutoApplying)return; JobRow? job=null; await RunAsync("Tailoring your résumé. This can take a few minutes…",async()=>{job=await SelectedOrLinkedInJobAsync();StatusText.Text=(await cloud.QueueTailorSelectedAsync(job)).Item2;},false,message=>StatusText.Text=message);}
 private async void DownloadResume_Click(object sender,RoutedEventArgs e)=>await RunAsync("Downloading résumé…",async()=>{var job=await SelectedOrLinkedInJobAsync();SaveDocument(await GetResumeDocumentAsync(job,false),job);StatusText.Text="Résumé download is ready.";},true);
 private void SaveDocument(System.Text.Json.Nodes.JsonNode result, JobRow job){
  // The bytes are verified before the dialog opens, so a bad document fails without asking for a
@@ -192,7 +192,7 @@ private async void Companies_Click(object sender,RoutedEventArgs e) { BrowserPan
 /// </summary>
 private void QueueSidebar_SizeChanged(object sender, SizeChangedEventArgs e) { if(QueueControls!=null&&e.HeightChanged)QueueControls.MaxHeight=Math.Clamp(e.NewSize.Height-270,225,425); }
 private void WorkspaceMenu_Click(object sender,RoutedEventArgs e) { SettingsMenuButton.ContextMenu.PlacementTarget = SettingsMenuButton; SettingsMenuButton.ContextMenu.IsOpen = true; }
-private async void Profile_Click(object sender,RoutedEventArgs e)=>await RunAsync("Editing your profile…",async()=>{ await SaveProfileAsync();ProfileTab.IsSelected=true;});
+private async void Profile_Click(object sender,RoutedEventArgs e)=>await RunAsync("Editing your profile…",async()=>{ ProfileTab.IsSelected=true;await SaveProfileAsync();});
 private async void OpenGmail_Click(object sender, RoutedEventArgs e) => await RunAsync("Opening Gmail…", () => NavigateAsync("https://mail.google.com/mail/u/0/#inbox"));
 private void Forward_Click(object sender, RoutedEventArgs e) { StopAutoApply(); if (browser?.CanGoForward == true) browser.GoForward(); }
 /// <summary>

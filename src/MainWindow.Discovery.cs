@@ -218,8 +218,8 @@ public partial class MainWindow
             var matchSkills = KeywordMatcher.CreateCandidateMatcher(skillKeywords);
             var searchKey = string.Join("\n", roles) + "|" + collection + companyFilter + "|" + string.Join("\n", skillKeywords);
             // A change to roles, scope or skills restarts paging from 0 and drops prepared and hit
-            // lists that belong to the old search.
-            if (searchKey != lastSearchRoles) { nextSearchOffset = 0; preparedBatch.Clear(); latestSearchJobIds.Clear(); lastSearchRoles = searchKey; }
+            // lists that belong to the old search, and the prepared URLs from seen.
+            if (searchKey != lastSearchRoles) { nextSearchOffset = 0; preparedBatch.Clear(); latestSearchJobIds.Clear(); lastSearchRoles = searchKey; seen = allJobs.SelectMany(j => new[] { j.Id, j.Url }).ToHashSet(StringComparer.OrdinalIgnoreCase); }
             var startOffset = nextSearchOffset;
             searchHasMore = false;
             for (int offset = startOffset; offset <= 9900 && found.Count < 300; offset += 100)

@@ -636,8 +636,15 @@ public partial class MainWindow
             {
                 context = await cloud.CallAsync("v1/onboarding");
                 LoadContext(context);
-                byte[] resumeSource = await cloud.DownloadAsync("v1/context/resume/source");
-                SetResumeSource(Encoding.UTF8.GetString(resumeSource));
+                try
+                {
+                    byte[] resumeSource = await cloud.DownloadAsync("v1/context/resume/source");
+                    SetResumeSource(Encoding.UTF8.GetString(resumeSource));
+                }
+                catch (ApiException error) when (error.Status == System.Net.HttpStatusCode.NotFound)
+                {
+                    SetResumeSource("");
+                }
                 ScoreJobs(allJobs);
                 ApplyFilters(selectedId);
             }
@@ -649,7 +656,7 @@ public partial class MainWindow
         UpdateContextMetrics();
         if (JobsGrid.SelectedItem is JobRow selectedResumeJob) await LoadResumeCardAsync(selectedResumeJob, false);
         // The tour runs at most once, and only after onboarding is complete.
-        if (!localWorkspace.TourPresented && (await contextTask)["completed"]?.GetValue<bool>() == true)
+        if (!localWorkspace.TourPresented && context["completed"]?.GetValue<bool>() == true)
             StartTour();
     }
 }

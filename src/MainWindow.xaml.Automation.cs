@@ -170,7 +170,7 @@ public partial class MainWindow {
     /// Only kind and target are recorded, and only the 6 newest entries are kept.
     /// </summary>
     private void AddToolHistory(ApplicationReview review, JsonObject action, bool succeeded) {
-        review.ToolHistory.Add(new JsonObject { ["succeeded"] = succeeded, ["action"] = new JsonObject { ["kind"] = action["kind"]?.ToString(), ["target"] = action["target"]?.ToString() } });
+        review.ToolHistory.Add(new JsonObject { ["succeeded"] = succeeded, ["action"] = new JsonObject { ["kind"] = action["kind"]?.ToString(), ["target"] = action["target"]?.ToString() }, ["appliedAt"] = DateTime.UtcNow.ToString("O") });
         if (review.ToolHistory.Count > 6) review.ToolHistory.RemoveAt(0);
         SaveLocalWorkspace();
     }

@@ -21,7 +21,8 @@ public partial class MainWindow {
             // Each account gets its own browser profile folder, named by the first 24 hex
             // characters of the SHA-256 of the user id.
             var accountKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account))).Substring(0, 24);
-            browserEnvironment = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Browser", accountKey));
+            var environment = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Browser", accountKey));
+            if (account == cloud.UserId) browserEnvironment = environment;
         }
         if (account != cloud.UserId) throw new OperationCanceledException();
         BrowserHost.Children.Add(tab.View);

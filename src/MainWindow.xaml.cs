@@ -185,7 +185,9 @@ public partial class MainWindow : Window
             if (!windowClosed)
             {
                 string? destination = response["destination"]?.GetValue<string>();
-                AuthConfirmationStatus.Text = $"A new confirmation code was sent to {destination}.";
+                AuthConfirmationStatus.Text = string.IsNullOrWhiteSpace(destination)
+                    ? "A new confirmation code was sent to your email."
+                    : $"A new confirmation code was sent to {destination}.";
                 StatusText.Text = "Confirmation code sent.";
             }
         });

@@ -197,9 +197,8 @@ public partial class MainWindow
         var epoch = searchEpoch;
         int checkedCount = 0;
         var found = new List<JobRow>();
-        // URLs and ids are compared case-insensitively. Prepared rows count as seen so a follow-up
-        // search does not fetch them again.
-        var seen = allJobs.SelectMany(j => new[] { j.Id, j.Url }).Concat(preparedBatch.Select(j => j.Url)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // URLs and ids are compared case-insensitively.
+        var seen = allJobs.SelectMany(j => new[] { j.Id, j.Url }).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var applied = allJobs.Where(j => j.State == "applied").SelectMany(j => new[] { j.Id, j.Url }).ToHashSet(StringComparer.OrdinalIgnoreCase);
         LatestJobsButton.Content = "Stop search";
         DiscoveryMessage.Visibility = Visibility.Visible;
@@ -218,8 +217,10 @@ public partial class MainWindow
             var matchSkills = KeywordMatcher.CreateCandidateMatcher(skillKeywords);
             var searchKey = string.Join("\n", roles) + "|" + collection + companyFilter + "|" + string.Join("\n", skillKeywords);
             // A change to roles, scope or skills restarts paging from 0 and drops prepared and hit
-            // lists that belong to the old search, and the prepared URLs from seen.
-            if (searchKey != lastSearchRoles) { nextSearchOffset = 0; preparedBatch.Clear(); latestSearchJobIds.Clear(); lastSearchRoles = searchKey; seen = allJobs.SelectMany(j => new[] { j.Id, j.Url }).ToHashSet(StringComparer.OrdinalIgnoreCase); }
+            // lists that belong to the old search.
+            if (searchKey != lastSearchRoles) { nextSearchOffset = 0; preparedBatch.Clear(); latestSearchJobIds.Clear(); lastSearchRoles = searchKey; }
+            // Prepared rows that remain count as seen so a follow-up search does not fetch them again.
+            seen.UnionWith(preparedBatch.Select(j => j.Url));
             var startOffset = nextSearchOffset;
             searchHasMore = false;
             for (int offset = startOffset; offset <= 9900 && found.Count < 300; offset += 100)

@@ -3,13 +3,11 @@
 // out of the build (see README).
 namespace Evrovia.Windows;
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 private async void ScanInbox_Click(object sender, RoutedEventArgs e) => await RunInboxAsync(ReadInboxAsync);
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 private async Task ReadInboxAsync(GmailInbox inbox, CancellationToken token)
@@ -29,7 +27,6 @@ private async Task ReadInboxAsync(GmailInbox inbox, CancellationToken token)
 }
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 /// <summary>
@@ -51,7 +48,6 @@ private async Task RunInboxAsync(Func<GmailInbox, CancellationToken, Task> work)
 }
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 private void ShowInboxConnection(string? address)
@@ -71,7 +67,6 @@ private void ShowInboxConnection(string? address)
 }
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 private void UpdateInboxActions()
@@ -82,7 +77,6 @@ private void UpdateInboxActions()
 }
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 /// <summary>
@@ -92,7 +86,6 @@ public partial class MainWindow
 private void ClearInbox() { inboxOperation?.Cancel(); inboxOperation = null; inboxOwner = ""; ShowInboxConnection(null); }
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 async void DeleteJob_Click(object sender, RoutedEventArgs e)
@@ -106,7 +99,6 @@ async void DeleteJob_Click(object sender, RoutedEventArgs e)
 }
 }
 
-// from MainWindow.6.cs
 public partial class MainWindow
 {
         
@@ -134,7 +126,6 @@ public partial class MainWindow
         }
 }
 
-// from MainWindow.6.cs
 public partial class MainWindow
 {
         
@@ -196,7 +187,6 @@ public partial class MainWindow
         }
 }
 
-// from MainWindow.2.cs
 public partial class MainWindow
 {
 
@@ -248,20 +238,17 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.5.2.xaml.cs
 public partial class MainWindow
 {
     static readonly Uri WindowsUpdateFeed = new("https://updates.example/downloads/windows/latest.json");
 }
 
-// from MainWindow.5.2.xaml.cs
 public partial class MainWindow
 {
 
     static readonly (string Path, string Label)[] ProfileFields = { ("personal.full_name","Full name"),("personal.legal_name","Legal name (optional)"),("personal.date_of_birth","Date of birth (YYYY-MM-DD; optional)"),("personal.email","Email"),("personal.phone","Phone"),("personal.address","Street address"),("personal.city","City"),("personal.province_state","State / province"),("personal.postal_code","Postal code"),("personal.country","Country"),("experience.current_title","Current title"),("experience.years_of_experience_total","Years of experience"),("experience.education_level","Highest degree"),("resume_facts.preserved_school","School"),("tailoring.page_growth_percent","Résumé length (0 = one page; 1–200 = growth %)"),("work_authorization.legally_authorized_to_work","Authorized to work?"),("work_authorization.require_sponsorship","Require sponsorship?"),("work_authorization.work_permit_type","Work permit type"),("availability.earliest_start_date","Available start date"),("employment_preferences.family_members_employed_any_company","Family employed by prospective employers?"),("employment_preferences.outside_employment_on_start","Outside employment or commitments after joining?"),("personal.linkedin_url","LinkedIn URL"),("personal.github_url","GitHub URL"),("personal.portfolio_url","Portfolio URL") };
 }
 
-// from MainWindow.5.2.xaml.cs
 public partial class MainWindow
 {
 
@@ -281,7 +268,6 @@ public partial class MainWindow
         ("Your application is recorded", "This job is now in Applied. Your saved Context answer is reusable for future applications. Repeat this workflow for your next role.", "") };
 }
 
-// from MainWindow.5.2.xaml.cs
 public partial class MainWindow
 {
 
@@ -298,20 +284,17 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.5.2.xaml.cs
 public partial class MainWindow
 {
 
     sealed record AutoPage(ApplicationTab Tab, CoreWebView2Frame Frame, long Revision, JsonObject Snapshot);
 }
 
-// from MainWindow.5.2.xaml.cs
 public partial class MainWindow
 {
     sealed record PendingQuestions(JobRow Job, ApplicationReview Review, ApplicationTab Tab, long Revision, CoreWebView2Frame Frame, string PageUrl, List<AnswerRow> Questions);
 }
 
-// from MainWindow.6.xaml.cs
 public partial class MainWindow
 {
     private static string AutoEvent(string type, ref DesktopKeyboardAction a)
@@ -328,7 +311,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.6.xaml.cs
 public partial class MainWindow
 {
     private static JsonArray AutoRows(string kind, string first, string second, ref DesktopResumeState a)
@@ -346,7 +328,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.6.xaml.cs
 public partial class MainWindow
 {
     private static void AddDiffRows(string heading, string before, string after, ref ArtifactLogRow a)
@@ -358,7 +339,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.7.2.xaml.cs
 public partial class MainWindow
 {
 
@@ -451,7 +431,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.7.2.xaml.cs
 public partial class MainWindow
 {
 
@@ -516,7 +495,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.2.xaml.cs
 public partial class MainWindow
 {
 private async Task RefreshLinkedInSelectionAsync()
@@ -559,7 +537,6 @@ private async Task RefreshLinkedInSelectionAsync()
 }
 }
 
-// from MainWindow.12.xaml.cs
 public partial class MainWindow
 {
     private async Task RefreshAsync()
@@ -661,7 +638,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.7.xaml.cs
 public partial class MainWindow
 {
     private async Task RunSetupAsync()
@@ -688,7 +664,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.5.cs
 public partial class MainWindow
 {
     private void HandleExternalLaunch(object? _, CoreWebView2LaunchingExternalUriSchemeEventArgs args) {
@@ -697,7 +672,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.5.cs
 public partial class MainWindow
 {
 
@@ -735,7 +709,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.5.cs
 public partial class MainWindow
 {
 
@@ -756,7 +729,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.9.xaml.cs
 public partial class MainWindow
 {
 	private async Task LinkedInSearchAsync()
@@ -792,7 +764,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.Actions.cs
 public partial class MainWindow
 {
     // Selects the current LinkedIn posting shown in the active tab.
@@ -842,7 +813,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.AutomaticApply.cs
 public partial class MainWindow
 {
     private async Task ScanFormAsync()
@@ -917,7 +887,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.6.cs
 public partial class MainWindow
 {
         
@@ -979,7 +948,6 @@ public partial class MainWindow
         }
 }
 
-// from MainWindow.8.xaml.cs
 public partial class MainWindow
 {
 
@@ -1037,7 +1005,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.Navigation.cs
 public partial class MainWindow
 {
 
@@ -1186,7 +1153,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.WorkflowRunner.cs
 public partial class MainWindow
 {
     private async Task<JsonNode> RunAutomationFillAsync(AutoPage page, JsonArray answers, string owner, CancellationToken token)
@@ -1294,7 +1260,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.8.xaml.cs
 public partial class MainWindow
 {
     private async Task<JsonNode> AutomationChoiceAsync(AutoPage page, ApplicationTab owner, CancellationToken token, string id, string operation)
@@ -1307,7 +1272,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.8.xaml.cs
 public partial class MainWindow
 {
 
@@ -1318,7 +1282,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.8.xaml.cs
 public partial class MainWindow
 {
 
@@ -1329,7 +1292,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.9.2.xaml.cs
 public partial class MainWindow
 {
     async Task RecordHistoryCoverageAsync(AutoPage page, ApplicationReview review, JsonObject plan, string owner, CancellationToken token)
@@ -1385,7 +1347,6 @@ public partial class MainWindow
     }
 }
 
-// from MainWindow.Actions.cs
 public partial class MainWindow
 {
     async void ReviewApplication(object? sender, RoutedEventArgs? e) {

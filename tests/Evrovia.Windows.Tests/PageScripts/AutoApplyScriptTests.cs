@@ -29,18 +29,18 @@ public class AutoApplyScriptTests(Chromium chromium)
 
     static Task<string> Eval(IPage page, string expression) => page.EvaluateExpressionAsync<string>(expression);
 
-    // As ReachWorkdayApplicationAsync (MainWindow.14.xaml.cs) builds the payload.
+    // As ReachWorkdayApplicationAsync (MainWindow.cs) builds the payload.
     static string Act(string? target) => Chromium.Script("automation-act").Replace("__PAYLOAD__", JsonSerializer.Serialize(new
     {
         action = new JsonObject { ["kind"] = "click", ["target"] = target },
-        scan = "page-1", previous = new JsonArray(), frame = false
+        pageReference = "page-1", visited = new JsonArray(), includeTop = false
     }));
 
-    // As ReadActualChoiceOptionsAsync (MainWindow.xaml.Automation.cs) calls the script.
+    // As ReadActualChoiceOptionsAsync (MainWindow.PageScripts.cs) calls the script.
     static Task<JsonNode> Options(IPage page, string action, string id) => Chromium.RunPromiseAsync(page.MainFrame,
         $"({Chromium.Script("automation-options")})({JsonSerializer.Serialize(action)}, {JsonSerializer.Serialize(id)})");
 
-    // As DispatchStepAsync (MainWindow.6.2.xaml.cs) builds the payload.
+    // As DispatchStepAsync (MainWindow.AnswerDispatch.cs) builds the payload.
     static async Task<JsonNode> Choice(IPage page, string operation, string id, string? value = null) =>
         JsonNode.Parse(await Chromium.ExecuteAsync(page.MainFrame, Chromium.Script("automation-choice").Replace("__PAYLOAD__",
             JsonSerializer.Serialize(new { operation, answer = new JsonObject { ["id"] = id, ["value"] = value } }))))!;
@@ -136,7 +136,7 @@ public class AutoApplyScriptTests(Chromium chromium)
     [Fact]
     public async Task HistoryCoverage_CountsTheListedEntries()
     {
-        // As CheckHistoryCoverageAsync (MainWindow.10.xaml.cs) builds the payload.
+        // As CheckHistoryCoverageAsync (MainWindow.HistoryCoverage.cs) builds the payload.
         var payload = JsonSerializer.Serialize(new
         {
             history = new JsonObject

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
     string? displayedJobId;
     string? resumeSource;
     string? targetRolesOwner;
-    string? lastSearchRoles;
+    string? lastSearchKey;
     /// <summary>
     /// The saved search as typed: roles and skills, and the location and companies stored beside
     /// them (LoadTargetRoles, SaveTargetRoles).
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
         localWorkspaceOwner = "";
         workspaceStore = null;
         targetRolesOwner = null;
-        lastSearchRoles = null;
+        lastSearchKey = null;
         nextSearchOffset = 0;
         preparedBatch = [];
         companySearchTarget = null;

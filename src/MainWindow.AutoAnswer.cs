@@ -37,7 +37,7 @@ public partial class MainWindow : Window
             var answer = answers.SingleOrDefault(candidate => candidate?["id"]?.ToString() == request!["id"]?.ToString());
             if (answer is null) continue;
             // Each native-choice step sends the whole answer, since select and verify need its value.
-            Task<JsonNode> InspectNativeChoiceStateAsync(AutoPage p, string mode) => DispatchStepAsync(p, answer, mode);
+            Task<JsonNode> RunChoiceStepAsync(AutoPage p, string mode) => DispatchStepAsync(p, answer, mode);
 
             // Inside a frame only keyboard opening is used. Coordinate clicks are never attempted
             // there.
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             {
                 CheckAutoPage(page, owner, token);
                 if (page.Frame is not null && operation == "select") break;
-                var state = await InspectNativeChoiceStateAsync(page, operation == "open" ? "inspect-options" : operation);
+                var state = await RunChoiceStepAsync(page, operation == "open" ? "inspect-options" : operation);
                 CheckAutoPage(page, owner, token);
                 // If the control is not ready, fall back to opening it. If "open" was already
                 // tried, the loop stops.
@@ -85,10 +85,10 @@ public partial class MainWindow : Window
 
                     await coreWebView.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent", JsonSerializer.Serialize(new { type = "mouseReleased", x, y, button = "left", clickCount = 1 }));
                     if (primaryFailure is not null) ExceptionDispatchInfo.Capture(primaryFailure).Throw();
-                    await InspectNativeChoiceStateAsync(page, "blur");
+                    await RunChoiceStepAsync(page, "blur");
                     await Task.Delay(180, token);
                     CheckAutoPage(page, owner, token);
-                    var observed = await InspectNativeChoiceStateAsync(page, "verify");
+                    var observed = await RunChoiceStepAsync(page, "verify");
                     CheckAutoPage(page, owner, token);
                     if (observed?["state"]?.ToString() == "committed")
                     {
@@ -105,13 +105,12 @@ public partial class MainWindow : Window
                 CheckAutoPage(page, owner, token);
                 if (operation == "open")
                 {
-                    await InspectNativeChoiceStateAsync(page, "end-options");
+                    await RunChoiceStepAsync(page, "end-options");
                 }
                 if (result["filled"]?.GetValue<int>() == 1) { if (remaining.Remove(answer["id"]!.ToString())) filled++; break; }
                 else
                 {
-                    var observedOperation = ((result["nativeChoices"] as JsonArray)?.FirstOrDefault()?["operation"]?.ToString() == "select") ? "select" : "open";
-                    operation = observedOperation;
+                    operation = ((result["nativeChoices"] as JsonArray)?.FirstOrDefault()?["operation"]?.ToString() == "select") ? "select" : "open";
                 }
             }
         }

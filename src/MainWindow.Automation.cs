@@ -75,16 +75,16 @@ public partial class MainWindow
         checkingLinkedIn = true;
         try
         {
-            var page = JsonNode.Parse(await tab.View.ExecuteScriptAsync("""
+            var session = JsonNode.Parse(await tab.View.ExecuteScriptAsync("""
                 (() => { const visible=e=>e.getClientRects().length>0; const password=[...document.querySelectorAll('input[type=password]')].some(visible); const challenge=/checkpoint|challenge/.test(location.pathname)||[...document.querySelectorAll('input,iframe')].some(e=>visible(e)&&/captcha|one-time-code|verification.?code/i.test([e.name,e.title,e.autocomplete,e.getAttribute('src')].join(' '))); const signedIn=!!document.querySelector('.global-nav__me,a[href*="/mynetwork/"],button[data-control-name="nav.settings"]'); return {password,challenge,signedIn}; })()
                 """));
-            // After the await, the tab may have switched, the user changed, or the page navigated,
+            // After the await, the tab may have switched, the user changed, or the session navigated,
             // so stale results are discarded.
             if (tab != activeTab || userId != cloud.UserId || revision != tab.Revision) return;
             // A missing flag counts as false.
-            linkedInSignedIn = page?["signedIn"]?.GetValue<bool>() == true;
-            LinkedInLoginFields.Visibility = page?["password"]?.GetValue<bool>() == true ? Visibility.Visible : Visibility.Collapsed;
-            LinkedInSessionStatus.Text = page?["challenge"]?.GetValue<bool>() == true ? "Complete LinkedIn verification in this browser, then check the session." : !linkedInSignedIn ? page?["password"]?.GetValue<bool>() == true ? "Sign in once. LinkedIn’s session stays in this account’s browser." : "Open LinkedIn sign-in in the browser, or select a job to continue." : "LinkedIn signed in · persistent browser ready";
+            linkedInSignedIn = session?["signedIn"]?.GetValue<bool>() == true;
+            LinkedInLoginFields.Visibility = session?["password"]?.GetValue<bool>() == true ? Visibility.Visible : Visibility.Collapsed;
+            LinkedInSessionStatus.Text = session?["challenge"]?.GetValue<bool>() == true ? "Complete LinkedIn verification in this browser, then check the session." : !linkedInSignedIn ? session?["password"]?.GetValue<bool>() == true ? "Sign in once. LinkedIn’s session stays in this account’s browser." : "Open LinkedIn sign-in in the browser, or select a job to continue." : "LinkedIn signed in · persistent browser ready";
             var job = JsonNode.Parse(await tab.View.ExecuteScriptAsync(Script("capture-job")))!;
             // Accept only /jobs/view/ postings with at least 100 description characters, and skip
             // the posting already selected to avoid rescoring and reloading it.

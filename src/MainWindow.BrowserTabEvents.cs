@@ -154,12 +154,12 @@ public partial class MainWindow : Window
     {
         void Update()
         {
-            var select = choices.Count(item => item.box.IsChecked == true);
-            prepare.Content = $"Prepare {select} for review";
-            prepare.IsEnabled = select > 0;
+            var checkedCount = choices.Count(item => item.box.IsChecked == true);
+            prepare.Content = $"Prepare {checkedCount} for review";
+            prepare.IsEnabled = checkedCount > 0;
             // Selection is capped at three. With three checked, the other boxes are disabled,
             // while checked ones stay enabled so they can be cleared.
-            foreach (var item in choices) item.box.IsEnabled = select < 3 || item.box.IsChecked == true;
+            foreach (var item in choices) item.box.IsEnabled = checkedCount < 3 || item.box.IsChecked == true;
         }
 
         foreach (var item in choices)
@@ -183,9 +183,9 @@ public partial class MainWindow : Window
 
     private JobRow JobForLink(string link)
     {
-        var value = allJobs.FirstOrDefault(job => job.Id == link);
+        var job = allJobs.FirstOrDefault(job => job.Id == link);
         // An unknown link gets a placeholder row that is returned but not added to allJobs.
-        value ??= new JobRow { IsDiscovered = true, Data = new JsonObject { ["id"] = link, ["url"] = link, ["title"] = "LinkedIn role", ["company"] = "LinkedIn", ["state"] = "new" } };
-        return value;
+        job ??= new JobRow { IsDiscovered = true, Data = new JsonObject { ["id"] = link, ["url"] = link, ["title"] = "LinkedIn role", ["company"] = "LinkedIn", ["state"] = "new" } };
+        return job;
     }
 }

@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         preparedBatch.Clear();
         searchHasMore = false;
         waitingAtQueueEnd = false;
-        lastSearchRoles = "";
+        lastSearchKey = "";
         nextSearchOffset = 0;
         // Reload from the cloud only after the local state is saved and reset.
         await LoadWorkspaceAsync();

@@ -95,7 +95,7 @@ public partial class MainWindow
             };
         });
         // The resume filter index is the highest priority allowed.
-        filtered = filtered.Where(j => MatchesResumePriority(j) <= ResumeFilter.SelectedIndex);
+        filtered = filtered.Where(j => ResumeFilterRank(j) <= ResumeFilter.SelectedIndex);
         filteredQueue = filtered.ToList();
         var key = status + "|" + query + "|" + PostedFilter.SelectedIndex + "|" + SortFilter.SelectedIndex + "|" + MatchFilter.SelectedIndex + "|" + WorkModeFilter.SelectedIndex + "|" + ResumeFilter.SelectedIndex;
         // New filters reset the page to 10 rows. Unchanged filters keep the limit that earlier
@@ -218,7 +218,7 @@ public partial class MainWindow
             var searchKey = string.Join("\n", roles) + "|" + collection + companyFilter + "|" + string.Join("\n", skillKeywords);
             // A change to roles, scope or skills restarts paging from 0 and drops prepared and hit
             // lists that belong to the old search.
-            if (searchKey != lastSearchRoles) { nextSearchOffset = 0; preparedBatch.Clear(); latestSearchJobIds.Clear(); lastSearchRoles = searchKey; }
+            if (searchKey != lastSearchKey) { nextSearchOffset = 0; preparedBatch.Clear(); latestSearchJobIds.Clear(); lastSearchKey = searchKey; }
             // Prepared rows that remain count as seen so a follow-up search does not fetch them again.
             seen.UnionWith(preparedBatch.Select(j => j.Url));
             var startOffset = nextSearchOffset;
@@ -239,9 +239,8 @@ public partial class MainWindow
                 var document = JsonNode.Parse(await response.Content.ReadAsByteArrayAsync(token));
                 var rows = document?["data"]?.AsArray() ?? [];
                 checkedCount += rows.Count;
-                var totalText = document?["meta"]?["total"]?.ToString();
                 // With no readable total, only the page size and the offset cap can end paging.
-                int total = int.TryParse(totalText, out var parsedTotal) ? parsedTotal : int.MaxValue;
+                int total = int.TryParse(document?["meta"]?["total"]?.ToString(), out var parsedTotal) ? parsedTotal : int.MaxValue;
                 // More pages exist only for a full page that ends below the total and below the
                 // 9900 cap. For example, offset 200 with 100 rows and total 350 gives 300 < 350,
                 // so it continues. `more` is ORed across roles, so one full role keeps the loop
@@ -249,9 +248,8 @@ public partial class MainWindow
                 more |= rows.Count == 100 && offset + rows.Count < total && offset < 9900;
                 var matchTitle = KeywordMatcher.CreateTitleMatcher(role);
                 var pageCandidates = new List<JobRow>();
-                foreach (var item in rows)
+                foreach (var row in rows)
                 {
-                    var row = item;
                     if (row == null || !JobQueuePolicy.IsRecent(row, DateTimeOffset.UtcNow)) continue;
                     if (JobQueuePolicy.IsExpired(row, DateTimeOffset.UtcNow)) continue;
                     string title = row["title"]?.ToString() ?? "";
@@ -387,14 +385,14 @@ public partial class MainWindow
     {
         // At most 300 non-applied recent jobs are checked. Each one found closed gets tagged and
         // triggers its own filter pass.
-        var visibleFresh = allJobs.Where(j => j.State != "applied" &&
+        var recentUnapplied = allJobs.Where(j => j.State != "applied" &&
             JobQueuePolicy.IsRecent(j.Data, DateTimeOffset.UtcNow)).Take(300).ToArray();
         try
         {
-            await Task.WhenAll(visibleFresh.Select(async job =>
+            await Task.WhenAll(recentUnapplied.Select(async job =>
             {
-                bool expired = await IsJobClosedAsync(job.Url);
-                if (expired && owner == cloud.UserId)
+                bool closed = await IsJobClosedAsync(job.Url);
+                if (closed && owner == cloud.UserId)
                 {
                     job.Data["detail_error_category"] = "expired";
                     ApplyFilters();
@@ -438,7 +436,7 @@ public partial class MainWindow
     /// 0 when the row passes the résumé option chosen (1 tailored résumé, 2 résumé not tailored,
     /// any other index any résumé), otherwise a rank past every option, so the filter drops it.
     /// </summary>
-    private int MatchesResumePriority(JobRow job)
+    private int ResumeFilterRank(JobRow job)
     {
         var tailored = job.Data["resume_is_tailored"]?.ToString() == "true";
         return ResumeFilter.SelectedIndex switch { 1 when !tailored => int.MaxValue, 2 when tailored => int.MaxValue, _ => 0 };

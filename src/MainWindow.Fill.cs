@@ -12,10 +12,10 @@ public partial class MainWindow : Window
 	{
 		// The frame, URL, user and navigation revision are captured before any await, so every
 		// later check compares against the page that was reviewed.
-		var frame = scannedPage ?? throw new InvalidOperationException("Scan the application before filling it.");
+		var page = scannedPage ?? throw new InvalidOperationException("Scan the application before filling it.");
 		var topUrl = scannedUrl;
 		var owner = cloud.UserId;
-		var pageUrl = frame.Snapshot["url"]!.ToString();
+		var pageUrl = page.Snapshot["url"]!.ToString();
 		var revision = navigationRevision;
 		// The résumé is the one the résumé buttons act on.
 		var jobId = (await SelectedOrLinkedInJobAsync()).Id;
@@ -24,25 +24,25 @@ public partial class MainWindow : Window
 		const int attempts = 16;
 		try
 		{
-			await CheckReviewedPageAsync(frame, owner, revision, topUrl);
+			await CheckReviewedPageAsync(page, owner, revision, topUrl);
 			var storedDocument = await cloud.CallAsync("v1/application-documents", new { job_id = jobId, preview = false });
 			var document = Documents.VerifiedBytes(storedDocument);
 			var filename = DocumentFilename(jobId ?? "", storedDocument);
 			// Checked again after the cloud call because the user may have navigated while it was
 			// awaited.
-			await CheckReviewedPageAsync(frame, owner, revision, topUrl);
+			await CheckReviewedPageAsync(page, owner, revision, topUrl);
 			var sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(document));
 			var previousResumes = localWorkspace.PreviousResumeNames.ToArray();
 			var arguments = JsonSerializer.Serialize(new { snapshot = pageUrl, filename, sha256, previousResumes, content = Convert.ToBase64String(document) });
-			var result = JsonNode.Parse(await ExecutePageAsync(frame, Script("attach-resume").Replace("__DOCUMENT__", arguments)));
-			await CheckReviewedPageAsync(frame, owner, revision, topUrl);
+			var result = JsonNode.Parse(await ExecutePageAsync(page, Script("attach-resume").Replace("__DOCUMENT__", arguments)));
+			await CheckReviewedPageAsync(page, owner, revision, topUrl);
 			// Polls at most 16 times, 250 ms apart (about 4 s), while the page reports a pending
 			// replacement or acknowledgement. The page is checked again before every retry.
 			for (var attempt = 0; attempt < attempts && result?["reason"]?.ToString() is "replacement_pending" or "upload_acknowledgement_pending"; attempt++)
 			{
 				await Task.Delay(250);
-				await CheckReviewedPageAsync(frame, owner, revision, topUrl);
-				result = JsonNode.Parse(await ExecutePageAsync(frame, Script("attach-resume").Replace("__DOCUMENT__", arguments)));
+				await CheckReviewedPageAsync(page, owner, revision, topUrl);
+				result = JsonNode.Parse(await ExecutePageAsync(page, Script("attach-resume").Replace("__DOCUMENT__", arguments)));
 			}
 			// Stops here instead of falling back to the model, so a second résumé is never
 			// uploaded next to an existing one.
@@ -53,18 +53,17 @@ public partial class MainWindow : Window
 				FormStatus.Text = "Using local CLM to identify the résumé upload field…";
 				// With offerOnly the script only lists candidate fields and is given no document
 				// content.
-				var offerJson = await ExecutePageAsync(frame, Script("attach-resume").Replace("__DOCUMENT__", JsonSerializer.Serialize(new { snapshot = pageUrl, offerOnly = true })));
-				var offer = JsonNode.Parse(offerJson);
+				var offer = JsonNode.Parse(await ExecutePageAsync(page, Script("attach-resume").Replace("__DOCUMENT__", JsonSerializer.Serialize(new { snapshot = pageUrl, offerOnly = true }))));
 				var fields = offer?["fields"] as JsonArray;
 				var chosenId = await ResumeUploadModel.ChooseAsync(fields, null);
-				await CheckReviewedPageAsync(frame, owner, revision, topUrl);
+				await CheckReviewedPageAsync(page, owner, revision, topUrl);
 				var chosenField = fields?.FirstOrDefault(field => field?["id"]?.ToString() == chosenId);
 				// Uploads only when the model's id matches a field the page offered.
 				if (chosenId != null && chosenField != null)
 				{
 					var choice = JsonSerializer.Serialize(new { snapshot = pageUrl, filename, content = Convert.ToBase64String(document), chosenId, label = chosenField["label"]?.ToString() });
-					result = JsonNode.Parse(await ExecutePageAsync(frame, Script("attach-resume").Replace("__DOCUMENT__", choice)));
-					await CheckReviewedPageAsync(frame, owner, revision, topUrl);
+					result = JsonNode.Parse(await ExecutePageAsync(page, Script("attach-resume").Replace("__DOCUMENT__", choice)));
+					await CheckReviewedPageAsync(page, owner, revision, topUrl);
 				}
 			}
 			if (result?["attached"]?.GetValue<bool>() != true)

@@ -21,12 +21,12 @@ public partial class MainWindow
     async Task CheckHistoryCoverageAsync(JsonObject plan, ApplicationReview review, AutoPage page, string owner, CancellationToken token)
     {
         // Without a summary or resume history the review is left untouched.
-        if (plan["summary"] is not JsonObject summary || summary["resume_history"] is not JsonObject source)
+        if (plan["summary"] is not JsonObject summary || summary["resume_history"] is not JsonObject resumeHistory)
             return;
 
         // A missing array gives an empty list; absent fields stay null.
         JsonArray HistoryEntries(string key, string first, string second) => new(
-            (source[key] as JsonArray ?? new JsonArray())
+            (resumeHistory[key] as JsonArray ?? new JsonArray())
                 .Select(item => (JsonNode?)new JsonObject { [first] = item?[first]?.ToString(), [second] = item?[second]?.ToString() })
                 .ToArray());
 

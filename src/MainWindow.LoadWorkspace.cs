@@ -63,10 +63,8 @@ public partial class MainWindow : Window
         if ((await onboardingTask)["completed"]?.GetValue<bool>() != true)
         {
             InspectorTabs.SelectedIndex = 1;
-            var setupCloud = cloud;
-            var setupProfile = Profile;
             var resumeReady = (await onboardingTask)["context"]?["resume_ready"]?.GetValue<bool>() ?? false;
-            var setup = new ProfileSetupWindow(setupCloud, setupProfile, resumeReady, WorkdayVault, RefreshWorkdaySites, () => localWorkspace.AutoAcceptCheckboxes, SaveAutomaticCheckboxPreference) { Owner = this };
+            var setup = new ProfileSetupWindow(cloud, Profile, resumeReady, WorkdayVault, RefreshWorkdaySites, () => localWorkspace.AutoAcceptCheckboxes, SaveAutomaticCheckboxPreference) { Owner = this };
             setup.ShowDialog();
             if (setup.LogoutRequested)
             {

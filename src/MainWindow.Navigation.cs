@@ -11,7 +11,7 @@ namespace Evrovia.Windows;
 
 public partial class MainWindow
 {
-    private async Task StartApplicationAsync()
+    private async Task ScanApplicationAsync()
     {
         // Pending answer edits are flushed before ResetPlan clears the current rows.
         await FlushAnswerEditsAsync();
@@ -85,13 +85,13 @@ public partial class MainWindow
             && x["type"]?.ToString() is not ("password" or "file" or "hidden")))
         {
             var id = item!["id"]!.ToString();
-            var suggestedOptions = options.GetValueOrDefault(id) ?? [];
+            var answerOptions = options.GetValueOrDefault(id) ?? [];
             Plan.Add(new()
             {
                 Id = id,
                 Label = item["label"]!.ToString(),
                 Type = item["type"]?.ToString() ?? "text",
-                Options = suggestedOptions,
+                Options = answerOptions,
                 Include = false,
                 Required = item["required"]?.GetValue<bool>() == true,
                 HistoryField = item["historySection"] != null,
@@ -133,7 +133,7 @@ public partial class MainWindow
         RecordTourEvent("scanned", job.Id);
     }
 
-    private async void Scan_Click(object sender, RoutedEventArgs e) => await RunAsync("Scanning the application form…", StartApplicationAsync);
+    private async void Scan_Click(object sender, RoutedEventArgs e) => await RunAsync("Scanning the application form…", ScanApplicationAsync);
 
     /// <summary>
     /// Throws unless the scanned page is still the owner's active tab at the same navigation and

@@ -24,7 +24,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace Evrovia.Windows;
 public partial class MainWindow : Window { private readonly ObservableCollection<JobRow> queuedAutoApply = []; private CancellationTokenSource? autoApplyCancellation; private bool autoApplyStarting; internal bool IsAutoApplying => autoApplyCancellation is not null; private ApplicationTab? activeTab; internal ObservableCollection<ApplicationTab> BrowserTabItems { get; } = []; private readonly SemaphoreSlim answerSaveGate = new(1, 1); private ProfileRow[]? savedProfile; internal ObservableCollection<ProfileRow> Profile { get; } = []; internal ObservableCollection<AnswerRow> Answers { get; } = []; internal ObservableCollection<AnswerRow> Plan { get; } = [];
- private readonly CloudClient cloud = new(); private WebView2? browser; private Task? browserInitialization; private bool busy; private bool browserLoading; private string? resumeSource; private string? lastSearchRoles; private int nextSearchOffset; private CancellationTokenSource? searchCancellation; private int searchEpoch; private List<JobRow> preparedBatch = []; private bool searchHasMore; private bool waitingAtQueueEnd;
+ private readonly CloudClient cloud = new(); private WebView2? browser; private Task? browserInitialization; private bool busy; private bool browserLoading; private string? resumeSource; private string? lastSearchKey; private int nextSearchOffset; private CancellationTokenSource? searchCancellation; private int searchEpoch; private List<JobRow> preparedBatch = []; private bool searchHasMore; private bool waitingAtQueueEnd;
 private readonly List<JobRow> allJobs = []; private readonly Dictionary<string,int> latestSearchJobOrder = []; private readonly List<CompanyRow> allCompanies = []; private string? resumeFilenameJob;
 private async void DeleteAll_Click(object sender, RoutedEventArgs e){
  int count=allJobs.Count(job=>job.State != "applied");
@@ -40,7 +40,7 @@ private async void DeleteAll_Click(object sender, RoutedEventArgs e){
  await Parallel.ForEachAsync(allJobs.Where(job=>job.State != "applied" && !job.IsDiscovered).Select(job=>job.Id).Distinct().ToArray(),new ParallelOptions{MaxDegreeOfParallelism=6},async(id,_)=>{try{await cloud.CallAsync("v1/jobs/delete",new{id});}catch(ApiException exception)when(exception.Status==HttpStatusCode.NotFound){}});
  // Applied jobs stay, matching the count shown in the confirmation. Search paging restarts from
  // offset 0.
- allJobs.RemoveAll(job=>job.State != "applied");latestSearchJobOrder.Clear();queuedAutoApply.Clear();SaveLocalWorkspace();preparedBatch.Clear();searchHasMore=false;waitingAtQueueEnd=false;lastSearchRoles="";nextSearchOffset=0;
+ allJobs.RemoveAll(job=>job.State != "applied");latestSearchJobOrder.Clear();queuedAutoApply.Clear();SaveLocalWorkspace();preparedBatch.Clear();searchHasMore=false;waitingAtQueueEnd=false;lastSearchKey="";nextSearchOffset=0;
  await LoadWorkspaceAsync();LatestJobsButton.Content="Start search";
 }
 private async void Tailor_Click(object sender,RoutedEventArgs e){ if(busy || autoApplyStarting || IsAutoApplying)return; JobRow? job=null; await RunAsync("Tailoring your résumé. This can take a few minutes…",async()=>{job=await SelectedOrLinkedInJobAsync();StatusText.Text=(await cloud.QueueTailorSelectedAsync(job)).Item2;},false,message=>StatusText.Text=message);}

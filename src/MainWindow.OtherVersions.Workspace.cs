@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         catch (IOException) { SearchRolesText = Profile.FirstOrDefault(p => p.Key == "experience.current_title")?.Value ?? ""; }
         try { SearchSkillsText = File.Exists(SkillKeywordsPath) ? File.ReadAllText(SkillKeywordsPath) : ""; }
         catch (IOException) { SearchSkillsText = ""; }
-        lastSearchRoles = "";
+        lastSearchKey = "";
         nextSearchOffset = 0;
         DiscoveryMessage.Text = "Set your search · see matches as they arrive";
         LatestJobsButton.Content = "Start search";

@@ -1050,11 +1050,11 @@ public partial class MainWindow
             // posting.
             var resetFeed = !searchHasMore && !prepareOnly;
             if (resetFeed) nextSearchOffset = 0;
-            if (signature != lastSearchRoles)
+            if (signature != lastSearchKey)
             {
                 nextSearchOffset = 0;
                 preparedBatch.Clear();
-                lastSearchRoles = signature;
+                lastSearchKey = signature;
                 resetFeed = true;
             }
             var query = new Dictionary<string, object?> { ["roles"] = roles, ["skills"] = skills, ["company_slug"] = company?.Slug ?? "", ["collection"] = collection, ["work_mode"] = workMode, ["location"] = searchLocationText, ["companies"] = companies, ["offset"] = nextSearchOffset };

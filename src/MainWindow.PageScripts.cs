@@ -117,7 +117,7 @@ public partial class MainWindow
             isKeypad = false,
             isSystemKey = false
         };
-        await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent", JsonSerializer.Serialize(new { values.type, values.key, values.windowsVirtualKeyCode, values.nativeVirtualKeyCode, values.autoRepeat, values.isKeypad, values.isSystemKey }));
+        await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent", JsonSerializer.Serialize(values));
         try { CheckAutoPage(page, owner, token); }
         finally { await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent", JsonSerializer.Serialize(new { type = "keyUp", values.key, values.windowsVirtualKeyCode, values.nativeVirtualKeyCode, values.autoRepeat, values.isKeypad, values.isSystemKey })); }
     }
@@ -144,8 +144,7 @@ public partial class MainWindow
 
     private async Task<JsonNode?> FillAutoPageAsync(AutoPage page, JsonArray answers, string? owner, CancellationToken token)
     {
-        var id = Guid.NewGuid().ToString("N");
-        var quoted = JsonSerializer.Serialize(id);
+        var quoted = JsonSerializer.Serialize(Guid.NewGuid().ToString("N"));
         // The result is written only while the window slot still carries this run's key, so a
         // later run never receives an earlier run's late result or error.
         await ExecutePageAsync(page, $"window.__evroviaFillResult={{key:{quoted}}}; window.__evroviaScanRun={quoted}; Promise.resolve({Script("automation-fill").Replace("__ANSWERS__", answers.ToJsonString())}).then(result=>{{if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult.result=result;}},error=>{{if(window.__evroviaFillResult?.key==={quoted}) window.__evroviaFillResult.error=String(error);}});");
@@ -174,12 +173,11 @@ public partial class MainWindow
 
     private async Task<JsonNode?> RunPagePromiseAsync(AutoPage page, string expression, CancellationToken token, bool fill = false)
     {
-        var id = Guid.NewGuid().ToString("N");
-        var quoted = JsonSerializer.Serialize(id);
-        var name = fill ? "__evroviaFillResult" : "__evroviaAutoResult";
+        var quoted = JsonSerializer.Serialize(Guid.NewGuid().ToString("N"));
+        var slot = fill ? "__evroviaFillResult" : "__evroviaAutoResult";
         // Scripts use this placeholder to tag their work with this run's key.
         expression = expression.Replace("__RUN_KEY__", quoted, StringComparison.Ordinal);
-        await ExecutePageAsync(page, $"window.{name}={{key:{quoted}}}; window.__evroviaScanRun={quoted}; Promise.resolve({expression}).then(result=>{{if(window.{name}?.key==={quoted}) window.{name}.result=result;}},error=>{{if(window.{name}?.key==={quoted}) window.{name}.error=String(error);}});");
+        await ExecutePageAsync(page, $"window.{slot}={{key:{quoted}}}; window.__evroviaScanRun={quoted}; Promise.resolve({expression}).then(result=>{{if(window.{slot}?.key==={quoted}) window.{slot}.result=result;}},error=>{{if(window.{slot}?.key==={quoted}) window.{slot}.error=String(error);}});");
         var timer = Stopwatch.StartNew();
         try
         {
@@ -189,7 +187,7 @@ public partial class MainWindow
                 token.ThrowIfCancellationRequested();
                 // A lighter staleness check than CheckAutoPage: only revision and active tab.
                 if (page.Tab.Revision != page.Revision || !ReferenceEquals(activeTab, page.Tab)) throw new InvalidOperationException("The form changed while preparing it.");
-                var envelope = JsonNode.Parse(await ExecutePageAsync(page, $"window.{name}?.key==={quoted} ? window.{name} : null"));
+                var envelope = JsonNode.Parse(await ExecutePageAsync(page, $"window.{slot}?.key==={quoted} ? window.{slot} : null"));
                 if (envelope?["error"] is { } error) throw new InvalidOperationException(error.ToString());
                 if (envelope?["result"] is { } value) return value;
                 await Task.Delay(60, token);
@@ -200,7 +198,7 @@ public partial class MainWindow
         {
             try
             {
-                await ExecutePageAsync(page, $"if(window.{name}?.key==={quoted}) window.{name}=null; if(window.__evroviaScanRun==={quoted}) window.__evroviaScanRun=null;");
+                await ExecutePageAsync(page, $"if(window.{slot}?.key==={quoted}) window.{slot}=null; if(window.__evroviaScanRun==={quoted}) window.__evroviaScanRun=null;");
             }
             catch (Exception) { }
         }
@@ -220,16 +218,16 @@ public partial class MainWindow
         // Frames are searched only when the main document has no fields; the frame with the most
         // fields wins, and frames that fail to answer are skipped.
         if (count == 0)
-            foreach (var child in tab.Frames.ToArray())
+            foreach (var frame in tab.Frames.ToArray())
             {
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    var observed = JsonNode.Parse(await child.ExecuteScriptAsync(Script("automation-observe")))!.AsObject();
-                    var childCount = observed["fieldCount"]?.GetValue<int>() ?? 0;
-                    if (childCount <= count) continue;
-                    count = childCount;
-                    best = new AutoPage(tab, child, revision, observed);
+                    var observed = JsonNode.Parse(await frame.ExecuteScriptAsync(Script("automation-observe")))!.AsObject();
+                    var frameCount = observed["fieldCount"]?.GetValue<int>() ?? 0;
+                    if (frameCount <= count) continue;
+                    count = frameCount;
+                    best = new AutoPage(tab, frame, revision, observed);
                 }
                 catch (Exception error) when (error is not OperationCanceledException) { }
             }
@@ -266,8 +264,8 @@ public partial class MainWindow
         {
             // Browser data lives in a per-account folder named by the first 24 hex characters (12
             // bytes) of the SHA-256 of the user id.
-            var profile = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account))).Substring(0, 24);
-            var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Browser", profile));
+            var profileFolder = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account))).Substring(0, 24);
+            var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "Browser", profileFolder));
             if (account == cloud.UserId) browserEnvironment = environment;
         }
         // The account can change while awaiting; the tab is abandoned rather than opened under
@@ -496,8 +494,8 @@ public partial class MainWindow
                 }
                 // Remove an entry only if it still holds the exact clone that was sent; an edit
                 // queued during the save replaced it, so it stays and the loop sends it next.
-                foreach (var saved in batch)
-                    if (pendingAnswerEdits.TryGetValue(saved.Key, out var current) && ReferenceEquals(current, saved.Value)) pendingAnswerEdits.Remove(saved.Key);
+                foreach (var sent in batch)
+                    if (pendingAnswerEdits.TryGetValue(sent.Key, out var current) && ReferenceEquals(current, sent.Value)) pendingAnswerEdits.Remove(sent.Key);
             }
             if (answerEditOwner.Length > 0) AnswerSaveStatus.Text = "Answers saved to Context";
             if (localWorkspace.PendingAnswerEdits.Count > 0) { localWorkspace.PendingAnswerEdits.Clear(); SaveLocalWorkspace(); }
@@ -579,9 +577,9 @@ public partial class MainWindow
 
     private static string ContextAnswerKey(AnswerRow row)
     {
-        var reviewed = StoredAnswerType(row);
+        var storedType = StoredAnswerType(row);
         var key = AutoApplyPolicy.Normalize(row.Label);
-        if (!reviewed.StartsWith("catalog-", StringComparison.Ordinal)) return key;
+        if (!storedType.StartsWith("catalog-", StringComparison.Ordinal)) return key;
         // Catalog answers also key on their option labels, sorted so option order doesn't matter;
         // the same question with a different option set is stored separately.
         return key + "\x1F" + string.Join("\x1F", row.Options.Select(option => AutoApplyPolicy.Normalize(option.Label)).Order(StringComparer.Ordinal));

@@ -375,7 +375,7 @@ void LoadTargetRoles()
     var postedIndex=0;var workplaceIndex=0;
     // Unreadable or malformed filter files leave the defaults: empty text and the first option.
     try { if(File.Exists(CatalogPreferencesPath)) { var saved=JsonNode.Parse(File.ReadAllText(CatalogPreferencesPath));searchLocationText=saved?["location"]?.ToString()??"";searchCompaniesText=saved?["companies"]?.ToString()??"";postedIndex=ReadFilterIndex(saved?["posted_index"],PostedFilter.Items.Count);workplaceIndex=ReadFilterIndex(saved?["workplace_index"],WorkModeFilter.Items.Count); } } catch (Exception error) when (error is IOException or JsonException) { }
-    PostedFilter.SelectedIndex=postedIndex;WorkModeFilter.SelectedIndex=workplaceIndex;lastSearchRoles="";nextSearchOffset=0;DiscoveryMessage.Text="Set your search · see matches as they arrive";LatestJobsButton.Content="Start search";UpdateSearchSummary();
+    PostedFilter.SelectedIndex=postedIndex;WorkModeFilter.SelectedIndex=workplaceIndex;lastSearchKey="";nextSearchOffset=0;DiscoveryMessage.Text="Set your search · see matches as they arrive";LatestJobsButton.Content="Start search";UpdateSearchSummary();
 }
 /// <summary>
 /// Returns 0 for anything that is not an integer within 0..count-1.

@@ -55,13 +55,13 @@ public partial class MainWindow
         try
         {
             // This single 15-second token covers the request, the headers and the whole body read.
-            using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             using var request = new HttpRequestMessage(HttpMethod.Get, WindowsUpdateFeed);
             request.Headers.Accept.ParseAdd("application/json");
             request.Headers.CacheControl = new() { NoCache = true };
             // ResponseHeadersRead streams the body so the loop below can cap it instead of
             // buffering it all first.
-            using var response = await updateHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token);
+            using var response = await updateHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
             // The final request URI is compared to the feed so that a response served from any
             // other address, such as after a redirect, is rejected. A declared length over 32768
@@ -70,11 +70,11 @@ public partial class MainWindow
             if (response.RequestMessage?.RequestUri != WindowsUpdateFeed ||
                 response.Content.Headers.ContentLength is > 32768)
                 throw new InvalidDataException();
-            await using var stream = await response.Content.ReadAsStreamAsync(limit.Token);
+            await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
             using var buffer = new MemoryStream();
             var chunk = new byte[4096];
             int read;
-            while ((read = await stream.ReadAsync(chunk, limit.Token)) > 0)
+            while ((read = await stream.ReadAsync(chunk, timeout.Token)) > 0)
             {
                 // The cap is checked before each write, so it holds even when the header is
                 // missing or wrong. A body of exactly 32768 bytes is accepted and 32769 is
@@ -149,12 +149,12 @@ public partial class MainWindow
         JobRow job, ApplicationReview review, HashSet<string> attempted,
         string owner, CancellationToken token)
     {
-        var start = automationTab?.View.Source;
+        var source = automationTab?.View.Source;
         // Without an automation tab on a Workday origin, the method returns with nothing done.
-        if (start == null || WorkdayOrigin(start) == null) return;
-        var deadline = Stopwatch.StartNew();
+        if (source == null || WorkdayOrigin(source) == null) return;
+        var timer = Stopwatch.StartNew();
         var entryAttempts = new HashSet<string>();
-        while (deadline.Elapsed < TimeSpan.FromSeconds(120))
+        while (timer.Elapsed < TimeSpan.FromSeconds(120))
         {
             CheckAutoApply(owner, token);
             // A tab closed between polls ends the run as cancelled.
@@ -181,11 +181,11 @@ public partial class MainWindow
             var origin = WorkdayOrigin(tab.View.Source);
             if (origin != null)
             {
-                var workday = await InspectWorkdayAsync(page, origin, token);
+                var inspection = await InspectWorkdayAsync(page, origin, token);
                 // && binds tighter than ||, so this reads as state "none" and either
                 // (applicationReady and hasForm) or final.
-                if (workday["state"]?.ToString() == "none" &&
-                    ((workday["applicationReady"]?.GetValue<bool>() ?? false) &&
+                if (inspection["state"]?.ToString() == "none" &&
+                    ((inspection["applicationReady"]?.GetValue<bool>() ?? false) &&
                      (page.Snapshot["hasForm"]?.GetValue<bool>() ?? false) ||
                      (page.Snapshot["final"]?.GetValue<bool>() ?? false)))
                 {
@@ -258,15 +258,15 @@ public partial class MainWindow
     {
         token.ThrowIfCancellationRequested();
         Uri.TryCreate(page.Snapshot["url"]?.ToString(), UriKind.Absolute, out var url);
-        var own = WorkdayOrigin(url) == origin;
+        var onOrigin = WorkdayOrigin(url) == origin;
         var passwords = (page.Snapshot["controls"] as JsonArray ?? []).Count(control => control?["type"]?.ToString() == "password");
-        var state = !own ? "none" : passwords > 1 ? "create-account" : passwords == 1 ? "sign-in" :
+        var state = !onOrigin ? "none" : passwords > 1 ? "create-account" : passwords == 1 ? "sign-in" :
             Regex.IsMatch(page.Snapshot["text"]?.ToString() ?? "", @"verify your (?:email|account)|verification email", RegexOptions.IgnoreCase)
                 ? "verification" : "none";
         return Task.FromResult<JsonNode>(new JsonObject
         {
             ["state"] = state,
-            ["applicationReady"] = own && Regex.IsMatch(url!.AbsolutePath, @"/apply(?:/|$)", RegexOptions.IgnoreCase)
+            ["applicationReady"] = onOrigin && Regex.IsMatch(url!.AbsolutePath, @"/apply(?:/|$)", RegexOptions.IgnoreCase)
         });
     }
 
@@ -295,23 +295,23 @@ public partial class MainWindow
         var creating = state == "create-account";
         var controls = (page.Snapshot["controls"] as JsonArray ?? []).OfType<JsonObject>().ToArray();
         // The last match is taken because the form's own button follows any header link.
-        JsonObject? Control(string pattern, params string[] types) => controls.LastOrDefault(control =>
+        JsonObject? FindControl(string pattern, params string[] types) => controls.LastOrDefault(control =>
             types.Contains(control["type"]?.ToString()) && Regex.IsMatch(control["label"]?.ToString() ?? "", pattern, RegexOptions.IgnoreCase));
-        Task<string> OnControl(JsonObject control, string action) => ExecutePageAsync(page,
+        Task<string> RunOnControl(JsonObject control, string action) => ExecutePageAsync(page,
             $"(() => {{ const box = document.querySelector('[data-evrovia-control=\"' + CSS.escape({JsonSerializer.Serialize(control["id"]?.ToString())}) + '\"]'); {action} }})()");
-        var switchMode = Control(creating ? "^sign in$" : "^create account$", "button", "link");
+        var switchModeControl = FindControl(creating ? "^sign in$" : "^create account$", "button", "link");
         // The terms a new account accepts are the checkboxes on its page, shown by their labels.
         var checkboxes = creating ? controls.Where(control => control["type"]?.ToString() == "checkbox").ToArray() : [];
         var agreements = checkboxes.Select(control => control["label"]?.ToString() ?? "").ToArray();
-        var context = string.Join("\n", agreements);
+        var termsText = string.Join("\n", agreements);
         var vault = WorkdayVault;
         var terms = new WorkdayTermsVault(cloud.UserId, null);
         var credential = vault.Read(site) ?? vault.ReadShared();
         var switching = false;
-        if (credential is null || agreements.Length > 0 && !terms.Approved(site, credential.Username, context))
+        if (credential is null || agreements.Length > 0 && !terms.Approved(site, credential.Username, termsText))
         {
             var email = Profile.FirstOrDefault(row => row.Key == "personal.email")?.Value is { Length: > 0 } saved ? saved : cloud.Email;
-            var window = new WorkdayAccountWindow(site, email, creating, switchMode is not null, credential, agreements,
+            var window = new WorkdayAccountWindow(site, email, creating, switchModeControl is not null, credential, agreements,
                 string.Join("\n", WorkdayPasswordRequirements.Checks("").Select(check => check.Label)), token) { Owner = this };
             var answer = window.ShowDialog() == true ? window.Answer : null;
             CheckAutoPage(page, owner, token);
@@ -325,7 +325,7 @@ public partial class MainWindow
                 // The other step is asked for once the page shows it.
                 attempted.Remove(key);
                 switching = true;
-                await OnControl(switchMode!, "box?.click();");
+                await RunOnControl(switchModeControl!, "box?.click();");
             }
             else
             {
@@ -333,14 +333,14 @@ public partial class MainWindow
                 if (answer.Remember) vault.Write(site, credential);
                 // Only a password that meets the requirements is shared with every employer.
                 if (answer.Reuse && WorkdayPasswordRequirements.Valid(credential.Password)) vault.WriteShared(credential);
-                if (answer.ApprovedTerms && agreements.Length > 0) terms.Approve(site, credential.Username, context);
+                if (answer.ApprovedTerms && agreements.Length > 0) terms.Approve(site, credential.Username, termsText);
                 RefreshWorkdaySites();
             }
         }
         if (!switching)
         {
-            var submit = Control(creating ? "^create account$" : "^sign in$", "button");
-            if (Control("e-?mail", "email", "text") is not { } emailBox || submit is null)
+            var submit = FindControl(creating ? "^create account$" : "^sign in$", "button");
+            if (FindControl("e-?mail", "email", "text") is not { } emailBox || submit is null)
                 return "Workday’s sign-in form could not be read. Sign in on the employer’s page, then retry from Review.";
             // Text goes in through the browser's own typing, after the box is focused and its text
             // selected so that the typing replaces it.
@@ -349,13 +349,13 @@ public partial class MainWindow
                 .Take(creating ? 2 : 1).Select(box => (box, credential.Password)));
             foreach (var (box, text) in typing)
             {
-                await OnControl(box, "box?.focus(); box?.select?.();");
+                await RunOnControl(box, "box?.focus(); box?.select?.();");
                 CheckAutoPage(page, owner, token);
                 await page.Tab.View.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.insertText", JsonSerializer.Serialize(new { text }));
             }
-            foreach (var checkbox in checkboxes) await OnControl(checkbox, "if (box && !box.checked) box.click();");
+            foreach (var checkbox in checkboxes) await RunOnControl(checkbox, "if (box && !box.checked) box.click();");
             CheckAutoPage(page, owner, token);
-            await OnControl(submit, "box?.click();");
+            await RunOnControl(submit, "box?.click();");
         }
         // The page gets 30 seconds to leave this step; the step it shows next is handled the same
         // way, so a new account's verification or the other step is reported or completed here.
@@ -394,11 +394,11 @@ public partial class MainWindow
     private void ApplyAutomaticCheckboxes(JsonObject plan)
     {
         if (!localWorkspace.AutoAcceptCheckboxes) return;
-        var active = plan["planned"].AsArray();
+        var planned = plan["planned"].AsArray();
         var manual = plan["manual"].AsArray();
         // The list is snapshotted because the loop moves fields between arrays. Manual fields are
         // handled first.
-        foreach (var field in manual.Concat(active).Where(field => field != null).ToArray())
+        foreach (var field in manual.Concat(planned).Where(field => field != null).ToArray())
         {
             if (!ApplicationCheckboxPolicy.Eligible(new AnswerRow
             {
@@ -417,7 +417,7 @@ public partial class MainWindow
                 // A JsonNode can have only one parent, so it must leave manual before it can be
                 // added to planned.
                 manual.Remove(field);
-                active.Add(field);
+                planned.Add(field);
             }
         }
     }
@@ -435,9 +435,9 @@ public partial class MainWindow
         // pruned, and the workspace is saved only when something was removed.
         if (localWorkspaceOwner == cloud.UserId)
         {
-            var restoredApplied = queuedAutoApply.Where(AlreadyApplied).ToArray();
-            foreach (var job in restoredApplied) queuedAutoApply.Remove(job);
-            if (restoredApplied.Length > 0) SaveLocalWorkspace();
+            var appliedQueued = queuedAutoApply.Where(AlreadyApplied).ToArray();
+            foreach (var job in appliedQueued) queuedAutoApply.Remove(job);
+            if (appliedQueued.Length > 0) SaveLocalWorkspace();
             return;
         }
         workspaceStore = new(cloud.UserId, LocalWorkspaceDirectory);
@@ -584,7 +584,7 @@ public partial class MainWindow
         // single-parent rule.
         localWorkspace.QueuedJobs = queuedAutoApply
             .Where(job => !AlreadyApplied(job))
-            .Select(job => (JsonNode?)job.Data.DeepClone()).ToList();
+            .Select(job => job.Data.DeepClone()).ToList();
         // A failed save leaves the in-memory state and the open tabs as they are, and only reports
         // the problem.
         try { workspaceStore?.Save(localWorkspace); }
@@ -594,7 +594,7 @@ public partial class MainWindow
 
     private void RefreshReviews()
     {
-        ((CollectionView)ReviewList.Items).Refresh();
+        ReviewList.Items.Refresh();
         QueueReviewTab.Content = $"Review ({Reviews.Count(r => r.State != "applied")})";
         RefreshQueueRowActions();
     }
@@ -683,8 +683,7 @@ public partial class MainWindow
                 await MarkJobAppliedAsync(job);
             else
             {
-                var confirmed = Confirm("No browser form is open for this review. Mark it applied only if it was submitted outside Evrovia.");
-                if (!confirmed) return;
+                if (!Confirm("No browser form is open for this review. Mark it applied only if it was submitted outside Evrovia.")) return;
                 // The same shape as MarkJobAppliedAsync: the id, and the posting under "job".
                 var body = new JsonObject
                 {

@@ -31,8 +31,7 @@ public partial class MainWindow
                 using var response = await publicJobs.GetAsync(
                     $"{PublicCompaniesUrl}{separator}limit=100&offset={offset}{search}{filter}");
                 response.EnsureSuccessStatusCode();
-                var bytes = await response.Content.ReadAsByteArrayAsync();
-                var rows = JsonNode.Parse(bytes)?["data"]?.AsArray() ?? new JsonArray();
+                var rows = JsonNode.Parse(await response.Content.ReadAsByteArrayAsync())?["data"]?.AsArray() ?? new JsonArray();
                 // Stop on an empty page, or once this load is superseded or the user has changed.
                 if (rows.Count == 0 || revision != companyLoadRevision || originUserId != cloud.UserId)
                     break;
@@ -42,13 +41,13 @@ public partial class MainWindow
                         continue;
                     var slug = row["slug"]?.ToString() ?? "";
                     // A known career page URL takes precedence over the index URL.
-                    CareerPages.TryGetValue(slug, out var page);
+                    CareerPages.TryGetValue(slug, out var careerPage);
                     fetched.Add(new CompanyRow
                     {
                         Name = row["name"]?.ToString() ?? "",
                         Slug = slug,
                         JobCount = int.TryParse(row["job_count"]?.ToString(), out var count) ? count : 0,
-                        CareersUrl = page?.Url ?? row["careers_url"]?.ToString() ?? "",
+                        CareersUrl = careerPage?.Url ?? row["careers_url"]?.ToString() ?? "",
                         Tagline = row["tagline"]?.ToString() ?? ""
                     });
                 }

@@ -31,12 +31,11 @@ internal sealed class AccountSettingsWindow : Window
         {
             Margin=new Thickness(28)
         };
-        ScrollViewer scroll=new()
+        Content=new ScrollViewer
         {
             Content=body,
             VerticalScrollBarVisibility=ScrollBarVisibility.Auto
         };
-        Content=scroll;
 
         body.Children.Add(new TextBlock
         {

@@ -91,12 +91,12 @@ static class AutoApplyPolicy
     /// </summary>
     internal static string QuestionKey(string label, string type, IEnumerable<string> choices, string jobId)
     {
-        var labels = choices.Select(Normalize).Order(StringComparer.Ordinal).ToArray();
-        var effectiveType = labels.Length is not 0 && type is not "checkbox-group" ? "choice" : type;
+        var choiceKeys = choices.Select(Normalize).Order(StringComparer.Ordinal).ToArray();
+        var effectiveType = choiceKeys.Length is not 0 && type is not "checkbox-group" ? "choice" : type;
         // The last part is empty for reusable questions and the job id otherwise, which keeps
         // non-reusable answers scoped to one job.
         return string.Join('\u001f',
-            [Normalize(label), effectiveType, .. labels, Reusable(label, type) ? "" : jobId]);
+            [Normalize(label), effectiveType, .. choiceKeys, Reusable(label, type) ? "" : jobId]);
     }
 
     internal static string Destination(string url)
@@ -116,10 +116,10 @@ static class AutoApplyPolicy
     /// </summary>
     internal static bool LeftSelectedLeverJob(string expected, string current)
     {
-        if (!Uri.TryCreate(expected, UriKind.Absolute, out var a) || !Uri.TryCreate(current, UriKind.Absolute, out var b) ||
-            a.Host is not ("jobs.lever.co" or "jobs.eu.lever.co") || a.Host != b.Host) return false;
-        var expectedPath = a.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
-        var currentPath = b.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        if (!Uri.TryCreate(expected, UriKind.Absolute, out var expectedUri) || !Uri.TryCreate(current, UriKind.Absolute, out var currentUri) ||
+            expectedUri.Host is not ("jobs.lever.co" or "jobs.eu.lever.co") || expectedUri.Host != currentUri.Host) return false;
+        var expectedPath = expectedUri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var currentPath = currentUri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
         return expectedPath.Length >= 2 && Guid.TryParse(expectedPath[1], out _) &&
             (currentPath.Length < 2 || !expectedPath[0].Equals(currentPath[0], StringComparison.OrdinalIgnoreCase) ||
              !expectedPath[1].Equals(currentPath[1], StringComparison.OrdinalIgnoreCase));

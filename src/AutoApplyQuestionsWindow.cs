@@ -27,9 +27,9 @@ internal sealed class AutoApplyQuestionsWindow : Window
     {
         // Counts distinct jobs, not questions. Three questions that all belong to one JobId give
         // 1, which selects the singular wording.
-        int distinctCompanies = questions.SelectMany(question => question.Applications)
+        int distinctJobs = questions.SelectMany(question => question.Applications)
             .Select(app => app.JobId).Distinct().Count();
-        Title = distinctCompanies == 1 ? "Finish this application" : "Finish your applications";
+        Title = distinctJobs == 1 ? "Finish this application" : "Finish your applications";
         Width = 640;
         MinWidth = 520;
         MinHeight = 460;
@@ -57,7 +57,7 @@ internal sealed class AutoApplyQuestionsWindow : Window
         });
         header.Children.Add(new TextBlock
         {
-            Text = distinctCompanies == 1
+            Text = distinctJobs == 1
                 ? "Answer the remaining questions to prepare this application for review. You submit it yourself."
                 : "Answer the remaining questions to prepare these applications for review. You submit each one yourself.",
             Foreground = muted,
@@ -109,7 +109,7 @@ internal sealed class AutoApplyQuestionsWindow : Window
         buttons.Children.Add(stop);
         Button use = new()
         {
-            Content = distinctCompanies == 1 ? "Use answers & continue" : "Use answers & finish applications",
+            Content = distinctJobs == 1 ? "Use answers & continue" : "Use answers & finish applications",
             IsDefault = true,
             Style = (Style)Application.Current.FindResource("SignalButton"),
             Margin = new Thickness(0)

@@ -54,11 +54,10 @@ internal sealed class ContactWindow : Window
         // This guard blocks double clicks and any resend after success.
         if (working || sent) return;
         var text = message.Text.Trim(); var replyEmail = email.Text.Trim();
-        // 5,000 matches the text box MaxLength. It is checked after trimming.
-        if (text.Length == 0 || text.Length > 5000) { Error("Enter a message (up to 5,000 characters)."); return; }
-        // This is only a loose shape check: no spaces, one "@", and a dot after it. 254 matches
-        // the box limit.
-        if (replyEmail.Length > 254 || replyEmail.Length > 0 && !Regex.IsMatch(replyEmail, "^[^\\s@]+@[^\\s@]+\\.[^\\s@]+$")) { Error("Enter a valid reply email or leave it blank."); return; }
+        // The length is checked after trimming.
+        if (text.Length == 0 || text.Length > message.MaxLength) { Error("Enter a message (up to 5,000 characters)."); return; }
+        // This is only a loose shape check: no spaces, one "@", and a dot after it.
+        if (replyEmail.Length > email.MaxLength || replyEmail.Length > 0 && !Regex.IsMatch(replyEmail, "^[^\\s@]+@[^\\s@]+\\.[^\\s@]+$")) { Error("Enter a valid reply email or leave it blank."); return; }
         // The request id stays the same while the text and email are unchanged, so a retry after a
         // failure reuses it. Any edit gets a new id. The NUL separator keeps "ab"+"c" distinct
         // from "a"+"bc".

@@ -117,11 +117,11 @@ internal sealed class GmailInbox
             {
                 var messages = await Task.WhenAll(batch.Select(async item =>
                 {
-                    var message = gmail.Users.Messages.Get("me", item.Id);
-                    message.Format = UsersResource.MessagesResource.GetRequest.FormatEnum.Full;
+                    var request = gmail.Users.Messages.Get("me", item.Id);
+                    request.Format = UsersResource.MessagesResource.GetRequest.FormatEnum.Full;
                     // A message deleted between the list and the fetch returns 404 and is skipped
                     // instead of failing the whole read.
-                    try { return ToInboxMessage(await message.ExecuteAsync(cancellation)); }
+                    try { return ToInboxMessage(await request.ExecuteAsync(cancellation)); }
                     catch (GoogleApiException error) when (error.HttpStatusCode == HttpStatusCode.NotFound) { return null; }
                 }));
                 // This drops both skipped messages and messages that Classify rejected.
@@ -167,11 +167,11 @@ internal sealed class GmailInbox
         {
             try
             {
-                var unpadded = data.Replace('-', '+').Replace('_', '/');
+                var base64 = data.Replace('-', '+').Replace('_', '/');
                 // This converts Base64url to standard Base64 and restores the padding. Length 10
                 // gives 10 % 4 = 2, so "==" is added. Length 12 gets nothing.
-                unpadded += new string('=', (4 - unpadded.Length % 4) % 4);
-                var text = Encoding.UTF8.GetString(Convert.FromBase64String(unpadded)).Trim();
+                base64 += new string('=', (4 - base64.Length % 4) % 4);
+                var text = Encoding.UTF8.GetString(Convert.FromBase64String(base64)).Trim();
                 return text[..Math.Min(text.Length, 8000)];
             }
             catch (FormatException) { return null; }

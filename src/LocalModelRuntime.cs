@@ -15,7 +15,7 @@ static class LocalModelRuntime
     internal static string EncoderUrl { get; private set; } = "http://127.0.0.1:8090";
     internal static string ModelUrl { get; private set; } = "http://127.0.0.1:8700";
 
-    private static int Port()
+    private static int FreeLoopbackPort()
     {
         // Port 0 lets the OS pick a free loopback port. The listener is then released so the child
         // can bind it.
@@ -40,10 +40,10 @@ static class LocalModelRuntime
             if (supervisor?.HasExited != false)
             {
                 supervisor?.Dispose();
-                var encoderPort = Port();
-                var apiPort = Port();
+                var encoderPort = FreeLoopbackPort();
+                var apiPort = FreeLoopbackPort();
                 // Redraws until the two ports differ.
-                for (; apiPort == encoderPort; apiPort = Port()) { }
+                for (; apiPort == encoderPort; apiPort = FreeLoopbackPort()) { }
                 EncoderUrl = $"http://127.0.0.1:{encoderPort}";
                 ModelUrl = $"http://127.0.0.1:{apiPort}";
                 var start = new ProcessStartInfo(Path.Combine(root, "python", "python.exe")) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root };

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
     readonly HashSet<string> latestSearchJobIds = [];
     readonly JobAvailability availability;
     readonly List<CompanyRow> allCompanies = [];
-    readonly HttpClient publicJobs;
+    readonly HttpClient publicJobsHttp;
     readonly DispatcherTimer appliedTodayTimer;
     readonly Dictionary<string, JsonNode> resumeDocuments = new();
     readonly Dictionary<string, Task<JsonNode>> resumeDocumentRequests = new();
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
     {
         this.cloud = cloud;
         availability = new JobAvailability();
-        publicJobs = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        publicJobsHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         appliedTodayTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         appliedTodayTimer.Tick += RefreshAppliedTodayOnTick;
         PublicCompaniesUrl = new Uri(CloudClient.Production, "v1/public/companies").ToString();
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         _ = RestoreSessionAsync(initialize);
     }
 
-    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Path == key);
+    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Key == key);
 
     internal static void ValidateProfileDates(IEnumerable<ProfileRow> rows)
     {

@@ -41,8 +41,8 @@ public partial class MainWindow : Window {
     /// <summary>
     /// This does no CheckAutoPage, so callers must do any staleness check themselves.
     /// </summary>
-    private static async Task<JsonNode> DispatchStepAsync(AutoPage page, JsonNode answer, string kind) {
+    private static async Task<JsonNode> DispatchStepAsync(AutoPage page, JsonNode answer, string operation) {
         return JsonNode.Parse(await ExecutePageAsync(page,
-            Script("automation-choice").Replace("__PAYLOAD__", JsonSerializer.Serialize(new { operation = kind, answer }))))!;
+            Script("automation-choice").Replace("__PAYLOAD__", JsonSerializer.Serialize(new { operation, answer }))))!;
     }
 }

@@ -80,8 +80,7 @@ public partial class MainWindow : Window
         // Verify the document bytes before the dialog opens, so a bad document fails without
         // asking for a path.
         var bytes = Documents.VerifiedBytes(result);
-        var filename = DocumentFilename(job.Id, result);
-        var dialog = new SaveFileDialog { Filter = "PDF résumé|*.pdf", FileName = filename,
+        var dialog = new SaveFileDialog { Filter = "PDF résumé|*.pdf", FileName = DocumentFilename(job.Id, result),
             DefaultExt = ".pdf", AddExtension = true };
         // Cancelling the dialog writes nothing.
         if (dialog.ShowDialog(this) != true) return;
@@ -173,7 +172,7 @@ private async Task SaveAnswersAsync(IEnumerable<AnswerRow> rows){
    // This rechecks the account after each network round trip, since it can change while a batch is
    // in flight.
    if(owner != cloud.UserId)throw new OperationCanceledException();
-   if(saved["context"]?["answers"] is JsonArray savedAnswers)MergeSavedAnswers(savedAnswers.OfType<JsonObject>().Select(ContextAnswerRow));
+   if(saved["context"]?["answers"] is JsonArray returnedAnswers)MergeSavedAnswers(returnedAnswers.OfType<JsonObject>().Select(ContextAnswerRow));
    else MergeSavedAnswers(batch);
    // The count is checked after merging, so rows the server did accept still reach the grid.
    // Batches before a failing one stay saved.

@@ -28,7 +28,7 @@ public partial class MainWindow
                 var separator = PublicCompaniesUrl.Contains('?') ? "&" : "?";
                 var search = query.Length == 0 ? "" : "&q=" + Uri.EscapeDataString(query);
                 var filter = collection.Length == 0 ? "" : $"&collections={Uri.EscapeDataString(collection)}";
-                using var response = await publicJobs.GetAsync(
+                using var response = await publicJobsHttp.GetAsync(
                     $"{PublicCompaniesUrl}{separator}limit=100&offset={offset}{search}{filter}");
                 response.EnsureSuccessStatusCode();
                 var rows = JsonNode.Parse(await response.Content.ReadAsByteArrayAsync())?["data"]?.AsArray() ?? new JsonArray();

@@ -16,7 +16,7 @@ namespace Evrovia.Windows;
 public partial class MainWindow : Window
 {
     private static readonly Uri WindowsUpdateFeed = new("https://updates.example/downloads/windows/latest.json");
-    private static readonly (string Path, string Label)[] ProfileFields =
+    private static readonly (string Key, string Label)[] ProfileFields =
     [
         ("personal.full_name", "Full name"), ("personal.legal_name", "Legal name (optional)"), ("personal.date_of_birth", "Date of birth (YYYY-MM-DD; optional)"),
         ("personal.email", "Email"), ("personal.phone", "Phone"), ("personal.address", "Street address"), ("personal.city", "City"),

@@ -234,7 +234,7 @@ public partial class MainWindow
                 if (owner != cloud.UserId || epoch != searchEpoch) throw new OperationCanceledException();
             var separator = PublicJobsSearchUrl.Contains('?') ? "&" : "?";
             var searchUrl = $"{PublicJobsSearchUrl}{separator}q={Uri.EscapeDataString(role)}&countries=US&posted_within_days=20&sort=posted_at&order=desc&limit=100&offset={offset}" + (collection.Length == 0 ? "" : "&collections=" + Uri.EscapeDataString(collection)) + companyFilter;
-                using var response = await publicJobs.GetAsync(searchUrl, token);
+                using var response = await publicJobsHttp.GetAsync(searchUrl, token);
                 response.EnsureSuccessStatusCode();
                 var document = JsonNode.Parse(await response.Content.ReadAsByteArrayAsync(token));
                 var rows = document?["data"]?.AsArray() ?? [];
@@ -279,7 +279,7 @@ public partial class MainWindow
                     {
                         try
                         {
-                            using var detailResponse = await publicJobs.GetAsync(PublicJobsDetailUrl + Uri.EscapeDataString(row["public_slug"]!.ToString()), token);
+                            using var detailResponse = await publicJobsHttp.GetAsync(PublicJobsDetailUrl + Uri.EscapeDataString(row["public_slug"]!.ToString()), token);
                             if (detailResponse.IsSuccessStatusCode)
                             {
                                 var detailData = JsonNode.Parse(await detailResponse.Content.ReadAsByteArrayAsync(token))?["data"];

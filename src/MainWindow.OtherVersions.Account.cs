@@ -212,7 +212,7 @@ public partial class MainWindow : Window
         });
     }
 
-    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Item1 == key);
+    internal static bool IsSetupProfileField(string key) => ProfileFields.Any(field => field.Key == key);
     /// <summary>
     /// An update is mandatory only when the release is newer and the installed build is below the
     /// release's minimum supported build. A newer release alone is optional.

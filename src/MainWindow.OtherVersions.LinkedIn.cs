@@ -14,7 +14,7 @@ public partial class MainWindow
     /// A job counts as a LinkedIn job only when its Id parses as an absolute URI with a LinkedIn
     /// host.
     /// </summary>
-    private static bool LinkedInJob(JobRow job)
+    private static bool IsLinkedInJob(JobRow job)
         => Uri.TryCreate(job.Id, UriKind.Absolute, out var uri) && IsLinkedIn(uri);
 
     private void InitializeLinkedInWorkspace()
@@ -134,7 +134,7 @@ public partial class MainWindow
                 throw new InvalidOperationException("Enter the role to search for.");
             await LoadLinkedInJobsAsync(role, location);
             // Only LinkedIn rows are queued, capped at LinkedInSearchAutomation.MaximumJobs.
-            found = Jobs.Where(LinkedInJob).Take(LinkedInSearchAutomation.MaximumJobs).ToArray();
+            found = Jobs.Where(IsLinkedInJob).Take(LinkedInSearchAutomation.MaximumJobs).ToArray();
             if (found.Length == 0)
                 throw new InvalidOperationException("LinkedIn did not show an Easy Apply job for that search.");
             StatusText.Text = $"{found.Length} LinkedIn Easy Apply job{(found.Length == 1 ? "" : "s")} queued. Evrovia will open each posting before its application.";
@@ -155,7 +155,7 @@ public partial class MainWindow
     /// </summary>
     private async Task CaptureLinkedInPostingAsync(JobRow job, ApplicationTab tab, string owner, CancellationToken token)
     {
-        if (!LinkedInJob(job) || (job.Data["full_description"]?.ToString().Length ?? 0) >= 100)
+        if (!IsLinkedInJob(job) || (job.Data["full_description"]?.ToString().Length ?? 0) >= 100)
             return;
         var timer = System.Diagnostics.Stopwatch.StartNew();
         while (timer.Elapsed < TimeSpan.FromSeconds(30))

@@ -246,7 +246,7 @@ public partial class MainWindow
 public partial class MainWindow
 {
 
-    static readonly (string Path, string Label)[] ProfileFields = { ("personal.full_name","Full name"),("personal.legal_name","Legal name (optional)"),("personal.date_of_birth","Date of birth (YYYY-MM-DD; optional)"),("personal.email","Email"),("personal.phone","Phone"),("personal.address","Street address"),("personal.city","City"),("personal.province_state","State / province"),("personal.postal_code","Postal code"),("personal.country","Country"),("experience.current_title","Current title"),("experience.years_of_experience_total","Years of experience"),("experience.education_level","Highest degree"),("resume_facts.preserved_school","School"),("tailoring.page_growth_percent","Résumé length (0 = one page; 1–200 = growth %)"),("work_authorization.legally_authorized_to_work","Authorized to work?"),("work_authorization.require_sponsorship","Require sponsorship?"),("work_authorization.work_permit_type","Work permit type"),("availability.earliest_start_date","Available start date"),("employment_preferences.family_members_employed_any_company","Family employed by prospective employers?"),("employment_preferences.outside_employment_on_start","Outside employment or commitments after joining?"),("personal.linkedin_url","LinkedIn URL"),("personal.github_url","GitHub URL"),("personal.portfolio_url","Portfolio URL") };
+    static readonly (string Key, string Label)[] ProfileFields = { ("personal.full_name","Full name"),("personal.legal_name","Legal name (optional)"),("personal.date_of_birth","Date of birth (YYYY-MM-DD; optional)"),("personal.email","Email"),("personal.phone","Phone"),("personal.address","Street address"),("personal.city","City"),("personal.province_state","State / province"),("personal.postal_code","Postal code"),("personal.country","Country"),("experience.current_title","Current title"),("experience.years_of_experience_total","Years of experience"),("experience.education_level","Highest degree"),("resume_facts.preserved_school","School"),("tailoring.page_growth_percent","Résumé length (0 = one page; 1–200 = growth %)"),("work_authorization.legally_authorized_to_work","Authorized to work?"),("work_authorization.require_sponsorship","Require sponsorship?"),("work_authorization.work_permit_type","Work permit type"),("availability.earliest_start_date","Available start date"),("employment_preferences.family_members_employed_any_company","Family employed by prospective employers?"),("employment_preferences.outside_employment_on_start","Outside employment or commitments after joining?"),("personal.linkedin_url","LinkedIn URL"),("personal.github_url","GitHub URL"),("personal.portfolio_url","Portfolio URL") };
 }
 
 public partial class MainWindow
@@ -505,7 +505,7 @@ private async Task RefreshLinkedInSelectionAsync()
     {
         linkedInSelection = null;
         LinkedInSessionPanel.Visibility = Visibility.Collapsed;
-        if (Jobs.Any(LinkedInJob))
+        if (Jobs.Any(IsLinkedInJob))
         {
             // The flag marks the selection change as tab-driven, so Job_Changed does not reload a
             // tab for it.

@@ -181,7 +181,7 @@ public partial class MainWindow : System.Windows.Window {
         var bytes = Documents.VerifiedBytes(result);
         // The folder includes the SHA-256 of the PDF bytes. Different content for the same job
         // gets its own folder, and identical content rewrites the same file.
-        var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "DocumentCache", Cache(cloud.UserId), Cache(job.Id), Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)));
+        var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evrovia", "DocumentCache", FolderName(cloud.UserId), FolderName(job.Id), Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)));
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, DocumentFilename(job.Id, result));
         await File.WriteAllBytesAsync(path, bytes);
@@ -192,7 +192,7 @@ public partial class MainWindow : System.Windows.Window {
     /// One folder name per id: ids are URLs and can't name a folder as they are, so the first 24 hex
     /// characters of their SHA-256 stand in for them.
     /// </summary>
-    static string Cache(string id) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(id)))[..24];
+    static string FolderName(string id) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(id)))[..24];
     /// <summary>
     /// The job the résumé buttons act on. On a LinkedIn tab the posting on screen is captured
     /// first, so it wins over the grid selection as in Selected; with neither, Selected throws
@@ -334,7 +334,7 @@ public partial class MainWindow : System.Windows.Window {
         if (resumeDocuments.TryGetValue(key, out var document) && document["documents"]?["resume_is_tailored"]?.GetValue<bool>() == true && document["documents"]?["resume_name"]?.ToString() is { Length: > 0 } name) {
             return ResumeFilename.Validate(name, ".pdf");
         }
-        IEnumerable<ProfileRow> profileRows = contextBaselineReady ? savedProfile! : Profile;
+        IEnumerable<ProfileRow> profileRows = contextBaselineReady ? savedProfile : Profile;
         return ResumeRoleFilename.Create(profileRows.FirstOrDefault(p => p.Key == "personal.full_name")?.Value, job?.Title);
     }
     void EditResumeFilename_Click(object sender, RoutedEventArgs e) {

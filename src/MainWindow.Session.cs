@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         searchCancellation?.Cancel();
         DisposeBrowserTabs();
         cloud.Dispose();
-        publicJobs.Dispose();
+        publicJobsHttp.Dispose();
         availability.Dispose();
     }
 

@@ -24,7 +24,7 @@ using Microsoft.Win32;
 namespace Evrovia.Windows;
 public partial class MainWindow : Window
 {
-private static bool LinkedInJob(JobRow job) => Uri.TryCreate(job.Id, UriKind.Absolute, out var uri) && IsLinkedIn(uri);
+private static bool IsLinkedInJob(JobRow job) => Uri.TryCreate(job.Id, UriKind.Absolute, out var uri) && IsLinkedIn(uri);
 /// <summary>
 /// Polls every 2 s but skips ticks while another command or auto-apply is running, so its script
 /// does not interleave with theirs.
@@ -56,8 +56,8 @@ private async void LinkedInSignIn_Click(object sender, RoutedEventArgs e)
         if (await browser.ExecuteScriptAsync(script) != "true") throw new InvalidOperationException("Complete the LinkedIn sign-in or verification directly in the browser.");
         // Polls every 400 ms for up to 30 seconds, about 75 checks, until the session snapshot
         // reports a signed-in user.
-        var deadline = Stopwatch.StartNew();
-        while (deadline.Elapsed < TimeSpan.FromSeconds(30))
+        var timer = Stopwatch.StartNew();
+        while (timer.Elapsed < TimeSpan.FromSeconds(30))
         {
             await Task.Delay(400);
             await RefreshLinkedInSessionAsync();
@@ -105,18 +105,17 @@ private async void SearchLinkedInAndStart_Click(object sender, RoutedEventArgs e
         await SyncLinkedInQueueAsync(cloud.UserId);
     });
 }
-private async void UseLinkedInQueue_Click(object sender, RoutedEventArgs e)
+private void UseLinkedInQueue_Click(object sender, RoutedEventArgs e)
 {
     // Uses the same guard as the selection timer, so auto-apply never starts over a running
     // command.
     if (busy || autoApplyCancellation is not null) return;
     AutoApply_Click(sender, e);
-    await Task.CompletedTask;
 }
 private async Task CaptureLinkedInPostingAsync(JobRow job, ApplicationTab tab, string owner, CancellationToken token)
 {
     // Skips non-LinkedIn rows and rows that already hold a description of 100 or more characters.
-    if (!LinkedInJob(job) || (job.Data["full_description"]?.ToString().Length ?? 0) >= 100) return;
+    if (!IsLinkedInJob(job) || (job.Data["full_description"]?.ToString().Length ?? 0) >= 100) return;
     var timer = Stopwatch.StartNew();
     while (timer.Elapsed < TimeSpan.FromSeconds(30))
     {
@@ -142,7 +141,7 @@ private Task SyncLinkedInQueueAsync(string owner)
     // queued, applied or in Review, the same rows the queue toggle would refuse.
     var reviewed = Reviews.Select(review => AutoApplyPolicy.Destination(review.JobUrl)).ToHashSet();
     var added = 0;
-    foreach (var job in allJobs.Where(LinkedInJob).ToArray())
+    foreach (var job in allJobs.Where(IsLinkedInJob).ToArray())
     {
         if (AlreadyApplied(job) || !CanQueueForAutoApply(job) || reviewed.Contains(AutoApplyPolicy.Destination(job.Url)) || queuedAutoApply.Any(queued => SameApplication(queued, job))) continue;
         AddJobToAutoApply(job);
@@ -214,17 +213,17 @@ void LoadContext(JsonNode onboarding)
     // Unsaved edits win, and nothing in Context is refreshed.
     if (ContextHasEdits()) { ContextEditStatus.Text = "Your unsaved Context edits were kept. Save or cancel them before refreshing."; return; }
     // ToDictionary throws if two profile fields share a key.
-    var context = onboarding["context"]!; var field = context["profile_fields"]!.AsArray().Where(x => x is not null).ToDictionary(x => x!["key"]!.ToString(), x => x!["value"]?.ToString() ?? "");
+    var context = onboarding["context"]!; var values = context["profile_fields"]!.AsArray().Where(x => x is not null).ToDictionary(x => x!["key"]!.ToString(), x => x!["value"]?.ToString() ?? "");
     Profile.Clear();
     // Known fields come first in ProfileFields order. A missing page-growth value defaults to "0".
     foreach (var (key, label) in ProfileFields)
-        Profile.Add(new ProfileRow { Key = key, Label = label, Value = field.GetValueOrDefault(key, key == "tailoring.page_growth_percent" ? "0" : ""), Kind = context["profile_fields"]!.AsArray().FirstOrDefault(row => row?["key"]?.ToString() == key)?["kind"]?.ToString() ?? "text" });
+        Profile.Add(new ProfileRow { Key = key, Label = label, Value = values.GetValueOrDefault(key, key == "tailoring.page_growth_percent" ? "0" : ""), Kind = context["profile_fields"]!.AsArray().FirstOrDefault(row => row?["key"]?.ToString() == key)?["kind"]?.ToString() ?? "text" });
     // Fields the server sends that are not in ProfileFields are appended after them.
     foreach (var custom in context["profile_fields"]!.AsArray().Where(field => field?["key"] is not null)) { var key = custom!["key"]!.ToString(); if (Profile.All(row => row.Key != key)) Profile.Add(new ProfileRow { Key = key, Label = custom["label"]?.ToString() ?? key, Value = custom["value"]?.ToString() ?? "", Kind = custom["kind"]?.ToString() ?? "text" }); }
     Answers.Clear();
     foreach (var answer in context["answers"]!.AsArray().OfType<JsonObject>()) Answers.Add(ContextAnswerRow(answer));
-    var resume = context["resume_ready"]?.GetValue<bool>() ?? false; var overleaf = onboarding["resume_source_ready"]?.GetValue<bool>() ?? false;
-    ResumeStatus.Text = $"Base résumé: {(resume ? "uploaded" : "needed")}  ·  Overleaf format: {(overleaf ? "ready" : "upload a readable PDF")}";
+    var resumeReady = context["resume_ready"]?.GetValue<bool>() ?? false; var overleafReady = onboarding["resume_source_ready"]?.GetValue<bool>() ?? false;
+    ResumeStatus.Text = $"Base résumé: {(resumeReady ? "uploaded" : "needed")}  ·  Overleaf format: {(overleafReady ? "ready" : "upload a readable PDF")}";
     RememberContextBaseline();
     UpdateContextMetrics();
 }

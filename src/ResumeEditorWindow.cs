@@ -77,17 +77,17 @@ sealed class ResumeEditorWindow : Window
         {
             var id = item!["id"]!.ToString();
             var section = item["section"]!.ToString();
-            var value = item["heading"]!.ToString();
+            var pointHeading = item["heading"]!.ToString();
             // A section and heading label is added whenever the heading differs from the previous
             // point's. Consecutive points share one label. A heading that recurs later gets a
             // second label.
-            if (heading != value) { pointPanel.Children.Add(new TextBlock { Text = section.ToUpperInvariant(), Foreground = Brushes.DimGray, FontSize = 10, Margin = new(0, points.Count == 0 ? 0 : 16, 0, 5) }); pointPanel.Children.Add(new TextBlock { Text = value, FontWeight = FontWeights.SemiBold, Margin = new(0, 0, 0, 8) }); heading = value; }
+            if (heading != pointHeading) { pointPanel.Children.Add(new TextBlock { Text = section.ToUpperInvariant(), Foreground = Brushes.DimGray, FontSize = 10, Margin = new(0, points.Count == 0 ? 0 : 16, 0, 5) }); pointPanel.Children.Add(new TextBlock { Text = pointHeading, FontWeight = FontWeights.SemiBold, Margin = new(0, 0, 0, 8) }); heading = pointHeading; }
             var box = new TextBox { Text = item["text"]!.ToString(), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 82, MaxHeight = 160, MaxLength = 4000, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new(0, 0, 0, 10) };
-            AutomationProperties.SetAutomationId(box, "resumeEditor." + id); AutomationProperties.SetName(box, value + ", point " + (points.Count + 1));
+            AutomationProperties.SetAutomationId(box, "resumeEditor." + id); AutomationProperties.SetName(box, pointHeading + ", point " + (points.Count + 1));
             // Each edit pushes the snapshot taken before it, so one undo step reverts one
             // TextChanged. Only the newest 100 snapshots are kept, the oldest dropped first. Any
             // new edit clears redo.
-            points.Add((id, section, value, box)); pointPanel.Children.Add(box); box.TextChanged += (_, _) => { if (rendering) return; var previous = lastDraft; undoDrafts.Add(previous); if (undoDrafts.Count > 100) undoDrafts.RemoveAt(0); redoDrafts.Clear(); lastDraft = Values(); feedback.Text = "Unsaved changes · preview shows the last saved PDF."; feedback.Foreground = Brushes.DimGray; RenderActions(); };
+            points.Add((id, section, pointHeading, box)); pointPanel.Children.Add(box); box.TextChanged += (_, _) => { if (rendering) return; undoDrafts.Add(lastDraft); if (undoDrafts.Count > 100) undoDrafts.RemoveAt(0); redoDrafts.Clear(); lastDraft = Values(); feedback.Text = "Unsaved changes · preview shows the last saved PDF."; feedback.Foreground = Brushes.DimGray; RenderActions(); };
         }
         // Installing a state makes it the saved baseline and clears both local stacks. Every
         // snapshot then has one entry per current point, which SetValues relies on.

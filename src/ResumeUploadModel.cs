@@ -73,15 +73,15 @@ internal static class ResumeUploadModel
             if (chosen is null || !choices.ContainsKey(chosen) || run?["probabilities"] is not JsonObject probabilities
                 || !choices.Keys.ToHashSet().SetEquals(probabilities.Select(p => p.Key)))
                 return null;
-            var p = probabilities.ToDictionary(x => x.Key, x => x.Value!.GetValue<double>());
-            if (p.Values.Any(v => !double.IsFinite(v) || v < 0 || v > 1) || Math.Abs(p.Values.Sum() - 1) > .001)
+            var probabilityOf = probabilities.ToDictionary(x => x.Key, x => x.Value!.GetValue<double>());
+            if (probabilityOf.Values.Any(v => !double.IsFinite(v) || v < 0 || v > 1) || Math.Abs(probabilityOf.Values.Sum() - 1) > .001)
                 return null;
             LastResponseWasValid = true;
             if (chosen == "unsupported") return null;
-            var remainder = p.Where(p => p.Key != chosen).Max(p => p.Value);
+            var runnerUp = probabilityOf.Where(p => p.Key != chosen).Max(p => p.Value);
             // The choice needs at least 0.75 and a 0.15 lead, so 0.80 against 0.15 is accepted and
             // 0.70 is not.
-            return p[chosen] >= .75 && p[chosen] - remainder >= .15 ? chosen : null;
+            return probabilityOf[chosen] >= .75 && probabilityOf[chosen] - runnerUp >= .15 ? chosen : null;
         }
         catch (Exception error) when (error is not OutOfMemoryException) { return null; }
     }

@@ -26,7 +26,7 @@ public sealed class WorkdayPasswordEditor : StackPanel
     readonly Button forget = new() { Content = "Forget shared sign-in" };
     WorkdayCredentialVault? vault;
     Func<string>? applicationEmail;
-    Action? saved;
+    Action? onSaved;
     bool syncing;
     public WorkdayPasswordEditor()
     {
@@ -53,18 +53,18 @@ public sealed class WorkdayPasswordEditor : StackPanel
         show.Checked += (_, _) => { secret.Visibility = Visibility.Collapsed; revealed.Visibility = Visibility.Visible; };
         show.Unchecked += (_, _) => { revealed.Visibility = Visibility.Collapsed; secret.Visibility = Visibility.Visible; };
         save.Click += (_, _) => Save();
-        forget.Click += (_, _) => { try { vault?.RemoveShared(); ClearSecret(); message.Text = "Shared Workday sign-in forgotten. Saved employer sign-ins are retained."; saved?.Invoke(); } catch (Exception ex) when (StorageError(ex)) { message.Text = "Could not forget the shared sign-in. Try again."; } };
+        forget.Click += (_, _) => { try { vault?.RemoveShared(); ClearSecret(); message.Text = "Shared Workday sign-in forgotten. Saved employer sign-ins are retained."; onSaved?.Invoke(); } catch (Exception ex) when (StorageError(ex)) { message.Text = "Could not forget the shared sign-in. Try again."; } };
         Loaded += (_, _) => Reload();
         // The password is removed from the controls whenever the panel leaves the visual tree.
         Unloaded += (_, _) => ClearSecret();
         // FindResource needs "Accent" and "Muted" to resolve even before the control is loaded.
         UpdateChecks();
     }
-    internal void Configure(WorkdayCredentialVault value, Func<string> getEmail, Action? onSaved = null)
+    internal void Configure(WorkdayCredentialVault vault, Func<string> getEmail, Action? onSaved = null)
     {
         // The old value is cleared before switching vaults, so a password from a previous vault
         // never stays on screen.
-        ClearSecret(); vault = value; applicationEmail = getEmail; saved = onSaved;
+        ClearSecret(); this.vault = vault; applicationEmail = getEmail; this.onSaved = onSaved;
         if (IsLoaded) Reload();
     }
     static bool StorageError(Exception ex) => ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException;
@@ -89,7 +89,7 @@ public sealed class WorkdayPasswordEditor : StackPanel
     void Save()
     {
         if (vault is null || !save.IsEnabled) return;
-        try { vault.WriteShared(new WorkdayCredential(email.Text.Trim(), secret.Password)); show.IsChecked = false; forget.IsEnabled = true; message.Text = "Workday password saved in encrypted local storage."; saved?.Invoke(); }
+        try { vault.WriteShared(new WorkdayCredential(email.Text.Trim(), secret.Password)); show.IsChecked = false; forget.IsEnabled = true; message.Text = "Workday password saved in encrypted local storage."; onSaved?.Invoke(); }
         catch (Exception ex) when (StorageError(ex)) { message.Text = "Could not save the Workday password. Try again."; }
     }
 }
@@ -165,8 +165,8 @@ sealed class WorkspaceDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false; Background = System.Windows.Media.Brushes.White;
         FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
         var panel = new StackPanel { Margin = new Thickness(26) };
-        var scroller = new System.Windows.Controls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
-        Content = scroller; MaxHeight = SystemParameters.WorkArea.Height;
+        Content = new System.Windows.Controls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+        MaxHeight = SystemParameters.WorkArea.Height;
         panel.Children.Add(new TextBlock { Text = title, FontFamily = new System.Windows.Media.FontFamily("Georgia"), FontSize = 26 });
         panel.Children.Add(new TextBlock { Text = description, Foreground = (Brush)FindResource("Muted"), Margin = new Thickness(0, 9, 0, 16) });
         panel.Children.Add(fields); panel.Children.Add(status); panel.Children.Add(actions);

@@ -36,7 +36,7 @@ internal sealed class AutoApplyQuestionsWindow : Window
         // Grows about 120 per question, limited to 460–690 and to the work area less 32. MinHeight
         // still wins on a short screen. Two questions give 335 + 240 = 575; five give 935, which
         // is limited to 690.
-        Height = Math.Max(MinHeight, Math.Min(SystemParameters.WorkArea.Height - 32, Math.Clamp(335 + questions.Count * 120, 460, 690)));
+        Height = Math.Max(MinHeight, Math.Min(SystemParameters.WorkArea.Height - 32, Math.Clamp(335 + questions.Count * 120, MinHeight, 690)));
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (Brush)Application.Current.FindResource("Canvas");
         AutomationProperties.SetAutomationId(this, "autoApply.questions");

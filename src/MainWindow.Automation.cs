@@ -78,7 +78,7 @@ public partial class MainWindow
             var session = JsonNode.Parse(await tab.View.ExecuteScriptAsync("""
                 (() => { const visible=e=>e.getClientRects().length>0; const password=[...document.querySelectorAll('input[type=password]')].some(visible); const challenge=/checkpoint|challenge/.test(location.pathname)||[...document.querySelectorAll('input,iframe')].some(e=>visible(e)&&/captcha|one-time-code|verification.?code/i.test([e.name,e.title,e.autocomplete,e.getAttribute('src')].join(' '))); const signedIn=!!document.querySelector('.global-nav__me,a[href*="/mynetwork/"],button[data-control-name="nav.settings"]'); return {password,challenge,signedIn}; })()
                 """));
-            // After the await, the tab may have switched, the user changed, or the session navigated,
+            // After the await, the tab may have switched, the user changed, or the page navigated,
             // so stale results are discarded.
             if (tab != activeTab || userId != cloud.UserId || revision != tab.Revision) return;
             // A missing flag counts as false.

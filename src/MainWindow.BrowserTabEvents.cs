@@ -183,7 +183,7 @@ public partial class MainWindow : Window
 
     private JobRow JobForLink(string link)
     {
-        var job = allJobs.FirstOrDefault(job => job.Id == link);
+        var job = allJobs.FirstOrDefault(candidate => candidate.Id == link);
         // An unknown link gets a placeholder row that is returned but not added to allJobs.
         job ??= new JobRow { IsDiscovered = true, Data = new JsonObject { ["id"] = link, ["url"] = link, ["title"] = "LinkedIn role", ["company"] = "LinkedIn", ["state"] = "new" } };
         return job;
